@@ -109,4 +109,16 @@ namespace WeaverCrestMod
 			}
 		}
 	}
+
+	/// <summary>
+	/// A damager's original values, kept while a profile is applied.
+	/// </summary>
+	internal sealed class DamageProfileSnapshot
+	{
+		internal float DamageMultiplier;
+		internal bool MultiHitter;
+		internal int StepsPerHit;
+		internal float[] DamagePerHit;
+		internal FreezeMomentTypes FirstHitFreeze;
+	}
 }

@@ -737,27 +737,6 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         }
     }
 
-    private IEnumerator SweepCounterRiposte(
-        string sequence,
-        int beat,
-        float from,
-        float to,
-        float facing)
-    {
-        float elapsed = 0f;
-        while (elapsed < CounterRiposteSwingDuration)
-        {
-            elapsed += Time.unscaledDeltaTime;
-            float progress = Mathf.SmoothStep(
-                from,
-                to,
-                Mathf.Clamp01(elapsed / CounterRiposteSwingDuration));
-            SetCounterImportedFrame(sequence, beat, progress);
-            MaintainCounterRiposteFrame(progress, facing);
-            yield return null;
-        }
-    }
-
     private void MaintainCounterRiposteFrame(float arcProgress, float facing)
     {
         MaintainCounterImportedBody();

@@ -134,7 +134,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 liftElapsed += Time.unscaledDeltaTime;
                 float eased = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(liftElapsed / 0.12f));
                 Vector2 liftCurrent = Vector2.Lerp(heroFrom, apex, eased);
-                SetCrossSlashHeroPosition(liftCurrent, freeze: true);
+                SetCrossSlashHeroPosition(liftCurrent, hero.cState.facingRight);
                 SpawnSprintBodyMotionBlur(liftPrevious, liftCurrent, 0.7f);
                 liftPrevious = liftCurrent;
                 HoldCrossSlashVictims(centre);
@@ -151,7 +151,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             while (hoverElapsed < 0.13f)
             {
                 hoverElapsed += Time.unscaledDeltaTime;
-                SetCrossSlashHeroPosition(apex, freeze: true);
+                SetCrossSlashHeroPosition(apex, hero.cState.facingRight);
                 HoldCrossSlashVictims(centre);
                 MaintainCrossSlashProtection();
                 yield return null;
@@ -167,7 +167,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 float dt = Time.unscaledDeltaTime;
                 speed = Mathf.Min(CrossSlashSkillSlamMaxSpeed, speed + CrossSlashSkillSlamAcceleration * dt);
                 drop.y = Mathf.Max(contact.y, drop.y - speed * dt);
-                SetCrossSlashHeroPosition(drop, freeze: true);
+                SetCrossSlashHeroPosition(drop, hero.cState.facingRight);
                 HoldCrossSlashVictims(centre);
                 MaintainCrossSlashProtection();
                 yield return null;
@@ -221,7 +221,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 HoldCrossSlashVictimsDragged(hold, clampY);
                 SetCrossSlashHeroPosition(
                     GetCrossSlashSlamHeroPosition(anchor, hold, clampY),
-                    freeze: true);
+                    hero.cState.facingRight);
                 MaintainCrossSlashProtection();
                 yield return null;
             }
@@ -243,7 +243,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 // With no surface found, the fall distance is measured from where the drag
                 // stopped.
                 RecordCrossSlashSlamDropHeights(startCentreY, hold.y - bottomExtent, hold.y);
-                ApplyCrossSlashSkillHits(6, 1.2f, playVoice: true, pendingFinishers: pendingFinishers);
+                ApplyCrossSlashSkillHits(6, 1.2f, finalHit: true, pendingFinishers: pendingFinishers);
                 KnockCrossSlashVictimsDown();
             }
             else
@@ -258,8 +258,8 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 HoldCrossSlashVictimsDragged(hold, floorSurfaceY);
                 SetCrossSlashHeroPosition(
                     GetCrossSlashSlamHeroPosition(anchor, hold, floorSurfaceY),
-                    freeze: true);
-                StartExecutionVisual(7, moveCamera: false);
+                    hero.cState.facingRight);
+                StartExecutionVisual(7, false);
                 if (posedInAir)
                 {
                     // int.MaxValue is clamped to the last frame of the slam clip, holding the
@@ -267,7 +267,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                     HoldCrossSlashSlamPose(bodyAnimator, int.MaxValue);
                 }
 
-                ApplyCrossSlashSkillHits(6, 1.2f, playVoice: true, pendingFinishers: pendingFinishers);
+                ApplyCrossSlashSkillHits(6, 1.2f, finalHit: true, pendingFinishers: pendingFinishers);
                 KnockCrossSlashVictimsDown();
                 SpawnCrossSlashGroundImpact(GetCrossSlashSlamPoint(centre));
                 if (crossSlashSlamLandClip != null && bodyAnimator != null)
@@ -395,7 +395,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         // in.
         Vector2 target = new Vector2(hold.x, hazardY + bottomExtent * 0.3f);
         RecordCrossSlashSlamDropHeights(startCentreY, target.y - bottomExtent, target.y);
-        StartExecutionVisual(7, moveCamera: false);
+        StartExecutionVisual(7, false);
         PlayTowerCrossSlashSound("lace_multi_slash_end", hold);
         float elapsed = 0f;
         while (elapsed < 0.14f)
@@ -404,12 +404,12 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             float eased = Mathf.Clamp01(elapsed / 0.14f);
             // Squared easing accelerates the final plunge instead of moving at constant speed.
             HoldCrossSlashVictimsDragged(Vector2.Lerp(hold, target, eased * eased), float.MinValue);
-            SetCrossSlashHeroPosition(heroPosition, freeze: true);
+            SetCrossSlashHeroPosition(heroPosition, hero.cState.facingRight);
             MaintainCrossSlashProtection();
             yield return null;
         }
 
-        ApplyCrossSlashSkillHits(6, 1.2f, playVoice: true, pendingFinishers: pendingFinishers);
+        ApplyCrossSlashSkillHits(6, 1.2f, finalHit: true, pendingFinishers: pendingFinishers);
         KnockCrossSlashVictimsDown();
         PlayPhantomDiveShake(GlobalSettings.Camera.AverageShakeQuick, 0.45f, 0.14f);
     }

@@ -66,7 +66,6 @@ namespace WeaverCrestMod
         private static float AirSpinKnockbackMagnitude => WeaverCrestPlugin.AirSpinKnockback.Value;
         private static float AirSpinContactDamageOff => WeaverCrestPlugin.AirSpinContactDamageOff.Value;
         private static float AirSpinSilkCollectWindow => WeaverCrestPlugin.AirSpinSilkCollectWindow.Value;
-        private Coroutine airSpinSilkSweepRoutine;
 
         internal void PrewarmAirSpinVisual()
         {
@@ -638,7 +637,7 @@ namespace WeaverCrestMod
                 return AirSpinDamageOutcome.None;
 
             int targetId = target.GetInstanceID();
-            if (!IsAirSpinTargetEligible(target) || !checkedTargets.Add(targetId) ||
+            if (!IsWeaverAttackTargetEligible(target) || !checkedTargets.Add(targetId) ||
                 !IsTargetInsideAirSpinBlade(target, centre))
                 return AirSpinDamageOutcome.None;
 

@@ -274,7 +274,7 @@ namespace WeaverCrestMod
                     continue;
                 }
                 HealthManager health;
-                if (!TryGetWeaverAttackTarget(col, out health) || !IsAirSpinTargetEligible(health))
+                if (!TryGetWeaverAttackTarget(col, out health) || !IsWeaverAttackTargetEligible(health))
                 {
                     continue;
                 }

@@ -663,7 +663,7 @@ internal sealed partial class WeaverCombat : UnityEngine.MonoBehaviour {
             var collider = colliders[i];
             if (collider == null ||
                 !TryGetWeaverAttackTarget(collider, out var target) ||
-                !IsAirSpinTargetEligible(target) ||
+                !IsWeaverAttackTargetEligible(target) ||
                 WeaverNeedolinCharm.IsCharmed(target) ||
                 dashCollisionHitEnemies.Contains(target.GetInstanceID()))
                 continue;

@@ -436,7 +436,7 @@ namespace WeaverCrestMod
             }
 
             HealthManager target = source.GetComponentInParent<HealthManager>();
-            if (target == null || !IsAirSpinTargetEligible(target)) return false;
+            if (target == null || !IsWeaverAttackTargetEligible(target)) return false;
 
             DamageHero damageHero = source.GetComponent<DamageHero>();
             // Only body contact counts: the enemy's own object or layer 11, and never a clashable

@@ -408,7 +408,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             heartGrabActive = true;
             AcquirePlayerSpeedScale("WeaverCrest", heartGrabTimeScale);
             ownedTimeScale = true;
-            heartGrabBody.SetFrame("grab", 0);
+            heartGrabBody.SetFrameIndex("grab", 0, 0f);
 
             HealthManager target = forcedTarget;
             // Saved so the airborne slam direction written below can be put back once the
@@ -1013,7 +1013,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             while (elapsed < 124f / 60f && IsHeartGrabRuntimeValid())
             {
                 elapsed += Time.deltaTime;
-                heartGrabBody.SetFrame("struggle" + (impulse + 1).ToString(), 0);
+                heartGrabBody.SetFrameIndex("struggle" + (impulse + 1).ToString(), 0, 0f);
                 HoldHeartGrabGravity();
                 heroBody.linearVelocity = Vector2.zero;
                 HoldHeartGrabVictim(victim);

@@ -541,7 +541,7 @@ namespace WeaverCrestMod
             {
                 var collider = hits[i];
                 if (collider == null || !collider.enabled || !IsAirSpinHittableLayer(collider.gameObject)
-                    || !TryGetWeaverAttackTarget(collider, out var target) || !IsAirSpinTargetEligible(target)
+                    || !TryGetWeaverAttackTarget(collider, out var target) || !IsWeaverAttackTargetEligible(target)
                     || !seen.Add(target.GetInstanceID()) || IsExecutionBlacklisted(target))
                     continue;
                 var body = target.GetComponent<Rigidbody2D>();

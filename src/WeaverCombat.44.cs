@@ -103,7 +103,7 @@ namespace WeaverCrestMod
         /// plain exit. The finally block always runs cleanup, even when the coroutine is stopped
         /// early.
         /// </summary>
-        private IEnumerator CrossSlashSkillRoutine()
+        private IEnumerator PlayCrossSlashSkill()
         {
             crossSlashSkillActive = true;
             executionActive = true;
@@ -292,29 +292,6 @@ namespace WeaverCrestMod
             }
         }
 
-        private IEnumerator ApplyCrossSlashPostReleaseFinishersDeferred(List<CrossSlashPendingFinisher> pendingFinishers)
-        {
-            if (pendingFinishers == null || pendingFinishers.Count == 0)
-            {
-                yield break;
-            }
-
-            int generation = combatSceneGeneration;
-            if (generation != combatSceneGeneration)
-            {
-                yield break;
-            }
-
-            for (int i = 0; i < pendingFinishers.Count; i++)
-            {
-                HealthManager target = pendingFinishers[i].Target;
-                if (IsExecutionTargetAvailable(target))
-                {
-                    ApplyCrossSlashPostReleaseFinisher(target, pendingFinishers[i].Damage);
-                }
-            }
-        }
-
         private IEnumerator CrossSlashCameraFocusRoutine()
         {
             WaitForEndOfFrame endOfFrame = new WaitForEndOfFrame();
@@ -453,33 +430,6 @@ namespace WeaverCrestMod
             finally
             {
                 FinishSprintExecution();
-            }
-        }
-
-        /// <summary>
-        /// Fades an afterimage to transparent over 0.055s of unscaled time. It is then removed from
-        /// the tracking list and destroyed, unless it was already destroyed elsewhere.
-        /// </summary>
-        private IEnumerator FadeSprintMotionBlurSample(GameObject sample, tk2dSprite sprite, float startAlpha)
-        {
-            float elapsed = 0f;
-            while (sample != null && elapsed < 0.055f)
-            {
-                elapsed += Time.unscaledDeltaTime;
-                float remaining = 1f - Mathf.Clamp01(elapsed / 0.055f);
-                if (sprite != null)
-                {
-                    Color color = sprite.color;
-                    color.a = startAlpha * remaining;
-                    sprite.color = color;
-                }
-                yield return null;
-            }
-
-            if (sample != null)
-            {
-                sprintMotionBlurObjects.Remove(sample);
-                Destroy(sample);
             }
         }
     }

@@ -4,14 +4,13 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
 using InControl;
-using Language;
 using UnityEngine;
 
 namespace WeaverCrestMod
 {
     internal sealed partial class WeaverCombat : MonoBehaviour
     {
-        private IEnumerator RunDashCollisionSprint(float direction, bool playAuthoredAntic)
+        private IEnumerator PlayDashCollisionAttack(float direction, bool playAuthoredAntic)
         {
             tk2dSpriteAnimator heroAnimator = hero != null ? hero.GetComponent<tk2dSpriteAnimator>() : null;
             try
@@ -52,7 +51,7 @@ namespace WeaverCrestMod
                         if (chargeVoiceStarted) UpdateDashChargeShake(entryChargeElapsed);
                         dashCollisionImportedBody.SetFrameIndex(
                             "ground_antic",
-                            WeaverDashMotionPolicy.AnticFrame(elapsed));
+                            WeaverDashMotionPolicy.AnticFrame(elapsed), 0f);
                         if (!dashCollisionImportedBody.IsLive)
                         {
                             yield break;
@@ -116,7 +115,7 @@ namespace WeaverCrestMod
                 {
                     if (Time.timeScale < 0.1f) { yield return null; continue; }  // purge-lag-safe
                     dashCollisionImportedBody.SetFrame("ground_attack", 2,
-                        (Time.time - startedAt) * 10f, true);
+                        (Time.time - startedAt) * 10f, true, 0f);
                     MaintainDashChargeEnergy();
                     if (!dashCollisionImportedBody.IsLive)
                     {
@@ -251,8 +250,7 @@ namespace WeaverCrestMod
             }
         }
 
-        private IEnumerator PlayDashCollisionGroundRecoil(float facing,
-            tk2dSpriteAnimator heroAnimator)
+        private IEnumerator PlayWeaverDashMissSkid(float facing)
         {
             EndDashCollisionImportedBody();
             SetWeaverSprintStage(WeaverDashSkidState);
@@ -487,7 +485,7 @@ namespace WeaverCrestMod
             }
         }
 
-        private IEnumerator PerformDownDiveExecution(HealthManager target)
+        private IEnumerator DownDiveExecute(HealthManager target)
         {
             if (target == null)
             {
@@ -503,7 +501,7 @@ namespace WeaverCrestMod
             {
                 HealthManager targetHealth;
                 if (TryGetWeaverAttackTarget(overlaps[i], out targetHealth)
-                    && IsAirSpinTargetEligible(targetHealth)
+                    && IsWeaverAttackTargetEligible(targetHealth)
                     && hitTargets.Add(targetHealth.GetInstanceID()))
                 {
                     targetHealth.Hit(BuildDownDiveHit());

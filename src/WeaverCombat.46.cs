@@ -10,6 +10,48 @@ namespace WeaverCrestMod
     {
         private sealed partial class cp : IEnumerator<object>, IEnumerator, IDisposable
         {
+            private object amw;
+
+            private int amx;
+
+            public WeaverCombat amy;
+
+            public HealthManager target;
+
+            public bool amz;
+
+            public int ana;
+
+            public bool anb;
+
+            public Vector2 anc;
+
+            public float ane;
+
+            public Vector2 anf;
+
+            public float ang;
+
+            public float anh;
+
+            public float ani;
+
+            public float anj;
+
+            public float ank;
+
+            public Vector2 anl;
+
+            public Vector2 anm;
+
+            public Vector2 ann;
+
+            public Vector2 ano;
+
+            public Vector2 anp;
+
+            public int anq;
+
             /// <summary>
             /// Each resume runs one step of the counter. amx holds the step to run next: 0 is the
             /// start, 2 to 8 are the waits, 1 means started and not yet finished, and -1 means
@@ -363,6 +405,16 @@ namespace WeaverCrestMod
             }
         }
 
+        private IEnumerator PlayExecutionFinisher(HealthManager target, float damageMultiplier)
+        {
+            return new cq(0)
+            {
+                anu = this,
+                target = target,
+                damageMultiplier = damageMultiplier
+            };
+        }
+
         private sealed class cq : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
@@ -521,6 +573,26 @@ namespace WeaverCrestMod
                 state = -1;
                 anu.RestoreFinisherAnimationControl();
             }
+        }
+
+        private IEnumerator WatchReleasedExecutionTarget(
+            HealthManager target,
+            Rigidbody2D body,
+            GameObject root,
+            Vector2 recoveryAnchor,
+            float recoveryGravity,
+            int watchVersion)
+        {
+            return new cr(0)
+            {
+                aoe = this,
+                target = target,
+                body = body,
+                root = root,
+                recoveryAnchor = recoveryAnchor,
+                recoveryGravity = recoveryGravity,
+                watchVersion = watchVersion
+            };
         }
 
         private sealed class cr : IEnumerator<object>, IEnumerator, IDisposable
@@ -688,6 +760,17 @@ namespace WeaverCrestMod
             {
                 state = a;
             }
+        }
+
+        private IEnumerator ForceExecutionLaunch(Rigidbody2D body, HealthManager target, bool launchRight)
+        {
+            return new cs(0)
+            {
+                aop = this,
+                body = body,
+                target = target,
+                launchRight = launchRight
+            };
         }
 
         private sealed class cs : IEnumerator<object>, IEnumerator, IDisposable
@@ -1066,89 +1149,6 @@ namespace WeaverCrestMod
             {
                 state = a;
             }
-        }
-
-        private sealed partial class db : IEnumerator<object>, IEnumerator, IDisposable
-        {
-            private object arw;
-
-            private int arx;
-
-            public WeaverCombat ary;
-
-            public HealthManager target;
-
-            public bool allOut;
-
-            public bool deltarune;
-
-            public Camera arz;
-
-            public tk2dSprite asa;
-
-            public tk2dSpriteAnimator asb;
-
-            public int asc;
-
-            public float asd;
-
-            public GameObject ase;
-
-            public tk2dSprite asf;
-
-            public Renderer asg;
-
-            public tk2dSpriteAnimator ash;
-
-            public tk2dSpriteAnimationClip asi;
-
-            public Renderer asj;
-
-            public bool ask;
-
-            public bool asl;
-
-            public Vector3 asm;
-
-            public float asn;
-
-            public Vector3 aso;
-
-            public Vector3 asp;
-
-            public float asq;
-
-            public float asr;
-
-            public Vector3 ass;
-
-            public float ast;
-
-            public bool asu;
-
-            public Vector3 asv;
-
-            public float asw;
-
-            public Bounds asx;
-
-            public float asy;
-
-            public float asz;
-
-            public float ata;
-
-            public Vector3 atb;
-
-            public Vector3 atc;
-
-            public SpriteRenderer atd;
-
-            public float ate;
-
-            public float atf;
-
-            public float atg;
         }
     }
 }

@@ -9,6 +9,10 @@ namespace WeaverCrestMod;
 
 internal sealed partial class WeaverCombat : MonoBehaviour
 {
+    private IEnumerator PlayPhantomDiveSkill() {
+        return new fd(0) { bhe = this };
+    }
+
     private sealed class fd : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
         private object? current;
         private int state;
@@ -346,6 +350,10 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         }
     }
 
+    private IEnumerator PlayPhantomDiveBindingLanding(tk2dSpriteAnimator bodyAnimator) {
+        return new fh(0) { bik = this, bodyAnimator = bodyAnimator };
+    }
+
     private sealed class fh : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
         private object? current;
         private int state;
@@ -485,6 +493,10 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         }
     }
 
+    private IEnumerator RecoverSustainedSprintControlNextFrame(bool resumeSprint, string sprintState, float direction, float runSpeed) {
+        return new fo(0) { bla = this, resumeSprint = resumeSprint, direction = direction, runSpeed = runSpeed };
+    }
+
     private sealed class fo : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
         private object? current;
         private int state;
@@ -537,6 +549,10 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         public fo(int state) {
             this.state = state;
         }
+    }
+
+    private IEnumerator PlayWeaverDownDive() {
+        return new fq(0) { blh = this };
     }
 
     private sealed class fq : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
@@ -771,30 +787,5 @@ internal sealed partial class WeaverCombat : MonoBehaviour
 			}
 		}
 	}
-    }
-
-    private sealed partial class fs : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
-        private object? bmq;
-        private int bmr;
-        public WeaverCombat bms;
-        public HealthManager target;
-        public Vector2 bmt;
-        public Vector2 bmu;
-        public int bmv;
-        public float bmw;
-        public int bmx;
-        public tk2dSpriteAnimator bmy;
-        public bool bmz;
-        public tk2dSpriteAnimationClip bna;
-        public float bnb;
-        public float bnc;
-        public float bnd;
-        public float bne;
-        public float bnf;
-        public Vector2 bng;
-        public Vector2 bnh;
-        public Vector2 bni;
-        public RaycastHit2D bnj;
-        public bool bnk;
     }
 }

@@ -299,7 +299,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         {
             if (!TryParryWeaverAttack(colliders[i], center) &&
                 TryGetWeaverAttackTarget(colliders[i], out var target) &&
-                IsAirSpinTargetEligible(target) &&
+                IsWeaverAttackTargetEligible(target) &&
                 hitTargets.Add(target.GetInstanceID()))
             {
                 // The top of the highest collider actually hit is kept so the exit can anchor the
@@ -484,7 +484,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             // for this frame.
             if (target == null && IsAirSpinHittableLayer(collider.gameObject) &&
                 TryGetWeaverAttackTarget(collider, out var candidate) &&
-                IsAirSpinTargetEligible(candidate))
+                IsWeaverAttackTargetEligible(candidate))
             {
                 target = candidate;
             }

@@ -1410,7 +1410,7 @@ namespace WeaverCrestMod
             // and values.
             WeaverConfigMenu.Apply(Config);
 
-            // The Harmony id is the plugin GUID. UnpatchSelf in the rollback and in OnDestroy
+            // The Harmony id is the plugin GUID. UnpatchAll under that id in the rollback and in OnDestroy
             // removes only patches made under this id.
             harmony = new Harmony(PluginGuid);
             try
@@ -1423,7 +1423,7 @@ namespace WeaverCrestMod
             {
                 // Roll back whatever landed before disabling, and never activate a
                 // partially-patched runtime.
-                try { harmony.UnpatchSelf(); }
+                try { harmony.UnpatchAll(harmony.Id); }
                 catch (Exception rollback) { Logger.LogError("Could not fully roll back Weaver Harmony patches: " + rollback); }
                 // This return skips everything after it: charm readiness, the HUD patch, the added
                 // components and the unlock coroutine. A failed patch therefore leaves the crest
@@ -1442,7 +1442,7 @@ namespace WeaverCrestMod
                 Logger.LogError("Needolin recruitment disabled because patch verification failed: " + e);
             }
             WeaverMaskPatchReport.Log(PluginGuid);
-            // The HUD patcher reuses the same Harmony instance, so OnDestroy's UnpatchSelf removes
+            // The HUD patcher reuses the same Harmony instance, so OnDestroy's UnpatchAll removes
             // its patches along with the others.
             WeaverTimeCooldownHudPatcher.Apply(harmony);
             WeaverRecruitmentPerformance.Initialise(gameObject);
@@ -1719,9 +1719,9 @@ namespace WeaverCrestMod
             if (harmony != null)
             {
                 // Unpatching here also covers a run where PatchAll failed, because the rollback
-                // already ran and a second UnpatchSelf only removes whatever remains under this
+                // already ran and a second UnpatchAll only removes whatever remains under this
                 // id.
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
             }
         }
     }

@@ -1,0 +1,7 @@
+// Stand-in for the game's Crawler: an enemy that crawls along surfaces.
+using UnityEngine;
+
+public class Crawler : MonoBehaviour
+{
+    private bool spriteFacesRight;
+}

@@ -1,0 +1,45 @@
+// Stand-in for the game's HeroControllerStates: the hero's state flags the mod reads and writes.
+public class HeroControllerStates
+{
+    public bool facingRight;
+    public bool onGround;
+    public bool dead;
+    public bool transitioning;
+    public bool attacking;
+    public bool altAttack;
+    public bool attackingUp;
+    public bool attackingDown;
+    public bool attackingLeft;
+    public bool attackingRight;
+    public bool downAttacking;
+    public int attackCount;
+    public bool hazardDeath;
+    public bool hazardRespawning;
+    public bool recoiling;
+    public bool recoilingLeft;
+    public bool recoilingRight;
+    public bool recoilFrozen;
+    public bool invulnerable;
+    public int downspikeInvulnerabilitySteps;
+    public bool isToolThrowing;
+    public int toolThrowCount;
+    public bool throwingToolVertical;
+    public bool fakeHurt;
+    public bool isSprinting;
+    public bool dashing;
+    public bool airDashing;
+    public bool backDashing;
+    public bool shadowDashing;
+    public bool recoilDashing;
+    public float dashCooldownTimer;
+    public bool attackDashCooldown;
+    public bool parrying;
+    public bool parryAttack;
+    public bool evading;
+    public bool nailCharging;
+    public bool whipLashing;
+    public bool isInCutsceneMovement;
+    public bool hopping;
+    public bool falling;
+    public bool bouncing;
+}

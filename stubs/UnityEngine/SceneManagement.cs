@@ -1,0 +1,173 @@
+// Stand-in for Unity's UnityEngine.SceneManagement: scenes as groups of root objects, with load and change events.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Events;
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode
+    {
+        Single = 0
+    }
+
+    public struct Scene : IEquatable<Scene>
+    {
+        private readonly int sceneHandle;
+
+        internal Scene(int handle)
+        {
+            sceneHandle = handle;
+        }
+
+        public int handle
+        {
+            get { return sceneHandle; }
+        }
+
+        public string name
+        {
+            get { return SceneManager.Info(sceneHandle)?.name; }
+        }
+
+        public bool isLoaded
+        {
+            get { return SceneManager.Info(sceneHandle)?.loaded ?? false; }
+        }
+
+        public bool IsValid()
+        {
+            return SceneManager.Info(sceneHandle) != null;
+        }
+
+        internal GameObject[] GetRootGameObjects()
+        {
+            List<GameObject> roots = new List<GameObject>();
+            foreach (GameObject go in GameObject.all)
+            {
+                if (!go.destroyed && go.transform.parent == null && go.sceneHandle == sceneHandle && sceneHandle != 0)
+                {
+                    roots.Add(go);
+                }
+            }
+            return roots.ToArray();
+        }
+
+        public static bool operator ==(Scene a, Scene b)
+        {
+            return a.sceneHandle == b.sceneHandle;
+        }
+
+        public static bool operator !=(Scene a, Scene b)
+        {
+            return a.sceneHandle != b.sceneHandle;
+        }
+
+        public bool Equals(Scene other)
+        {
+            return sceneHandle == other.sceneHandle;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is Scene s && Equals(s);
+        }
+
+        public override int GetHashCode()
+        {
+            return sceneHandle;
+        }
+    }
+
+    public static class SceneManager
+    {
+        internal sealed class SceneInfo
+        {
+            public string name;
+            public bool loaded;
+        }
+
+        private static readonly Dictionary<int, SceneInfo> scenes = new Dictionary<int, SceneInfo>();
+        private static int nextHandle;
+        private static int activeHandle;
+        private static int dontDestroyHandle;
+
+        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        public static event UnityAction<Scene, Scene> activeSceneChanged;
+
+        internal static SceneInfo Info(int handle)
+        {
+            return handle != 0 && scenes.TryGetValue(handle, out SceneInfo info) ? info : null;
+        }
+
+        internal static int ActiveHandle
+        {
+            get
+            {
+                if (activeHandle == 0)
+                {
+                    activeHandle = Create("Main");
+                }
+                return activeHandle;
+            }
+        }
+
+        internal static int DontDestroyOnLoadHandle
+        {
+            get
+            {
+                if (dontDestroyHandle == 0)
+                {
+                    dontDestroyHandle = Create("DontDestroyOnLoad");
+                }
+                return dontDestroyHandle;
+            }
+        }
+
+        private static int Create(string name)
+        {
+            int handle = ++nextHandle;
+            scenes[handle] = new SceneInfo { name = name, loaded = true };
+            return handle;
+        }
+
+        public static Scene GetActiveScene()
+        {
+            return new Scene(ActiveHandle);
+        }
+
+        public static void MoveGameObjectToScene(GameObject go, Scene scene)
+        {
+            if (go != null && go.transform.parent == null && scene.isLoaded)
+            {
+                go.sceneHandle = scene.handle;
+            }
+        }
+
+        // What the host calls for a scene change: the loaded scenes' objects are destroyed (those moved to
+        // DontDestroyOnLoad stay), the new scene becomes the active one, and the events are raised.
+        public static void LoadScene(string sceneName)
+        {
+            Scene previous = GetActiveScene();
+            foreach (KeyValuePair<int, SceneInfo> pair in new List<KeyValuePair<int, SceneInfo>>(scenes))
+            {
+                if (pair.Value.loaded && pair.Key != dontDestroyHandle)
+                {
+                    UnloadScene(new Scene(pair.Key));
+                }
+            }
+            Scene loaded = new Scene(Create(sceneName));
+            activeHandle = loaded.handle;
+            sceneLoaded?.Invoke(loaded, LoadSceneMode.Single);
+            activeSceneChanged?.Invoke(previous, loaded);
+        }
+
+        private static void UnloadScene(Scene scene)
+        {
+            foreach (GameObject root in scene.GetRootGameObjects())
+            {
+                Object.DestroyImmediate(root);
+            }
+            scenes[scene.handle].loaded = false;
+        }
+    }
+}
