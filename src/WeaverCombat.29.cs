@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using BepInEx.Bootstrap;
 using GlobalEnums;
-using GlobalSettings;
 using HarmonyLib;
 using UnityEngine;
 

@@ -255,6 +255,8 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         // 0.3, so it lasts until 10.44.
         weaverBackstepExtendedUntil = weaverBackstepInvulnerableUntil +
                                       Mathf.Max(0f, WeaverCrestPlugin.BackstepDodgeExtension.Value);
+        // A confirmed dodge opens Weaver Time when it is switched on and not cooling down.
+        TryStartWeaverTime(source);
     }
 
     private void TickConfirmedBackstepDodge()

@@ -461,6 +461,27 @@ namespace WeaverCrestMod
             return new WeaverEnemyControlLease(enemy, root);
         }
 
+        /// <summary>
+        /// Drops entries whose machine is gone or whose lease no longer holds a living target, so a
+        /// new frame of control starts from the leases still in force.
+        /// </summary>
+        internal static void BeginControlFrame()
+        {
+            List<PlayMakerFSM> stale = new List<PlayMakerFSM>();
+            foreach (KeyValuePair<PlayMakerFSM, WeaverEnemyControlLease> entry in Held)
+            {
+                if (entry.Key == null || entry.Value.released || entry.Value.target == null
+                    || entry.Value.target.GetIsDead())
+                {
+                    stale.Add(entry.Key);
+                }
+            }
+            foreach (PlayMakerFSM machine in stale)
+            {
+                Held.Remove(machine);
+            }
+        }
+
         internal static bool IsHeld(PlayMakerFSM machine)
         {
             WeaverEnemyControlLease lease;

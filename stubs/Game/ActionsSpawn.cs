@@ -1,4 +1,5 @@
 // Stand-in for PlayMaker actions of the game that create objects: only the members the mod calls.
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace HutongGames.PlayMaker.Actions
@@ -12,10 +13,15 @@ namespace HutongGames.PlayMaker.Actions
 
         public override void OnEnter()
         {
-            GameObject created = SpawnAction.Create(gameObject, spawnPoint, position);
-            if (storeObject != null)
+            if (gameObject != null && gameObject.Value != null)
             {
-                storeObject.Value = created;
+                Vector3 offset = position != null && !position.IsNone ? position.Value : Vector3.zero;
+                Vector3 point = spawnPoint != null && spawnPoint.Value != null ? spawnPoint.Value.transform.position + offset : offset;
+                GameObject created = Object.Instantiate(gameObject.Value, point, Quaternion.identity);
+                if (storeObject != null)
+                {
+                    storeObject.Value = created;
+                }
             }
             Finish();
         }
@@ -30,10 +36,15 @@ namespace HutongGames.PlayMaker.Actions
 
         public override void OnEnter()
         {
-            GameObject created = SpawnAction.Create(gameObject, spawnPoint, position);
-            if (storeObject != null)
+            if (gameObject != null && gameObject.Value != null)
             {
-                storeObject.Value = created;
+                Vector3 offset = position != null && !position.IsNone ? position.Value : Vector3.zero;
+                Vector3 point = spawnPoint != null && spawnPoint.Value != null ? spawnPoint.Value.transform.position + offset : offset;
+                GameObject spawned = ObjectPool.Spawn(gameObject.Value, null, point, Quaternion.identity, false);
+                if (storeObject != null)
+                {
+                    storeObject.Value = spawned;
+                }
             }
             Finish();
         }
@@ -86,7 +97,7 @@ namespace HutongGames.PlayMaker.Actions
             int count = amount != null ? amount.Value : 0;
             float spread = radius != null ? radius.Value : 0f;
             float spacing = MinSpacing != null ? MinSpacing.Value : 0f;
-            System.Collections.Generic.List<Vector3> placed = new System.Collections.Generic.List<Vector3>();
+            List<Vector3> placed = new List<Vector3>();
             for (int i = 0; i < count && gameObject != null && gameObject.Value != null; i++)
             {
                 Vector3 point = centre;
@@ -109,25 +120,9 @@ namespace HutongGames.PlayMaker.Actions
                     }
                 }
                 placed.Add(point);
-                Object.Instantiate(gameObject.Value, point, Quaternion.identity);
+                ObjectPool.Spawn(gameObject.Value, null, point, Quaternion.identity, false);
             }
             Finish();
-        }
-    }
-
-    internal static class SpawnAction
-    {
-        internal static GameObject Create(FsmGameObject prefab, FsmGameObject spawnPoint, FsmVector3 position)
-        {
-            if (prefab == null || prefab.Value == null)
-            {
-                return null;
-            }
-            Vector3 offset = position != null && !position.IsNone ? position.Value : Vector3.zero;
-            Vector3 point = spawnPoint != null && spawnPoint.Value != null
-                ? spawnPoint.Value.transform.position + offset
-                : offset;
-            return Object.Instantiate(prefab.Value, point, Quaternion.identity);
         }
     }
 }

@@ -167,11 +167,6 @@ namespace HutongGames.PlayMaker
             }
         }
 
-        public void Event(FsmEventTarget eventTarget, string eventName)
-        {
-            Event(eventTarget, FsmEvent.GetFsmEvent(eventName));
-        }
-
         public void Event(FsmEventTarget eventTarget, FsmEvent fsmEvent)
         {
             if (fsmEvent == null)
@@ -215,12 +210,6 @@ namespace HutongGames.PlayMaker
                     foreach (PlayMakerFSM machine in new List<PlayMakerFSM>(PlayMakerFSM.FsmList))
                     {
                         machine.Fsm.Event(fsmEvent);
-                    }
-                    break;
-                case FsmEventTarget.EventTarget.SubFSMs:
-                    foreach (Fsm sub in new List<Fsm>(SubFsmList))
-                    {
-                        sub.Event(fsmEvent);
                     }
                     break;
                 default:

@@ -9,7 +9,7 @@ namespace HutongGames.PlayMaker
 
         public string Name;
 
-        public FsmEvent(string name)
+        private FsmEvent(string name)
         {
             Name = name ?? "";
         }
@@ -33,11 +33,6 @@ namespace HutongGames.PlayMaker
             }
             return fsmEvent;
         }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 
     public class FsmTransition
@@ -60,9 +55,7 @@ namespace HutongGames.PlayMaker
             GameObject,
             GameObjectFSM,
             FSMComponent,
-            BroadcastAll,
-            HostFSM,
-            SubFSMs
+            BroadcastAll
         }
 
         public EventTarget target;

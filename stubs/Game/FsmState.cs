@@ -7,14 +7,15 @@ namespace HutongGames.PlayMaker
         public FsmStateAction[] Actions = new FsmStateAction[0];
         public FsmTransition[] Transitions = new FsmTransition[0];
 
+        private bool active;
+        private bool finishedSent;
+
         public FsmState(Fsm fsm)
         {
             Fsm = fsm;
         }
 
         public Fsm Fsm { get; set; }
-        private bool active;
-        private bool finishedSent;
 
         internal void OnEnter()
         {

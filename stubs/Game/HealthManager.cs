@@ -48,6 +48,7 @@ public class HealthManager : MonoBehaviour, IHitResponder
     private void Awake()
     {
         initHp = hp;
+        boxCollider = GetComponent<Collider2D>();
     }
 
     private void OnEnable()
@@ -79,7 +80,7 @@ public class HealthManager : MonoBehaviour, IHitResponder
         {
             return IHitResponder.Response.None;
         }
-        int cardinal = Mathf.RoundToInt(hitInstance.Direction / 90f) & 3;
+        int cardinal = DirectionUtils.GetCardinalDirection(hitInstance.Direction);
         if (!hitInstance.IgnoreInvulnerable && IsBlockingByDirection(cardinal, hitInstance.AttackType, hitInstance.SpecialType))
         {
             return IHitResponder.Response.Invincible;

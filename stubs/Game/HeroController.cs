@@ -631,7 +631,7 @@ public class HeroController : MonoBehaviour
     public void ThrowToolEnd()
     {
         cState.isToolThrowing = false;
-        cState.throwingToolVertical = false;
+        cState.throwingToolVertical = 0;
         willThrowTool = null;
     }
 

@@ -23,7 +23,7 @@ public class HeroControllerStates
     public int downspikeInvulnerabilitySteps;
     public bool isToolThrowing;
     public int toolThrowCount;
-    public bool throwingToolVertical;
+    public int throwingToolVertical;
     public bool fakeHurt;
     public bool isSprinting;
     public bool dashing;

@@ -1,17 +1,19 @@
-// Stand-in for the game's LineOfSightDetector: whether an enemy can see the hero.
+// Stand-in for the game's LineOfSightDetector: whether an enemy can see the hero past the terrain.
 using UnityEngine;
 
 public class LineOfSightDetector : MonoBehaviour
 {
-    private bool canSeeHero;
-
     public bool CanSeeHero
     {
-        get { return canSeeHero; }
-    }
-
-    public void SetCanSeeHero(bool value)
-    {
-        canSeeHero = value;
+        get
+        {
+            HeroController hero = HeroController.instance;
+            if (hero == null || !isActiveAndEnabled)
+            {
+                return false;
+            }
+            RaycastHit2D hit = Physics2D.Linecast(transform.position, hero.transform.position, 1 << 8);
+            return hit.collider == null;
+        }
     }
 }

@@ -7,7 +7,7 @@ public class PlayMakerFSM : MonoBehaviour
 {
     private static readonly List<PlayMakerFSM> fsmList = new List<PlayMakerFSM>();
 
-    private Fsm fsm = new Fsm();
+    private readonly Fsm fsm = new Fsm();
     private bool startedOnce;
 
     public FsmTemplate FsmTemplate;
@@ -20,17 +20,11 @@ public class PlayMakerFSM : MonoBehaviour
     public Fsm Fsm
     {
         get { return fsm; }
-        set
-        {
-            fsm = value ?? new Fsm();
-            fsm.Init(this);
-        }
     }
 
     public string FsmName
     {
         get { return fsm.Name; }
-        set { fsm.Name = value; }
     }
 
     public FsmState[] FsmStates

@@ -1,4 +1,5 @@
 // Stand-in for PlayMaker's 2D physics proxy: forwards trigger and collision messages to the FSMs' actions.
+using System.Collections.Generic;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using UnityEngine;
@@ -43,7 +44,7 @@ public class PlayMakerUnity2DProxy : MonoBehaviour
 
     private FsmStateAction[] ActiveActions()
     {
-        System.Collections.Generic.List<FsmStateAction> actions = new System.Collections.Generic.List<FsmStateAction>();
+        List<FsmStateAction> actions = new List<FsmStateAction>();
         foreach (PlayMakerFSM machine in GetComponents<PlayMakerFSM>())
         {
             FsmState state = machine.Fsm.ActiveState;

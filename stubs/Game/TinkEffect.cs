@@ -18,7 +18,7 @@ public class TinkEffect : MonoBehaviour, IHitResponder
         DamageEnemies damager = hitInstance.Source.GetComponent<DamageEnemies>();
         if (damager != null)
         {
-            int cardinal = Mathf.RoundToInt(hitInstance.Direction / 90f) & 3;
+            int cardinal = DirectionUtils.GetCardinalDirection(hitInstance.Direction);
             if (cardinal == 0)
             {
                 damager.OnBounceableTinkRight();
@@ -36,7 +36,7 @@ public class TinkEffect : MonoBehaviour, IHitResponder
                 damager.OnBounceableTinkDown();
             }
         }
-        return IHitResponder.Response.GenericHit;
+        return IHitResponder.Response.None;
     }
 
     public bool TryDoTinkReactionNoDamager(GameObject obj, bool doCameraShake, bool doSound, bool doRecoil, ref Vector2 position)

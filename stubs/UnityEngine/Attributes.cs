@@ -1,4 +1,4 @@
-// Stand-in for Unity's script attributes (serialization, inspector and execution order markers).
+// Stand-in for Unity's script attributes: serialization, required components and execution order.
 using System;
 
 namespace UnityEngine

@@ -198,6 +198,11 @@ namespace UnityEngine
                     }
                 }
             }
+            if (parent == null || worldPositionStays)
+            {
+                root.transform.position = sourceGo.transform.position;
+                root.transform.rotation = sourceGo.transform.rotation;
+            }
             if (parent != null)
             {
                 root.transform.SetParent(parent, worldPositionStays, false);

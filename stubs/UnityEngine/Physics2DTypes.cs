@@ -38,8 +38,8 @@ namespace UnityEngine
     public struct ContactFilter2D
     {
         public bool useTriggers;
-        public bool useLayerMask;
-        public LayerMask layerMask;
+        internal bool useLayerMask;
+        internal LayerMask layerMask;
 
         public void SetLayerMask(LayerMask layerMask)
         {
@@ -63,15 +63,7 @@ namespace UnityEngine
 
     public struct ContactPoint2D
     {
-        public Vector2 point { get; set; }
         public Vector2 normal { get; set; }
-        public Collider2D collider { get; set; }
-        public Collider2D otherCollider { get; set; }
-
-        public Rigidbody2D rigidbody
-        {
-            get { return collider != null ? collider.attachedRigidbody : null; }
-        }
     }
 
     public class Collision2D
@@ -79,21 +71,10 @@ namespace UnityEngine
         internal readonly List<ContactPoint2D> contacts = new List<ContactPoint2D>();
 
         public Collider2D collider { get; set; }
-        public Collider2D otherCollider { get; set; }
-
-        public Rigidbody2D rigidbody
-        {
-            get { return collider != null ? collider.attachedRigidbody : null; }
-        }
 
         public GameObject gameObject
         {
             get { return collider != null ? collider.gameObject : null; }
-        }
-
-        public Transform transform
-        {
-            get { return collider != null ? collider.transform : null; }
         }
 
         public int contactCount
