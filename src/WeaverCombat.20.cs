@@ -247,7 +247,7 @@ namespace WeaverCrestMod
             return CreateGeneratedCrossSlashZone(centre, radius);
         }
 
-        private static GameObject EnsureCrossSlashZoneAssets()
+        internal static GameObject EnsureCrossSlashZoneAssets()
         {
             GameObject catcher = crossSlashZoneTemplate;
             if (catcher == null)

@@ -911,6 +911,7 @@ namespace WeaverCrestMod
             for (var i = 0; i < attackers.Count; i++)
             {
                 var q = GetAllOutOrbitUnit(i, attackers.Count);
+                attackers[i].Angle = Mathf.Repeat(Mathf.Atan2(q.y, q.x) * Mathf.Rad2Deg, 360f);
                 // The random delays stagger arrivals. The wait loop below runs until the longest
                 // delay has passed.
                 var delay = UnityEngine.Random.Range(0.025f, 0.22f);

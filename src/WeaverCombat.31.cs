@@ -869,7 +869,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 if (held != null && held.Victim == victim && held.Body != null &&
                     !heartGrabActive && IsWeaverAttackTargetEligible(victim))
                 {
-                    Vector2 impactPosition = held.Body.Position +
+                    Vector2 impactPosition = held.Body.position +
                         new Vector2(
                             0f,
                             Mathf.Max(0f, held.GroundedBottomOffset) -
@@ -878,7 +878,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                     Vector2 impactVelocity =
                         new(0f, -falling - Physics2D.gravity.y * Time.fixedDeltaTime);
                     BeginCounterGuardVictim(victim, impactPosition, impactAngle,
-                        held.Body.Facing, false, impactVelocity);
+                        held.Body.transform.localScale.x, false, impactVelocity);
                     held = counterGuardVictim;
                     if (held != null && held.Body != null)
                     {

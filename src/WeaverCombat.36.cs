@@ -10,7 +10,7 @@ namespace WeaverCrestMod
 {
     internal sealed partial class WeaverCombat : MonoBehaviour
     {
-        private static void EnsurePhantomDiveAssets()
+        internal static void EnsurePhantomDiveAssets()
         {
             // Any one of these missing (audio clips, core glow, or an empty blast frame list)
             // counts as a failed load. The light column, controllers and materials are not checked

@@ -213,7 +213,7 @@ namespace WeaverCrestMod
             // The stun is skipped for dead or blacklisted targets, and for flying targets when
             // this generation is also the current brutal smash cast. The cooldown and link-time
             // end still run in all of these cases.
-            if (!target.GetIsDead() && !this.IsExecutionBlacklisted(target)
+            if (!target.GetIsDead() && !IsExecutionBlacklisted(target)
                 && (generation != this.brutalSmashCastGeneration || !this.IsBrutalSmashFlyingTarget(target)))
             {
                 // Applied twice with float.MaxValue so the second call still lands if the first

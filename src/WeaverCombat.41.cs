@@ -204,7 +204,7 @@ namespace WeaverCrestMod {
         /// <summary>
         /// IsHero marks an attacker that is the hero itself rather than an assist silhouette.
         /// </summary>
-        private sealed class AllOutAttacker { internal string Name; internal FinalAssistSilhouette Assist; internal bool IsHero; }
+        private sealed class AllOutAttacker { internal string Name; internal FinalAssistSilhouette Assist; internal bool IsHero; internal float Angle; internal float ApproachDelay; }
         private sealed class FinalDialogueRenderer { internal Renderer Renderer; internal int Layer; internal int Order; }
         private sealed class FinalDialogueGroup { internal SortingGroup Group; internal int Layer; internal int Order; }
         /// <summary>
@@ -310,6 +310,12 @@ namespace WeaverCrestMod {
             /// </summary>
             internal readonly List<DamageHeroState>ContactDamage=new List<DamageHeroState>();internal readonly List<CollisionIgnoreState>IgnoredCollisions=new List<CollisionIgnoreState>();
             internal float Gravity,NextAttackCancelAt;
+            /// <summary>
+            /// The held enemy under the name the heart grab uses. GroundedBottomOffset is how far
+            /// the bottom of a grounded victim lies below its target point (0 while airborne), and
+            /// StraightenVelocity the velocity it straightens out with when the hold lets go.
+            /// </summary>
+            internal HealthManager Victim=>Target;internal float GroundedBottomOffset;internal Vector2 StraightenVelocity;
         }
         private sealed class CounterRiposteCatch {
             internal HealthManager Target;internal CounterGuardVictim Victim;internal int JoinedBeat,FanIndex;internal float Side,CaughtTime,BottomExtent;internal Vector2 CaughtAt;internal CounterStunPose Pose;

@@ -18,7 +18,7 @@ namespace WeaverCrestMod
 {
     internal sealed partial class WeaverCombat : MonoBehaviour
     {
-        private IEnumerator HoldBlinkPose(float seconds, Vector2 hold, bool attackCancels)
+        private IEnumerator PlayBlinkTwirl(float seconds, Vector2 hold, bool attackCancels)
         {
             tk2dSpriteAnimator animator = hero.GetComponent<tk2dSpriteAnimator>();
             tk2dSprite sprite = hero.GetComponent<tk2dSprite>();
@@ -65,7 +65,7 @@ namespace WeaverCrestMod
             blinkAttackCancelable = false;
         }
 
-        private IEnumerator AnimateBlinkFlash(GameObject root, List<SpriteRenderer> renderers)
+        private IEnumerator AnimateWeaverBlinkFlash(GameObject root, List<SpriteRenderer> renderers)
         {
             float elapsed = 0f;
             while (elapsed < 0.36f && root != null)

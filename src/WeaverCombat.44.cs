@@ -329,7 +329,7 @@ namespace WeaverCrestMod
         /// passes, and exits. The finally block always calls FinishSprintExecution, including on an
         /// early return.
         /// </summary>
-        private IEnumerator SprintExecutionRoutine(HealthManager target)
+        private IEnumerator PlaySprintExecution(HealthManager target)
         {
             sprintExecActive = true;
             sprintExecAnimVersion = AcquireWeaverAnimationControl();

@@ -68,7 +68,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 heroBody.gravityScale = linkHeroGravity;
             }
         }
-        if (linkTimeActive)
+        if (linkTimeActive && linkTimeControl != null)
         {
             Time.timeScale = HeroTimeScale;
         }

@@ -782,6 +782,16 @@ namespace WeaverCrestMod
             WeaverAttackDebug.CircleSweep(origin, radius, direction, distance, label);
             return Physics2D.CircleCastAll(origin, radius, direction, distance, layerMask, minDepth, maxDepth);
         }
+
+        /// <summary>
+        /// True while the target's object still exists, is alive and belongs to the active scene;
+        /// a missing, destroyed or dead target, or one left behind in another scene, is not found.
+        /// </summary>
+        internal static bool TryGetHealthManagerInCurrentSceneById(HealthManager target)
+        {
+            return target != null && !target.GetIsDead() &&
+                   target.gameObject.scene.handle == SceneManager.GetActiveScene().handle;
+        }
     }
     /// <summary>
     /// Maps a Weaver-authored attack hazard instance to the enemy which owns it.

@@ -87,6 +87,10 @@ namespace WeaverCrestMod
         // The struggle: it ends when the heart is torn out, after a fixed number of hits.
         internal static ConfigEntry<int> HeartGrabPullPresses;
         internal static ConfigEntry<float> HeartGrabPullHitDamage;
+        // The finish: a lethal tear, and the pull back off the victim before it.
+        internal static ConfigEntry<bool> HeartGrabLethalFinisher;
+        internal static ConfigEntry<float> HeartGrabPullDuration;
+        internal static ConfigEntry<float> HeartGrabPullDistance;
         internal static ConfigEntry<float> AirSpinClearance;
         // Minimum airtime before Air Spin can start.
         internal static ConfigEntry<float> AirSpinMinAirborneTime;
@@ -161,6 +165,8 @@ namespace WeaverCrestMod
         internal static ConfigEntry<float> DownDiveNoTargetAngle;
         // Developer-only overlay of live attack colliders. Off by default.
         internal static ConfigEntry<bool> ShowAttackHitboxes;
+        // Developer-only diagnostic log lines, such as what the skill warm-up created. Off by default.
+        internal static ConfigEntry<bool> DiagnosticLoggingEnabled;
         // Down-dive impact query offsets.
         internal static ConfigEntry<float> DownDiveHitboxOffsetX;
         internal static ConfigEntry<float> DownDiveHitboxOffsetY;
@@ -328,6 +334,20 @@ namespace WeaverCrestMod
             internal ConfigEntry<bool> FlipHorizontal;
         }
 
+        // The Brutal Smash voices its release with the charged slash voice
+        // (WeaverCombat.PlayBrutalSmashReleaseVoice); loading it resolves that voice on the hero.
+        internal static class BrutalSmashSound
+        {
+            internal static void EnsureLoaded()
+            {
+                WeaverCombat combat = WeaverCombat.For(HeroController.instance);
+                if (combat != null)
+                {
+                    combat.ResolveChargedSlashVoice();
+                }
+            }
+        }
+
         private SlashTuningConfig normalSlashOneTuning;
         private SlashTuningConfig normalSlashTwoTuning;
         private SlashTuningConfig normalSlashThreeTuning;
@@ -356,6 +376,9 @@ namespace WeaverCrestMod
             ShowAttackHitboxes = WeaverReleaseConfig.Bind(
                 Config, "Developer", "ShowAttackHitboxes", false,
                 "Developer-only overlay of live attack colliders and procedural attack queries. Public builds keep this off.");
+            DiagnosticLoggingEnabled = WeaverReleaseConfig.Bind(
+                Config, "Developer", "DiagnosticLogging", false,
+                "Developer-only diagnostic log lines, such as what the skill warm-up created. Public builds keep this off.");
 
             DownDiveHitboxOffsetX = WeaverReleaseConfig.Bind(
                 Config, "Down Dive Hitbox", "OffsetX", 0.4f,
@@ -548,6 +571,17 @@ namespace WeaverCrestMod
                 Config, "Heart Grab", "PullHitDamage", 0.35f,
                 new ConfigDescription(
                     "Damage of each struggle, in nail hits. It cannot kill; the tear itself does.", new AcceptableValueRange<float>(0f, 2f)));
+            HeartGrabLethalFinisher = WeaverReleaseConfig.Bind(
+                Config, "Heart Grab", "LethalFinisher", true,
+                "Tearing the heart out kills the enemy, and an enemy grabbed in the air is carried down and slammed first. Off = the grab ends by crushing the heart for silk and the enemy lives.");
+            HeartGrabPullDuration = WeaverReleaseConfig.Bind(
+                Config, "Heart Grab", "PullDuration", 0.5f,
+                new ConfigDescription(
+                    "Seconds she spends pulling back off the enemy before the tear.", new AcceptableValueRange<float>(0f, 2f)));
+            HeartGrabPullDistance = WeaverReleaseConfig.Bind(
+                Config, "Heart Grab", "PullDistance", 4f,
+                new ConfigDescription(
+                    "Speed of that pull, backwards and slightly up, in world units per second.", new AcceptableValueRange<float>(0f, 12f)));
             AirSpinClearance = WeaverReleaseConfig.Bind(
                 Config, "Air Spin", "TriggerClearance", 1.20f,
                 new ConfigDescription(

@@ -17,6 +17,18 @@ namespace WeaverCrestMod
         private const float TargetIgnoreSeconds = 5f;
         private const float LostTargetGrace = 0.6f;
         private const float DisengageDelay = 1.2f;
+        /// <summary>
+        /// The most a counter throw takes from a victim: the original-health ceiling of
+        /// recruitment, so a non-lethal throw leaves any recruitable enemy on its last point.
+        /// </summary>
+        internal const int MaxDamage = 200;
+
+        // Recruitment can be cast only while its feature is on and its hooks are in place.
+        internal static bool IsAvailable() => WeaverFeatures.NeedolinCharm && patchesReady;
+
+        // A charm holds its victim for as long as a recruit has to listen.
+        internal static float HoldDuration =>
+            WeaverCrestPlugin.CharmListenSeconds != null ? WeaverCrestPlugin.CharmListenSeconds.Value : 1.5f;
 
         private static GameObject silkPossessionPrefab;
         [ThreadStatic] private static Stack<SpawnClaimContext> spawnContexts;
@@ -212,7 +224,7 @@ namespace WeaverCrestMod
             if (!IsOrdinaryEnemy(target)) { return "boss/large/special enemy guard"; }
             // Enemies that pass the HP and ordinary-enemy guards are still refused unless a known
             // family adapter exists.
-            if (IdentifyFamily(target.gameObject) == EnemyFamily.None) {
+            if (IdentifyFamily(target.gameObject) == EnemyFamily.Unsupported) {
                 return "no recruitment adapter for this enemy family";
             }
             return null;

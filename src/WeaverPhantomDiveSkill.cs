@@ -101,6 +101,15 @@ namespace WeaverCrestMod
         }
 
         /// <summary>
+        /// The jump, drop and impact sounds come from the dive's asset pass; after a complete load
+        /// this returns at once.
+        /// </summary>
+        internal static void LoadSounds()
+        {
+            WeaverCombat.EnsurePhantomDiveAssets();
+        }
+
+        /// <summary>
         /// True means the tool was claimed as Phantom Dive, even when no dive starts because hero,
         /// combat or binding is missing. False lets other tools fall through.
         /// </summary>

@@ -9,6 +9,8 @@ namespace WeaverCrestMod
         private static int activeGeneration = -1;
         private static float castExpiresAt;
         private static bool orbSpawnedThisCast;
+        private static bool castHitConfirmed;
+        private static int mainHitGeneration = -1;
         private static ToolItem activeSourceTool;
         private const float DefaultCastTimeout = 5f;
 
@@ -27,6 +29,7 @@ namespace WeaverCrestMod
             // stretch nor shrink the 5 s timeout.
             castExpiresAt = Time.unscaledTime + DefaultCastTimeout;
             orbSpawnedThisCast = false;
+            castHitConfirmed = false;
             activeSourceTool = sourceTool;
             if (WeaverCombat.For(HeroController.instance) != null)
             {
@@ -58,6 +61,41 @@ namespace WeaverCrestMod
             castExpiresAt = 0f;
             orbSpawnedThisCast = false;
             activeSourceTool = null;
+        }
+
+        /// <summary>
+        /// A cast stays current until a newer cast supersedes it or it is closed.
+        /// </summary>
+        internal static bool IsCurrentGeneration(int generation)
+            => generation >= 0 && generation == activeGeneration;
+
+        /// <summary>
+        /// Resolves the current cast's main hit at its timing, once: true when the cast has landed
+        /// a confirmed hit by then. A superseded cast, or a second call, gets false.
+        /// </summary>
+        internal static bool ApplyMainHitAtTiming(int generation)
+        {
+            if (!IsCurrentGeneration(generation) || mainHitGeneration == generation)
+            {
+                return false;
+            }
+
+            mainHitGeneration = generation;
+            return castHitConfirmed;
+        }
+
+        /// <summary>
+        /// Closes the current cast once its main hit is resolved; later hits no longer count for it.
+        /// </summary>
+        internal static void FinishMainCast(int generation, bool hit)
+        {
+            if (!IsCurrentGeneration(generation))
+            {
+                return;
+            }
+
+            WeaverCrestPlugin.ModLog.LogInfo($"Weaver silk skill main cast finished (generation={generation}, hit={hit}).");
+            EndOrCancelSilkSkillCast(generation);
         }
 
         internal static bool IsHitFromActiveSkillTool(ToolItem tool)
@@ -111,6 +149,7 @@ namespace WeaverCrestMod
             {
                 return false;
             }
+            castHitConfirmed = true;
             // The time-skill hit is confirmed before the once-per-cast orb check, so every valid
             // hit in the cast reaches it, not just the first.
             if (WeaverCombat.For(HeroController.instance) != null)

@@ -17,13 +17,26 @@ public struct AudioEvent
 
     public AudioSource SpawnAndPlayOneShot(Vector3 position, Action onRecycled = null)
     {
+        return SpawnAndPlayOneShot(null, position, onRecycled);
+    }
+
+    public AudioSource SpawnAndPlayOneShot(AudioSource prefab, Vector3 position, Action onRecycled = null)
+    {
         if (Clip == null)
         {
             return null;
         }
-        GameObject holder = new GameObject("AudioEvent " + Clip.name);
-        holder.transform.position = position;
-        AudioSource source = holder.AddComponent<AudioSource>();
+        AudioSource source;
+        if (prefab != null)
+        {
+            source = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
+        }
+        else
+        {
+            GameObject holder = new GameObject("AudioEvent " + Clip.name);
+            holder.transform.position = position;
+            source = holder.AddComponent<AudioSource>();
+        }
         source.pitch = UnityEngine.Random.Range(PitchMin, PitchMax);
         source.volume = Volume;
         source.PlayOneShot(Clip);

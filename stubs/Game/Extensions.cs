@@ -13,6 +13,18 @@ public static partial class Extensions
         }
     }
 
+    public static float DirectionToAngle(this Vector2 direction)
+    {
+        return Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg;
+    }
+
+    public static void SetRotation2D(this Transform transform, float rotation)
+    {
+        Vector3 euler = transform.rotation.eulerAngles;
+        euler.z = rotation;
+        transform.rotation = Quaternion.Euler(euler);
+    }
+
     public static bool IsOnHeroPlane(this Transform transform)
     {
         if (transform == null)

@@ -292,7 +292,7 @@ public class HeroController : MonoBehaviour
         }
     }
 
-    public void CancelDash()
+    public void CancelDash(bool sendEvent)
     {
         cState.dashing = false;
         cState.airDashing = false;
