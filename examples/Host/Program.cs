@@ -1,0 +1,81 @@
+// The start: does the mod loader's part and the game's part for one scene on the stand-ins, steps frames and
+// prints the log.
+using System;
+using System.IO;
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+using WeaverCrestMod;
+
+public static class HostScene
+{
+    public static WeaverCrestPlugin Plugin;
+    public static HeroController Hero;
+    public static ToolItemManager Tools;
+
+    // The loader's part: its folders point at a folder of the host's own, then the plug-in's GameObject is
+    // created and WeaverCrestPlugin added, so its Awake runs.
+    public static void Load(string folder)
+    {
+        Paths.ConfigPath = Path.Combine(folder, "config");
+        Directory.CreateDirectory(Paths.ConfigPath);
+        GameObject pluginObject = new GameObject("WeaverCrest");
+        UnityEngine.Object.DontDestroyOnLoad(pluginObject);
+        Plugin = pluginObject.AddComponent<WeaverCrestPlugin>();
+    }
+
+    // The game's part for one scene: the managers, a camera, the hero and the tool manager with the crest the
+    // Weaver crest is cloned from and a skill tool the skills are cloned from.
+    public static void Scene()
+    {
+        new GameObject("GameManager").AddComponent<GameManager>();
+        new GameObject("InputHandler").AddComponent<InputHandler>();
+        GameObject cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
+        cameraObject.AddComponent<Camera>().orthographicSize = 8f;
+
+        GameObject heroObject = new GameObject("Hero");
+        heroObject.AddComponent<Rigidbody2D>();
+        heroObject.AddComponent<BoxCollider2D>().size = new Vector2(0.5f, 1.2f);
+        heroObject.AddComponent<tk2dSpriteAnimator>();
+        heroObject.AddComponent<HeroAnimationController>();
+        Hero = heroObject.AddComponent<HeroController>();
+
+        GameObject toolsObject = new GameObject("ToolItemManager");
+        toolsObject.SetActive(false);
+        Tools = toolsObject.AddComponent<ToolItemManager>();
+        ToolCrest hunter = ScriptableObject.CreateInstance<ToolCrest>();
+        hunter.name = "Hunter";
+        AccessTools.Field(typeof(ToolCrest), "heroConfig").SetValue(hunter, ScriptableObject.CreateInstance<HeroControllerConfig>());
+        ToolCrestList crests = ScriptableObject.CreateInstance<ToolCrestList>();
+        crests.Add(hunter);
+        AccessTools.Field(typeof(ToolItemManager), "crestList").SetValue(Tools, crests);
+        ToolItemBasic skill = ScriptableObject.CreateInstance<ToolItemBasic>();
+        skill.name = "Silkspear";
+        AccessTools.Field(typeof(ToolItem), "type").SetValue(skill, ToolItemType.Skill);
+        ToolItemList tools = ScriptableObject.CreateInstance<ToolItemList>();
+        tools.Add(skill);
+        AccessTools.Field(typeof(ToolItemManager), "toolItems").SetValue(Tools, tools);
+        toolsObject.SetActive(true);
+    }
+
+    public static void Step(int frames, float deltaTime = 1f / 60f)
+    {
+        for (int i = 0; i < frames; i++)
+        {
+            Frame.Step(deltaTime);
+        }
+    }
+}
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        string folder = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "host");
+        HostScene.Load(folder);
+        HostScene.Scene();
+        HostScene.Step(180);
+        Console.WriteLine("Weaver crest registered: " + (ToolItemManager.GetCrestByName("Weaver_Codex") != null));
+        Console.WriteLine("Config folder: " + Paths.ConfigPath);
+    }
+}
