@@ -24,8 +24,8 @@ public static class HostScene
         Plugin = pluginObject.AddComponent<WeaverCrestPlugin>();
     }
 
-    // The game's part for one scene: the managers, a camera, the hero and the tool manager with the crest the
-    // Weaver crest is cloned from and a skill tool the skills are cloned from.
+    // The game's part for one scene: the managers, a camera, the hero and the tool manager with the crest and
+    // the tools that the Weaver crest and its tools are cloned from.
     public static void Scene()
     {
         new GameObject("GameManager").AddComponent<GameManager>();
@@ -49,13 +49,19 @@ public static class HostScene
         ToolCrestList crests = ScriptableObject.CreateInstance<ToolCrestList>();
         crests.Add(hunter);
         AccessTools.Field(typeof(ToolItemManager), "crestList").SetValue(Tools, crests);
-        ToolItemBasic skill = ScriptableObject.CreateInstance<ToolItemBasic>();
-        skill.name = "Silkspear";
-        AccessTools.Field(typeof(ToolItem), "type").SetValue(skill, ToolItemType.Skill);
         ToolItemList tools = ScriptableObject.CreateInstance<ToolItemList>();
-        tools.Add(skill);
+        tools.Add(Tool("Silkspear", ToolItemType.Skill));
+        tools.Add(Tool("Longneedle", ToolItemType.Blue));
         AccessTools.Field(typeof(ToolItemManager), "toolItems").SetValue(Tools, tools);
         toolsObject.SetActive(true);
+    }
+
+    private static ToolItemBasic Tool(string name, ToolItemType type)
+    {
+        ToolItemBasic tool = ScriptableObject.CreateInstance<ToolItemBasic>();
+        tool.name = name;
+        AccessTools.Field(typeof(ToolItem), "type").SetValue(tool, type);
+        return tool;
     }
 
     public static void Step(int frames, float deltaTime = 1f / 60f)
