@@ -265,6 +265,20 @@ internal static class ThreadNeedleLifecyclePatch
 }
 
 /// <summary>
+/// Each sprite animator step runs at the mod's native cast rate and then at the needle's rate for
+/// that animator.
+/// </summary>
+[HarmonyPatch(typeof(tk2dSpriteAnimator), nameof(tk2dSpriteAnimator.UpdateAnimation))]
+internal static class ThreadNeedleAnimationRatePatch
+{
+    private static void Prefix(tk2dSpriteAnimator __instance, ref float deltaTime)
+    {
+        WeaverCombat.ScaleNativeSkillAnimation(__instance, ref deltaTime);
+        deltaTime *= WeaverThreadNeedle.AnimationRate(__instance);
+    }
+}
+
+/// <summary>
 /// Skill marking happens when each enemy damager reaches OnEnable.
 /// </summary>
 [HarmonyPatch(typeof(DamageEnemies), "OnEnable")]

@@ -808,7 +808,7 @@ namespace WeaverCrestMod
             {
                 return;
             }
-            assetWarmupRoutine = StartCoroutine(RunAssetWarmup());
+            assetWarmupRoutine = StartCoroutine(AssetWarmupRoutine());
         }
 
         private void StopAssetWarmup()

@@ -223,7 +223,7 @@ namespace WeaverCrestMod
             if (dispatch && !sceneTransitionCleanupInProgress && isActiveAndEnabled)
             {
                 weaverBackstepForwardDashRoutine = StartCoroutine(
-                    DispatchBufferedForwardDash());
+                    WeaverBackstepBufferedForwardDashRoutine());
             }
             else if (!dispatch)
             {
@@ -240,8 +240,8 @@ namespace WeaverCrestMod
         }
 
         /// <summary>
-        /// Returns true only during the synchronous FaultyStart call in
-        /// DispatchBufferedForwardDash, and at most once per dispatch.
+        /// Returns true only during the synchronous HeroDashPressed call in
+        /// WeaverBackstepBufferedForwardDashRoutine, and at most once per dispatch.
         /// </summary>
         internal bool ConsumeWeaverBackstepForwardDashDispatch()
         {

@@ -16,7 +16,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
     private IEnumerator FireBrutalSmashProjectile(Vector2 origin, Vector2 direction, HealthManager lockTarget)
     {
         GameObject visual = CreateBrutalSmashProjectileVisual(origin, direction);
-        StartCoroutine(AnimateBrutalSmashProjectileAppear(visual));
+        StartCoroutine(BrutalSmashAppear(visual));
         Vector2 position = origin;
         float travelled = 0f;
         // Build the visual afterimage trail.

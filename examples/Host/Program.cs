@@ -39,13 +39,20 @@ public static class HostScene
         heroObject.AddComponent<tk2dSpriteAnimator>();
         heroObject.AddComponent<HeroAnimationController>();
         Hero = heroObject.AddComponent<HeroController>();
+        // The hero's nail slashes (collider off until struck, in front of the hero: the art faces -x) and its config group.
+        HeroController.ConfigGroup group = new HeroController.ConfigGroup { Config = ScriptableObject.CreateInstance<HeroControllerConfig>() };
+        group.NormalSlash = Slash(heroObject, "Slash");
+        group.AlternateSlash = Slash(heroObject, "AltSlash");
+        group.DownSlash = Slash(heroObject, "DownSlash");
+        AccessTools.Field(typeof(HeroController), "configs").SetValue(Hero, new[] { group });
+        AccessTools.Field(typeof(HeroController), "currentConfigGroup").SetValue(Hero, group);
 
         GameObject toolsObject = new GameObject("ToolItemManager");
         toolsObject.SetActive(false);
         Tools = toolsObject.AddComponent<ToolItemManager>();
         ToolCrest hunter = ScriptableObject.CreateInstance<ToolCrest>();
         hunter.name = "Hunter";
-        AccessTools.Field(typeof(ToolCrest), "heroConfig").SetValue(hunter, ScriptableObject.CreateInstance<HeroControllerConfig>());
+        AccessTools.Field(typeof(ToolCrest), "heroConfig").SetValue(hunter, group.Config);
         ToolCrestList crests = ScriptableObject.CreateInstance<ToolCrestList>();
         crests.Add(hunter);
         AccessTools.Field(typeof(ToolItemManager), "crestList").SetValue(Tools, crests);
@@ -54,6 +61,20 @@ public static class HostScene
         tools.Add(Tool("Longneedle", ToolItemType.Blue));
         AccessTools.Field(typeof(ToolItemManager), "toolItems").SetValue(Tools, tools);
         toolsObject.SetActive(true);
+    }
+
+    private static NailSlash Slash(GameObject hero, string name)
+    {
+        GameObject slash = new GameObject(name);
+        slash.transform.SetParent(hero.transform, false);
+        PolygonCollider2D poly = slash.AddComponent<PolygonCollider2D>();
+        poly.isTrigger = true;
+        poly.enabled = false;
+        poly.points = new[] { new Vector2(-0.2f, -0.8f), new Vector2(-2.5f, -0.8f), new Vector2(-2.5f, 0.8f), new Vector2(-0.2f, 0.8f) };
+        DamageEnemies damager = slash.AddComponent<DamageEnemies>();
+        damager.attackType = AttackTypes.Nail;
+        damager.useNailDamage = true;
+        return slash.AddComponent<NailSlash>();
     }
 
     private static ToolItemBasic Tool(string name, ToolItemType type)

@@ -134,6 +134,10 @@ public class HeroController : MonoBehaviour
         {
             rb2d = GetComponent<Rigidbody2D>();
         }
+        if (AnimCtrl == null)
+        {
+            AnimCtrl = GetComponent<HeroAnimationController>();
+        }
     }
 
     private void OnDestroy()
@@ -185,12 +189,28 @@ public class HeroController : MonoBehaviour
         }
         if (actions.QuickCast.WasPressed && CanThrowTool(false))
         {
+            // The tool bound to the pressed direction in the equipped crest's attack slots.
+            AttackToolBinding pressed = actions.Up.IsPressed ? AttackToolBinding.Up : actions.Down.IsPressed ? AttackToolBinding.Down : AttackToolBinding.Neutral;
+            ToolCrest crest = playerData != null ? ToolItemManager.GetCrestByName(playerData.CurrentCrestID) : null;
+            System.Collections.Generic.List<ToolCrestsData.SlotData> slots = crest != null ? playerData.ToolEquips.GetData(crest.name).Slots : null;
+            willThrowTool = null;
+            for (int i = 0; slots != null && i < slots.Count && i < crest.Slots.Length && willThrowTool == null; i++)
+            {
+                if (crest.Slots[i].AttackBinding == pressed && (crest.Slots[i].Type == ToolItemType.Skill || crest.Slots[i].Type == ToolItemType.Red))
+                {
+                    willThrowTool = ToolItemManager.GetToolByName(slots[i].EquippedTool);
+                }
+            }
             ThrowTool(false);
         }
     }
 
     private void FixedUpdate()
     {
+        if (cState.onGround)
+        {
+            airDashed = false;
+        }
         if (cState.downspikeInvulnerabilitySteps > 0)
         {
             cState.downspikeInvulnerabilitySteps--;
@@ -226,6 +246,12 @@ public class HeroController : MonoBehaviour
 
     public void Attack(AttackDirection attackDir)
     {
+        if (currentConfigGroup != null)
+        {
+            normalSlash = currentConfigGroup.NormalSlash;
+            alternateSlash = currentConfigGroup.AlternateSlash;
+            downSlash = currentConfigGroup.DownSlash;
+        }
         cState.attacking = true;
         cState.attackingUp = attackDir == AttackDirection.upward;
         cState.downAttacking = attackDir == AttackDirection.downward;
@@ -245,6 +271,11 @@ public class HeroController : MonoBehaviour
             _slashComponent = cState.altAttack ? alternateSlash : normalSlash;
             cState.altAttack = !cState.altAttack;
         }
+        currentSlashDamager = _slashComponent != null ? _slashComponent.EnemyDamager : null;
+        if (_slashComponent != null)
+        {
+            _slashComponent.StartSlash();
+        }
     }
 
     public void CancelAttack()
@@ -254,6 +285,10 @@ public class HeroController : MonoBehaviour
         cState.attackingDown = false;
         cState.downAttacking = false;
         attack_time = 0f;
+        if (_slashComponent != null)
+        {
+            _slashComponent.CancelAttack(true);
+        }
         _slashComponent = null;
     }
 

@@ -152,11 +152,16 @@ public class tk2dSpriteAnimator : MonoBehaviour
 
     private void Update()
     {
+        UpdateAnimation(isRealtime ? Time.unscaledDeltaTime : Time.deltaTime);
+    }
+
+    public void UpdateAnimation(float deltaTime)
+    {
         if (!playing || Paused || currentClip == null || currentClip.frames == null || currentClip.frames.Length == 0)
         {
             return;
         }
-        clipTime += (isRealtime ? Time.unscaledDeltaTime : Time.deltaTime) * clipFps;
+        clipTime += deltaTime * clipFps;
         int next = Mathf.FloorToInt(clipTime);
         int count = currentClip.frames.Length;
         if (currentClip.wrapMode == tk2dSpriteAnimationClip.WrapMode.Once && next >= count)

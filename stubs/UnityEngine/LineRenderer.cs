@@ -17,7 +17,8 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        private Vector3[] points = new Vector3[0];
+        // A new line holds two points, a start and an end.
+        private Vector3[] points = new Vector3[2];
 
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }

@@ -1,4 +1,5 @@
-// Stand-in for Unity's Physics2D: queries test the bounds of active, enabled colliders; Simulate moves bodies by their velocity.
+// Stand-in for Unity's Physics2D: queries test the bounds of active, enabled colliders; Simulate moves bodies by their velocity
+// and sends trigger messages between overlapping colliders.
 using System;
 using System.Collections.Generic;
 
@@ -30,7 +31,62 @@ namespace UnityEngine
             {
                 body.Step(step);
             }
+            SendTriggerMessages();
             return true;
+        }
+
+        private static Dictionary<(int, int), (Collider2D, Collider2D)> triggerContacts = new Dictionary<(int, int), (Collider2D, Collider2D)>();
+
+        // Pairs of active, enabled colliders whose bounds overlap and of which one is a trigger (not on the same body, not
+        // ignored, not excluded by layer) get OnTriggerEnter2D, then OnTriggerStay2D while they overlap, then OnTriggerExit2D.
+        private static void SendTriggerMessages()
+        {
+            Collider2D[] live = Collider2D.all.FindAll(c => c.Queryable).ToArray();
+            Dictionary<(int, int), (Collider2D, Collider2D)> now = new Dictionary<(int, int), (Collider2D, Collider2D)>();
+            for (int i = 0; i < live.Length; i++)
+            {
+                for (int j = i + 1; j < live.Length; j++)
+                {
+                    Collider2D a = live[i];
+                    Collider2D b = live[j];
+                    Rigidbody2D body = a.attachedRigidbody;
+                    if ((a.isTrigger || b.isTrigger) && (body == null || body != b.attachedRigidbody) && !GetIgnoreCollision(a, b)
+                        && ((1 << b.gameObject.layer) & a.excludeLayers) == 0 && ((1 << a.gameObject.layer) & b.excludeLayers) == 0)
+                    {
+                        Bounds x = a.bounds;
+                        Bounds y = b.bounds;
+                        if (x.min.x <= y.max.x && x.max.x >= y.min.x && x.min.y <= y.max.y && x.max.y >= y.min.y)
+                        {
+                            now[PairKey(a, b)] = (a, b);
+                        }
+                    }
+                }
+            }
+            Dictionary<(int, int), (Collider2D, Collider2D)> before = triggerContacts;
+            triggerContacts = now;
+            foreach (KeyValuePair<(int, int), (Collider2D, Collider2D)> pair in now)
+            {
+                SendTrigger(before.ContainsKey(pair.Key) ? "OnTriggerStay2D" : "OnTriggerEnter2D", pair.Value.Item1, pair.Value.Item2);
+            }
+            foreach (KeyValuePair<(int, int), (Collider2D, Collider2D)> pair in before)
+            {
+                if (!now.ContainsKey(pair.Key))
+                {
+                    SendTrigger("OnTriggerExit2D", pair.Value.Item1, pair.Value.Item2);
+                }
+            }
+        }
+
+        private static void SendTrigger(string message, Collider2D a, Collider2D b)
+        {
+            if (a != null && a.gameObject != null)
+            {
+                a.gameObject.SendMessage(message, b, SendMessageOptions.DontRequireReceiver);
+            }
+            if (b != null && b.gameObject != null)
+            {
+                b.gameObject.SendMessage(message, a, SendMessageOptions.DontRequireReceiver);
+            }
         }
 
         public static void SyncTransforms()

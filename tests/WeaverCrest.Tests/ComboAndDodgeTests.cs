@@ -1,0 +1,230 @@
+using System.Linq;
+using GlobalEnums;
+using HarmonyLib;
+using InControl;
+using UnityEngine;
+using WeaverCrestMod;
+using Xunit;
+
+namespace WeaverCrest.Tests
+{
+    /// <summary>Jobs 6 to 9: the three-hit combo, the backstep dodge, Weaver Time and the perfect dodge.</summary>
+    public class ComboAndDodgeTests
+    {
+        private static readonly AccessTools.FieldRef<HeroController, NailSlash> CurrentSlash =
+            AccessTools.FieldRefAccess<HeroController, NailSlash>("_slashComponent");
+
+        [Fact]
+        public void ComboFirstSlashIsSkinnedHitboxedAndProfiledThenRestoredAndTheThirdIsHeavy()
+        {
+            Start(out HeroController hero, out PlayerData data, out HeroActions actions);
+            GameObject enemy = Enemy(new Vector2(1.5f, 0f));
+            HealthManager health = enemy.GetComponent<HealthManager>();
+            try
+            {
+                Press(actions.Attack);
+                NailSlash first = CurrentSlash(hero);
+                Vector2[] native = first.GetComponent<PolygonCollider2D>().GetPath(0);
+                Assert.True(first.transform.Find("Weaver Slash Skin").gameObject.activeSelf);
+                Assert.Equal(WeaverMoveDefinitions.NormalOne.Hitbox.Points, first.GetComponent<PolygonCollider2D>().points);
+                Assert.Equal(0.7f, first.EnemyDamager.DamageMultiplier, 3);
+                HostScene.Step(20);
+                Assert.Equal(100 - 4, health.hp);
+                // The attack has ended through the hero's CancelAttack: skin, hitbox and damage are back.
+                Assert.False(hero.cState.attacking);
+                Assert.False(first.transform.Find("Weaver Slash Skin").gameObject.activeSelf);
+                Assert.Equal(1f, first.EnemyDamager.DamageMultiplier);
+                Assert.NotEqual(WeaverMoveDefinitions.NormalOne.Hitbox.Points, first.GetComponent<PolygonCollider2D>().points);
+
+                Press(actions.Attack);
+                HostScene.Step(20);
+                Press(actions.Attack);
+                Assert.True(WeaverCombat.HeavyFinisherActive);
+                Assert.True(CurrentSlash(hero).EnemyDamager.multiHitter);
+                HostScene.Step(60);
+                Assert.True(health.hp < 100 - 4 - 4);
+            }
+            finally
+            {
+                Finish(hero, data, enemy);
+            }
+        }
+
+        [Fact]
+        public void DownDashOnGroundBackstepsInvulnerablyAndAConfirmedDodgeLeavesAfterimages()
+        {
+            Start(out HeroController hero, out PlayerData data, out HeroActions actions);
+            GameObject enemy = Enemy(new Vector2(1.5f, 0f));
+            hero.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+            Material material = new Material(Shader.Find("Sprites/Default"));
+            material.SetFloat("_FlashAmount", 0f);
+            hero.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
+            WeaverCrestPlugin.WeaverTimeEnabled.Value = false;
+            try
+            {
+                Backstep(actions);
+                Assert.True(hero.cState.evading);
+                int health = data.health;
+                hero.TakeDamage(enemy, CollisionSide.right, 1, HazardType.ENEMY);
+                Assert.Equal(health, data.health);
+                HostScene.Step(2);
+                Assert.NotNull(GameObject.Find("Weaver Confirmed Dodge Afterimage"));
+                HostScene.Step(40);
+                Assert.True(hero.transform.position.x < -3f);
+                Assert.False(hero.cState.evading);
+
+                // Dash tapped with Down released during the step turns into a forward dash when it ends.
+                hero.transform.position = Vector3.zero;
+                HostScene.Step(30);
+                Backstep(actions);
+                Press(actions.Dash);
+                HostScene.Step(30);
+                Assert.True(hero.cState.dashing);
+                Assert.True(hero.cState.facingRight);
+            }
+            finally
+            {
+                WeaverCrestPlugin.WeaverTimeEnabled.Value = true;
+                Object.DestroyImmediate(hero.GetComponent<MeshRenderer>());
+                Object.DestroyImmediate(hero.GetComponent<MeshFilter>());
+                Finish(hero, data, enemy);
+            }
+        }
+
+        [Fact]
+        public void ConfirmedDodgeSlowsTimeAndAnAttackRunsTheOneHitCounterThenTheCooldownIconFills()
+        {
+            Start(out HeroController hero, out PlayerData data, out HeroActions actions);
+            GameObject enemy = Enemy(new Vector2(1.5f, 0f));
+            HealthManager health = enemy.GetComponent<HealthManager>();
+            // The game's HUD slot for a tool, and the Cross Stitch tool the cooldown slot shows.
+            ToolItemSkill parry = ScriptableObject.CreateInstance<ToolItemSkill>();
+            parry.name = "Parry";
+            ((ToolItemList)AccessTools.Field(typeof(ToolItemManager), "toolItems").GetValue(HostScene.Tools)).Add(parry);
+            GameObject hud = new GameObject("Tool Icons");
+            new GameObject("Tool Icon").AddComponent<ToolHudIcon>().transform.SetParent(hud.transform, false);
+            try
+            {
+                HostScene.Step(70);
+                RadialHudIcon cooldown = hud.GetComponentsInChildren<ToolHudIcon>().Single(i => i.name == "Weaver Time Cooldown");
+                Backstep(actions);
+                hero.TakeDamage(enemy, CollisionSide.right, 1, HazardType.ENEMY);
+                HostScene.Step(1);
+                Assert.True(Time.timeScale < 0.5f);
+                HostScene.Step(40);
+                Press(actions.Attack);
+                int frames = 0;
+                while (Time.timeScale < 1f && frames++ < 300)
+                {
+                    HostScene.Step(1);
+                }
+                Assert.True(health.hp < 100);
+                HostScene.Step(1);
+                Assert.True(cooldown.FillAmount < 0.1f);
+                HostScene.Step(70);
+                Assert.Equal(1f, cooldown.FillAmount);
+            }
+            finally
+            {
+                Object.DestroyImmediate(parry);
+                Object.DestroyImmediate(hud);
+                Finish(hero, data, enemy);
+            }
+        }
+
+        [Fact]
+        public void AnAttackTouchingTheHeroDuringTheBackstepWindowIsAPerfectDodge()
+        {
+            Start(out HeroController hero, out PlayerData data, out HeroActions actions);
+            GameObject enemy = Enemy(new Vector2(4f, 0f));
+            // The game's hurtbox child of the hero.
+            GameObject box = new GameObject("HeroBox") { layer = 20 };
+            box.transform.SetParent(hero.transform, false);
+            BoxCollider2D boxCollider = box.AddComponent<BoxCollider2D>();
+            boxCollider.size = new Vector2(0.5f, 1.2f);
+            boxCollider.isTrigger = true;
+            hero.heroBox = box.AddComponent<HeroBox>();
+            try
+            {
+                Backstep(actions);
+                // Past the backstep's own invulnerability, inside the dodge window, an attack lands on the hero.
+                HostScene.Step(10);
+                GameObject attack = new GameObject("Attack") { layer = 22 };
+                attack.transform.SetParent(enemy.transform, false);
+                attack.transform.position = hero.transform.position;
+                attack.AddComponent<BoxCollider2D>().isTrigger = true;
+                attack.AddComponent<DamageHero>();
+                int health = data.health;
+                HostScene.Step(2);
+                Assert.True(Time.timeScale < 0.5f);
+                Assert.Equal(health, data.health);
+                Object.DestroyImmediate(attack);
+                HostScene.Step(120);
+                Assert.Equal(1f, Time.timeScale);
+            }
+            finally
+            {
+                hero.heroBox = null;
+                Object.DestroyImmediate(box);
+                Finish(hero, data, enemy);
+            }
+        }
+
+        // The Weaver crest equipped, the hero standing at the origin facing right, Weaver Time ready.
+        private static void Start(out HeroController hero, out PlayerData data, out HeroActions actions)
+        {
+            Loaded.Ensure();
+            hero = HostScene.Hero;
+            data = PlayerData.instance;
+            actions = InputHandler.Instance.inputActions;
+            data.CurrentCrestID = WeaverCrestPlugin.CrestId;
+            data.hasDash = true;
+            hero.transform.position = Vector3.zero;
+            hero.rb2d.linearVelocity = Vector2.zero;
+            hero.cState.onGround = true;
+            hero.FaceRight();
+            HostScene.Step(70);
+        }
+
+        private static void Finish(HeroController hero, PlayerData data, GameObject enemy)
+        {
+            InputHandler.Instance.inputActions.Down.IsPressed = false;
+            Object.DestroyImmediate(enemy);
+            HostScene.Step(120);
+            data.CurrentCrestID = string.Empty;
+            data.hasDash = false;
+            data.SetToolData("Weaver_Learned_Backstep", default);
+            HostScene.Step(1);
+            hero.CancelDash(false);
+            hero.transform.position = Vector3.zero;
+            hero.rb2d.linearVelocity = Vector2.zero;
+            hero.cState.onGround = false;
+        }
+
+        // Down + Dash on the ground; Down is released on the next frame.
+        private static void Backstep(HeroActions actions)
+        {
+            actions.Down.IsPressed = true;
+            Press(actions.Dash);
+            actions.Down.IsPressed = false;
+        }
+
+        private static GameObject Enemy(Vector2 position)
+        {
+            GameObject enemy = new GameObject("Enemy") { layer = 11 };
+            enemy.transform.position = position;
+            enemy.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1f);
+            enemy.AddComponent<HealthManager>().hp = 100;
+            return enemy;
+        }
+
+        // One press: the action reads as pressed on the next frame only.
+        private static void Press(PlayerAction action)
+        {
+            action.IsPressed = action.WasPressed = true;
+            HostScene.Step(1);
+            action.WasPressed = false;
+            action.IsPressed = false;
+        }
+    }
+}
