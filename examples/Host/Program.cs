@@ -31,6 +31,7 @@ public static class HostScene
         new GameObject("GameManager").AddComponent<GameManager>();
         new GameObject("InputHandler").AddComponent<InputHandler>();
         GameObject cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
+        cameraObject.transform.position = new Vector3(0f, 0f, -10f);
         cameraObject.AddComponent<Camera>().orthographicSize = 8f;
 
         GameObject heroObject = new GameObject("Hero");
