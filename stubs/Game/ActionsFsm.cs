@@ -209,43 +209,4 @@ namespace HutongGames.PlayMaker.Actions
             Fsm.Event(sendEvent);
         }
     }
-
-    public class Collision2dEvent : FsmStateAction
-    {
-        public FsmString collideTag;
-        public FsmEvent sendEvent;
-        public FsmGameObject storeCollider;
-
-        public void DoCollisionEnter2D(Collision2D collision)
-        {
-            Send(collision);
-        }
-
-        public void DoCollisionStay2D(Collision2D collision)
-        {
-            Send(collision);
-        }
-
-        public void DoCollisionExit2D(Collision2D collision)
-        {
-            Send(collision);
-        }
-
-        private void Send(Collision2D collision)
-        {
-            if (collision == null || collision.collider == null)
-            {
-                return;
-            }
-            if (collideTag != null && !string.IsNullOrEmpty(collideTag.Value) && !collision.collider.CompareTag(collideTag.Value))
-            {
-                return;
-            }
-            if (storeCollider != null)
-            {
-                storeCollider.Value = collision.collider.gameObject;
-            }
-            Fsm.Event(sendEvent);
-        }
-    }
 }

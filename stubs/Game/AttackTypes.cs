@@ -13,8 +13,7 @@ public enum SpecialTypes
 public enum PhysicsLayers
 {
     DEFAULT = 0,
-    TERRAIN = 8,
-    ENEMIES = 11
+    TERRAIN = 8
 }
 
 public static class PhysicsConstants

@@ -10,13 +10,6 @@ public class BattleScene : MonoBehaviour
 
     private bool started;
 
-    public void StartBattle()
-    {
-        started = true;
-        currentWave = 0;
-        CheckEnemies();
-    }
-
     public void DecrementEnemy()
     {
         if (enemiesLeft > 0)

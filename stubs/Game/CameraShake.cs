@@ -9,10 +9,7 @@ public interface ICameraShakeVibration
 [System.Flags]
 public enum CameraShakeWorldForceIntensities
 {
-    None = 0,
-    Small = 1,
-    Medium = 2,
-    Intense = 4
+    None = 0
 }
 
 public interface ICameraShake

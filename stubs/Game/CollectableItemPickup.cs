@@ -16,11 +16,4 @@ public class CollectableItemPickup : MonoBehaviour
         Item = item;
         KeepPersistence = keepPersistence;
     }
-
-    public void DoPickup()
-    {
-        OnPickup.Invoke();
-        OnPickedUp.Invoke();
-        gameObject.SetActive(false);
-    }
 }

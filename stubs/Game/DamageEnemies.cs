@@ -9,8 +9,7 @@ public class DamageEnemies : MonoBehaviour
 {
     public enum DirectionSourceOverrides
     {
-        None,
-        CircleDirection
+        None
     }
 
     public AttackTypes attackType = AttackTypes.Generic;

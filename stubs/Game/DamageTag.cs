@@ -5,7 +5,6 @@ public class DamageTag : ScriptableObject
 {
     public struct DamageTagInstance
     {
-        public DamageTag damageTag;
         public int amount;
     }
 }

@@ -18,7 +18,6 @@ namespace GlobalEnums
 
     public static class AttackTypes
     {
-        public const global::AttackTypes Generic = global::AttackTypes.Generic;
         public const global::AttackTypes Nail = global::AttackTypes.Nail;
     }
 
@@ -102,7 +101,6 @@ namespace GlobalEnums
     public enum PhysLayers
     {
         DEFAULT = 0,
-        TERRAIN = 8,
         ENEMIES = 11
     }
 }

@@ -5,9 +5,7 @@ public class InventoryItemToolManager : InventoryItemManager
 {
     public enum EquipStates
     {
-        Inactive,
-        PlaceTool,
-        SwitchCrest
+        Inactive
     }
 
     [SerializeField] private SpriteRenderer displayIcon;

@@ -6,10 +6,6 @@ public class InventoryPaneList : MonoBehaviour
     public enum PaneTypes
     {
         None = -1,
-        Inv,
-        Tools,
-        Quests,
-        Journal,
-        Map
+        Inv
     }
 }

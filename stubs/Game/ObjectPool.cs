@@ -123,12 +123,4 @@ public static class ObjectPoolExtensions
     {
         ObjectPool.Recycle(obj);
     }
-
-    public static void Recycle<T>(this T obj) where T : Component
-    {
-        if (obj != null)
-        {
-            ObjectPool.Recycle(obj.gameObject);
-        }
-    }
 }

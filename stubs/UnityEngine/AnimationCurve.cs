@@ -31,11 +31,6 @@ namespace UnityEngine
             }
         }
 
-        public Keyframe[] keys
-        {
-            get { return keyList.ToArray(); }
-        }
-
         public int length
         {
             get { return keyList.Count; }

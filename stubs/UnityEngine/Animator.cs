@@ -4,15 +4,12 @@ namespace UnityEngine
     public enum AnimatorUpdateMode
     {
         Normal = 0,
-        AnimatePhysics = 1,
         UnscaledTime = 2
     }
 
     public enum AnimatorCullingMode
     {
-        AlwaysAnimate = 0,
-        CullUpdateTransforms = 1,
-        CullCompletely = 2
+        AlwaysAnimate = 0
     }
 
     public class Animator : Behaviour

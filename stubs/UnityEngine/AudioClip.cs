@@ -6,9 +6,7 @@ namespace UnityEngine
     public enum AudioType
     {
         UNKNOWN = 0,
-        WAV = 20,
-        OGGVORBIS = 14,
-        MPEG = 13
+        OGGVORBIS = 14
     }
 
     public class AudioClip : Object

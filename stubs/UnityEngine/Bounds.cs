@@ -81,16 +81,6 @@ namespace UnityEngine
             return (ClosestPoint(point) - point).sqrMagnitude;
         }
 
-        public static bool operator ==(Bounds a, Bounds b)
-        {
-            return a.center == b.center && a.extents == b.extents;
-        }
-
-        public static bool operator !=(Bounds a, Bounds b)
-        {
-            return !(a == b);
-        }
-
         public bool Equals(Bounds other)
         {
             return boundsCenter.Equals(other.boundsCenter) && boundsExtents.Equals(other.boundsExtents);

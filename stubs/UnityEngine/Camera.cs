@@ -7,10 +7,7 @@ namespace UnityEngine
     public enum CameraClearFlags
     {
         Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        Color = 2
     }
 
     public class Camera : Behaviour

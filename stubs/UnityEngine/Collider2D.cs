@@ -226,11 +226,6 @@ namespace UnityEngine
             paths[index] = points != null ? (Vector2[])points.Clone() : new Vector2[0];
         }
 
-        public void SetPath(int index, List<Vector2> points)
-        {
-            SetPath(index, points != null ? points.ToArray() : null);
-        }
-
         internal override Vector2[] WorldOutline()
         {
             List<Vector2> all = new List<Vector2>();

@@ -37,11 +37,6 @@ namespace UnityEngine
             get { return ownTransform; }
         }
 
-        public GameObject gameObject
-        {
-            get { return this; }
-        }
-
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";

@@ -3,16 +3,12 @@ namespace UnityEngine
 {
     public enum LineTextureMode
     {
-        Stretch = 0,
-        Tile = 1,
-        DistributePerSegment = 2,
-        RepeatPerSegment = 3
+        Stretch = 0
     }
 
     public enum LineAlignment
     {
-        View = 0,
-        TransformZ = 1
+        View = 0
     }
 
     public class LineRenderer : Renderer

@@ -34,11 +34,6 @@ namespace UnityEngine
             textures[name] = value;
         }
 
-        public void SetTexture(int nameID, Texture value)
-        {
-            SetTexture(Shader.IDToProperty(nameID), value);
-        }
-
         public void Clear()
         {
             floats.Clear();

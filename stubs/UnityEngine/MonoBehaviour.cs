@@ -123,11 +123,6 @@ namespace UnityEngine
             return messages;
         }
 
-        internal bool HasMessage(string name)
-        {
-            return MessagesOf(GetType()).ContainsKey(name);
-        }
-
         internal void InvokeMessage(string name)
         {
             if (MessagesOf(GetType()).TryGetValue(name, out MethodInfo method) && method.GetParameters().Length == 0)
@@ -197,17 +192,6 @@ namespace UnityEngine
             if (routine != null && routine.owner == this)
             {
                 routine.Stop();
-            }
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines.ToArray())
-            {
-                if (ReferenceEquals(c.routine, routine))
-                {
-                    c.Stop();
-                }
             }
         }
 

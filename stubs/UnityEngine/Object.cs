@@ -123,21 +123,6 @@ namespace UnityEngine
 
         // Instantiate
 
-        public static Object Instantiate(Object original)
-        {
-            return CloneRoot(original, null, false, null, null);
-        }
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        {
-            return CloneRoot(original, parent, instantiateInWorldSpace, null, null);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        {
-            return CloneRoot(original, null, false, position, rotation);
-        }
-
         public static T Instantiate<T>(T original) where T : Object
         {
             return (T)CloneRoot(original, null, false, null, null);

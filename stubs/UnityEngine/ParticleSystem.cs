@@ -4,8 +4,7 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace
     {
         Local = 0,
-        World = 1,
-        Custom = 2
+        World = 1
     }
 
     public enum ParticleSystemScalingMode
@@ -24,11 +23,8 @@ namespace UnityEngine
     public enum ParticleSystemShapeType
     {
         Sphere = 0,
-        Hemisphere = 2,
         Cone = 4,
-        Box = 5,
-        Circle = 10,
-        Edge = 12
+        Circle = 10
     }
 
     public enum ParticleSystemAnimationType
@@ -40,25 +36,20 @@ namespace UnityEngine
     public enum ParticleSystemAnimationRowMode
     {
         Custom = 0,
-        Random = 1,
-        MeshIndex = 2
+        Random = 1
     }
 
     internal enum ParticleSystemCurveMode
     {
         Constant = 0,
         Curve = 1,
-        TwoCurves = 2,
         TwoConstants = 3
     }
 
     internal enum ParticleSystemGradientMode
     {
         Color = 0,
-        Gradient = 1,
-        TwoColors = 2,
-        TwoGradients = 3,
-        RandomColor = 4
+        Gradient = 1
     }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -267,15 +258,6 @@ namespace UnityEngine
                 gradient = null;
             }
 
-            public MinMaxGradient(Color min, Color max)
-            {
-                mode = ParticleSystemGradientMode.TwoColors;
-                color = max;
-                colorMin = min;
-                colorMax = max;
-                gradient = null;
-            }
-
             public MinMaxGradient(Gradient gradient)
             {
                 mode = ParticleSystemGradientMode.Gradient;
@@ -288,11 +270,6 @@ namespace UnityEngine
             public static implicit operator MinMaxGradient(Color color)
             {
                 return new MinMaxGradient(color);
-            }
-
-            public static implicit operator MinMaxGradient(Gradient gradient)
-            {
-                return new MinMaxGradient(gradient);
             }
         }
 

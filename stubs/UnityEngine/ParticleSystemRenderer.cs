@@ -4,10 +4,7 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode
     {
         Billboard = 0,
-        Stretch = 1,
-        HorizontalBillboard = 2,
-        VerticalBillboard = 3,
-        Mesh = 4
+        Stretch = 1
     }
 
     public class ParticleSystemRenderer : Renderer

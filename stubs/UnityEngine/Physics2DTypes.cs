@@ -23,16 +23,6 @@ namespace UnityEngine
         public Vector2 point { get; set; }
         public Vector2 normal { get; set; }
         public float distance { get; set; }
-
-        public Transform transform
-        {
-            get { return hitCollider != null ? hitCollider.transform : null; }
-        }
-
-        public static implicit operator bool(RaycastHit2D hit)
-        {
-            return hit.hitCollider != null;
-        }
     }
 
     public struct ContactFilter2D

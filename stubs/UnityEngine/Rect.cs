@@ -18,9 +18,6 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public static bool operator ==(Rect a, Rect b) { return a.Equals(b); }
-        public static bool operator !=(Rect a, Rect b) { return !a.Equals(b); }
-
         public bool Equals(Rect other) { return x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height); }
         public override bool Equals(object obj) { return obj is Rect r && Equals(r); }
         public override int GetHashCode() { return HashCode.Combine(x, y, width, height); }

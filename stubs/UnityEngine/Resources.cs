@@ -15,10 +15,5 @@ namespace UnityEngine
             }
             return result;
         }
-
-        public static Object[] FindObjectsOfTypeAll(System.Type type)
-        {
-            return Object.Collect(type, true, true).ToArray();
-        }
     }
 }

@@ -14,8 +14,7 @@ namespace UnityEngine
     public enum RigidbodyInterpolation2D
     {
         None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
+        Interpolate = 1
     }
 
     [Flags]
@@ -24,9 +23,7 @@ namespace UnityEngine
         None = 0,
         FreezePositionX = 1,
         FreezePositionY = 2,
-        FreezePosition = 3,
-        FreezeRotation = 4,
-        FreezeAll = 7
+        FreezeRotation = 4
     }
 
     public sealed class Rigidbody2D : Component

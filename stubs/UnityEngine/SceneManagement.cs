@@ -39,29 +39,6 @@ namespace UnityEngine.SceneManagement
             return SceneManager.Info(sceneHandle) != null;
         }
 
-        internal GameObject[] GetRootGameObjects()
-        {
-            List<GameObject> roots = new List<GameObject>();
-            foreach (GameObject go in GameObject.all)
-            {
-                if (!go.destroyed && go.transform.parent == null && go.sceneHandle == sceneHandle && sceneHandle != 0)
-                {
-                    roots.Add(go);
-                }
-            }
-            return roots.ToArray();
-        }
-
-        public static bool operator ==(Scene a, Scene b)
-        {
-            return a.sceneHandle == b.sceneHandle;
-        }
-
-        public static bool operator !=(Scene a, Scene b)
-        {
-            return a.sceneHandle != b.sceneHandle;
-        }
-
         public bool Equals(Scene other)
         {
             return sceneHandle == other.sceneHandle;
@@ -141,33 +118,6 @@ namespace UnityEngine.SceneManagement
             {
                 go.sceneHandle = scene.handle;
             }
-        }
-
-        // What the host calls for a scene change: the loaded scenes' objects are destroyed (those moved to
-        // DontDestroyOnLoad stay), the new scene becomes the active one, and the events are raised.
-        public static void LoadScene(string sceneName)
-        {
-            Scene previous = GetActiveScene();
-            foreach (KeyValuePair<int, SceneInfo> pair in new List<KeyValuePair<int, SceneInfo>>(scenes))
-            {
-                if (pair.Value.loaded && pair.Key != dontDestroyHandle)
-                {
-                    UnloadScene(new Scene(pair.Key));
-                }
-            }
-            Scene loaded = new Scene(Create(sceneName));
-            activeHandle = loaded.handle;
-            sceneLoaded?.Invoke(loaded, LoadSceneMode.Single);
-            activeSceneChanged?.Invoke(previous, loaded);
-        }
-
-        private static void UnloadScene(Scene scene)
-        {
-            foreach (GameObject root in scene.GetRootGameObjects())
-            {
-                Object.DestroyImmediate(root);
-            }
-            scenes[scene.handle].loaded = false;
         }
     }
 }

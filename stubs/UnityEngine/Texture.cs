@@ -12,8 +12,7 @@ namespace UnityEngine
     public enum TextureWrapMode
     {
         Repeat = 0,
-        Clamp = 1,
-        Mirror = 2
+        Clamp = 1
     }
 
     public enum FilterMode

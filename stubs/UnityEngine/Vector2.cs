@@ -50,9 +50,7 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a) { return new Vector2(-a.x, -a.y); }
         public static Vector2 operator *(Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
         public static Vector2 operator *(float d, Vector2 a) { return new Vector2(a.x * d, a.y * d); }
-        public static Vector2 operator *(Vector2 a, Vector2 b) { return new Vector2(a.x * b.x, a.y * b.y); }
         public static Vector2 operator /(Vector2 a, float d) { return new Vector2(a.x / d, a.y / d); }
-        public static Vector2 operator /(Vector2 a, Vector2 b) { return new Vector2(a.x / b.x, a.y / b.y); }
         public static bool operator ==(Vector2 a, Vector2 b) { return (a - b).sqrMagnitude < 1e-10f; }
         public static bool operator !=(Vector2 a, Vector2 b) { return !(a == b); }
         public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
@@ -62,6 +60,5 @@ namespace UnityEngine
         public override bool Equals(object obj) { return obj is Vector2 v && Equals(v); }
         public override int GetHashCode() { return HashCode.Combine(x, y); }
         public override string ToString() { return string.Format("({0:F2}, {1:F2})", x, y); }
-        public string ToString(string format) { return "(" + x.ToString(format) + ", " + y.ToString(format) + ")"; }
     }
 }

@@ -31,16 +31,6 @@ namespace BepInEx.Configuration
             return (Section.GetHashCode() * 397) ^ Key.GetHashCode();
         }
 
-        public static bool operator ==(ConfigDefinition left, ConfigDefinition right)
-        {
-            return left is null ? right is null : left.Equals(right);
-        }
-
-        public static bool operator !=(ConfigDefinition left, ConfigDefinition right)
-        {
-            return !(left == right);
-        }
-
         public override string ToString()
         {
             return Section + "." + Key;

@@ -50,31 +50,6 @@ namespace BepInEx.Configuration
         public event EventHandler ConfigReloaded;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        public int Count
-        {
-            get { return Entries.Count; }
-        }
-
-        public ICollection<ConfigDefinition> Keys
-        {
-            get { return Entries.Keys; }
-        }
-
-        public ConfigEntryBase this[ConfigDefinition key]
-        {
-            get { return Entries[key]; }
-        }
-
-        public ConfigEntryBase this[string section, string key]
-        {
-            get { return Entries[new ConfigDefinition(section, key)]; }
-        }
-
-        public bool ContainsKey(ConfigDefinition key)
-        {
-            return Entries.ContainsKey(key);
-        }
-
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
             if (Entries.TryGetValue(configDefinition, out ConfigEntryBase existing))

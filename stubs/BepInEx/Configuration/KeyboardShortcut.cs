@@ -37,11 +37,6 @@ namespace BepInEx.Configuration
             return MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
         }
 
-        public bool IsUp()
-        {
-            return MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-        }
-
         private bool ModifiersHeld()
         {
             return Modifiers.All(Input.GetKey);

@@ -21,7 +21,6 @@ namespace InControl
         public PlayerActionSet Owner { get; }
         public bool IsPressed { get; set; }
         public bool WasPressed { get; set; }
-        public bool WasReleased { get; set; }
 
         public bool AddBinding(BindingSource binding)
         {

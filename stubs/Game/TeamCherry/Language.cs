@@ -7,14 +7,7 @@ namespace TeamCherry.Localization
     {
         EN,
         ZH,
-        DE,
-        ES,
-        FR,
-        IT,
-        JA,
-        KO,
-        PT,
-        RU
+        DE
     }
 
     public static class Language

@@ -17,11 +17,6 @@ namespace UnityEngine.AddressableAssets
             get { return locators.ToArray(); }
         }
 
-        public static void AddResourceLocator(IResourceLocator locator)
-        {
-            locators.Add(locator);
-        }
-
         public static void Release(AsyncOperationHandle handle)
         {
             ResourceManager.Release(handle);

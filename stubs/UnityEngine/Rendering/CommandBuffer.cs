@@ -6,22 +6,13 @@ namespace UnityEngine.Rendering
     public enum CameraEvent
     {
         BeforeDepthTexture = 0,
-        AfterDepthTexture = 1,
-        BeforeForwardOpaque = 6,
-        AfterForwardOpaque = 7,
-        BeforeForwardAlpha = 18,
-        AfterForwardAlpha = 19,
-        BeforeImageEffects = 12,
-        AfterImageEffects = 13,
-        AfterEverything = 14
+        AfterForwardAlpha = 19
     }
 
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 
     public enum BuiltinRenderTextureType

@@ -59,11 +59,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             this.operation = operation;
         }
 
-        public bool IsDone { get { return IsValid() && operation.IsDone; } }
-        public AsyncOperationStatus Status { get { return IsValid() ? operation.status : AsyncOperationStatus.None; } }
-        public object Result { get { return IsValid() ? operation.result : null; } }
-        public Exception OperationException { get { return IsValid() ? operation.exception : null; } }
-
         public bool IsValid()
         {
             return operation != null && operation.referenceCount > 0;
@@ -90,7 +85,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             this.operation = operation;
         }
 
-        public bool IsDone { get { return IsValid() && operation.IsDone; } }
         public AsyncOperationStatus Status { get { return IsValid() ? operation.status : AsyncOperationStatus.None; } }
         public TObject Result { get { return IsValid() && operation.result is TObject value ? value : default(TObject); } }
         public Exception OperationException { get { return IsValid() ? operation.exception : null; } }

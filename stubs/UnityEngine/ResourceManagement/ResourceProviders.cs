@@ -7,6 +7,5 @@ namespace UnityEngine.ResourceManagement.ResourceProviders
 
     public interface IAssetBundleResource
     {
-        AssetBundle GetAssetBundle();
     }
 }
