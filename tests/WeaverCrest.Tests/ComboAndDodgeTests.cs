@@ -171,7 +171,7 @@ namespace WeaverCrest.Tests
         }
 
         // The Weaver crest equipped, the hero standing at the origin facing right, Weaver Time ready.
-        private static void Start(out HeroController hero, out PlayerData data, out HeroActions actions)
+        internal static void Start(out HeroController hero, out PlayerData data, out HeroActions actions)
         {
             Loaded.Ensure();
             hero = HostScene.Hero;
@@ -186,7 +186,7 @@ namespace WeaverCrest.Tests
             HostScene.Step(70);
         }
 
-        private static void Finish(HeroController hero, PlayerData data, GameObject enemy)
+        internal static void Finish(HeroController hero, PlayerData data, GameObject enemy)
         {
             InputHandler.Instance.inputActions.Down.IsPressed = false;
             Object.DestroyImmediate(enemy);
@@ -202,14 +202,14 @@ namespace WeaverCrest.Tests
         }
 
         // Down + Dash on the ground; Down is released on the next frame.
-        private static void Backstep(HeroActions actions)
+        internal static void Backstep(HeroActions actions)
         {
             actions.Down.IsPressed = true;
             Press(actions.Dash);
             actions.Down.IsPressed = false;
         }
 
-        private static GameObject Enemy(Vector2 position)
+        internal static GameObject Enemy(Vector2 position)
         {
             GameObject enemy = new GameObject("Enemy") { layer = 11 };
             enemy.transform.position = position;
@@ -219,7 +219,7 @@ namespace WeaverCrest.Tests
         }
 
         // One press: the action reads as pressed on the next frame only.
-        private static void Press(PlayerAction action)
+        internal static void Press(PlayerAction action)
         {
             action.IsPressed = action.WasPressed = true;
             HostScene.Step(1);
