@@ -626,9 +626,9 @@ namespace WeaverCrestMod
             {
                 UnblockableSkillHitInProgress = false;
             }
-            // Only a GeneralDamage response counts as a successful hit for the cast. Blocked or
+            // Only a DamageEnemy response counts as a successful hit for the cast. Blocked or
             // unhittable responses are still logged.
-            if (response == IHitResponder.Response.GeneralDamage)
+            if (response == IHitResponder.Response.DamageEnemy)
             {
                 WeaverSilkSkillCast.TryReportSuccessfulEnemyHit(
                     phantomDiveCastGeneration, target, target.TargetPoint);
@@ -820,7 +820,7 @@ namespace WeaverCrestMod
             {
                 UnblockableSkillHitInProgress = false;
             }
-            if (response == IHitResponder.Response.GeneralDamage)
+            if (response == IHitResponder.Response.DamageEnemy)
             {
                 WeaverSilkSkillCast.TryReportSuccessfulEnemyHit(
                     phantomDiveCastGeneration, target, target.TargetPoint);

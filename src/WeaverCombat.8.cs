@@ -108,9 +108,9 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 }
                 bool locked = lockTarget != null;
                 // Range counts only distance after the launch, so the rise and turn do not use it
-                // up. A locked shot has no range limit and ends only by a hit or the 3 second
-                // timeout.
-                if (!locked && travelled - launchDistance >= projectileRange
+                // up; within the 0.0001 step floor below counts as reached. A locked shot has no
+                // range limit and ends only by a hit or the 3 second timeout.
+                if (!locked && travelled - launchDistance >= projectileRange - 0.0001f
                     || locked && lockedElapsed > 3f)
                 {
                     break;

@@ -30,7 +30,18 @@ namespace WeaverCrest.Tests
         {
             Loaded.Ensure();
             WeaverCombat combat = WeaverCombat.For(HostScene.Hero);
-            Cast(WeaverPhantomDiveSkill.ToolId, on => PlayerData.instance.defeatedPhantom = on, combat.IsPhantomDiveActive);
+            PlayerData data = PlayerData.instance;
+            // Below max health, the cast's first hit spawns the healing orb, which heals 1.
+            data.health = data.CurrentMaxHealth - 1;
+            try
+            {
+                Cast(WeaverPhantomDiveSkill.ToolId, on => data.defeatedPhantom = on, combat.IsPhantomDiveActive);
+                Assert.Equal(data.CurrentMaxHealth, data.health);
+            }
+            finally
+            {
+                data.health = data.CurrentMaxHealth;
+            }
         }
 
         [Fact]
@@ -38,8 +49,32 @@ namespace WeaverCrest.Tests
         {
             Loaded.Ensure();
             WeaverCombat combat = WeaverCombat.For(HostScene.Hero);
-            Cast(WeaverBrutalSmashSkill.ToolId, on => PlayerData.instance.Relics.SetData(WeaverKnowledgeRelic.RelicId,
-                new CollectableRelicsData.Data { IsCollected = on, IsDeposited = on }), combat.IsBrutalSmashSkillActive);
+            Action<bool> earn = on => PlayerData.instance.Relics.SetData(WeaverKnowledgeRelic.RelicId,
+                new CollectableRelicsData.Data { IsCollected = on, IsDeposited = on });
+            Cast(WeaverBrutalSmashSkill.ToolId, earn, combat.IsBrutalSmashSkillActive);
+
+            // With nothing ahead, the blade flies out its range and bursts there.
+            earn(true);
+            Equip(WeaverBrutalSmashSkill.ToolId);
+            try
+            {
+                Vector3 start = HostScene.Hero.transform.position;
+                PressSkill();
+                GameObject burst = null;
+                for (int i = 0; i < 240 && burst == null; i++)
+                {
+                    HostScene.Step(1);
+                    burst = GameObject.Find("Weaver Brutal Smash Explosion (code fallback)");
+                }
+                // Range counts after the launch, so the burst lies at least the range away.
+                Assert.True(burst.transform.position.x - start.x >= WeaverCrestPlugin.BrutalSmashProjectileRange.Value);
+            }
+            finally
+            {
+                earn(false);
+                Unequip();
+                HostScene.Step(65);
+            }
         }
 
         [Fact]
