@@ -1,5 +1,4 @@
-// Stand-in for the game's HeroBox: the hero's hurtbox that turns enemy contact into damage.
-using GlobalEnums;
+// Stand-in for the game's HeroBox: the hero's hurtbox that hands enemy contact to the damager's test.
 using UnityEngine;
 
 public class HeroBox : MonoBehaviour
@@ -50,15 +49,11 @@ public class HeroBox : MonoBehaviour
 
     public void TakeDamageFromDamager(DamageHero damageHero, GameObject damagingObject)
     {
-        HeroController hero = HeroController.instance;
-        if (hero == null || damageHero == null)
+        // The damager's own test decides whether the hero is hurt, and hurts her.
+        if (damageHero != null)
         {
-            return;
+            damageHero.Test();
         }
-        CollisionSide side = damagingObject != null && damagingObject.transform.position.x > hero.transform.position.x
-            ? CollisionSide.right
-            : CollisionSide.left;
-        hero.TakeDamage(damagingObject, side, damageHero.damageDealt, damageHero.hazardType, DamagePropertyFlags.None);
     }
 
     public void HeroBoxNormal()

@@ -99,6 +99,8 @@ public class HeroController : MonoBehaviour
     private bool airDashed;
     private bool dashQueuing;
     private int dashQueueSteps;
+    private float dash_timer;
+    private float recoil_timer;
     private float nailChargeTimer;
     private float attack_time;
     private float attackDuration = 0.35f;
@@ -112,6 +114,11 @@ public class HeroController : MonoBehaviour
     private double canThrowTime;
     private bool gravityOn = true;
     private int animationControlVersion;
+
+    // How long a dash and a damage recoil last, and for how many physics steps a dash press waits.
+    private const float DashTime = 0.2f;
+    private const float RecoilTime = 0.1f;
+    private const int DashQueueStepLimit = 8;
 
     public ConfigGroup CurrentConfigGroup
     {
@@ -166,6 +173,14 @@ public class HeroController : MonoBehaviour
                 CancelAttack();
             }
         }
+        if (cState.isToolThrowing)
+        {
+            toolThrowTime += Time.deltaTime;
+            if (toolThrowTime >= toolThrowDuration)
+            {
+                ThrowToolEnd();
+            }
+        }
         if (inputHandler == null)
         {
             inputHandler = InputHandler.Instance;
@@ -214,6 +229,34 @@ public class HeroController : MonoBehaviour
         if (cState.downspikeInvulnerabilitySteps > 0)
         {
             cState.downspikeInvulnerabilitySteps--;
+        }
+        if (cState.dashing)
+        {
+            dash_timer += Time.deltaTime;
+            if (dash_timer >= DashTime)
+            {
+                CancelDash(false);
+            }
+        }
+        else if (dashQueuing)
+        {
+            // A press that came while the hero could not dash starts the dash once she can, if it is still fresh.
+            if (CanDash())
+            {
+                HeroDash();
+            }
+            else if (++dashQueueSteps > DashQueueStepLimit)
+            {
+                dashQueuing = false;
+            }
+        }
+        if (cState.recoiling)
+        {
+            recoil_timer += Time.deltaTime;
+            if (recoil_timer >= RecoilTime)
+            {
+                CancelDamageRecoilSimple();
+            }
         }
     }
 
@@ -318,6 +361,7 @@ public class HeroController : MonoBehaviour
     public void DashStart()
     {
         cState.dashing = true;
+        dash_timer = 0f;
         airDashed = !cState.onGround;
         cState.airDashing = airDashed;
         dashQueuing = false;
@@ -538,6 +582,7 @@ public class HeroController : MonoBehaviour
             return;
         }
         cState.recoiling = true;
+        recoil_timer = 0f;
         cState.recoilingLeft = impactSide == CollisionSide.right;
         cState.recoilingRight = impactSide == CollisionSide.left;
     }
@@ -545,6 +590,7 @@ public class HeroController : MonoBehaviour
     public void RecoilDown()
     {
         cState.recoiling = true;
+        recoil_timer = 0f;
     }
 
     public bool CanCustomRecoil()
@@ -661,6 +707,8 @@ public class HeroController : MonoBehaviour
         cState.isToolThrowing = true;
         cState.toolThrowCount++;
         toolThrowTime = 0f;
+        // The next throw waits for the thrown tool's cooldown.
+        canThrowTime = Time.timeAsDouble + (willThrowTool != null ? willThrowTool.Usage.ThrowCooldown : 0f);
     }
 
     public void ThrowToolEnd()

@@ -60,7 +60,6 @@ namespace UnityEngine
             Event.current = null;
             Coroutine.RunStage(Coroutine.Stage.EndOfFrame);
             Object.FlushDestroyQueue();
-            Input.EndFrame();
         }
 
         private static void RunStarts()

@@ -1,5 +1,4 @@
-// Stand-in for Unity's legacy Input: key states that the host or tests set with SetKey; a press or release shows for one frame.
-using System.Collections.Generic;
+// Stand-in for Unity's legacy Input: the key codes the mod reads; no keyboard is attached.
 
 namespace UnityEngine
 {
@@ -20,38 +19,17 @@ namespace UnityEngine
         F3 = 284
     }
 
+    // No keyboard is attached on this machine, so no key reads as held or pressed.
     public static class Input
     {
-        private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> released = new HashSet<KeyCode>();
-
-        public static void SetKey(KeyCode key, bool down)
-        {
-            if (down && held.Add(key))
-            {
-                pressed.Add(key);
-            }
-            else if (!down && held.Remove(key))
-            {
-                released.Add(key);
-            }
-        }
-
-        internal static void EndFrame()
-        {
-            pressed.Clear();
-            released.Clear();
-        }
-
         public static bool GetKey(KeyCode key)
         {
-            return held.Contains(key);
+            return false;
         }
 
         public static bool GetKeyDown(KeyCode key)
         {
-            return pressed.Contains(key);
+            return false;
         }
     }
 }

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace WeaverCrest.Tests
 {
-    /// <summary>Jobs 6 to 9: the three-hit combo, the backstep dodge, Weaver Time and the perfect dodge.</summary>
+    /// <summary>Jobs 6 to 9 and 22: the three-hit combo, the backstep dodge, Weaver Time, the perfect dodge and the slash parry.</summary>
     public class ComboAndDodgeTests
     {
         private static readonly AccessTools.FieldRef<HeroController, NailSlash> CurrentSlash =
@@ -78,7 +78,7 @@ namespace WeaverCrest.Tests
                 HostScene.Step(30);
                 Backstep(actions);
                 Press(actions.Dash);
-                HostScene.Step(30);
+                HostScene.Step(10);
                 Assert.True(hero.cState.dashing);
                 Assert.True(hero.cState.facingRight);
             }
@@ -137,13 +137,7 @@ namespace WeaverCrest.Tests
         {
             Start(out HeroController hero, out PlayerData data, out HeroActions actions);
             GameObject enemy = Enemy(new Vector2(4f, 0f));
-            // The game's hurtbox child of the hero.
-            GameObject box = new GameObject("HeroBox") { layer = 20 };
-            box.transform.SetParent(hero.transform, false);
-            BoxCollider2D boxCollider = box.AddComponent<BoxCollider2D>();
-            boxCollider.size = new Vector2(0.5f, 1.2f);
-            boxCollider.isTrigger = true;
-            hero.heroBox = box.AddComponent<HeroBox>();
+            GameObject box = WeaverTimeRuleTests.HeroBox(hero);
             try
             {
                 Backstep(actions);
@@ -166,6 +160,41 @@ namespace WeaverCrest.Tests
             {
                 hero.heroBox = null;
                 Object.DestroyImmediate(box);
+                Finish(hero, data, enemy);
+            }
+        }
+
+        [Fact]
+        public void ASlashParriesAnAttackThatCanClashSoTheHeroKeepsHerHealthAndOneThatCannotStillHurts()
+        {
+            Start(out HeroController hero, out PlayerData data, out HeroActions actions);
+            GameObject enemy = Enemy(new Vector2(6f, 0f));
+            GameObject box = WeaverTimeRuleTests.HeroBox(hero);
+            try
+            {
+                foreach (bool canClash in new[] { true, false })
+                {
+                    // An enemy attack reaching from in front of the hero into her hurtbox as she slashes.
+                    GameObject attack = new GameObject("Attack") { layer = 22 };
+                    attack.transform.SetParent(enemy.transform, false);
+                    attack.transform.position = hero.transform.position + new Vector3(0.8f, 0f, 0f);
+                    BoxCollider2D attackCollider = attack.AddComponent<BoxCollider2D>();
+                    attackCollider.size = new Vector2(1.5f, 1f);
+                    attackCollider.isTrigger = true;
+                    attack.AddComponent<DamageHero>().canClashTink = canClash;
+                    int health = data.health;
+                    Press(actions.Attack);
+                    HostScene.Step(2);
+                    Object.DestroyImmediate(attack);
+                    Assert.True(canClash ? data.health == health : data.health < health);
+                    HostScene.Step(40);
+                }
+            }
+            finally
+            {
+                hero.heroBox = null;
+                Object.DestroyImmediate(box);
+                data.health = data.CurrentMaxHealth;
                 Finish(hero, data, enemy);
             }
         }
@@ -195,7 +224,6 @@ namespace WeaverCrest.Tests
             data.hasDash = false;
             data.SetToolData("Weaver_Learned_Backstep", default);
             HostScene.Step(1);
-            hero.CancelDash(false);
             hero.transform.position = Vector3.zero;
             hero.rb2d.linearVelocity = Vector2.zero;
             hero.cState.onGround = false;

@@ -236,8 +236,6 @@ namespace WeaverCrest.Tests
                 data.SetToolData("Weaver_Learned_" + ability, default);
             }
             data.silk = 0;
-            // A tool the skill did not take is thrown natively, and the throw is ended here.
-            HostScene.Hero.ThrowToolEnd();
             HostScene.Hero.cState.facingRight = false;
             Camera.main.transform.position = Vector3.zero;
         }

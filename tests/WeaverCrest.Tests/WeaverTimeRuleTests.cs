@@ -135,7 +135,7 @@ namespace WeaverCrest.Tests
         }
 
         // The game's hurtbox child of the hero.
-        private static GameObject HeroBox(HeroController hero)
+        internal static GameObject HeroBox(HeroController hero)
         {
             GameObject box = new GameObject("HeroBox") { layer = 20 };
             box.transform.SetParent(hero.transform, false);
