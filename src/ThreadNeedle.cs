@@ -3,6 +3,7 @@ namespace WeaverCrestMod;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Reflection.Emit;
 using HarmonyLib;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
@@ -275,6 +276,53 @@ internal static class ThreadNeedleAnimationRatePatch
     {
         WeaverCombat.ScaleNativeSkillAnimation(__instance, ref deltaTime);
         deltaTime *= WeaverThreadNeedle.AnimationRate(__instance);
+    }
+}
+
+/// <summary>
+/// The stock Wait action times its state with SkillActionDelta instead of Time.deltaTime, so the
+/// hero's skill states run at the mod's native cast rate and the needle's rate.
+/// </summary>
+[HarmonyPatch(typeof(Wait), nameof(Wait.OnUpdate))]
+internal static class ThreadNeedleActionRatePatch
+{
+    private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+    {
+        MethodInfo deltaTime = AccessTools.PropertyGetter(typeof(Time), nameof(Time.deltaTime));
+        foreach (CodeInstruction instruction in instructions)
+        {
+            if (instruction.Calls(deltaTime))
+            {
+                yield return new CodeInstruction(OpCodes.Ldarg_0).MoveLabelsFrom(instruction);
+                yield return CodeInstruction.Call(typeof(WeaverCombat), nameof(WeaverCombat.SkillActionDelta));
+                continue;
+            }
+
+            yield return instruction;
+        }
+    }
+}
+
+/// <summary>
+/// The hero's skill machine takes its physics step inside the hero's logic frame during a Weaver
+/// Time cast; the frame is left even when the step throws.
+/// </summary>
+[HarmonyPatch(typeof(Fsm), nameof(Fsm.FixedUpdate))]
+internal static class ThreadNeedleSkillPhysicsPatch
+{
+    private static void Prefix(Fsm __instance, out WeaverCombat __state)
+    {
+        __state = WeaverCombat.EnterNativeSkillPhysics(__instance);
+    }
+
+    private static Exception Finalizer(Exception __exception, WeaverCombat __state)
+    {
+        if (__state != null)
+        {
+            __state.ExitHeroLogicFrame();
+        }
+
+        return __exception;
     }
 }
 

@@ -125,6 +125,32 @@ namespace HutongGames.PlayMaker.Actions
         }
     }
 
+    public class Wait : FsmStateAction
+    {
+        public FsmFloat time;
+        public FsmEvent finishEvent;
+        public bool realTime;
+
+        private float startTime;
+        private float timer;
+
+        public override void OnEnter()
+        {
+            startTime = Time.realtimeSinceStartup;
+            timer = 0f;
+        }
+
+        public override void OnUpdate()
+        {
+            timer = realTime ? Time.realtimeSinceStartup - startTime : timer + Time.deltaTime;
+            if (timer >= time.Value)
+            {
+                Finish();
+                Fsm.Event(finishEvent);
+            }
+        }
+    }
+
     public class CallMethodProper : FsmStateAction
     {
         public FsmOwnerDefault gameObject;

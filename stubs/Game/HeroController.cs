@@ -166,6 +166,14 @@ public class HeroController : MonoBehaviour
                 CancelAttack();
             }
         }
+        if (cState.isToolThrowing)
+        {
+            toolThrowTime += Time.deltaTime;
+            if (toolThrowTime >= toolThrowDuration)
+            {
+                ThrowToolEnd();
+            }
+        }
         if (inputHandler == null)
         {
             inputHandler = InputHandler.Instance;

@@ -1,6 +1,7 @@
 using System.Linq;
 using GlobalEnums;
 using HarmonyLib;
+using HutongGames.PlayMaker;
 using InControl;
 using UnityEngine;
 using WeaverCrestMod;
@@ -8,7 +9,7 @@ using Xunit;
 
 namespace WeaverCrest.Tests
 {
-    /// <summary>Jobs 6 to 9: the three-hit combo, the backstep dodge, Weaver Time and the perfect dodge.</summary>
+    /// <summary>Jobs 6 to 9 and 24: the three-hit combo, the backstep dodge, Weaver Time, the perfect dodge and the quick cast.</summary>
     public class ComboAndDodgeTests
     {
         private static readonly AccessTools.FieldRef<HeroController, NailSlash> CurrentSlash =
@@ -46,6 +47,49 @@ namespace WeaverCrest.Tests
             }
             finally
             {
+                Finish(hero, data, enemy);
+            }
+        }
+
+        [Fact]
+        public void ASilkSkillInsideTheComboWindowAfterTwoHitsRunsItsAnticAtTwoAndAHalfTimes()
+        {
+            Start(out HeroController hero, out PlayerData data, out HeroActions actions);
+            GameObject enemy = Enemy(new Vector2(1.5f, 0f));
+            ToolCrestsData.Data save = data.ToolEquips.GetData(WeaverCrestPlugin.CrestId);
+            // The game's part: a silk skill in the crest's neutral skill slot, and the hero's skills machine with
+            // its antic timed by a Wait.
+            ToolItemSkill charge = ScriptableObject.CreateInstance<ToolItemSkill>();
+            charge.name = "Silk Charge";
+            AccessTools.Field(typeof(ToolItem), "type").SetValue(charge, ToolItemType.Skill);
+            ((ToolItemList)AccessTools.Field(typeof(ToolItemManager), "toolItems").GetValue(HostScene.Tools)).Add(charge);
+            ToolCrestsData.Data equipped = save;
+            equipped.Slots = save.Slots.ToList();
+            equipped.Slots[0] = new ToolCrestsData.SlotData { EquippedTool = charge.name, IsUnlocked = true };
+            data.ToolEquips.SetData(WeaverCrestPlugin.CrestId, equipped);
+            PlayMakerFSM skills = WovenMaskTests.Machine(hero.gameObject, "Skills", "Idle", "Silk Charge Antic");
+            ThreadNeedleTests.TimeWithWait(skills, "Silk Charge Antic");
+            hero.skillEventTarget = skills;
+            try
+            {
+                // Pressed after the combo window, the skill keeps its 18 frames; inside it, 0.30 s at 2.5x is 8.
+                Press(actions.Attack);
+                HostScene.Step(20);
+                Press(actions.Attack);
+                HostScene.Step(60);
+                Assert.Equal(18, Cast(actions, skills));
+                Press(actions.Attack);
+                HostScene.Step(20);
+                Press(actions.Attack);
+                HostScene.Step(10);
+                Assert.Equal(8, Cast(actions, skills));
+            }
+            finally
+            {
+                hero.skillEventTarget = null;
+                Object.DestroyImmediate(skills);
+                data.ToolEquips.SetData(WeaverCrestPlugin.CrestId, save);
+                Object.DestroyImmediate(charge);
                 Finish(hero, data, enemy);
             }
         }
@@ -199,6 +243,14 @@ namespace WeaverCrest.Tests
             hero.transform.position = Vector3.zero;
             hero.rb2d.linearVelocity = Vector2.zero;
             hero.cState.onGround = false;
+        }
+
+        // The skill button; the game's skills machine enters the antic.
+        private static int Cast(HeroActions actions, PlayMakerFSM skills)
+        {
+            Press(actions.QuickCast);
+            skills.SetState("Silk Charge Antic");
+            return ThreadNeedleTests.Frames(skills, "Silk Charge Antic");
         }
 
         // Down + Dash on the ground; Down is released on the next frame.

@@ -26,30 +26,23 @@ namespace WeaverCrest.Tests
             data.CurrentCrestID = WeaverCrestPlugin.CrestId;
             data.silk = 9;
 
-            // The game's part: the hero's skills machine with its thrown needle, and a looping hero clip.
+            // The game's part: the hero's skills machine with its thrown needle and its antic timed by a Wait.
             GameObject needle = new GameObject("Needle Throw");
             needle.SetActive(false);
             new GameObject("Damager").AddComponent<DamageEnemies>().transform.SetParent(needle.transform, false);
             PlayMakerFSM skills = WovenMaskTests.Machine(hero.gameObject, "Skills", "Idle", "N Throw Antic", "Start Throw");
             skills.Fsm.GetState("Start Throw").Actions = new FsmStateAction[] { new TakeSilk { amount = new FsmInt { Value = data.SilkSkillCost } } };
             skills.FsmVariables.GameObjectVariables = new[] { new FsmGameObject { Name = "Needle Throw Parent", Value = needle } };
+            TimeWithWait(skills, "N Throw Antic");
             hero.skillEventTarget = skills;
-            tk2dSpriteAnimator animator = hero.GetComponent<tk2dSpriteAnimator>();
-            animator.Library = hero.gameObject.AddComponent<tk2dSpriteAnimation>();
-            animator.Library.clips = new[] { new tk2dSpriteAnimationClip { name = "Throw", fps = 60f, frames = new tk2dSpriteAnimationFrame[600] } };
             HealthManager enemy = new GameObject("Enemy").AddComponent<HealthManager>();
             enemy.hp = 100;
             try
             {
                 HostScene.Step(2);
-                animator.Play("Throw");
-                HostScene.Step(30);
-                int idle = animator.CurrentFrame;
+                // 0.30 s at the needle's startup rate (1 / 0.8): 15 frames instead of 18.
                 skills.SetState("N Throw Antic");
-                animator.Play("Throw");
-                HostScene.Step(30);
-                Assert.Equal(30, idle);
-                Assert.Equal(37, animator.CurrentFrame);
+                Assert.Equal(15, Frames(skills, "N Throw Antic"));
 
                 Assert.Equal(9, Cast(skills, needle, enemy));
                 Assert.Equal(7, Cast(skills, needle, enemy));
@@ -63,14 +56,31 @@ namespace WeaverCrest.Tests
                 data.SetToolData("Weaver_ThreadNeedle_Found", default);
                 WeaverThreadNeedle.EnsureUnlocked();
                 hero.skillEventTarget = null;
-                animator.Stop();
-                Object.DestroyImmediate(animator.Library);
-                animator.Library = null;
                 Object.DestroyImmediate(skills);
                 Object.DestroyImmediate(needle);
                 Object.DestroyImmediate(enemy.gameObject);
                 HostScene.Step(1);
             }
+        }
+
+        // The game's part: the state waits 0.30 s, then goes back to Idle.
+        internal static void TimeWithWait(PlayMakerFSM skills, string state)
+        {
+            FsmEvent finished = FsmEvent.GetFsmEvent("FINISHED");
+            skills.Fsm.GetState(state).Actions = new FsmStateAction[] { new Wait { time = new FsmFloat { Value = 0.3f }, finishEvent = finished } };
+            skills.Fsm.GetState(state).Transitions = new[] { new FsmTransition { FsmEvent = finished, ToState = "Idle" } };
+        }
+
+        // Frames stepped until the machine leaves the state.
+        internal static int Frames(PlayMakerFSM skills, string state)
+        {
+            int frames = 0;
+            while (skills.ActiveStateName == state && frames < 100)
+            {
+                HostScene.Step(1);
+                frames++;
+            }
+            return frames;
         }
 
         // One Silk Spear cast: the paid state, the thrown needle's damager, a 10-damage hit.
