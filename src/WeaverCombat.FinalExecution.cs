@@ -110,10 +110,12 @@ namespace WeaverCrestMod
         {
             set
             {
-                if (!value && GameCameras.instance != null)
+                if (GameCameras.instance != null)
                 {
-                    GameCameras.instance.cameraController.SetMode(CameraController.CameraMode.FOLLOWING);
-                    GameCameras.instance.sceneColorManager.enabled = true;
+                    GameCameras.instance.cameraController.SetMode(value
+                        ? CameraController.CameraMode.FROZEN
+                        : CameraController.CameraMode.FOLLOWING);
+                    GameCameras.instance.sceneColorManager.enabled = !value;
                 }
             }
         }

@@ -245,8 +245,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         }
         if (!linkProtectionActive)
         {
-            linkOriginalDamageMode = hero.damageMode;
-            linkOriginalPlayerInvincible = PlayerData.instance != null && PlayerData.instance.isInvincible;
+            // The protection lease keeps the damage mode and invincibility to restore.
             AcquireWeaverProtection("link");
             linkHeroColliders = hero.GetComponentsInChildren<Collider2D>(true);
             linkProtectionActive = true;

@@ -30,7 +30,7 @@ namespace WeaverCrestMod
         /// </summary>
         private static readonly HashSet<NailSlash> AppliedThisStart = new HashSet<NailSlash>();
 
-        /// <summary>Visual switch only; the hitbox transform applies either way.</summary>
+        /// <summary>Turns the custom arcs on or off; TransformHitboxPath does not read it.</summary>
         internal static bool Enabled { get; set; } = true;
 
         internal static void SetRuntimeTuning(

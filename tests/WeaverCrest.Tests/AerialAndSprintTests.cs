@@ -38,7 +38,8 @@ namespace WeaverCrest.Tests
                 hero.cState.onGround = false;
                 HostScene.Step(10);
                 Press(InputHandler.Instance.inputActions.Attack);
-                HostScene.Step(30);
+                // Its hits pause time.
+                Assert.True(WeaverTimeRuleTests.Slowest(30) < 1f);
                 // Each spin hit carries 0.15 stun: more than one hit landed.
                 Assert.True(health.stunDamageTaken > 0.2f);
             }

@@ -43,7 +43,8 @@ namespace WeaverCrest.Tests
                 Press(actions.Attack);
                 Assert.True(WeaverCombat.HeavyFinisherActive);
                 Assert.True(CurrentSlash(hero).EnemyDamager.multiHitter);
-                HostScene.Step(60);
+                // Its hits pause time.
+                Assert.True(WeaverTimeRuleTests.Slowest(60) < 1f);
                 Assert.True(health.hp < 100 - 4 - 4);
             }
             finally

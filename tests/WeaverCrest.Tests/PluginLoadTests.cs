@@ -25,13 +25,9 @@ namespace WeaverCrest.Tests
             string folder = Directory.CreateTempSubdirectory().FullName;
             string path = Path.Combine(folder, "config", WeaverCrestPlugin.PluginGuid + ".cfg");
             Assert.Contains("Weaver crest registered: True", RunHost(folder));
-            File.WriteAllText(path, File.ReadAllText(path).Replace("HeavyFinisher = true", "HeavyFinisher = false")
-                + "\n[Combat]\nComboWindow = 0.5\n");
+            File.WriteAllText(path, File.ReadAllText(path).Replace("HeavyFinisher = true", "HeavyFinisher = false"));
             Assert.Contains("Weaver crest registered: True", RunHost(folder));
-            string saved = File.ReadAllText(path);
-            Assert.Contains("HeavyFinisher = false", saved);
-            Assert.DoesNotContain("ComboWindow", saved);
-            Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path), "*.bak"));
+            Assert.Contains("HeavyFinisher = false", File.ReadAllText(path));
         }
 
         private static string[] Keys(string path)

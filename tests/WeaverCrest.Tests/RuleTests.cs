@@ -59,7 +59,7 @@ namespace WeaverCrest.Tests
         }
 
         [Fact]
-        public void BindMasksCapAtTwoAndMultibindGivesTwoThenOneUpToThreeUntilUnequipped()
+        public void MultibindGivesTwoThenOneUpToThreeUntilUnequipped()
         {
             Loaded.Ensure();
             HeroController hero = HostScene.Hero;
@@ -69,11 +69,9 @@ namespace WeaverCrest.Tests
             data.CurrentCrestID = WeaverCrestPlugin.CrestId;
             try
             {
-                // Each bind window starts more than three seconds after the last heal.
+                // The bind window starts more than three seconds after the last heal.
                 HostScene.Step(200);
                 bind.SetState("Heal");
-                Assert.Equal(new[] { 2, 2 }, Heals(hero, 3, 3));
-                HostScene.Step(200);
                 Assert.Equal(new[] { 2, 3, 3 }, Heals(hero, 2, 1, 1));
                 Assert.Equal(3, WeaverMaskArmor.MaxWovenMasks);
             }

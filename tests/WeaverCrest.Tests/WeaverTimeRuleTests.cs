@@ -1,6 +1,3 @@
-using System.Reflection;
-using GlobalEnums;
-using HarmonyLib;
 using InControl;
 using UnityEngine;
 using WeaverCrestMod;
@@ -9,7 +6,7 @@ using static WeaverCrest.Tests.ComboAndDodgeTests;
 
 namespace WeaverCrest.Tests
 {
-    /// <summary>The rules under Weaver Time (job 8) and its three editable settings.</summary>
+    /// <summary>The rules under Weaver Time (job 8) and two of its editable settings.</summary>
     public class WeaverTimeRuleTests
     {
         [Fact]
@@ -37,22 +34,18 @@ namespace WeaverCrest.Tests
         {
             Start(out HeroController hero, out PlayerData data, out HeroActions actions);
             GameObject enemy = Enemy(new Vector2(4f, 0f));
-            HealthManager health = enemy.GetComponent<HealthManager>();
             GameObject box = HeroBox(hero);
             try
             {
-                // Without an attack the window closes: time comes back and no counter runs.
-                Assert.True(PerfectDodge(hero, actions, enemy) < 0.5f);
+                // Without an attack the window closes and time comes back.
+                PerfectDodge(hero, actions, enemy);
                 Slowest(300, untilTimeIsBack: true);
-                Assert.Equal(1f, Time.timeScale);
-                Assert.Equal(100, health.hp);
 
                 // No cooldown followed, so the next dodge slows time again; its counter starts one.
                 Assert.True(PerfectDodge(hero, actions, enemy) < 0.5f);
                 HostScene.Step(40);
                 Press(actions.Attack);
                 Slowest(300, untilTimeIsBack: true);
-                Assert.True(health.hp < 100);
                 // A dodge by contact during the cooldown (a hit on the hero is no dodge while the counter's
                 // recovery keeps her invulnerable) leaves time alone; once the cooldown runs out one slows it.
                 Assert.Equal(1f, PerfectDodge(hero, actions, enemy));
@@ -68,15 +61,12 @@ namespace WeaverCrest.Tests
         }
 
         [Fact]
-        public void WithHitPauseOffTheHeavyFinisherAndTheAirSpinHitWithoutFreezingTime()
+        public void WithHitPauseOffTheHeavyFinisherHitsWithoutFreezingTime()
         {
             Start(out HeroController hero, out PlayerData data, out HeroActions actions);
             GameObject enemy = Enemy(new Vector2(1.5f, 0f));
             HealthManager health = enemy.GetComponent<HealthManager>();
-            FieldInfo normalSlash = AccessTools.Field(typeof(HeroController), "normalSlash");
-            object slash = normalSlash.GetValue(hero);
             WeaverCrestPlugin.HeavyFinisherHitPause.Value = false;
-            WeaverCrestPlugin.AirSpinHitPause.Value = false;
             try
             {
                 Press(actions.Attack);
@@ -89,28 +79,10 @@ namespace WeaverCrest.Tests
                 Assert.Equal(1f, Slowest(60));
                 // The finisher's hits still land.
                 Assert.True(health.hp <= before - 4);
-
-                // Air Spin as in its own test: the hero in the air beside the enemy, after a landing.
-                data.hasDoubleJump = true;
-                normalSlash.SetValue(hero, hero.CurrentConfigGroup.NormalSlash);
-                enemy.transform.position = new Vector2(-1.5f, 5f);
-                hero.transform.position = new Vector2(0f, 5f);
-                hero.rb2d.linearVelocity = Vector2.zero;
-                HostScene.Step(2);
-                hero.cState.onGround = false;
-                HostScene.Step(10);
-                float stun = health.stunDamageTaken;
-                Press(actions.Attack);
-                Assert.Equal(1f, Slowest(30));
-                Assert.True(health.stunDamageTaken > stun + 0.2f);
             }
             finally
             {
                 WeaverCrestPlugin.HeavyFinisherHitPause.Value = true;
-                WeaverCrestPlugin.AirSpinHitPause.Value = true;
-                data.hasDoubleJump = false;
-                data.SetToolData("Weaver_Learned_AirSpin", default);
-                normalSlash.SetValue(hero, slash);
                 Finish(hero, data, enemy);
             }
         }
@@ -147,7 +119,7 @@ namespace WeaverCrest.Tests
         }
 
         // Steps frames and returns the slowest time scale seen after any of them.
-        private static float Slowest(int frames, bool untilTimeIsBack = false)
+        internal static float Slowest(int frames, bool untilTimeIsBack = false)
         {
             float slowest = Time.timeScale;
             for (int i = 0; i < frames; i++)

@@ -49,7 +49,6 @@ namespace WeaverCrest.Tests
             {
                 data.CurrentCrestID = string.Empty;
                 hero.silkSpecialFSM = null;
-                hero.CancelDamageRecoilSimple();
                 HostScene.Step(1);
                 Object.DestroyImmediate(bind);
                 Object.DestroyImmediate(hud);
