@@ -16,6 +16,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
     private IEnumerator FireBrutalSmashProjectile(Vector2 origin, Vector2 direction, HealthManager lockTarget)
     {
         GameObject visual = CreateBrutalSmashProjectileVisual(origin, direction);
+        AttachBrutalSmashFinalSuperjumpEnergy(visual.transform);
         StartCoroutine(BrutalSmashAppear(visual));
         Vector2 position = origin;
         float travelled = 0f;

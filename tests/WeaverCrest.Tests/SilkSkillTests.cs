@@ -38,8 +38,18 @@ namespace WeaverCrest.Tests
         {
             Loaded.Ensure();
             WeaverCombat combat = WeaverCombat.For(HostScene.Hero);
+            // The fired projectile's visual carries the energy effect while it flies.
+            bool carried = false;
+            System.Collections.IEnumerator Watch()
+            {
+                while (!(carried = GameObject.Find("LOST_LACE final_superjump_hornet_energy_effect")?.transform.parent.name.StartsWith("Weaver Brutal Smash Projectile") == true))
+                    yield return new WaitForEndOfFrame();
+            }
+            Coroutine watch = combat.StartCoroutine(Watch());
             Cast(WeaverBrutalSmashSkill.ToolId, on => PlayerData.instance.Relics.SetData(WeaverKnowledgeRelic.RelicId,
                 new CollectableRelicsData.Data { IsCollected = on, IsDeposited = on }), combat.IsBrutalSmashSkillActive);
+            combat.StopCoroutine(watch);
+            Assert.True(carried);
         }
 
         [Fact]
