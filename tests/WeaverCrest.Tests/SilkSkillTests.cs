@@ -61,11 +61,15 @@ namespace WeaverCrest.Tests
                 Vector3 start = HostScene.Hero.transform.position;
                 PressSkill();
                 GameObject burst = null;
+                bool carried = false;
                 for (int i = 0; i < 240 && burst == null; i++)
                 {
                     HostScene.Step(1);
+                    // The flying projectile carries the energy effect.
+                    carried |= GameObject.Find("LOST_LACE final_superjump_hornet_energy_effect")?.transform.parent.name.StartsWith("Weaver Brutal Smash Projectile") == true;
                     burst = GameObject.Find("Weaver Brutal Smash Explosion (code fallback)");
                 }
+                Assert.True(carried);
                 // Range counts after the launch, so the burst lies at least the range away.
                 Assert.True(burst.transform.position.x - start.x >= WeaverCrestPlugin.BrutalSmashProjectileRange.Value);
             }
