@@ -475,8 +475,8 @@ namespace WeaverCrestMod
         }
 
         /// <summary>
-        /// Every hero/enemy collider pair is recorded with its prior ignore state, so release can
-        /// restore exactly what was there instead of forcing collisions back on.
+        /// Every hero/enemy collider pair it ignores is recorded with its prior ignore state, so
+        /// release can restore exactly what was there instead of forcing collisions back on.
         /// </summary>
         private void IgnoreCrossSlashCollisions(CrossSlashVictim victim)
         {
@@ -489,6 +489,10 @@ namespace WeaverCrestMod
                 for (int j = 0; j < enemyColliders.Length; j++)
                 {
                     if (heroColliders[i] == null || enemyColliders[j] == null)
+                        continue;
+                    // A pair the Weaver Time protection ignores is that protection's to restore.
+                    if (linkIgnoredCollisionKeys.Contains(((long)(uint)heroColliders[i].GetInstanceID() << 32)
+                        | (uint)enemyColliders[j].GetInstanceID()))
                         continue;
                     CollisionIgnoreState state = new CollisionIgnoreState();
                     state.HeroCollider = heroColliders[i];

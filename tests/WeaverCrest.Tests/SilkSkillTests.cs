@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 
 namespace WeaverCrest.Tests
 {
-    // Jobs 14, 15, 16 and 19: the silk skills cast from the skill button with the tool in the Weaver crest, the
+    // Jobs 14, 15, 16, 19 and 23: the silk skills cast from the skill button with the tool in the Weaver crest, the
     // relic that teaches Brutal Smash, and the healing orb of a cast's first hit.
     public class SilkSkillTests
     {
@@ -77,6 +77,51 @@ namespace WeaverCrest.Tests
             {
                 earn(false);
                 Unequip();
+                HostScene.Step(65);
+            }
+        }
+
+        [Fact]
+        public void CrossSlashInWeaverTimeStunsTheDodgedEnemyStartsTheCooldownAndLeavesItHittable()
+        {
+            Loaded.Ensure();
+            HeroController hero = HostScene.Hero;
+            PlayerData data = PlayerData.instance;
+            HeroActions actions = InputHandler.Instance.inputActions;
+            GameObject enemy = Enemy(hero.transform.position + new Vector3(1.5f, 0f, 0f));
+            HealthManager health = enemy.GetComponent<HealthManager>();
+            data.defeatedLaceTower = data.hasDash = hero.cState.onGround = true;
+            Equip(WeaverCrossSlashSkill.ToolId);
+            try
+            {
+                // A backstep dodges the enemy's hit; the skill is pressed during Weaver Time.
+                ComboAndDodgeTests.Backstep(actions);
+                hero.TakeDamage(enemy, GlobalEnums.CollisionSide.right, 1, GlobalEnums.HazardType.ENEMY);
+                HostScene.Step(24);
+                Assert.True(Time.timeScale < 0.5f);
+                PressSkill();
+                for (int i = 0; i < 300 && Time.timeScale < 1f; i++)
+                {
+                    HostScene.Step(1);
+                }
+                Assert.True(health.stunDamageTaken > 1000f);
+                Assert.True(WeaverCombat.TryGetWeaverTimeCooldownFill(out float fill) && fill < 1f);
+                HostScene.Step(240);
+
+                // Afterwards a nail slash still reaches the same enemy.
+                hero.transform.position = enemy.transform.position - new Vector3(1.5f, 0f, 0f);
+                hero.FaceRight();
+                int hp = health.hp;
+                ComboAndDodgeTests.Press(actions.Attack);
+                HostScene.Step(20);
+                Assert.True(health.hp < hp);
+            }
+            finally
+            {
+                data.defeatedLaceTower = data.hasDash = false;
+                Unequip();
+                hero.transform.position = Vector3.zero;
+                Object.DestroyImmediate(enemy);
                 HostScene.Step(65);
             }
         }
