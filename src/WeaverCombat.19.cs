@@ -490,9 +490,9 @@ namespace WeaverCrestMod
                 {
                     if (heroColliders[i] == null || enemyColliders[j] == null)
                         continue;
-                    // A pair the Weaver Time protection ignores is that protection's to restore.
-                    if (linkIgnoredCollisionKeys.Contains(((long)(uint)heroColliders[i].GetInstanceID() << 32)
-                        | (uint)enemyColliders[j].GetInstanceID()))
+                    // A pair already ignored, such as by the Weaver Time protection, is left to
+                    // whoever ignored it, so each owner restores only what it changed.
+                    if (Physics2D.GetIgnoreCollision(heroColliders[i], enemyColliders[j]))
                         continue;
                     CollisionIgnoreState state = new CollisionIgnoreState();
                     state.HeroCollider = heroColliders[i];
@@ -626,7 +626,8 @@ namespace WeaverCrestMod
                 {
                     Collider2D hazard = hazards[j];
                     if (hazard == null || !hazard.enabled || hazard == heroCollider ||
-                        hazard.transform.IsChildOf(hero.transform))
+                        hazard.transform.IsChildOf(hero.transform) ||
+                        Physics2D.GetIgnoreCollision(heroCollider, hazard))
                         continue;
                     // The two instance IDs are packed into one 64-bit key, hero in the high half
                     // and hazard in the low half, so each pair is recorded once. Without this,

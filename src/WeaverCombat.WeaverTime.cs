@@ -277,7 +277,9 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         {
             for (int e = 0; e < enemyColliders.Length; e++)
             {
-                if (linkHeroColliders[h] == null || enemyColliders[e] == null) continue;
+                // A pair already ignored is left to whoever ignored it.
+                if (linkHeroColliders[h] == null || enemyColliders[e] == null
+                    || Physics2D.GetIgnoreCollision(linkHeroColliders[h], enemyColliders[e])) continue;
                 // Each pair is recorded once with its prior ignore flag, so a rescan cannot
                 // overwrite it.
                 long key = ((long)(uint)linkHeroColliders[h].GetInstanceID() << 32) |

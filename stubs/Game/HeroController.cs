@@ -333,6 +333,14 @@ public class HeroController : MonoBehaviour
             _slashComponent.CancelAttack(true);
         }
         _slashComponent = null;
+        // A slash started outside this attack and still out ends with it.
+        foreach (NailSlash slash in GetComponentsInChildren<NailSlash>())
+        {
+            if (slash.IsSlashOut)
+            {
+                slash.CancelAttack(true);
+            }
+        }
     }
 
     public bool CanDash()
