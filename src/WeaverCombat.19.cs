@@ -630,8 +630,8 @@ namespace WeaverCrestMod
                         Physics2D.GetIgnoreCollision(heroCollider, hazard))
                         continue;
                     // The two instance IDs are packed into one 64-bit key, hero in the high half
-                    // and hazard in the low half, so each pair is recorded once. Without this,
-                    // re-scans would overwrite WasIgnored with true.
+                    // and hazard in the low half, so each pair is recorded once, even when another
+                    // owner lets it collide again between re-scans.
                     long key = ((long)(uint)heroCollider.GetInstanceID() << 32) |
                         (uint)hazard.GetInstanceID();
                     if (!crossSlashIgnoredHazardKeys.Add(key))

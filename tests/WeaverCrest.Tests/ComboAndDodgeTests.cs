@@ -189,11 +189,7 @@ namespace WeaverCrest.Tests
                 Backstep(actions);
                 // Past the backstep's own invulnerability, inside the dodge window, an attack lands on the hero.
                 HostScene.Step(10);
-                GameObject attack = new GameObject("Attack") { layer = 22 };
-                attack.transform.SetParent(enemy.transform, false);
-                attack.transform.position = hero.transform.position;
-                attack.AddComponent<BoxCollider2D>().isTrigger = true;
-                attack.AddComponent<DamageHero>();
+                GameObject attack = Attack(enemy, hero.transform.position, Vector2.one).gameObject;
                 int health = data.health;
                 HostScene.Step(2);
                 Assert.True(Time.timeScale < 0.5f);
@@ -221,17 +217,12 @@ namespace WeaverCrest.Tests
                 foreach (bool canClash in new[] { true, false })
                 {
                     // An enemy attack reaching from in front of the hero into her hurtbox as she slashes.
-                    GameObject attack = new GameObject("Attack") { layer = 22 };
-                    attack.transform.SetParent(enemy.transform, false);
-                    attack.transform.position = hero.transform.position + new Vector3(0.8f, 0f, 0f);
-                    BoxCollider2D attackCollider = attack.AddComponent<BoxCollider2D>();
-                    attackCollider.size = new Vector2(1.5f, 1f);
-                    attackCollider.isTrigger = true;
-                    attack.AddComponent<DamageHero>().canClashTink = canClash;
+                    DamageHero attack = Attack(enemy, hero.transform.position + new Vector3(0.8f, 0f, 0f), new Vector2(1.5f, 1f));
+                    attack.canClashTink = canClash;
                     int health = data.health;
                     Press(actions.Attack);
                     HostScene.Step(2);
-                    Object.DestroyImmediate(attack);
+                    Object.DestroyImmediate(attack.gameObject);
                     Assert.True(canClash ? data.health == health : data.health < health);
                     HostScene.Step(40);
                 }
@@ -298,6 +289,18 @@ namespace WeaverCrest.Tests
             enemy.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1f);
             enemy.AddComponent<HealthManager>().hp = 100;
             return enemy;
+        }
+
+        // An enemy's attack hitbox, a trigger child of the enemy, at the given place and size.
+        internal static DamageHero Attack(GameObject enemy, Vector3 position, Vector2 size)
+        {
+            GameObject attack = new GameObject("Attack") { layer = 22 };
+            attack.transform.SetParent(enemy.transform, false);
+            attack.transform.position = position;
+            BoxCollider2D collider = attack.AddComponent<BoxCollider2D>();
+            collider.size = size;
+            collider.isTrigger = true;
+            return attack.AddComponent<DamageHero>();
         }
 
         // One press: the action reads as pressed on the next frame only.

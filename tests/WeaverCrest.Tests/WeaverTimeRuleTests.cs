@@ -94,11 +94,7 @@ namespace WeaverCrest.Tests
             Backstep(actions);
             Assert.True(hero.cState.evading);
             HostScene.Step(10);
-            GameObject attack = new GameObject("Attack") { layer = 22 };
-            attack.transform.SetParent(enemy.transform, false);
-            attack.transform.position = hero.transform.position;
-            attack.AddComponent<BoxCollider2D>().isTrigger = true;
-            attack.AddComponent<DamageHero>();
+            GameObject attack = Attack(enemy, hero.transform.position, Vector2.one).gameObject;
             int health = PlayerData.instance.health;
             float slowest = Slowest(2);
             Object.DestroyImmediate(attack);
