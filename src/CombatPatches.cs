@@ -133,7 +133,9 @@ namespace WeaverCrestMod
                 return false;
             }
             // Skip the stun while the mask holds Standing.
-            return !WeaverMaskDowngrade.MaskStanding();
+            if (!WeaverMaskDowngrade.MaskStanding()) return true;
+            __instance.Finish();
+            return false;
         }
     }
 

@@ -1,6 +1,7 @@
 using System.Linq;
 using GlobalEnums;
 using HutongGames.PlayMaker;
+using HutongGames.PlayMaker.Actions;
 using UnityEngine;
 using WeaverCrestMod;
 using Xunit;
@@ -37,6 +38,14 @@ namespace WeaverCrest.Tests
                 HostScene.Step(40);
                 Assert.Equal(2, WeaverMaskArmor.Count);
                 Assert.Equal(new[] { 6f, 7f }, HudMasks(hud));
+
+                // An enemy's stun is skipped while a mask stands, and its machine goes on.
+                PlayMakerFSM stun = Machine(enemy, "Control", "Stun", "Recover");
+                stun.Fsm.GetState("Stun").Actions = new FsmStateAction[] { new SetHeroStunned { stunned = new FsmBool { Value = true } } };
+                stun.Fsm.GetState("Stun").Transitions = new[] { new FsmTransition { FsmEvent = FsmEvent.GetFsmEvent("FINISHED"), ToState = "Recover" } };
+                stun.SetState("Stun");
+                Assert.Equal("Recover", stun.ActiveStateName);
+                Assert.False(hero.controlReqlinquished);
 
                 int health = data.health;
                 hero.TakeDamage(enemy, CollisionSide.left, 1, HazardType.ENEMY, DamagePropertyFlags.None);
