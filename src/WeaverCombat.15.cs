@@ -793,11 +793,16 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         const float rushDuration = 0.2f;
 
         float rushElapsed = 0f;
+        float rushStartedAt = Time.unscaledTime;
+        float lastRushStepAt = rushStartedAt;
+        Vector2 lastRushMove = start;
         // Timed with unscaled time but stepped every 0.033 s, so the 0.2 s rush takes about six
         // steps whatever the frame rate.
         while (rushElapsed < rushDuration)
         {
-            rushElapsed += Time.unscaledDeltaTime;
+            float rushNow = Time.unscaledTime;
+            rushElapsed = rushNow - rushStartedAt;
+            float rushStep = rushNow - lastRushStepAt;
             float x01 = Mathf.Clamp01(rushElapsed / rushDuration);
             TiltCounterGuardTowardMove(x01);
             Vector2 currentTarget = IsCounterGuardTargetAvailable(target)
@@ -811,14 +816,16 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 move = moveHeroPos;
             // The velocity is set as well as the position so physics and animation see movement;
             // it is zero on a zero-length frame to avoid dividing by zero.
-            Vector2 velocity = Time.unscaledDeltaTime > 0f
-                ? (move - heroPos) / Time.unscaledDeltaTime
+            Vector2 velocity = rushStep > 0f
+                ? (move - lastRushMove) / rushStep
                 : Vector2.zero;
             if (heroBody != null)
             {
                 heroBody.linearVelocity = velocity;
                 heroBody.position = move;
             }
+            lastRushMove = move;
+            lastRushStepAt = rushNow;
             yield return new WaitForSeconds(0.033f);
         }
 
