@@ -491,7 +491,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             // The hits stay non-lethal whenever a lethal finish is planned, which keeps the victim
             // alive until the finisher. The validity check after each hit catches a hit reaction
             // that ends the grab.
-            ApplyHeartGrabHit(target, slamMultiplier, false, !finalHit);
+            ApplyHeartGrabHit(target, slamMultiplier, false, true);
             if (!IsHeartGrabRuntimeValid())
             {
                 yield break;
@@ -505,7 +505,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 yield break;
             }
             WeaverLog.Info("Heart grab action", "bind Hit 2: jaw grinds to lock");
-            ApplyHeartGrabHit(target, strongMultiplier, false, !finalHit);
+            ApplyHeartGrabHit(target, strongMultiplier, false, true);
             if (!IsHeartGrabRuntimeValid())
             {
                 yield break;
@@ -523,7 +523,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 yield break;
             }
             WeaverLog.Info("Heart grab action", "bind Hit 3: final pressure surge");
-            ApplyHeartGrabHit(target, heavyMultiplier, false, !finalHit);
+            ApplyHeartGrabHit(target, heavyMultiplier, false, true);
             if (!IsHeartGrabRuntimeValid())
             {
                 yield break;
@@ -811,7 +811,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
     private IEnumerator CarryHeartGrabVictimToGround(HealthManager victim)
     {
         CounterGuardVictim held = counterGuardVictim;
-        if (heartGrabActive || held == null || held.Victim != victim ||
+        if (!heartGrabActive || held == null || held.Victim != victim ||
             held.Body == null || held.Root == null)
         {
             yield break;
@@ -835,7 +835,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 // skip past the ground in one move.
                 float physicsDelta = Mathf.Min(Time.fixedDeltaTime, 0.02f);
                 float step = falling * physicsDelta;
-                Vector2 gravityVelocity = velocity - Vector2.down * step;
+                Vector2 gravityVelocity = velocity + Vector2.down * step;
                 if (!TryMoveCounterGuardVictim(
                         victim, held, gravityVelocity, physicsDelta, out _))
                 {
@@ -867,7 +867,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 // Impact handling runs only if this victim is still the held one and still
                 // eligible. Otherwise a kill or a later grab now owns the hero.
                 if (held != null && held.Victim == victim && held.Body != null &&
-                    !heartGrabActive && IsWeaverAttackTargetEligible(victim))
+                    heartGrabActive && IsWeaverAttackTargetEligible(victim))
                 {
                     Vector2 impactPosition = held.Body.position +
                         new Vector2(
@@ -1179,6 +1179,8 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         {
             EndCounterVictimStunPose();
             ReleaseCounterGuardVictim();
+            ReleasePlayerSpeedScale("WeaverCrest");
+            CancelCounterMechanicalLocks();
             EndHeartGrabControl();
             heartGrabActive = false;
         }
