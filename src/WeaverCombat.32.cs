@@ -248,7 +248,7 @@ namespace WeaverCrestMod
                 }
                 else if (tick == 80)
                 {
-                    yield break;
+                    break;
                 }
             }
             StopSilkStreamLoops(loops);
