@@ -107,6 +107,11 @@ namespace WeaverCrestMod
             // hero rises 1.8.
             float heightOffset = Mathf.Min(1.8f, Mathf.Max(0f, desiredY - startPosition.y));
             var destination = new Vector3(startPosition.x, startPosition.y + heightOffset, startPosition.z);
+            if (!this.TryResolveSafeWarpPosition(destination, out destination))
+            {
+                yield break;
+            }
+
             float duration = 0.12f;
             float elapsed = 0f;
 
