@@ -712,9 +712,12 @@ namespace WeaverCrestMod
             weaverBackstepBodyProperties = null;
             weaverBackstepRecoveryVisualActive = false;
             weaverBackstepRecoveryStartedAt = 0f;
-            // Facing is reset together with the rest, so the next visual starts from a known
-            // state.
-            weaverBackstepFacingRight = false;
+            // Facing is reset together with the rest once no backstep is running, so the next
+            // visual starts from a known state.
+            if (!weaverBackstepActive)
+            {
+                weaverBackstepFacingRight = false;
+            }
         }
 
         internal bool HasBlinkUnblockableWindow()

@@ -119,6 +119,15 @@ namespace WeaverCrest.Tests
                 Assert.True(hero.transform.position.x < -3f);
                 Assert.False(hero.cState.evading);
 
+                // An attack during the step leaves her facing the way she faced when it began.
+                hero.transform.position = Vector3.zero;
+                HostScene.Step(30);
+                Backstep(actions);
+                HostScene.Step(3);
+                Press(actions.Attack);
+                HostScene.Step(2);
+                Assert.True(hero.cState.facingRight);
+
                 // Dash tapped with Down released during the step turns into a forward dash when it ends.
                 hero.transform.position = Vector3.zero;
                 HostScene.Step(30);
