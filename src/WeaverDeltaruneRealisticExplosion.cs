@@ -107,7 +107,18 @@ namespace WeaverCrestMod
                 frames = loaded.ToArray();
 
                 string wavePath = Path.Combine(folder, "realistic_explosion.wav");
-                if (File.Exists(wavePath)) sound = LoadPcmWave(wavePath, "Weaver Deltarune Realistic Explosion");
+                if (File.Exists(wavePath))
+                {
+                    try
+                    {
+                        sound = LoadPcmWave(wavePath, "Weaver Deltarune Realistic Explosion");
+                    }
+                    catch (Exception ex)
+                    {
+                        sound = null;
+                        WeaverCrestPlugin.ModLog.LogWarning("Deltarune realistic explosion sound could not be loaded: " + ex.Message);
+                    }
+                }
                 WeaverCrestPlugin.ModLog.LogInfo("Deltarune realistic explosion ready: " + frames.Length + " frames, sound=" + (sound != null) + ".");
             }
             catch (Exception ex)
