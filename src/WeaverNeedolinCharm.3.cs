@@ -422,7 +422,7 @@ internal sealed partial class WeaverNeedolinCharm : MonoBehaviour
 
         // Clearing the field stops the HealthManager from reporting this enemy's death to the
         // battle a second time.
-        BattleSceneField.SetValue(health, null);
+        BattleSceneField?.SetValue(health, null);
         if (wave != null)
         {
             battleScene.CheckEnemies();
