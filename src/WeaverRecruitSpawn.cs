@@ -215,6 +215,7 @@ namespace WeaverCrestMod
                 internal float Since;
             }
             private static readonly Dictionary<Renderer, HideRecord> Hidden = new Dictionary<Renderer, HideRecord>();
+            private static readonly Dictionary<Rigidbody2D, HideRecord> PausedBodies = new Dictionary<Rigidbody2D, HideRecord>();
             private bool pausedBody;
             internal readonly List<Renderer> Renderers = new List<Renderer>();
             internal Rigidbody2D Body;
@@ -258,7 +259,15 @@ namespace WeaverCrestMod
                 {
                     // Velocity is zeroed before and after pausing so the actor neither resumes
                     // with its pre-warp motion nor with anything left over from the pause.
-                    r.BodyWasSimulated = r.Body.simulated;
+                    HideRecord pause;
+                    if (!PausedBodies.TryGetValue(r.Body, out pause))
+                    {
+                        pause = new HideRecord();
+                        pause.Original = r.Body.simulated;
+                        PausedBodies.Add(r.Body, pause);
+                    }
+                    pause.Count++;
+                    r.BodyWasSimulated = pause.Original;
                     r.Body.linearVelocity = Vector2.zero;
                     r.Body.simulated = false;
                 }
@@ -296,8 +305,14 @@ namespace WeaverCrestMod
                 // false never changes simulation.
                 if (Body != null && pausedBody)
                 {
-                    Body.simulated = BodyWasSimulated;
+                    HideRecord pause;
+                    if (!PausedBodies.TryGetValue(Body, out pause) || --pause.Count <= 0)
+                    {
+                        PausedBodies.Remove(Body);
+                        Body.simulated = BodyWasSimulated;
+                    }
                     Body.linearVelocity = Vector2.zero;
+                    pausedBody = false;
                 }
             }
         }
