@@ -250,9 +250,9 @@ namespace WeaverCrestMod
             var existing = actions.DreamNail.FindBinding(source);
             if (existing != null)
             {
+                ownsInstalledBinding = boundActions != null && ownsInstalledBinding;
                 boundActions = actions;
                 installedBinding = existing;
-                ownsInstalledBinding = false;
                 installedShortcut = shortcut;
                 return;
             }
