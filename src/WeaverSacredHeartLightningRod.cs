@@ -82,7 +82,7 @@ internal sealed class WeaverSacredHeartLightningRod : MonoBehaviour
             return;
         }
 
-        Vector2 desired = target.TargetPoint - body.position;
+        Vector2 desired = (Vector2)target.TargetPoint - body.position;
         if (desired.sqrMagnitude < 0.0001f)
         {
             return;
@@ -127,7 +127,7 @@ internal sealed class WeaverSacredHeartLightningRod : MonoBehaviour
             return;
         }
 
-        Vector2 desired = nearest.TargetPoint - origin;
+        Vector2 desired = (Vector2)nearest.TargetPoint - origin;
         if (desired.sqrMagnitude < 0.0001f)
         {
             return;
