@@ -36,31 +36,12 @@ public class HealthManager : MonoBehaviour, IHitResponder
 
     public event Action OnDeath;
 
-    // The mod uses the target point both as a Vector3 (its z, Vector3 arithmetic) and as a Vector2 (Vector2 arithmetic),
-    // so it is a point that converts to either without making the mixed operators ambiguous.
-    public struct Point
-    {
-        public float x;
-        public float y;
-        public float z;
-
-        public Point(Vector3 v)
-        {
-            x = v.x;
-            y = v.y;
-            z = v.z;
-        }
-
-        public static implicit operator Vector3(Point p) { return new Vector3(p.x, p.y, p.z); }
-        public static implicit operator Vector2(Point p) { return new Vector2(p.x, p.y); }
-    }
-
-    public Point TargetPoint
+    public Vector3 TargetPoint
     {
         get
         {
             Collider2D collider = boxCollider != null ? boxCollider : GetComponent<Collider2D>();
-            return new Point(collider != null ? collider.bounds.center : transform.position);
+            return collider != null ? collider.bounds.center : transform.position;
         }
     }
 
