@@ -18,11 +18,9 @@ namespace WeaverCrestMod
 				return;
 
 			Rotations[slash] = slash.transform.localRotation;
-			var angle = 0f;
 			// The tilt alternates with the attack count: even counts tilt by +16 degrees and odd
 			// counts by -16 degrees around Z.
-			var isUp = hero.cState.attackCount % 2 == 0;
-			angle = isUp ? 16f : -16f;
+			var angle = hero.cState.attackCount % 2 == 0 ? 16f : -16f;
 			// The tilt is applied on top of the stored rotation, so Restore returns the slash to
 			// exactly that rotation.
 			slash.transform.localRotation = Rotations[slash] * Quaternion.Euler(0f, 0f, angle);

@@ -139,7 +139,7 @@ namespace WeaverCrestMod
                 if (new string(reader.ReadChars(4)) != "WAVE") throw new InvalidDataException("Missing WAVE header.");
 
                 short format = 0, channels = 0, bits = 0;
-                int sample = 0;
+                int sampleRate = 0;
                 byte[] data = null;
                 while (stream.Position + 8 <= stream.Length)
                 {
@@ -152,7 +152,7 @@ namespace WeaverCrestMod
                     {
                         // Reads fmt fields in order: format, channels, rate, byte rate (skipped),
                         // block align (skipped), bits per sample.
-                        format = reader.ReadInt16(); channels = reader.ReadInt16(); sample = reader.ReadInt32(); reader.ReadInt32(); reader.ReadInt16(); bits = reader.ReadInt16();
+                        format = reader.ReadInt16(); channels = reader.ReadInt16(); sampleRate = reader.ReadInt32(); reader.ReadInt32(); reader.ReadInt16(); bits = reader.ReadInt16();
                     }
                     else if (id == "data")
                     {
@@ -162,7 +162,7 @@ namespace WeaverCrestMod
                 }
                 // Only uncompressed 16-bit PCM (format 1) with a data chunk is accepted; anything
                 // else throws, and the caller catches it.
-                if (format != 1 || channels <= 0 || sample <= 0 || bits != 16 || data == null || data.Length == 0)
+                if (format != 1 || channels <= 0 || sampleRate <= 0 || bits != 16 || data == null || data.Length == 0)
                     throw new InvalidDataException("Expected non-empty 16-bit PCM WAV.");
                 int samples = data.Length / 2;
                 float[] pcm = new float[samples];
@@ -174,7 +174,7 @@ namespace WeaverCrestMod
                 }
                 // Sample count is per channel, so the interleaved total is divided by the channel
                 // count.
-                AudioClip clip = AudioClip.Create(clipName, samples / channels, channels, sample, false);
+                AudioClip clip = AudioClip.Create(clipName, samples / channels, channels, sampleRate, false);
                 if (!clip.SetData(pcm, 0))
                 {
                     UnityEngine.Object.Destroy(clip);

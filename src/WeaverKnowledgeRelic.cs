@@ -52,16 +52,16 @@ namespace WeaverCrestMod{internal static class WeaverKnowledgeRelic{
  internal static void IsolateBoard(RelicBoardOwner owner){
   // A list already named as the copy means this board was isolated before, and copying it again
   // would nest copies.
-  var field=AccessTools.Field(typeof(RelicBoardOwner),"list");var old=field.GetValue(owner) as CollectableRelicTypeList;if(old==null||old.name=="Weaver Native Board List")return;
+  var field=AccessTools.Field(typeof(RelicBoardOwner),"list");var sourceList=field.GetValue(owner) as CollectableRelicTypeList;if(sourceList==null||sourceList.name=="Weaver Native Board List")return;
   var copy=ScriptableObject.CreateInstance<CollectableRelicTypeList>();copy.name="Weaver Native Board List";
-  foreach(var old0 in old){
+  foreach(var sourceType in sourceList){
    var copied=ScriptableObject.CreateInstance<CollectableItemRelicType>();
    // Walks base types up to ScriptableObject and copies only serialized, writable fields,
    // mirroring what Unity itself would serialize.
    for(var t=typeof(CollectableItemRelicType);t!=null&&t!=typeof(ScriptableObject);t=t.BaseType)
     foreach(var f in t.GetFields(BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.DeclaredOnly))
-     if(!f.IsInitOnly&&(f.IsPublic||Attribute.IsDefined(f,typeof(SerializeField))))f.SetValue(copied,f.GetValue(old0));
-   copied.name=old0.name;Set(typeof(CollectableItemRelicType),copied,"relics",old0.Relics.Where(r=>r!=null&&r.name!=RelicId).ToList());copy.Add(copied);}
+     if(!f.IsInitOnly&&(f.IsPublic||Attribute.IsDefined(f,typeof(SerializeField))))f.SetValue(copied,f.GetValue(sourceType));
+   copied.name=sourceType.name;Set(typeof(CollectableItemRelicType),copied,"relics",sourceType.Relics.Where(r=>r!=null&&r.name!=RelicId).ToList());copy.Add(copied);}
   // The lease destroys the created ScriptableObjects together with the board, since instances from
   // CreateInstance aren't unloaded with the scene.
   field.SetValue(owner,copy);owner.gameObject.AddComponent<WeaverBoardListLease>().Own(copy);
@@ -70,21 +70,21 @@ namespace WeaverCrestMod{internal static class WeaverKnowledgeRelic{
   // Runs once per dealer FSM: if the gate state already exists the branch is in place, so the
   // once-per-second polling never adds states twice. The method does nothing when the native "Has
   // Relics?" or "Relic Got Dlg" state is absent.
-  var fsm=component.Fsm;if(fsm.GetState(Gate)!=null)return;var test=fsm.GetState("Has Relics?");var old=fsm.GetState("Relic Got Dlg");if(test==null||old==null)return;
-  var dialogue=old.Actions.OfType<RunDialogue>().FirstOrDefault();if(dialogue==null)throw new InvalidOperationException("Dealer native RunDialogue missing.");
+  var fsm=component.Fsm;if(fsm.GetState(Gate)!=null)return;var hasRelicsState=fsm.GetState("Has Relics?");var gotDialogueState=fsm.GetState("Relic Got Dlg");if(hasRelicsState==null||gotDialogueState==null)return;
+  var dialogue=gotDialogueState.Actions.OfType<RunDialogue>().FirstOrDefault();if(dialogue==null)throw new InvalidOperationException("Dealer native RunDialogue missing.");
   // Copies the public writable fields of the native dialogue action so speaker and display
   // settings match. Only sheet and key are replaced, which routes the text to the WeaverCrest
   // sheet.
   var read=new RunDialogue();foreach(var f in typeof(RunDialogue).GetFields(BindingFlags.Instance|BindingFlags.Public)) if(!f.IsInitOnly)f.SetValue(read,f.GetValue(dialogue));read.Sheet=new FsmString{Value="WeaverCrest"};read.Key=new FsmString{Value="RECORD_DECODE"};
   var refuse=new RunDialogue();foreach(var f in typeof(RunDialogue).GetFields(BindingFlags.Instance|BindingFlags.Public)) if(!f.IsInitOnly)f.SetValue(refuse,f.GetValue(dialogue));refuse.Sheet=new FsmString{Value="WeaverCrest"};refuse.Key=new FsmString{Value="RECORD_REFUSE"};
-  var check=State(fsm,Gate,new WeaverRecordCheckAction());var start=State(fsm,Read,new WeaverRecordPrepareAction(),read);var none=State(fsm,Refuse,new WeaverRecordPrepareAction(),refuse);var award=State(fsm,Award,new WeaverRecordAwardAction());
-  check.Transitions=new[]{Transition("READ",start),Transition("WAIT",none),Transition("FINISHED",test)};start.Transitions=new[]{Transition("CONVO_END",award),Transition("CANCEL",fsm.GetState("Dlg End")),Transition("CONVO_END_FORCED",fsm.GetState("Dlg End"))};none.Transitions=new[]{Transition("CONVO_END",test),Transition("CANCEL",fsm.GetState("Dlg End")),Transition("CONVO_END_FORCED",fsm.GetState("Dlg End"))};award.Transitions=new[]{Transition("FINISHED",fsm.GetState("Idle"))};
+  var check=State(fsm,Gate,new WeaverRecordCheckAction());var decodeState=State(fsm,Read,new WeaverRecordPrepareAction(),read);var refuseState=State(fsm,Refuse,new WeaverRecordPrepareAction(),refuse);var award=State(fsm,Award,new WeaverRecordAwardAction());
+  check.Transitions=new[]{Transition("READ",decodeState),Transition("WAIT",refuseState),Transition("FINISHED",hasRelicsState)};decodeState.Transitions=new[]{Transition("CONVO_END",award),Transition("CANCEL",fsm.GetState("Dlg End")),Transition("CONVO_END_FORCED",fsm.GetState("Dlg End"))};refuseState.Transitions=new[]{Transition("CONVO_END",hasRelicsState),Transition("CANCEL",fsm.GetState("Dlg End")),Transition("CONVO_END_FORCED",fsm.GetState("Dlg End"))};award.Transitions=new[]{Transition("FINISHED",fsm.GetState("Idle"))};
   // Every transition that used to enter "Has Relics?" now enters the gate first. When the record
   // isn't held the gate finishes straight into "Has Relics?", so the native flow is unchanged.
-  foreach(var state in fsm.States)foreach(var t in state.Transitions??new FsmTransition[0])if(t.ToState==test.Name){t.ToState=check.Name;t.ToFsmState=check;}
+  foreach(var state in fsm.States)foreach(var t in state.Transitions??new FsmTransition[0])if(t.ToState==hasRelicsState.Name){t.ToState=check.Name;t.ToFsmState=check;}
   // The new states are appended only after the redirect loop runs, so that loop never sees the
   // gate's own FINISHED edge to "Has Relics?".
-  fsm.States=fsm.States.Concat(new[]{check,start,none,award}).ToArray();WeaverCrestPlugin.ModLog.LogInfo("Relic Dealer: native dialogue decoding branch attached.");
+  fsm.States=fsm.States.Concat(new[]{check,decodeState,refuseState,award}).ToArray();WeaverCrestPlugin.ModLog.LogInfo("Relic Dealer: native dialogue decoding branch attached.");
  }
  static FsmState State(Fsm fsm,string name,params FsmStateAction[] actions){return new FsmState(fsm){Name=name,Actions=actions,Transitions=new FsmTransition[0]};}
  static FsmTransition Transition(string eventName,FsmState state){return new FsmTransition{FsmEvent=FsmEvent.GetFsmEvent(eventName),ToState=state.Name,ToFsmState=state};}

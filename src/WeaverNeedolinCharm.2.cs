@@ -214,11 +214,11 @@ namespace WeaverCrestMod
                         recruit.actorRoot.transform.root.gameObject);
                 // Name matching runs both ways, ignoring case, so pooled clones such as a suffixed
                 // name still match the recruit.
-                bool family = damager.name.IndexOf(recruit.actorRoot.name,
+                bool nameMatch = damager.name.IndexOf(recruit.actorRoot.name,
                     StringComparison.OrdinalIgnoreCase) >= 0
                     || recruit.actorRoot.name.IndexOf(damager.name,
                         StringComparison.OrdinalIgnoreCase) >= 0;
-                if (rootMatch || family)
+                if (rootMatch || nameMatch)
                 {
                     LogHeroDamageCallStack(route + "/suspect=" + damager.name
                         + "/recruit=" + recruit.actorRoot.name);
@@ -545,13 +545,13 @@ namespace WeaverCrestMod
             {
                 // Outside a friendly context, a claim not made this frame is
                 // released.
-                WeaverCharmedProjectileOwner frame = spawned
+                WeaverCharmedProjectileOwner projectileOwner = spawned
                     .GetComponent<WeaverCharmedProjectileOwner>();
                 // A claim made earlier in this frame is kept, so a spawn claimed by another route
                 // just before activation is not undone here.
-                if (frame != null && frame.IsFriendly
-                    && !frame.ClaimedThisFrame)
-                    frame.ReleaseForRecycle();
+                if (projectileOwner != null && projectileOwner.IsFriendly
+                    && !projectileOwner.ClaimedThisFrame)
+                    projectileOwner.ReleaseForRecycle();
                 return;
             }
 

@@ -179,11 +179,11 @@ internal sealed partial class WeaverNeedolinCharm : MonoBehaviour
             return RejectInitialisation("HealthManager has no verified native enemy hurtbox");
         }
 
-        DamageHero[] sourceHeroes = actorRoot.GetComponentsInChildren<DamageHero>(true);
+        DamageHero[] heroDamagers = actorRoot.GetComponentsInChildren<DamageHero>(true);
         int adaptableHitboxes = 0;
-        for (int i = 0; i < sourceHeroes.Length; i++)
+        for (int i = 0; i < heroDamagers.Length; i++)
         {
-            if (GetDamageColliders(sourceHeroes[i]).Length > 0)
+            if (GetDamageColliders(heroDamagers[i]).Length > 0)
             {
                 adaptableHitboxes++;
             }
@@ -693,10 +693,10 @@ internal sealed partial class WeaverNeedolinCharm : MonoBehaviour
 
             if (actorRoot != null)
             {
-                DamageHero[] heroes = actorRoot.GetComponentsInChildren<DamageHero>(true);
-                for (int i = 0; i < heroes.Length; i++)
+                DamageHero[] heroDamagers = actorRoot.GetComponentsInChildren<DamageHero>(true);
+                for (int i = 0; i < heroDamagers.Length; i++)
                 {
-                    WeaverDamageHeroRegistry.MarkUnfriendly(heroes[i]);
+                    WeaverDamageHeroRegistry.MarkUnfriendly(heroDamagers[i]);
                 }
             }
         }
@@ -926,16 +926,16 @@ internal sealed partial class WeaverNeedolinCharm : MonoBehaviour
                 continue;
             }
 
-            DamageHero hero = fsm.GetComponent<DamageHero>();
+            DamageHero heroDamager = fsm.GetComponent<DamageHero>();
             // Only a zero-damage DamageHero qualifies. Colliders that already deal damage are left
             // to the normal bridge path.
-            if (hero == null || hero.damageDealt != 0 || GetDamageColliders(hero).Length == 0)
+            if (heroDamager == null || heroDamager.damageDealt != 0 || GetDamageColliders(heroDamager).Length == 0)
             {
                 continue;
             }
 
-            RecordReplacement(hero, DamageHeroDamageField, 0, 2);
-            TryAttachDamageBridge(hero);
+            RecordReplacement(heroDamager, DamageHeroDamageField, 0, 2);
+            TryAttachDamageBridge(heroDamager);
 
             // The direct Hero writes must never execute.
             if (fsm.enabled)

@@ -391,9 +391,8 @@ namespace WeaverCrestMod
             // Otherwise the range counts as occupied only when one of its colliders overlaps a
             // hurtbox of the current target, and, for ranges that require it, only with line of
             // sight.
-            Collider2D[] rangeHurtboxes = range.GetComponents<Collider2D>();
             Collider2D overlap;
-            bool overlapped = HasExactOverlap(rangeHurtboxes, GetHealthHurtboxes(combatTarget), out overlap);
+            bool overlapped = HasExactOverlap(range.GetComponents<Collider2D>(), GetHealthHurtboxes(combatTarget), out overlap);
             if (!overlapped)
             {
                 return false;

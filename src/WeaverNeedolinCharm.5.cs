@@ -30,12 +30,12 @@ namespace WeaverCrestMod
                 FsmStateAction[] actions = state.Actions;
                 for (int index = 0; index < actions.Length; index++)
                 {
-                    CheckAlertRange variable = actions[index] as CheckAlertRange;
-                    if (variable != null)
+                    CheckAlertRange rangeCheck = actions[index] as CheckAlertRange;
+                    if (rangeCheck != null)
                     {
                         // A CheckAlertRange whose variable is missing or holds something other
                         // than an AlertRange is skipped rather than failing the audit.
-                        AlertRange range = variable.alertRange != null ? variable.alertRange.Value as AlertRange : null;
+                        AlertRange range = rangeCheck.alertRange != null ? rangeCheck.alertRange.Value as AlertRange : null;
                         if (range == null) continue;
                         found.Add(range);
                     }

@@ -331,18 +331,18 @@ namespace WeaverCrestMod
         internal void RetainProjectileResources(GameObject projectile)
         {
             if (projectile == null || actorRoot == null) return;
-            WeaverRecruitAssetLease actor =
+            WeaverRecruitAssetLease actorLease =
                 actorRoot.GetComponent<WeaverRecruitAssetLease>();
             // The projectile is bound to the actor's own lease key when the actor has a lease,
             // else to the scene this charm pinned; with neither it gets no lease.
-            string scene = actor != null
-                ? actor.ResourceKey : pinnedScene;
-            if (scene == null) return;
+            string resourceKey = actorLease != null
+                ? actorLease.ResourceKey : pinnedScene;
+            if (resourceKey == null) return;
             WeaverRecruitAssetLease lease =
                 projectile.GetComponent<WeaverRecruitAssetLease>();
             if (lease == null)
                 lease = projectile.AddComponent<WeaverRecruitAssetLease>();
-            lease.Bind(scene, true);
+            lease.Bind(resourceKey, true);
         }
 
         /// <summary>Hold the catalogue asset bundle(s) that back this recruit
@@ -902,9 +902,9 @@ namespace WeaverCrestMod
 
         void CaptureBody()
         {
-            Renderer prefabRenderer = actorRoot.GetComponent<Renderer>();
-            if (prefabRenderer != null && !(prefabRenderer is ParticleSystemRenderer))
-                bodyRenderer = prefabRenderer;
+            Renderer rootRenderer = actorRoot.GetComponent<Renderer>();
+            if (rootRenderer != null && !(rootRenderer is ParticleSystemRenderer))
+                bodyRenderer = rootRenderer;
             else
             {
                 // Not every recruit renders on its root: fall back to the first

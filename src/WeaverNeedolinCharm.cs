@@ -190,20 +190,20 @@ namespace WeaverCrestMod
             // The component is added before initialisation because Initialise runs on it. Every
             // failure path, thrown or returned false, must go through AbortFailedInitialisation so
             // no half-built recruit stays on the enemy.
-            WeaverNeedolinCharm behaviour = target.gameObject.AddComponent<WeaverNeedolinCharm>();
+            WeaverNeedolinCharm charm = target.gameObject.AddComponent<WeaverNeedolinCharm>();
             // Set before Initialise so initialisation can already see whether this is a
             // journal-woven ally.
-            behaviour.woven = wovenAlly;
+            charm.woven = wovenAlly;
             bool initialised = false;
             try {
-                initialised = behaviour.Initialise(target, GetOriginalMaximumHealth(target));
+                initialised = charm.Initialise(target, GetOriginalMaximumHealth(target));
             } catch (Exception exception) {
                 WeaverCrestPlugin.ModLog.LogError("Needolin recruitment (" + route + ") aborted for '" +
                     target.gameObject.name + "' after an adapter exception: " + exception);
-                behaviour.AbortFailedInitialisation();
+                charm.AbortFailedInitialisation();
                 return false;
             }
-            if (!initialised) { behaviour.AbortFailedInitialisation(); return false; }
+            if (!initialised) { charm.AbortFailedInitialisation(); return false; }
             WeaverCrestPlugin.ModLog.LogInfo("Needolin recruitment route for '" +
                 target.gameObject.name + "': " + route + ".");
             return true;
@@ -551,7 +551,7 @@ namespace WeaverCrestMod
                 : (IEnumerable<Patch>)patches.Finalizers;
             foreach (Patch patch in owned) {
                 if (patch != null && string.Equals(patch.owner, ownerId, StringComparison.Ordinal) &&
-                    (MethodInfo)patch.PatchMethod == expected) {
+                    patch.PatchMethod == expected) {
                     return;
                 }
             }

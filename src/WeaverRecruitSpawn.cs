@@ -232,46 +232,46 @@ namespace WeaverCrestMod
 
             internal static HiddenActor Hide(GameObject actor, bool pauseBody = true)
             {
-                HiddenActor r = new HiddenActor();
+                HiddenActor lease = new HiddenActor();
                 Renderer[] all = actor.GetComponentsInChildren<Renderer>(true);
                 for (int i = 0; i < all.Length; i++)
                 {
                     if (all[i] == null) continue;
-                    HideRecord r2;
-                    if (!Hidden.TryGetValue(all[i], out r2))
+                    HideRecord record;
+                    if (!Hidden.TryGetValue(all[i], out record))
                     {
-                        r2 = new HideRecord();
+                        record = new HideRecord();
                         // The pre-hide value is captured only by the first lease; later
                         // overlapping hides would otherwise read true and restore the renderer as
                         // hidden.
-                        r2.Original = all[i].forceRenderingOff;
-                        Hidden.Add(all[i], r2);
+                        record.Original = all[i].forceRenderingOff;
+                        Hidden.Add(all[i], record);
                     }
-                    r2.Count++;
+                    record.Count++;
                     // Each new hide restarts the three second window that IsHiddenByWarp checks.
-                    r2.Since = Time.unscaledTime;
+                    record.Since = Time.unscaledTime;
                     all[i].forceRenderingOff = true;
-                    r.Renderers.Add(all[i]);
+                    lease.Renderers.Add(all[i]);
                 }
-                r.Body = actor.GetComponent<Rigidbody2D>();
-                r.pausedBody = pauseBody;
-                if (r.Body != null && pauseBody)
+                lease.Body = actor.GetComponent<Rigidbody2D>();
+                lease.pausedBody = pauseBody;
+                if (lease.Body != null && pauseBody)
                 {
                     // Velocity is zeroed before and after pausing so the actor neither resumes
                     // with its pre-warp motion nor with anything left over from the pause.
                     HideRecord pause;
-                    if (!PausedBodies.TryGetValue(r.Body, out pause))
+                    if (!PausedBodies.TryGetValue(lease.Body, out pause))
                     {
                         pause = new HideRecord();
-                        pause.Original = r.Body.simulated;
-                        PausedBodies.Add(r.Body, pause);
+                        pause.Original = lease.Body.simulated;
+                        PausedBodies.Add(lease.Body, pause);
                     }
                     pause.Count++;
-                    r.BodyWasSimulated = pause.Original;
-                    r.Body.linearVelocity = Vector2.zero;
-                    r.Body.simulated = false;
+                    lease.BodyWasSimulated = pause.Original;
+                    lease.Body.linearVelocity = Vector2.zero;
+                    lease.Body.simulated = false;
                 }
-                return r;
+                return lease;
             }
 
             internal void Show()

@@ -35,7 +35,7 @@ namespace WeaverCrestMod
         private KeyboardShortcut installedShortcut;
         private float nextBindingCheck;
         private bool bindingDirty = true;
-        private bool lastModifierHeld;
+        private bool lastDirectionHeld;
         private static readonly Dictionary<int, int> SpawnGenerations = new Dictionary<int, int>();
         private static readonly Dictionary<int, int> PoolGenerations = new Dictionary<int, int>();
         private static readonly Dictionary<int, int> EligibleTargets = new Dictionary<int, int>();
@@ -124,9 +124,9 @@ namespace WeaverCrestMod
             bool weaverEquipped = WeaverCombat.IsWeaverEquipped();
             ReadDirectionInput(out bool directionUp, out bool directionDown);
             bool directionHeld = directionUp || directionDown;
-            if (directionHeld != lastModifierHeld)
+            if (directionHeld != lastDirectionHeld)
             {
-                lastModifierHeld = directionHeld;
+                lastDirectionHeld = directionHeld;
                 bindingDirty = true;
             }
             if (weaverEquipped && shortcut.IsDown() && WeaverWovenAllies.TryToggleSelectedFavourite())
@@ -425,7 +425,7 @@ namespace WeaverCrestMod
                 return;
             }
 
-            var wasPlaying = recruitmentAudioSource;
+            var previousSource = recruitmentAudioSource;
             performanceGeneration++;
             specialPerformanceActive = false;
             specialInputArmed = false;
@@ -433,10 +433,10 @@ namespace WeaverCrestMod
             performanceEligibilityCaptured = false;
             EligibleTargets.Clear();
             recruitmentAudioSource = null;
-            if (wasPlaying != null && wasPlaying.clip == recruitmentClip)
+            if (previousSource != null && previousSource.clip == recruitmentClip)
             {
-                wasPlaying.Stop();
-                wasPlaying.volume = 1f;
+                previousSource.Stop();
+                previousSource.volume = 1f;
             }
             if (HeroPerformanceRegion.IsPerforming)
             {

@@ -63,10 +63,10 @@ namespace WeaverCrestMod
                 previousVelocity = velocityManager.DesiredVelocity;
             if (previousVelocity.sqrMagnitude < 0.01f)
             {
-                Vector2 directionToHero = HeroController.instance != null
+                Vector2 aimPoint = HeroController.instance != null
                     ? (Vector2)HeroController.instance.transform.position
                     : strikeOrigin;
-                previousVelocity = directionToHero - (Vector2)transform.position;
+                previousVelocity = aimPoint - (Vector2)transform.position;
             }
             if (previousVelocity.sqrMagnitude < 0.01f) previousVelocity = transform.right;
 
@@ -277,8 +277,7 @@ namespace WeaverCrestMod
             // neither interface is available.
             if (breakable != null)
             {
-                var hit = new IBreakableProjectile.HitInfo { isWall = false };
-                breakable.QueueBreak(hit);
+                breakable.QueueBreak(new IBreakableProjectile.HitInfo { isWall = false });
                 return;
             }
             if (enemyBullet != null)

@@ -226,8 +226,8 @@ namespace WeaverCrestMod
                 var points = edgeCollider.points;
                 for (var i = 1; i < points.Length; i++)
                 {
-                    var start = edgeCollider.transform.TransformPoint((Vector2)points[i - 1] + edgeCollider.offset);
-                    var end = edgeCollider.transform.TransformPoint((Vector2)points[i] + edgeCollider.offset);
+                    var start = edgeCollider.transform.TransformPoint(points[i - 1] + edgeCollider.offset);
+                    var end = edgeCollider.transform.TransformPoint(points[i] + edgeCollider.offset);
                     if (edgeCollider.attachedRigidbody != null)
                     {
                         start = BodyLocal(edgeCollider.attachedRigidbody, start);
@@ -248,8 +248,8 @@ namespace WeaverCrestMod
                     var segments = closed ? points.Length : points.Length - 1;
                     for (var i = 0; i < segments; i++)
                     {
-                        var start = composite.transform.TransformPoint((Vector2)points[i] + composite.offset);
-                        var end = composite.transform.TransformPoint((Vector2)points[(i + 1) % points.Length] + composite.offset);
+                        var start = composite.transform.TransformPoint(points[i] + composite.offset);
+                        var end = composite.transform.TransformPoint(points[(i + 1) % points.Length] + composite.offset);
                         if (composite.attachedRigidbody != null)
                         {
                             start = BodyLocal(composite.attachedRigidbody, start);
@@ -336,12 +336,12 @@ namespace WeaverCrestMod
                 {
                     if (collider == null || !collider.isActiveAndEnabled || !collider.transform.IsOnHeroPlane())
                         continue;
-                    var enemy = collider.GetComponentInParent<DamageEnemies>();
-                    var hero = collider.GetComponentInParent<DamageHero>();
+                    var enemyDamager = collider.GetComponentInParent<DamageEnemies>();
+                    var heroDamager = collider.GetComponentInParent<DamageHero>();
                     var bounceProbe = collider.gameObject.name == "Weaver Air Spin Bounce Probe";
                     // Enemy-damaging colliders with manual triggering are not outlined.
-                    var enemyHit = enemy != null && enemy.isActiveAndEnabled && !enemy.manualTrigger;
-                    var heroHit = hero != null && hero.isActiveAndEnabled;
+                    var enemyHit = enemyDamager != null && enemyDamager.isActiveAndEnabled && !enemyDamager.manualTrigger;
+                    var heroHit = heroDamager != null && heroDamager.isActiveAndEnabled;
                     if (!enemyHit && !heroHit && !bounceProbe)
                         continue;
                     // Skip colliders whose centre lies well outside the view.

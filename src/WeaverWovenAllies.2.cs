@@ -405,8 +405,7 @@ namespace WeaverCrestMod
                 List<WeaverRecruitSpawn.StagedFsm> pausedFsms =
                     WeaverRecruitSpawn.StageFsms(actor);
 
-                Vector3 targetPosition = hero.transform.position;
-                actor.transform.position = targetPosition;
+                actor.transform.position = hero.transform.position;
                 // Unparented before the scene move, because MoveGameObjectToScene only accepts
                 // root objects.
                 actor.transform.SetParent(null, true);
