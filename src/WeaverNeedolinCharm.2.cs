@@ -291,7 +291,7 @@ namespace WeaverCrestMod
                 - (Vector2)owner.actorRoot.transform.position).magnitude;
             // Measured from the target's TargetPoint to the recruit root; beyond 6 units the grab
             // damage is swallowed rather than passed to the target.
-            if (distance > 6f) return true;
+            if (distance > DirectDamageRedirectRange) return true;
             if (owner.HasActiveNativeDamageWindowAgainst(target)) return true;
 
             // Deliver the converted attack damage directly to the recruit's
@@ -707,7 +707,7 @@ namespace WeaverCrestMod
             WeaverNeedolinCharm owner = null;
             // Only recruits closer than 2.5 units can claim; the loop keeps the nearest, measured
             // to the actor's position or its nearest enabled hurtbox surface.
-            float distance = 2.5f;
+            float distance = ProjectileClaimRadius;
             foreach (WeaverNeedolinCharm candidate in Active)
             {
                 if (candidate == null || !candidate.IsActiveRecruit) continue;

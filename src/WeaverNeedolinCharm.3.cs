@@ -782,7 +782,7 @@ internal sealed partial class WeaverNeedolinCharm : MonoBehaviour
 
         // These states deliberately wait for native animation callbacks or post an
         // immediate FSM FINISHED; a stalled one is released with that event.
-        if (!IsSongReedTransientAttackState(state) || now - observedBehaviourStateSince < 2.5f)
+        if (!IsSongReedTransientAttackState(state) || now - observedBehaviourStateSince < SongReedTransientStateTimeout)
         {
             return;
         }
@@ -934,7 +934,7 @@ internal sealed partial class WeaverNeedolinCharm : MonoBehaviour
                 continue;
             }
 
-            RecordReplacement(heroDamager, DamageHeroDamageField, 0, 2);
+            RecordReplacement(heroDamager, DamageHeroDamageField, 0, ScriptedGrabFriendlyMasks);
             TryAttachDamageBridge(heroDamager);
 
             // The direct Hero writes must never execute.

@@ -207,7 +207,7 @@ namespace WeaverCrestMod
             {
                 // An unreachable target is skipped for 5 s so target selection does not pick it
                 // again on the very next tick.
-                ignoredTargetsUntil[combatTarget.GetInstanceID()] = now + 5.0f;
+                ignoredTargetsUntil[combatTarget.GetInstanceID()] = now + TargetIgnoreSeconds;
                 WeaverCrestPlugin.ModLog.LogInfo("Needolin recruit '"
                     + actorRoot.name + "' gave up on unreachable target '"
                     + combatTarget.gameObject.name + "'.");

@@ -72,7 +72,7 @@ namespace WeaverCrestMod
                     new LocalisedString("WeaverCrest", "PHANTOM_DIVE_DESC"));
 
                 // Usage is copied out, edited and written back through the field, so the edits
-                // only take effect once line 69 runs.
+                // only take effect once written back through BasicUsageOptionsField.
                 var usage = tool.Usage;
                 usage.FsmEventName = SkillEventName;
                 usage.ThrowCooldown = 0.45f;

@@ -152,7 +152,7 @@ namespace WeaverCrestMod
             // Only the first hit starts the 2.7 s break timer. Later hits do not extend it.
             if (expireTime < 0f)
             {
-                expireTime = Time.time + 2.7f;
+                expireTime = Time.time + WeaverSacredHeart.CurveClawsExpireAfterFirstHit;
             }
 
             lastHitTarget = healthManager;

@@ -97,7 +97,7 @@ namespace WeaverCrestMod
                 // runs. Finding a target or landing a new hit cancels it.
                 if (isHarpoon && harpoonHitTargets.Count > 0 && harpoonExpireTime < 0f)
                 {
-                    harpoonExpireTime = Time.time + 0.5f;
+                    harpoonExpireTime = Time.time + WeaverSacredHeart.HarpoonNoTargetExpireDelay;
                 }
                 return;
             }

@@ -29,7 +29,7 @@ namespace WeaverCrestMod
             damagers = GetComponentsInChildren<DamageEnemies>(true);
             clearDamageTime = -1f;
             // Overwrites the ring's own values each time the ring is configured.
-            SetField(HitsLeftField, ring, 6);
+            SetField(HitsLeftField, ring, WeaverSacredHeart.ShakraRingMaxBounces);
             SetField(BreakTimerField, ring, 30f);
             enabled = true;
         }

@@ -337,7 +337,7 @@ namespace WeaverCrestMod
                 // hp 40, ratio 0.5 gives 9 × 0.5 = 4.5, which RoundToInt rounds to 4 orbs. At hp
                 // 80 or more it gives all 9. The Max(1, …) keeps at least one orb, even at very
                 // low hp.
-                float ratio = Mathf.Clamp01(hm.hp / 80f);
+                float ratio = Mathf.Clamp01(hm.hp / (float)WovenHealth);
                 int orbs = Mathf.Max(1, Mathf.RoundToInt(WeaveSilkCost * ratio));
                 // An ally that is inactive in the hierarchy or mid-transfer has no meaningful
                 // on-screen position, so the orbs and effect are placed just above the hero

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace WeaverCrest.Tests
 {
-    /// <summary>Jobs 10 to 13: Air Spin, Down Dive, Silk Blink and the sprint dash attack.</summary>
+    /// <summary>Air Spin, Down Dive, Silk Blink and the sprint dash attack.</summary>
     public class AerialAndSprintTests
     {
         private static readonly FieldInfo NormalSlash = AccessTools.Field(typeof(HeroController), "normalSlash");

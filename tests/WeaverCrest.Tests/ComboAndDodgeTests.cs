@@ -9,7 +9,7 @@ using Xunit;
 
 namespace WeaverCrest.Tests
 {
-    /// <summary>Jobs 6 to 9, 22 and 24: the three-hit combo, the backstep dodge, Weaver Time, the perfect dodge, the slash
+    /// <summary>The three-hit combo, the backstep dodge, Weaver Time, the perfect dodge, the slash
     /// parry and the quick cast.</summary>
     public class ComboAndDodgeTests
     {

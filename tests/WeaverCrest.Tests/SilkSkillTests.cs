@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 
 namespace WeaverCrest.Tests
 {
-    // Jobs 14, 15, 16, 19 and 23: the silk skills cast from the skill button with the tool in the Weaver crest, the
+    // The silk skills cast from the skill button with the tool in the Weaver crest, the
     // relic that teaches Brutal Smash, and the healing orb of a cast's first hit.
     public class SilkSkillTests
     {

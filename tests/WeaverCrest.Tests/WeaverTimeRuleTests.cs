@@ -6,7 +6,7 @@ using static WeaverCrest.Tests.ComboAndDodgeTests;
 
 namespace WeaverCrest.Tests
 {
-    /// <summary>The rules under Weaver Time (job 8) and two of its editable settings.</summary>
+    /// <summary>The rules under Weaver Time and two of its editable settings.</summary>
     public class WeaverTimeRuleTests
     {
         [Fact]
