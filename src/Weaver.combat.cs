@@ -216,13 +216,13 @@ namespace WeaverCrestMod
             // Frames 0 and 1 split the approach: frame 0 while progress is at most 0.18, frame 1
             // after, and frame 2 once the impact has played. Example: progress 0.1 shows frame 0,
             // progress 0.5 shows frame 1. Frames 3 and up belong to the idle loop only.
-            int sequenceIndex = impactPlayed ? 2 : (progress <= 0.18f ? 0 : 1);
+            int sequenceIndex = impactPlayed ? 2 : (progress <= OneHitBodyOpeningFrameTravelFraction ? 0 : 1);
             SetOneHitCounterBodySprite(oneHitBodySprites[sequenceIndex]);
         }
 
         private void UpdateOneHitCounterBodyLoopVisual(float direction)
         {
-            if (oneHitCounterBodyVisual == null || oneHitCounterBodyRenderer == null || oneHitBodySprites == null || oneHitBodySprites.Length <= 3 || hero == null)
+            if (oneHitCounterBodyVisual == null || oneHitCounterBodyRenderer == null || oneHitBodySprites == null || oneHitBodySprites.Length <= OneHitBodyLoopFirstFrame || hero == null)
             {
                 return;
             }
@@ -230,10 +230,10 @@ namespace WeaverCrestMod
             // indices 3 and up. With the seven-frame sequence that leaves four idle frames at 12
             // frames per second on unscaled time, so the loop keeps running while game time is
             // slowed or paused.
-            int idleFrameCount = oneHitBodySprites.Length - 3;
+            int idleFrameCount = oneHitBodySprites.Length - OneHitBodyLoopFirstFrame;
             // Example: unscaled time 1.0 floors to 12, 12 % 4 = 0, giving index 3; at 1.1 it
             // floors to 13, giving index 4.
-            int sequenceIndex = 3 + (Mathf.FloorToInt(Time.unscaledTime * 12f) % idleFrameCount);
+            int sequenceIndex = OneHitBodyLoopFirstFrame + (Mathf.FloorToInt(Time.unscaledTime * OneHitBodyLoopFps) % idleFrameCount);
             Vector2 bodyPosition = heroBody != null ? heroBody.position : (Vector2)hero.transform.position;
             float bodyZ = oneHitCounterSourceRenderer != null ? oneHitCounterSourceRenderer.transform.position.z : hero.transform.position.z;
             oneHitCounterBodyVisual.transform.position = new Vector3(bodyPosition.x, bodyPosition.y, bodyZ);
@@ -744,9 +744,8 @@ namespace WeaverCrestMod
                 {
                     Vector2 point = Vector2.Lerp(start, end, sample / (float)samples);
                     Vector2 closest = enemyAttack.ClosestPoint(point);
-                    // 0.0576 is 0.24 squared, so a hit counts within 0.24 units of any sample
-                    // point.
-                    if ((closest - point).sqrMagnitude <= 0.0576f)
+                    // A hit counts within the sweep radius, 0.24 units, of any sample point.
+                    if ((closest - point).sqrMagnitude <= ChargedWhipThreadSweepRadius * ChargedWhipThreadSweepRadius)
                     {
                         return true;
                     }

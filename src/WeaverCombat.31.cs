@@ -434,7 +434,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
 
             // Covers a missed lunge with a null target, and a target that died or left the scene
             // during the approach.
-            if (!WeaverAttackQueries.TryGetHealthManagerInCurrentSceneById(target))
+            if (!WeaverAttackQueries.IsAliveInActiveScene(target))
             {
                 WeaverLog.Info("Heart grab action", "target invalid before release");
                 yield break;
@@ -467,7 +467,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             if (impactAirborne)
             {
                 yield return CarryHeartGrabVictimToGround(target);
-                if (!IsHeartGrabRuntimeValid() || !WeaverAttackQueries.TryGetHealthManagerInCurrentSceneById(target))
+                if (!IsHeartGrabRuntimeValid() || !WeaverAttackQueries.IsAliveInActiveScene(target))
                 {
                     yield break;
                 }

@@ -98,16 +98,15 @@ namespace WeaverCrestMod
 
             try
             {
-                // This value is used as the apex height above the start, not as a time. It is
-                // always at least half a unit above the target, so the square root in impactTime
-                // never sees a negative number.
-                float ascentTime = Mathf.Max(
+                // The apex height above the start is always at least half a unit above the
+                // target, so the square root in impactTime never sees a negative number.
+                float apexHeight = Mathf.Max(
                         1.5f, targetPoint.y - start.y + 0.5f);
                 float riseGravity = 80f;
                 // This is the launch speed that reaches that apex under riseGravity, from v² =
                 // 2gh.
                 float verticalSpeed = Mathf.Sqrt(
-                        2f * riseGravity * ascentTime);
+                        2f * riseGravity * apexHeight);
                 // This is the later root of y(t) = target height, so contact happens while falling
                 // onto the target. Worked example with the target 3 above: apex 3.5, v = √560 ≈
                 // 23.66, and (23.66 + √(560 − 480)) / 80 ≈ 0.41 s.
@@ -141,7 +140,7 @@ namespace WeaverCrestMod
                             && Helper.IsRayHittingNoTriggers(
                                     previous, segment.normalized,
                                     segment.magnitude + 0.7f,
-                                    (1 << 8) | (1 << 13),
+                                    GlideCrestCache.EnvironmentLayerMask,
                                     out segmentHit);
                     if (wallInPath)
                     {
@@ -787,7 +786,7 @@ namespace WeaverCrestMod
         /// True while the target's object still exists, is alive and belongs to the active scene;
         /// a missing, destroyed or dead target, or one left behind in another scene, is not found.
         /// </summary>
-        internal static bool TryGetHealthManagerInCurrentSceneById(HealthManager target)
+        internal static bool IsAliveInActiveScene(HealthManager target)
         {
             return target != null && !target.GetIsDead() &&
                    target.gameObject.scene.handle == SceneManager.GetActiveScene().handle;

@@ -113,7 +113,7 @@ internal static class ThreadNeedleProjectileVelocityPatch
         // reference is picked by the runtime type.
         FsmOwnerDefault owner = __instance is SetVelocityAsAngle native
             ? native.gameObject
-            : ((DirectlyFlyTo)(object)__instance).gameObject;
+            : ((DirectlyFlyTo)__instance).gameObject;
         GameObject target = __instance.Fsm.GetOwnerDefaultTarget(owner);
         Rigidbody2D body = target != null ? target.GetComponent<Rigidbody2D>() : null;
         if (body != null)
@@ -253,10 +253,9 @@ internal static class HeroControllerSacredHeartThrowPatch
             // The time skill is committed only when the player has at least the silk skill cost.
             if (binding.HasValue && data != null && data.silk >= data.SilkSkillCost)
             {
-                WeaverCombat priced = WeaverCombat.For(__instance);
-                if (priced != null)
+                if (combat != null)
                 {
-                    priced.CommitWeaverTimeSkill();
+                    combat.CommitWeaverTimeSkill();
                 }
             }
         }

@@ -349,18 +349,18 @@ namespace WeaverCrestMod
                         for (int j = 0; j < sweepHits.Count; j++)
                         {
                             Collider2D swept = sweepHits[j].collider;
-                            HealthManager swappedTarget;
+                            HealthManager sweptTarget;
                             // The owner's own health is excluded here because the swept cast is
                             // not limited to the snapshot of enemies, unlike the overlap pass.
-                            if (!TryResolveHealth(swept, out swappedTarget) ||
-                                swappedTarget == owner.Health ||
-                                swappedTarget.GetIsDead() ||
-                                WeaverNeedolinCharm.IsCharmed(swappedTarget) ||
-                                !CanQueueTarget(swappedTarget, now))
+                            if (!TryResolveHealth(swept, out sweptTarget) ||
+                                sweptTarget == owner.Health ||
+                                sweptTarget.GetIsDead() ||
+                                WeaverNeedolinCharm.IsCharmed(sweptTarget) ||
+                                !CanQueueTarget(sweptTarget, now))
                             {
                                 continue;
                             }
-                            QueueTarget(swappedTarget, now);
+                            QueueTarget(sweptTarget, now);
                         }
                     }
                 }

@@ -138,7 +138,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         ResetNormalCombo();
         StopWatching();
         // A 0.16 second cooldown blocks an immediate restart from the same press.
-        downDiveCooldownUntil = Time.unscaledTime + 0.16f;
+        downDiveCooldownUntil = Time.unscaledTime + DownDiveCooldown;
         downDiveRoutine = StartCoroutine(PlayWeaverDownDive());
         return true;
     }
@@ -212,7 +212,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         // The swing is timed over 0.27 seconds; the tangent of the same curve at that progress
         // decides whether contact counts as side-on, so changing the swing control points changes
         // this test too.
-        float progress = Mathf.Clamp01(downDiveSwingElapsed / 0.27f);
+        float progress = Mathf.Clamp01(downDiveSwingElapsed / DownDiveSwingDuration);
         Vector2 tangent = EvaluateDownDiveSwingTangent(progress, downDiveSwingDirection);
         // A tie between horizontal and vertical tangent magnitude counts as horizontal contact and
         // leads to side recoil.
@@ -367,7 +367,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
 
             // Phase 2: descend fast
             hero.ForceHardLanding();
-            if (heroBody != null) heroBody.linearVelocity = new Vector2(0f, -44f);
+            if (heroBody != null) heroBody.linearVelocity = new Vector2(0f, -DownDiveInitialFallSpeed);
 
             // Play voice for charged slash
             PlayChargedSlashVoice();
@@ -377,7 +377,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             DownDiveContactType contactType = DownDiveContactType.None;
             Collider2D contactCollider = null;
             float elapsed = 0f;
-            while (elapsed < 1.5f && IsWeaverEquipped() && hero != null)
+            while (elapsed < DownDiveMaxDuration && IsWeaverEquipped() && hero != null)
             {
                 // While the game is paused or nearly frozen the dive neither advances its timer
                 // nor scans, so a pause cannot use up the 1.5 second limit.
@@ -391,7 +391,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 {
                     // Fall speed grows by DownDiveAcceleration per second but never past -62, and
                     // horizontal velocity is held at zero for a straight drop.
-                    float newY = Mathf.Max(heroBody.linearVelocity.y - (DownDiveAcceleration * Time.unscaledDeltaTime), -62f);
+                    float newY = Mathf.Max(heroBody.linearVelocity.y - (DownDiveAcceleration * Time.unscaledDeltaTime), -DownDiveMaxFallSpeed);
                     heroBody.linearVelocity = new Vector2(0f, newY);
                 }
                 UpdateDownDiveVisual();
@@ -628,7 +628,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             SilkGeneration = HitSilkGeneration.Full,
             IsHeroDamage = true,
             IsNailTag = true,
-            StunDamage = 0.18f,
+            StunDamage = DownDiveStunPerHit,
             NonLethal = false
         };
     }

@@ -367,7 +367,7 @@ namespace WeaverCrestMod
 
             // Begin's result is held until Complete at the end of binding. Every entry in between
             // is created through WeaverReleaseConfig.Bind, not Config.Bind directly.
-            bool configurationRequiredRelease = WeaverReleaseConfig.Begin(Config);
+            bool originalSaveOnConfigSet = WeaverReleaseConfig.Begin(Config);
             // Preload and Thread Needle configuration run before the bulk of binding.
             // WeaverThreadNeedle.Configure receives the same ConfigFile.
             WeaverWovenPreload.Initialise();
@@ -1435,7 +1435,7 @@ namespace WeaverCrestMod
 
             // Complete must come after every Bind and after the migration. It is handed the flag
             // Begin returned at the start of Awake, so the two calls bracket all the binding.
-            WeaverReleaseConfig.Complete(Config, configurationRequiredRelease);
+            WeaverReleaseConfig.Complete(Config, originalSaveOnConfigSet);
             // The slash skin switch is read again here because the migration and Complete may have
             // rewritten config values after the first read. The earlier assignment can therefore
             // be stale.

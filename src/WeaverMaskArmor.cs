@@ -90,9 +90,7 @@ namespace WeaverCrestMod
                 return;
             }
 
-            int currentHealth = CurrentHealth();
-
-            lastObservedHealth = currentHealth;
+            lastObservedHealth = CurrentHealth();
         }
 
         internal static int ConvertOnBind(int amount = -1)

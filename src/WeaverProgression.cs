@@ -247,11 +247,6 @@ namespace WeaverCrestMod
 
         // Override with "Thread Needle/PickupPosition" as x,y.
         private static readonly Vector2 WorkbenchProbe = new Vector2(14.9f, 37f);
-        /// <summary>
-        /// Layer mask passed straight to Physics2D.Raycast; the probe only hits colliders on these
-        /// layers.
-        /// </summary>
-        private const int RayLayers = 8448;
         private CollectableItemPickup pickup;
         private string spawnedScene;
 
@@ -332,7 +327,7 @@ namespace WeaverCrestMod
             // Casts down up to 20 units from the probe and places the pickup 0.6 above the hit,
             // e.g. floor at y 30 gives y 30.6.
             var hit = Physics2D.Raycast(
-                WorkbenchProbe, Vector2.down, 20f, RayLayers);
+                WorkbenchProbe, Vector2.down, 20f, GlideCrestCache.EnvironmentLayerMask);
             if (hit.collider == null)
             {
                 WeaverCrestPlugin.ModLog.LogWarning(

@@ -146,8 +146,8 @@ namespace WeaverCrestMod
             // values.
             if (root != null && SpawnSource != null)
             {
-                var pending = root.GetComponent<WeaverThreadNeedleStamp>(); if (pending == null) pending = root.AddComponent<WeaverThreadNeedleStamp>();
-                pending.Configure(SpawnSource.Skill, SpawnSource.Damage, SpawnSource.Rate);
+                var inheritedStamp = root.GetComponent<WeaverThreadNeedleStamp>(); if (inheritedStamp == null) inheritedStamp = root.AddComponent<WeaverThreadNeedleStamp>();
+                inheritedStamp.Configure(SpawnSource.Skill, SpawnSource.Damage, SpawnSource.Rate);
                 return;
             }
             if (root == null || !Equipped || !Affected(skill)) return;
