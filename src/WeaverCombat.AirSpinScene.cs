@@ -133,20 +133,20 @@ namespace WeaverCrestMod
             GameObject prefab = GlobalSettings.Gameplay.ReaperBundlePrefab;
             if (prefab == null) return;
 
-            FlingUtils.Config spinWhisprillsConfig = default(FlingUtils.Config);
-            spinWhisprillsConfig.Prefab = prefab;
-            spinWhisprillsConfig.AmountMin = 1;
-            spinWhisprillsConfig.AmountMax = 1;
-            spinWhisprillsConfig.SpeedMin = 20f;
-            spinWhisprillsConfig.SpeedMax = 40f;
-            spinWhisprillsConfig.AngleMin = 0f;
+            FlingUtils.Config silkBundleFling = default(FlingUtils.Config);
+            silkBundleFling.Prefab = prefab;
+            silkBundleFling.AmountMin = 1;
+            silkBundleFling.AmountMax = 1;
+            silkBundleFling.SpeedMin = 20f;
+            silkBundleFling.SpeedMax = 40f;
+            silkBundleFling.AngleMin = 0f;
             // Pickups are flung across angles from 0 up to AirSpinSweepDegrees.
-            spinWhisprillsConfig.AngleMax = AirSpinSweepDegrees;
-            spinWhisprillsConfig.OriginVariationX = 0.3f;
-            spinWhisprillsConfig.OriginVariationY = 0.3f;
+            silkBundleFling.AngleMax = AirSpinSweepDegrees;
+            silkBundleFling.OriginVariationX = 0.3f;
+            silkBundleFling.OriginVariationY = 0.3f;
 
             List<GameObject> ignored = new List<GameObject>(1);
-            FlingUtils.SpawnAndFling(spinWhisprillsConfig, target.transform, target.EffectOrigin, ignored);
+            FlingUtils.SpawnAndFling(silkBundleFling, target.transform, target.EffectOrigin, ignored);
         }
         private float ResolveAirSpinHitDirection(
             HealthManager target, Collider2D collider, Vector2 centre, bool facingRight,

@@ -373,11 +373,11 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                     try { value = info.GetValue(components[component]); }
                     catch { continue; }
                     HealthManager target = value as HealthManager;
-                    Component component2 = value as Component;
+                    Component valueComponent = value as Component;
                     GameObject gameObject = value as GameObject;
-                    if (target == null && component2 != null)
+                    if (target == null && valueComponent != null)
                     {
-                        target = component2.GetComponentInParent<HealthManager>();
+                        target = valueComponent.GetComponentInParent<HealthManager>();
                     }
                     if (target == null && gameObject != null)
                     {

@@ -113,7 +113,7 @@ namespace WeaverCrestMod
             }
             yield return null;
 
-            Vector2 jellyfishBase = GetPlayArea().center;
+            Vector2 playAreaCentre = GetPlayArea().center;
             // The box centre is random per run, within x of -6 to 6 and y of -4 to 6.
             Vector2 boxCentre = new Vector2(UnityEngine.Random.Range(-6f, 6f), UnityEngine.Random.Range(-4f, 6f));
             float boxHalf = 5f;
@@ -133,7 +133,7 @@ namespace WeaverCrestMod
             GameCameras.instance.cameraController.SetMode(CameraController.CameraMode.FROZEN);
             // Snaps the frozen camera onto the play area's centre, between two values from
             // camera_locks_HOG.
-            GameCameras.instance.cameraController.SnapTo(SceneColliderWatcher.camera_locks_HOG[0], jellyfishBase.x, SceneColliderWatcher.camera_locks_HOG[1], jellyfishBase.y);
+            GameCameras.instance.cameraController.SnapTo(SceneColliderWatcher.camera_locks_HOG[0], playAreaCentre.x, SceneColliderWatcher.camera_locks_HOG[1], playAreaCentre.y);
             GameCameras.instance.cameraController.FreezeInPlace(true);
             GameCameras.instance.cameraController.cam.orthographicSize = 6.23f;
             if (oldTitle != null)
@@ -160,7 +160,7 @@ namespace WeaverCrestMod
             {
                 flurrySlash = HeroController.instance != null ? HeroController.instance.doubleNailSlash : null;
             }
-            BuildDeltaruneStage(target, jellyfishBase, boxCentre, boxHalf);
+            BuildDeltaruneStage(target, playAreaCentre, boxCentre, boxHalf);
             yield return new WaitForSecondsRealtime(0.5f);
             yield return StartCoroutine(PlayDeltaruneHornetEntry());
             yield return StartCoroutine(PlayDeltaruneHornetExchange());

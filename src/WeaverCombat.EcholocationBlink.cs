@@ -415,8 +415,8 @@ internal sealed partial class WeaverCombat : MonoBehaviour
     {
         // The flags are read before anything is cancelled, so the log shows every move that was
         // active.
-        var action = airSpinActive || downDiveActive || heartGrabActive || blinkActive;
-        if (!action)
+        var anyMoveActive = airSpinActive || downDiveActive || heartGrabActive || blinkActive;
+        if (!anyMoveActive)
         {
             return;
         }

@@ -42,7 +42,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
     // rush of air.
     private static AudioClip[] slashClips => new[] { counterRapidSlashAudio, counterRapidStabAudio };
 
-    private static AudioClip australiaWindClip
+    private static AudioClip heartGrabWindClip
     {
         get
         {
@@ -180,7 +180,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
     /// The hero's own cap on falling speed; the carry sets it to the victim's descent speed so the
     /// hero can fall as fast as the victim she rides down.
     /// </summary>
-    private static readonly FieldInfo C_ownerVerticalSpeedCap =
+    private static readonly FieldInfo MaxFallVelocityField =
         AccessTools.Field(typeof(HeroController), "MAX_FALL_VELOCITY");
 
     // The hero drives the dive: she falls with the victim at its descent speed.

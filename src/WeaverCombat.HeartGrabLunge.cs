@@ -819,10 +819,10 @@ internal sealed partial class WeaverCombat : MonoBehaviour
 
         BeginHeartGrabDiveSource();
         float falling = HeartGrabVictimDescentSpeed;
-        C_ownerVerticalSpeedCap.SetValue(hero, falling);
+        MaxFallVelocityField.SetValue(hero, falling);
         Vector2 velocity = Vector2.down * falling;
         HeartGrabHeldAirbornePuppet airborne = new(
-            held.Root, held.Body, slashClips, australiaWindClip);
+            held.Root, held.Body, slashClips, heartGrabWindClip);
         airborne.IgnoreHeroTriggers(hero);
         float controlledStraightenedX = airborne.RotationZ;
         float carriedGroundOffset = Mathf.Max(0f, held.GroundedBottomOffset);

@@ -482,11 +482,11 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         const int chunk = 12;
         for (int start = 0; start < items.Count; start += chunk)
         {
-            // end holds a count, not an index: 30 items give ranges [0-11], [12-23], [24-29].
-            int end = Mathf.Min(chunk, items.Count - start);
-            string joined = string.Join(" | ", items.GetRange(start, end).ToArray());
+            // 30 items give ranges [0-11], [12-23], [24-29].
+            int count = Mathf.Min(chunk, items.Count - start);
+            string joined = string.Join(" | ", items.GetRange(start, count).ToArray());
             WeaverCrestPlugin.ModLog.LogInfo("Discovery: " + label + " ["
-                + start + "-" + (start + end - 1) + "]: " + joined);
+                + start + "-" + (start + count - 1) + "]: " + joined);
         }
     }
 

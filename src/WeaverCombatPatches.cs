@@ -87,7 +87,7 @@ internal static class HeroControllerLinkTimeInputPatch
         combat.ClearSuppressedAttackQueue();
         // If HeroController.Update leaves before its own Backstep branch — a scripted
         // move, pause, death, or another Update exit — dispose the one-frame press
-        // after native dodge startup has had its chance to consume it. WeaverCrestMod-T046.
+        // after native dodge startup has had its chance to consume it.
         combat.ConsumeBackstepDashPress();
         // Pairs with EnterHeroLogicFrame in the prefix; the logic frame stays open only while
         // native Update runs.
@@ -219,7 +219,6 @@ internal static class WeaverPerfectDodgeTriggerStayPatch
 /// HeroBox's native query calls `CheckForDamage(GameObject)` while an enemy trigger
 /// is already present. A Counter Guard grab contact or a confirmed Perfect Dodge
 /// contact skips the native damage query for that object.
-/// WeaverCrestMod-T072.
 [HarmonyPatch(typeof(HeroBox), "CheckForDamage", typeof(GameObject))]
 internal static class WeaverPerfectDodgeHeroBoxContactPatch
 {
@@ -285,7 +284,7 @@ internal static class HeroControllerScuttleDodgePatch
         if (combat.IsBlinkActive() || combat.IsBlinkDashChordHeld()) return false;
         // The buffered plain Backstep dash may be consumed before its grounded branch
         // runs. Once its combat lock has released, no later branch can turn that
-        // same press into the native Scuttle Dodge. WeaverCrestMod-T046.
+        // same press into the native Scuttle Dodge.
         if (combat.ConsumeWeaverBackstepForwardDashDispatch()) return true;
         // Any leftover one-frame Backstep press is used up here and blocks the native dash for
         // that press.
@@ -350,8 +349,6 @@ internal static class HeroControllerLinkTimeAttackPatch
 /// Routes native hero damage through the mod's absorbers (charmed sources, parried
 /// sources, Air Spin, Counter Guard, Cocoon, Cross Slash and skill invulnerability)
 /// and opens a Mask Shard settlement for hits that pass through.
-///
-/// WeaverCrestMod-T041.
 [HarmonyPatch(typeof(HeroController), nameof(HeroController.TakeDamage), new[]
 {
     typeof(GameObject), typeof(GlobalEnums.CollisionSide), typeof(int),
@@ -371,7 +368,6 @@ internal static class HeroControllerPerfectDodgePatch
     // A throw from a mod-owned branch can leave HeroBox with a buffered hit that
     // is replayed every frame; absorb the exception with a bounded log, drop the
     // buffered state, and let the Finalizer close any open settlement window.
-    // WeaverCrestMod-T126.
     private static bool loggedTakeDamageFailure;
 
     // The absorbers are tried in order: charm and parry registries first, then Air Spin, Counter
@@ -388,12 +384,11 @@ internal static class HeroControllerPerfectDodgePatch
         WeaverNeedolinCharm.LogHeroDamageSource(go, "HeroController.TakeDamage");
         WeaverNeedolinCharm.LogHeroDamageCallStackForSuspect(go, "TakeDamage");
         // Charmed sources and friendly FSM execution never damage the hero.
-        // WeaverCrestMod-T115.
         if (WeaverNeedolinCharm.IsCharmedSource(go) || WeaverNeedolinCharm.IsFriendlyFsmExecuting())
             return false;
         WeaverCombat combat = WeaverCombat.For(__instance);
         if (combat == null) return true;
-        // An already parried source deals no further damage. WeaverCrestMod-T143.
+        // An already parried source deals no further damage.
         if (WeaverParriedAttackRegistry.ContainsSource(go)) return false;
 
         if (combat.TryAirSpinPreemptDamage(go, hazardType)) return false;
@@ -416,7 +411,7 @@ internal static class HeroControllerPerfectDodgePatch
         else
         {
             // A normal hero damage source cancels the Backstep and the charged whip
-            // before the current frame releases its action. WeaverCrestMod-T105/T116.
+            // before the current frame releases its action.
             combat.InterruptWeaverBackstepFromDamage();
             combat.InterruptChargedWhipFromDamage();
             // During sprint execution, execution or true skill invulnerability, the hit is
@@ -448,7 +443,7 @@ internal static class HeroControllerPerfectDodgePatch
             damageAmount, hazardType, damagePropertyFlags, out desiredRemoval)) return;
 
         // Native HeroController.TakeDamage receives a one-point hit; the settlement
-        // carries the planned removal. WeaverCrestMod-T054.
+        // carries the planned removal.
         damageAmount = 1;
         WeaverDamageSettlement.Begin(desiredRemoval);
         // The flag marks that this call owns the settlement, so only this call's postfix or
@@ -521,7 +516,6 @@ internal static class HeroControllerPerfectDodgePatch
 }
 
 /// Decides whether the native parry check may run for an incoming attack.
-/// WeaverCrestMod-T072.
 [HarmonyPatch(typeof(HeroController), nameof(HeroController.CheckParry), typeof(DamageHero))]
 internal static class HeroControllerWeaverCounterForceParryPatch
 {
@@ -545,7 +539,7 @@ internal static class HeroControllerWeaverCounterForceParryPatch
 }
 
 /// Special damage passes Counter Guard, Cocoon grace, skill invulnerability and
-/// Mask downgrade before a Mask Shard settlement opens. WeaverCrestMod-T103.
+/// Mask downgrade before a Mask Shard settlement opens.
 [HarmonyPatch(typeof(HeroController), nameof(HeroController.DoSpecialDamage),
     typeof(int), typeof(bool), typeof(string), typeof(bool), typeof(bool), typeof(bool), typeof(bool))]
 internal static class HeroControllerWeaverSkillSpecialDamagePatch
@@ -560,7 +554,7 @@ internal static class HeroControllerWeaverSkillSpecialDamagePatch
         // Special damage has no source object, so Counter Guard receives null as its source.
         if (combat.TryCounterGuardDamage(null, GlobalEnums.HazardType.NON_HAZARD))
             return false;
-        // Cocoon grace and invulnerability veto special damage. WeaverCrestMod-T057.
+        // Cocoon grace and invulnerability veto special damage.
         if (combat.IsCocoonAbsorbGraceActive()) return false;
         if (combat.HasTrueSkillInvulnerability()) return false;
         // Frost damage bypasses the Mask downgrade and never opens a settlement; it always falls
@@ -607,7 +601,7 @@ internal static class HeroControllerWeaverSkillSpecialDamagePatch
 }
 
 /// Direct health removal passes Counter Guard, Cocoon grace, skill invulnerability
-/// and Mask downgrade. WeaverCrestMod-T122.
+/// and Mask downgrade.
 [HarmonyPatch(typeof(HeroController), nameof(HeroController.TakeHealth), typeof(int))]
 internal static class HeroControllerWeaverSkillDirectHealthPatch
 {
@@ -669,7 +663,6 @@ internal static class WeaverSkillDamageHeroDirectlyPatch
             return false;
         }
         // Direct scripted damage has the same spent-Cocoon contract.
-        // WeaverCrestMod-T047/T057.
         if (combat.TryCocoonAbsorbDamage(source, GlobalEnums.HazardType.NON_HAZARD))
         {
             __instance.Finish();
