@@ -140,7 +140,7 @@ namespace WeaverCrestMod
             // Skipped while a bounce is already queued so only one bounce is taken per spin, and
             // when time is almost frozen.
             if (!airSpinActive || airSpinQueuedBounce || hero == null ||
-                Time.timeScale < 0.1f) return;
+                Time.timeScale < AirSpinFreezePauseThreshold) return;
             Vector2 centre = hero.transform.position;
             UpdateAirSpinBounceProbe(centre);
             foreach (Collider2D collider in Physics2D.OverlapCircleAll(
@@ -256,7 +256,7 @@ namespace WeaverCrestMod
             float denominator = GetAirSpinDuration(plainDuration);
             // Starts at 60 degrees and spreads all revolutions across the total duration; the 0.01
             // floor avoids a divide by zero.
-            return 60f + AirSpinSweepDegrees * GetAirSpinRevolutions() * elapsed /
+            return AirSpinSweepStartDegrees + AirSpinSweepDegrees * GetAirSpinRevolutions() * elapsed /
                 Mathf.Max(0.01f, denominator);
         }
 
@@ -422,7 +422,7 @@ namespace WeaverCrestMod
         internal void TickAirSpinMotionPhysics()
         {
             if (!airSpinActive || airSpinQueuedBounce || heroBody == null ||
-                hero == null || hero.cState.onGround || Time.timeScale < 0.1f)
+                hero == null || hero.cState.onGround || Time.timeScale < AirSpinFreezePauseThreshold)
             {
                 return;
             }

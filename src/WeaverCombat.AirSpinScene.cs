@@ -75,12 +75,12 @@ namespace WeaverCrestMod
             // 2.35 the target approach is 3 before the clamp; at exactly 1.35 the hero holds
             // range, and closer than that it backs off. Under 0.75 the hero backs off at full max
             // speed.
-            float desiredApproach = distance < 0.75f ? -AirSpinAdhesionMaxApproachSpeed
-                : Mathf.Clamp((distance - 1.35f) * 3f, -AirSpinAdhesionMaxApproachSpeed,
+            float desiredApproach = distance < AirSpinAdhesionMinimumDistance ? -AirSpinAdhesionMaxApproachSpeed
+                : Mathf.Clamp((distance - AirSpinAdhesionDistance) * 3f, -AirSpinAdhesionMaxApproachSpeed,
                     AirSpinAdhesionMaxApproachSpeed);
             // The speed along the target line changes by at most 1.6 per call, so the pull builds
             // over several frames and never jumps.
-            float adjustment = Mathf.MoveTowards(approachSpeed, desiredApproach, 1.6f);
+            float adjustment = Mathf.MoveTowards(approachSpeed, desiredApproach, AirSpinAdhesionVelocityStep);
             // Only the part of velocity along desiredDirection is replaced; sideways motion is
             // kept as it was.
             velocity += desiredDirection * (adjustment - approachSpeed);
@@ -109,7 +109,7 @@ namespace WeaverCrestMod
                 SilkGeneration = HitSilkGeneration.None,
                 IsHeroDamage = true,
                 IsNailTag = true,
-                StunDamage = 0.15f,
+                StunDamage = AirSpinStunPerHit,
                 NonLethal = false
             };
         }

@@ -244,7 +244,7 @@ namespace WeaverCrestMod
                     // With time scale under 0.1 (pauses, hit freezes) the loop waits without
                     // advancing elapsed, so a freeze does not eat into the spin. The parry scan
                     // above still runs on those frames.
-                    if (Time.timeScale < 0.1f)
+                    if (Time.timeScale < AirSpinFreezePauseThreshold)
                     {
                         yield return null;
                         continue;
@@ -285,7 +285,7 @@ namespace WeaverCrestMod
                             if (WeaverCrestPlugin.AirSpinHitPause == null ||
                                 WeaverCrestPlugin.AirSpinHitPause.Value)
                             {
-                                airSpinNextHitFreezeTime = Time.unscaledTime + 0.06f;
+                                airSpinNextHitFreezeTime = Time.unscaledTime + AirSpinHitFreezeMinGap;
                                 yield return GameManager.instance.FreezeMoment(0.0005f, AirSpinHitFreezeHold, 0.0005f, 0f);
                             }
                         }
@@ -450,10 +450,10 @@ namespace WeaverCrestMod
                 animator.GetClipByName(AirSpinRecoveryClip) : null;
             // Frame 34 is where the recovery clip is resumed, so clips with 34 frames or fewer are
             // rejected.
-            if (clip == null || clip.frames == null || clip.frames.Length <= 34)
+            if (clip == null || clip.frames == null || clip.frames.Length <= AirSpinRecoveryFrame)
                 return false;
 
-            animator.PlayFromFrame(clip, 34);
+            animator.PlayFromFrame(clip, AirSpinRecoveryFrame);
             return true;
         }
 

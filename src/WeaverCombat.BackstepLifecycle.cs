@@ -18,14 +18,13 @@ namespace WeaverCrestMod
 
             // A negative step is ignored, so the hold time only grows.
             weaverBackstepHoldElapsed += Mathf.Max(0f, step);
-            // This is a base distance, not a time: at most 3.2 units and never more than the
-            // maximum distance.
-            float movementDuration = Mathf.Min(weaverBackstepMaximumDistance, 3.2f);
+            // The base distance is at most 3.2 units and never more than the maximum distance.
+            float baseDistance = Mathf.Min(weaverBackstepMaximumDistance, WeaverBackstepBaseDistance);
             // For example, 0.1 s held at speed 10 gives 0.1 × 10 × 1.2 = 1.2 extra units, so the
             // target is min(max, 3.2 + 1.2 = 4.4).
-            float durationExtension = weaverBackstepHoldElapsed * weaverBackstepSpeed * 1.2f;
+            float holdDistance = weaverBackstepHoldElapsed * weaverBackstepSpeed * WeaverBackstepHoldExtensionSpeedFactor;
             float target = Mathf.Min(weaverBackstepMaximumDistance,
-                movementDuration + durationExtension);
+                baseDistance + holdDistance);
             // The target only ever grows. A smaller value here would pull the hero back along a
             // curve that is already under way.
             if (target <= weaverBackstepTargetDistance)
@@ -90,7 +89,7 @@ namespace WeaverCrestMod
             // The vertical position is set absolutely from the start height, with a peak of 0.32
             // units above it, instead of following physics.
             float hopOffset = weaverBackstepStartY
-                + 0.32f * EvaluateWeaverBackstepHopProgress(progress);
+                + WeaverBackstepHopHeight * EvaluateWeaverBackstepHopProgress(progress);
             Vector2 position = new Vector2(
                 heroBody.position.x + weaverBackstepDirection * frameStep,
                 hopOffset);
@@ -122,13 +121,13 @@ namespace WeaverCrestMod
         private static float EvaluateWeaverBackstepTravelProgress(float progress)
         {
             progress = Mathf.Clamp01(progress);
-            if (progress <= 0.2f)
+            if (progress <= WeaverBackstepPeakSpeedProgress)
             {
                 return 0.25f * progress
                     + 2.75f * progress * progress;
             }
 
-            float decelerationProgress = progress - 0.2f;
+            float decelerationProgress = progress - WeaverBackstepPeakSpeedProgress;
             return 0.16f
                 + 1.35f * decelerationProgress
                 - 0.375f
@@ -142,14 +141,14 @@ namespace WeaverCrestMod
         private static float EvaluateWeaverBackstepHopProgress(float progress)
         {
             progress = Mathf.Clamp01(progress);
-            if (progress <= 0.42f)
+            if (progress <= WeaverBackstepHopPeakProgress)
             {
-                return Mathf.Sin(progress / 0.42f
+                return Mathf.Sin(progress / WeaverBackstepHopPeakProgress
                     * Mathf.PI * 0.5f);
             }
 
-            return Mathf.Cos((progress - 0.42f)
-                / (1f - 0.42f) * Mathf.PI * 0.5f);
+            return Mathf.Cos((progress - WeaverBackstepHopPeakProgress)
+                / (1f - WeaverBackstepHopPeakProgress) * Mathf.PI * 0.5f);
         }
 
         /// <summary>
@@ -530,14 +529,14 @@ namespace WeaverCrestMod
             int frameIndex;
             // The first 22% of progress maps to frames 0 to 2. The rest maps to frames 3 to 5,
             // capped at 5.
-            if (progress < 0.22f)
+            if (progress < WeaverBackstepAnticTravelFraction)
             {
-                float startProgress = progress / 0.22f;
+                float startProgress = progress / WeaverBackstepAnticTravelFraction;
                 frameIndex = Mathf.Min(2, Mathf.FloorToInt(startProgress * 3f));
             }
             else
             {
-                float stepProgress = (progress - 0.22f) / CocoonBubbleStartFraction;
+                float stepProgress = (progress - WeaverBackstepAnticTravelFraction) / CocoonBubbleStartFraction;
                 frameIndex = 3 + Mathf.Min(2, Mathf.FloorToInt(stepProgress * 3f));
             }
             SetWeaverBackstepBodyFrame(frameIndex);
@@ -591,7 +590,7 @@ namespace WeaverCrestMod
                 return;
             }
             int recoveryFrameIndex = Mathf.FloorToInt(recoveryElapsed
-                * 20f);
+                * WeaverBackstepRecoveryFps);
             // After three recovery frames (0.15 s) the visual is removed, and a buffered backstep
             // may start.
             if (recoveryFrameIndex >= 3)
@@ -601,7 +600,7 @@ namespace WeaverCrestMod
                 return;
             }
             SetWeaverBackstepBodyFrame(
-                6 + recoveryFrameIndex);
+                WeaverBackstepRecoveryFirstFrame + recoveryFrameIndex);
             PositionWeaverBackstepBodyVisual();
         }
 

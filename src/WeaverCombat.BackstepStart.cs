@@ -338,7 +338,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         {
             // The Down buffer lasts 0.12 s, so Down then Dash in quick succession still counts as
             // the gesture.
-            weaverBackstepDownBufferedUntil = Time.unscaledTime + 0.12f;
+            weaverBackstepDownBufferedUntil = Time.unscaledTime + WeaverBackstepDownInputBuffer;
         }
 
         if (!input.inputActions.Dash.WasPressed)
@@ -404,7 +404,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             // Consume the matching Down buffer too. Without this the step's tail
             // re-captures the same Dash press as a recovery step, turning the
             // forward dash into a chained backward dodge.
-            weaverBackstepForwardDashBufferedUntil = Time.unscaledTime + 0.18f;
+            weaverBackstepForwardDashBufferedUntil = Time.unscaledTime + WeaverBackstepForwardDashGrace;
             weaverBackstepDownBufferedUntil = 0f;
             weaverBackstepReentryBufferedUntil = 0f;
             return true;
@@ -564,7 +564,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         // Each step travels at most 3.2 units. The full configured distance still sets the scuttle
         // dodge window length below. Example: a distance of 5 at speed 16 travels 3.2 units over
         // 0.2 s, with a window of 0.3125 s.
-        weaverBackstepTargetDistance = Mathf.Min(distance, 3.2f);
+        weaverBackstepTargetDistance = Mathf.Min(distance, WeaverBackstepBaseDistance);
         weaverBackstepHoldElapsed = 0f;
         weaverBackstepSpeed = speed;
         weaverBackstepStartedAt = Time.unscaledTime;
@@ -892,7 +892,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             return;
         }
         // The hop adds up to 0.32 units above the start height, shaped by the hop curve.
-        float targetY = weaverBackstepStartY + 0.32f * EvaluateWeaverBackstepHopProgress(normalized);
+        float targetY = weaverBackstepStartY + WeaverBackstepHopHeight * EvaluateWeaverBackstepHopProgress(normalized);
         // A step started in the air also follows a ballistic fall from the captured vertical
         // speed: y += v0*t + 0.5*g*gravityScale*t².
         if (!weaverBackstepStartedGrounded)

@@ -446,7 +446,7 @@ namespace WeaverCrestMod {
                     animator.Play(brutalSmashReleaseClip);
                     animator.ClipFps = Mathf.Max(
                         1f,
-                        brutalSmashReleaseClip.fps * 1.65f);
+                        brutalSmashReleaseClip.fps * BrutalSmashReleaseSpeedMultiplier);
                     while (animator.CurrentClip == brutalSmashReleaseClip &&
                            animator.Playing &&
                            animator.CurrentFrame < anticFrame) {
@@ -461,7 +461,7 @@ namespace WeaverCrestMod {
                         paused = true;
                         float held = 0f;
                         // Holds the pose for about 55 ms of real time before the strike.
-                        while (held < 0.055f) {
+                        while (held < BrutalSmashReleaseAnticHoldDuration) {
                             HoldBrutalSmashAimPosition();
                             held += Time.unscaledDeltaTime;
                             yield return null;
@@ -487,7 +487,7 @@ namespace WeaverCrestMod {
                 PlayBrutalSmashReleaseVoice();
                 CreateBrutalSmashFlash(origin, 17.5f, 1f, 0.115f, "projectile release");
                 // The cooldown starts at release, not at cast, so a long hold does not use it up.
-                brutalSmashCooldownUntil = Time.time + 0.65f;
+                brutalSmashCooldownUntil = Time.time + BrutalSmashRepeatCooldown;
                 brutalSmashProjectileReleased = true;
                 StartCoroutine(FireBrutalSmashProjectile(
                     origin,

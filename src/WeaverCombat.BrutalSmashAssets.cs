@@ -570,7 +570,7 @@ namespace WeaverCrestMod
         private void RequestChargedWhipFollowup()
         {
             float elapsed = Time.unscaledTime - chargedWhipStartedAt;
-            if (elapsed >= 0.1f && elapsed <= ChargedWhipInputClose)
+            if (elapsed >= ChargedWhipInputOpen && elapsed <= ChargedWhipInputClose)
             {
                 if (!chargedWhipFollowupRequested)
                     WeaverCrestPlugin.ModLog.LogInfo("Charged silk lash follow-up accepted at " +
@@ -642,7 +642,7 @@ namespace WeaverCrestMod
                 {
                     // The ellipse phase lasts 0.27 s of unscaled time, so hitstop or slow motion
                     // does not stretch it.
-                    float progress = Mathf.Clamp01((Time.unscaledTime - phaseStart) / 0.27f);
+                    float progress = Mathf.Clamp01((Time.unscaledTime - phaseStart) / ChargedWhipSwingDuration);
                     Vector2 needle = EvaluateChargedWhipEllipse(progress, facing);
                     Vector3[] tether = UpdateChargedWhipTether(progress, facing, needle, needle - previousNeedle);
                     SetChargedWhipNeedlePose(needle, needle - previousNeedle);
@@ -695,7 +695,7 @@ namespace WeaverCrestMod
                     while (IsChargedWhipVersionLive(version))
                     {
                         float progress = Mathf.Clamp01(
-                            (Time.unscaledTime - phaseStart) / 0.09f);
+                            (Time.unscaledTime - phaseStart) / ChargedWhipThrustDuration);
                         Vector2 hand = GetChargedWhipHand(facing);
                         Vector2 needle = EvaluateChargedWhipSecondThrust(
                             hand, facing, EaseOutCubic(progress));
@@ -735,9 +735,9 @@ namespace WeaverCrestMod
                 phaseStart = Time.unscaledTime;
                 // The fade lasts 0.075 s. Alpha falls linearly from 1, for example to about 0.33
                 // at 0.05 s.
-                while (IsChargedWhipVersionLive(version) && Time.unscaledTime - phaseStart < 0.075f)
+                while (IsChargedWhipVersionLive(version) && Time.unscaledTime - phaseStart < ChargedWhipFadeDuration)
                 {
-                    float alpha = 1f - (Time.unscaledTime - phaseStart) / 0.075f;
+                    float alpha = 1f - (Time.unscaledTime - phaseStart) / ChargedWhipFadeDuration;
                     ApplyChargedWhipMainLineAlpha(alpha);
                     UpdateChargedWhipSatellites();
                     yield return null;

@@ -22,7 +22,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         float travelled = 0f;
         // Build the visual afterimage trail.
         float trailDensity = WeaverCrestPlugin.BrutalSmashTrailDensity == null
-            ? 0.75f
+            ? BrutalSmashAfterimageDefaultDensity
             : WeaverCrestPlugin.BrutalSmashTrailDensity.Value;
         int trailMaxVisibleCount = WeaverCrestPlugin.BrutalSmashTrailMaxVisibleCount == null
             ? 4
@@ -116,7 +116,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 {
                     break;
                 }
-                float speed = 60f;
+                float speed = BrutalSmashProjectileSpeed;
                 bool launching = launchElapsed < riseDuration + turnDuration;
                 if (launching)
                 {
@@ -158,7 +158,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                             * Mathf.Deg2Rad;
                         direction = new Vector2(Mathf.Cos(turnRadians), Mathf.Sin(turnRadians));
                         // Ramp from a fraction of the rise speed up to the normal 60 units/sec.
-                        speed = Mathf.Lerp(riseSpeed * 0.15f, 60f, elapsed * elapsed);
+                        speed = Mathf.Lerp(riseSpeed * 0.15f, BrutalSmashProjectileSpeed, elapsed * elapsed);
                     }
                 }
                 else if (locked)

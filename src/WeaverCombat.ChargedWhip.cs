@@ -291,7 +291,7 @@ namespace WeaverCrestMod
 
         private void SweepChargedWhipMainNeedle(Vector2 from, Vector2 to, bool thrust)
         {
-            SweepChargedWhipSegment(from, to, 0.48f, thrust);
+            SweepChargedWhipSegment(from, to, ChargedWhipSweepRadius, thrust);
         }
 
         private void SweepChargedWhipThread(Vector3[] points, bool thrust)
@@ -301,7 +301,7 @@ namespace WeaverCrestMod
                 SweepChargedWhipSegment(
                     points[index - 1],
                     points[index],
-                    0.24f,
+                    ChargedWhipThreadSweepRadius,
                     thrust);
         }
 
@@ -315,7 +315,7 @@ namespace WeaverCrestMod
             float length = Vector2.Distance(from, to);
             // Larger radii step farther. Steps stay below the probe diameter, so consecutive
             // circles overlap and nothing is skipped between them.
-            float stepSize = radius >= 0.48f ? 0.30f : 0.16f;
+            float stepSize = radius >= ChargedWhipSweepRadius ? 0.30f : 0.16f;
             // At least one step is always taken, so a zero-length segment still probes both end
             // points. The loop is inclusive, so it runs steps + 1 probes.
             int steps = Mathf.Max(1, Mathf.CeilToInt(length / stepSize));

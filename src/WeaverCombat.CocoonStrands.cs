@@ -126,7 +126,7 @@ namespace WeaverCrestMod
         float builtAt = cocoonSpawnStartedAt + cocoonSpawnDuration;
         // Runes fade in over 0.35 s, counted from the moment the spawn animation ends, not from
         // when the cast starts.
-        float appear = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((now - builtAt) / 0.35f));
+        float appear = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((now - builtAt) / CocoonRuneFadeInDuration));
         float multiplier = appear * Mathf.Lerp(0.4f, 1f, expiryFade);
         for (int i = 0; i < cocoonRuneRenderers.Count; i++)
         {
@@ -221,13 +221,14 @@ namespace WeaverCrestMod
             float drawSweep = 2f * Mathf.PI * inscribe;
             for (int i = 0; i < CocoonStrandSegments; i++)
             {
-                // Open arcs (building or snapping) use i / 95 so the last point sits exactly on
-                // fraction 1 and the arc spans its whole sweep. The closed ring uses i / 96 so the
-                // last point stops short of the first, because the renderer itself joins the two.
-                float fraction = i / 95f;
+                // Open arcs (building or snapping) divide by one less than the 96 segments so the
+                // last point sits exactly on fraction 1 and the arc spans its whole sweep. The
+                // closed ring divides by all 96 so the last point stops short of the first,
+                // because the renderer itself joins the two.
+                float fraction = i / (CocoonStrandSegments - 1f);
                 float angle = snapping
                     ? strand.BreakAngle + progressAngle + span * fraction
-                    : (building ? loop.SpawnAngle + drawSweep * fraction : i / 96f * (Mathf.PI * 2f));
+                    : (building ? loop.SpawnAngle + drawSweep * fraction : i / (float)CocoonStrandSegments * (Mathf.PI * 2f));
                 float wobbleMagnitude = 1f
                     + wobbleAmplitude * (Mathf.Sin(now * 2.4f + loop.Phase + angle * 2f)
                         + 0.5f * Mathf.Sin(now * 2.4f * 1.7f + loop.Phase * 1.3f + angle * 3f));
@@ -725,8 +726,8 @@ namespace WeaverCrestMod
 
         AudioEvent breakEvent = new AudioEvent();
         breakEvent.Clip = clip;
-        breakEvent.PitchMin = 1.4f;
-        breakEvent.PitchMax = 1.65f;
+        breakEvent.PitchMin = CocoonBreakPitchMin;
+        breakEvent.PitchMax = CocoonBreakPitchMax;
         breakEvent.Volume = WeaverCrestPlugin.CocoonBreakVolume != null
             ? WeaverCrestPlugin.CocoonBreakVolume.Value
             : 0.85f;
@@ -736,7 +737,7 @@ namespace WeaverCrestMod
     private void PlayCocoonStrainSound()
     {
         EnsureCocoonAudio();
-        PlayCocoonClip(cocoonStrainClip, 0.4f);
+        PlayCocoonClip(cocoonStrainClip, CocoonStrainVolume);
     }
 
     private void PlayCocoonCastSound()
@@ -749,7 +750,7 @@ namespace WeaverCrestMod
 
         AudioClip clip = cocoonSwishClips[cocoonSwishClipCursor % cocoonSwishClips.Length];
         cocoonSwishClipCursor++;
-        PlayCocoonClip(clip, 0.7f);
+        PlayCocoonClip(clip, CocoonCastVolume);
     }
 
     private void PlayCocoonClip(AudioClip clip, float volume)

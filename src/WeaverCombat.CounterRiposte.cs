@@ -75,7 +75,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         int visual = 0;
         // The flurry is capped at 34 slashes. It stops early when the guard ends or when a target
         // that was given is no longer hittable. A null target never stops it.
-        while (visual < 34)
+        while (visual < CounterThrustVisualCount)
         {
             if (!counterGuardActive ||
                 target != null && !IsCounterGuardTargetAvailable(target))
@@ -799,7 +799,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         // Over the first 0.08 seconds a victim is blended from where it was caught onto the arc,
         // instead of snapping there.
         float fitT = Mathf.Clamp01(
-            (Time.unscaledTime - item.CaughtTime) / 0.08f);
+            (Time.unscaledTime - item.CaughtTime) / CounterRiposteGatherSeconds);
         point = Vector2.Lerp(item.CaughtAt, point, Mathf.SmoothStep(0f, 1f, fitT));
         if (TryFindCounterRiposteFloor(point.x, out float floorY))
         {
@@ -891,7 +891,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         Vector2 origin = hero.transform.position;
         Collider2D[] colliders = WeaverAttackQueries.OverlapCircleAll(
             origin,
-            7f,
+            CounterRiposteReach,
             -5,
             float.NegativeInfinity,
             float.PositiveInfinity,

@@ -644,10 +644,10 @@ namespace WeaverCrestMod
                 // A zero-length segment catches victims already overlapping the start point.
                 CaptureCrossSlashVictimsAlongRush(from, from, centre);
                 // The rush lasts a fixed 0.1 s of unscaled time, eased with SmoothStep.
-                while (elapsed < 0.1f)
+                while (elapsed < CrossSlashSkillEntryDuration)
                 {
                     elapsed += Time.unscaledDeltaTime;
-                    float t = Mathf.Clamp01(elapsed / 0.1f);
+                    float t = Mathf.Clamp01(elapsed / CrossSlashSkillEntryDuration);
                     Vector2 current = Vector2.Lerp(from, to, Mathf.SmoothStep(0f, 1f, t));
                     SetCrossSlashHeroPosition(current, to.x >= from.x);
                     UpdateSprintBodyProxy(current - previous, SprintBodyVisualStretch);

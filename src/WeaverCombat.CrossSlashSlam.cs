@@ -114,7 +114,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             // The apex sits 1.6 above the contact point, lowered when a floor-layer ceiling is
             // within 2.4; the hero keeps 0.8 below it, never dropping below 0.4. Example: ceiling
             // 1.5 up gives apex 0.7.
-            float apexHeight = 1.6f;
+            float apexHeight = CrossSlashSkillSlamApexHeight;
             RaycastHit2D ceiling = Physics2D.Raycast(
                 contact,
                 Vector2.up,
@@ -129,10 +129,10 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             hero.AnimCtrl.PlayClipForced("Airborne");
             float liftElapsed = 0f;
             Vector2 liftPrevious = heroFrom;
-            while (liftElapsed < 0.12f)
+            while (liftElapsed < CrossSlashSkillSlamRiseDuration)
             {
                 liftElapsed += Time.unscaledDeltaTime;
-                float eased = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(liftElapsed / 0.12f));
+                float eased = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(liftElapsed / CrossSlashSkillSlamRiseDuration));
                 Vector2 liftCurrent = Vector2.Lerp(heroFrom, apex, eased);
                 SetCrossSlashHeroPosition(liftCurrent, hero.cState.facingRight);
                 SpawnSprintBodyMotionBlur(liftPrevious, liftCurrent, 0.7f);
@@ -148,7 +148,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 hero.AnimCtrl.PlayClipForced("Dash");
             }
             float hoverElapsed = 0f;
-            while (hoverElapsed < 0.13f)
+            while (hoverElapsed < CrossSlashSkillPreSlamPause)
             {
                 hoverElapsed += Time.unscaledDeltaTime;
                 SetCrossSlashHeroPosition(apex, hero.cState.facingRight);
@@ -196,7 +196,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                     break;
                 }
 
-                if (carry >= 1.4f)
+                if (carry >= CrossSlashSkillSlamMaxCarrySeconds)
                 {
                     // Clearing Found on timeout sends the slam down the "nothing below" branch
                     // even if a far surface was seen.
@@ -243,7 +243,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 // With no surface found, the fall distance is measured from where the drag
                 // stopped.
                 RecordCrossSlashSlamDropHeights(startCentreY, hold.y - bottomExtent, hold.y);
-                ApplyCrossSlashSkillHits(6, 1.2f, finalHit: true, pendingFinishers: pendingFinishers);
+                ApplyCrossSlashSkillHits(6, CrossSlashSkillSlamDamage, finalHit: true, pendingFinishers: pendingFinishers);
                 KnockCrossSlashVictimsDown();
             }
             else
@@ -267,7 +267,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                     HoldCrossSlashSlamPose(bodyAnimator, int.MaxValue);
                 }
 
-                ApplyCrossSlashSkillHits(6, 1.2f, finalHit: true, pendingFinishers: pendingFinishers);
+                ApplyCrossSlashSkillHits(6, CrossSlashSkillSlamDamage, finalHit: true, pendingFinishers: pendingFinishers);
                 KnockCrossSlashVictimsDown();
                 SpawnCrossSlashGroundImpact(GetCrossSlashSlamPoint(centre));
                 if (crossSlashSlamLandClip != null && bodyAnimator != null)
@@ -398,10 +398,10 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         StartExecutionVisual(7, false);
         PlayTowerCrossSlashSound("lace_multi_slash_end", hold);
         float elapsed = 0f;
-        while (elapsed < 0.14f)
+        while (elapsed < CrossSlashSkillHazardHurlDuration)
         {
             elapsed += Time.unscaledDeltaTime;
-            float eased = Mathf.Clamp01(elapsed / 0.14f);
+            float eased = Mathf.Clamp01(elapsed / CrossSlashSkillHazardHurlDuration);
             // Squared easing accelerates the final plunge instead of moving at constant speed.
             HoldCrossSlashVictimsDragged(Vector2.Lerp(hold, target, eased * eased), float.MinValue);
             SetCrossSlashHeroPosition(heroPosition, hero.cState.facingRight);
@@ -409,7 +409,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             yield return null;
         }
 
-        ApplyCrossSlashSkillHits(6, 1.2f, finalHit: true, pendingFinishers: pendingFinishers);
+        ApplyCrossSlashSkillHits(6, CrossSlashSkillSlamDamage, finalHit: true, pendingFinishers: pendingFinishers);
         KnockCrossSlashVictimsDown();
         PlayPhantomDiveShake(GlobalSettings.Camera.AverageShakeQuick, 0.45f, 0.14f);
     }
@@ -451,7 +451,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
 
         // The hero sits on top of the anchor's upper extent plus 0.15; with no anchor it sits just
         // above the hold point.
-        return new Vector2(holdCentre.x, centreY + clearance + 0.15f);
+        return new Vector2(holdCentre.x, centreY + clearance + CrossSlashSkillSlamHeroHeadroom);
     }
 
     private CrossSlashVictim FindCrossSlashSlamAnchor()
@@ -511,7 +511,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 floorSurfaceY + victim.BottomExtent + CrossSlashSkillCaptureScanInterval);
             // Drop height is capped at 24 and never negative, whether victims end above or below
             // where they started.
-            victim.SlamDropHeight = Mathf.Clamp(startCentreY - bottomY, 0f, 24f);
+            victim.SlamDropHeight = Mathf.Clamp(startCentreY - bottomY, 0f, CrossSlashSkillMaxSlamDrop);
         }
     }
 
@@ -799,7 +799,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         float length = span.magnitude;
         // Samples every 0.5 units along the rush, endpoints included. Example: a 3-unit rush gives
         // 7 samples.
-        int steps = Mathf.Max(1, Mathf.CeilToInt(length / 0.5f));
+        int steps = Mathf.Max(1, Mathf.CeilToInt(length / CrossSlashSkillRushCaptureSpacing));
         int captured = crossSlashVictims.Count;
         for (int step = 0; step <= steps; step++)
         {
@@ -807,7 +807,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             Vector2 point = Vector2.Lerp(from, to, t);
             Collider2D[] overlapped = WeaverAttackQueries.OverlapCircleAll(
                 point,
-                0.9f,
+                CrossSlashSkillRushCaptureRadius,
                 -5,
                 float.NegativeInfinity,
                 float.PositiveInfinity,

@@ -280,7 +280,7 @@ namespace WeaverCrestMod
             // The slam blow gains 8% of nail damage per unit of fall.
             float finalHitMultiplier = damageMultiplier;
             if (finalHit)
-                finalHitMultiplier += 0.08f * victim.SlamDropHeight;
+                finalHitMultiplier += CrossSlashSkillHeightDamagePerUnit * victim.SlamDropHeight;
             int damage = GetCrossSlashDamage(finalHitMultiplier);
 
             HitInstance hit = new HitInstance();
@@ -520,7 +520,7 @@ namespace WeaverCrestMod
             if (hero == null || hero.cState == null)
                 return;
             if (crossSlashStartedAt > 0f &&
-                Time.unscaledTime - crossSlashStartedAt > 5.5f)
+                Time.unscaledTime - crossSlashStartedAt > CrossSlashSkillWatchdogSeconds)
             {
                 WeaverCrestPlugin.ModLog.LogWarning(
                     "Weaver cross-slash skill exceeded the watchdog window; cancelling and restoring control.");
@@ -690,7 +690,7 @@ namespace WeaverCrestMod
             float elapsed = 0f;
             // Runs for up to 0.8 s of unscaled time and stops early on death, hazard death or
             // respawn.
-            while (elapsed < 0.8f &&
+            while (elapsed < CrossSlashSkillExitInvulnerabilitySeconds &&
                    version == crossSlashExitProtectionVersion &&
                    hero != null && hero.cState != null && !hero.cState.dead &&
                    !hero.cState.hazardDeath && !hero.cState.hazardRespawning)

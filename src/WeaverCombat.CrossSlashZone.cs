@@ -541,7 +541,7 @@ namespace WeaverCrestMod
                 crossSlashCaptureCentre = centre;
                 // Capture uses 90% of the drawn radius; for example, a drawn radius of 5 gives a
                 // capture radius of 4.5.
-                crossSlashCaptureRadius = measured * 0.9f;
+                crossSlashCaptureRadius = measured * CrossSlashSkillCaptureRadiusScale;
                 crossSlashCaptureCircleValid = true;
                 return crossSlashCaptureRadius;
             }
@@ -564,7 +564,7 @@ namespace WeaverCrestMod
             centre = fallbackCentre;
             // With no range sprite at all, 90% of the stored field radius is used around the
             // fallback centre.
-            return crossSlashZoneRadius * 0.9f;
+            return crossSlashZoneRadius * CrossSlashSkillCaptureRadiusScale;
         }
 
         private GameObject CreateGeneratedCrossSlashZone(Vector2 centre, float radius)
