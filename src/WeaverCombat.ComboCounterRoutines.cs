@@ -8,52 +8,52 @@ namespace WeaverCrestMod
 {
     internal sealed partial class WeaverCombat : MonoBehaviour
     {
-        private sealed partial class cp : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class ComboCounterRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private object amw;
+            private object current;
 
-            private int amx;
+            private int state;
 
-            public WeaverCombat amy;
+            public WeaverCombat owner;
 
             public HealthManager target;
 
-            public bool amz;
+            public bool animationControlHeld;
 
-            public int ana;
+            public int animationControlVersion;
 
-            public bool anb;
+            public bool targetOnRight;
 
-            public Vector2 anc;
+            public Vector2 dashStart;
 
-            public float ane;
+            public float dashY;
 
-            public Vector2 anf;
+            public Vector2 initialTargetPoint;
 
-            public float ang;
+            public float dashDistance;
 
-            public float anh;
+            public float dashDuration;
 
-            public float ani;
+            public float dashElapsed;
 
-            public float anj;
+            public float dashProgress;
 
-            public float ank;
+            public float easedProgress;
 
-            public Vector2 anl;
+            public Vector2 targetPoint;
 
-            public Vector2 anm;
+            public Vector2 dashEnd;
 
-            public Vector2 ann;
+            public Vector2 dashPosition;
 
-            public Vector2 ano;
+            public Vector2 finalTargetPoint;
 
-            public Vector2 anp;
+            public Vector2 finalPosition;
 
-            public int anq;
+            public int slashIndex;
 
             /// <summary>
-            /// Each resume runs one step of the counter. amx holds the step to run next: 0 is the
+            /// Each resume runs one step of the counter. state holds the step to run next: 0 is the
             /// start, 2 to 8 are the waits, 1 means started and not yet finished, and -1 means
             /// finished. Any step that is not finished must still reach Cleanup through Dispose.
             /// </summary>
@@ -63,45 +63,45 @@ namespace WeaverCrestMod
                 bool result;
                 try
                 {
-                    switch (amx)
+                    switch (state)
                     {
                     case 0:
                         result = BeginCounter();
                         break;
                     case 2:
-                        // amx is set back to 1 before the step runs. If the step throws or exits
+                        // state is set back to 1 before the step runs. If the step throws or exits
                         // early, Dispose then sees a running state and cleans up.
-                        amx = 1;
+                        state = 1;
                         result = ApproachTarget();
                         break;
                     case 3:
-                        amx = 1;
+                        state = 1;
                         // Resuming after the height alignment wait re-reads the body position,
                         // because that wait may have moved the hero.
-                        anc = amy.heroBody.position;
+                        dashStart = owner.heroBody.position;
                         result = StartDash();
                         break;
                     case 4:
-                        amx = 1;
+                        state = 1;
                         result = ContinueDash();
                         break;
                     case 5:
-                        amx = 1;
+                        state = 1;
                         result = HitAfterSlash();
                         break;
                     case 6:
-                        amx = 1;
+                        state = 1;
                         // This counts the slash that just landed. ContinueSlashes stops after the
                         // sixth.
-                        anq++;
+                        slashIndex++;
                         result = ContinueSlashes();
                         break;
                     case 7:
-                        amx = 1;
-                        result = Pause(amy.PlayExecutionFinisher(amy.executionTarget, 0.5f), 8);
+                        state = 1;
+                        result = Pause(owner.PlayExecutionFinisher(owner.executionTarget, 0.5f), 8);
                         break;
                     case 8:
-                        amx = 1;
+                        state = 1;
                         Cleanup();
                         result = false;
                         break;
@@ -126,55 +126,55 @@ namespace WeaverCrestMod
 
             private bool Pause(object instruction, int nextState)
             {
-                amw = instruction;
-                amx = nextState;
+                current = instruction;
+                state = nextState;
                 return true;
             }
 
             private bool BeginCounter()
             {
-                // amx is -1 while the target is checked, so Dispose does nothing if the counter
+                // state is -1 while the target is checked, so Dispose does nothing if the counter
                 // never really started. EndLinkTime is called here directly instead.
-                amx = -1;
-                if (!amy.IsExecutionTargetAvailable(target))
+                state = -1;
+                if (!owner.IsExecutionTargetAvailable(target))
                 {
-                    amy.EndLinkTime();
+                    owner.EndLinkTime();
                     return false;
                 }
-                amy.executionActive = true;
-                amy.executionTarget = target;
-                amy.executionTargetCaptured = false;
-                amy.executionPinsTargetToHero = false;
-                amy.linkFinisherCompleted = false;
-                // amz records whether animation control is currently held. Cleanup releases it
-                // only when this is true, so it is never released twice.
-                amz = false;
+                owner.executionActive = true;
+                owner.executionTarget = target;
+                owner.executionTargetCaptured = false;
+                owner.executionPinsTargetToHero = false;
+                owner.linkFinisherCompleted = false;
+                // animationControlHeld records whether animation control is currently held.
+                // Cleanup releases it only when this is true, so it is never released twice.
+                animationControlHeld = false;
                 // -1 means no animation control has been acquired yet. It is replaced in
                 // StartDash.
-                ana = -1;
-                // amx becomes 1 only after the execution fields are set up, so any later Dispose
+                animationControlVersion = -1;
+                // state becomes 1 only after the execution fields are set up, so any later Dispose
                 // runs Cleanup against a consistent state.
-                amx = 1;
-                amy.hero.CancelAttack();
-                amy.DisableSlashDamage(NormalSlashField.GetValue(amy.hero) as NailSlash);
-                amy.DisableSlashDamage(AlternateSlashField.GetValue(amy.hero) as NailSlash);
-                amy.DisableSlashDamage(amy.flurrySlash);
-                amy.PlayCounterOpeningHornetVoice();
+                state = 1;
+                owner.hero.CancelAttack();
+                owner.DisableSlashDamage(NormalSlashField.GetValue(owner.hero) as NailSlash);
+                owner.DisableSlashDamage(AlternateSlashField.GetValue(owner.hero) as NailSlash);
+                owner.DisableSlashDamage(owner.flurrySlash);
+                owner.PlayCounterOpeningHornetVoice();
                 // The side is fixed once here. The dash and the landing spot both use it, even if
                 // the target later crosses over.
-                anb = target.TargetPoint.x >= amy.hero.transform.position.x;
-                if (anb)
+                targetOnRight = target.TargetPoint.x >= owner.hero.transform.position.x;
+                if (targetOnRight)
                 {
-                    amy.hero.FaceRight();
+                    owner.hero.FaceRight();
                 }
                 else
                 {
-                    amy.hero.FaceLeft();
+                    owner.hero.FaceLeft();
                 }
-                amy.hero.AnimCtrl.PlayClipForced("Idle");
-                if (amy.heroBody != null)
+                owner.hero.AnimCtrl.PlayClipForced("Idle");
+                if (owner.heroBody != null)
                 {
-                    amy.heroBody.linearVelocity = Vector2.zero;
+                    owner.heroBody.linearVelocity = Vector2.zero;
                 }
                 // A short pause in real time, so the opening pose holds even when time scale is
                 // slowed.
@@ -183,18 +183,18 @@ namespace WeaverCrestMod
 
             private bool ApproachTarget()
             {
-                if (!amy.IsExecutionTargetAvailable(target))
+                if (!owner.IsExecutionTargetAvailable(target))
                 {
                     ((IDisposable)this).Dispose();
                     return false;
                 }
                 // The dash start falls back to the transform when there is no rigidbody.
-                anc = amy.heroBody != null ? amy.heroBody.position : (Vector2)amy.hero.transform.position;
+                dashStart = owner.heroBody != null ? owner.heroBody.position : (Vector2)owner.hero.transform.position;
                 // If the horizontal gap is large, a height alignment runs first, and the dash
                 // starts after it (state 3). Otherwise the dash starts at once.
-                if (Mathf.Abs(target.TargetPoint.x - anc.x) > CounterHopMinHorizontalGap)
+                if (Mathf.Abs(target.TargetPoint.x - dashStart.x) > CounterHopMinHorizontalGap)
                 {
-                    return Pause(amy.AlignWeaverCounterHeight(target), 3);
+                    return Pause(owner.AlignWeaverCounterHeight(target), 3);
                 }
                 return StartDash();
             }
@@ -203,19 +203,19 @@ namespace WeaverCrestMod
             {
                 // The dash keeps the starting height, so the hero moves only horizontally and is
                 // not pulled to the target's vertical position.
-                ane = anc.y;
-                anf = (Vector2)target.TargetPoint;
-                ang = Mathf.Abs(anf.x - anc.x);
+                dashY = dashStart.y;
+                initialTargetPoint = (Vector2)target.TargetPoint;
+                dashDistance = Mathf.Abs(initialTargetPoint.x - dashStart.x);
                 // The dash time grows with distance at 24 units per second and is clamped to
                 // [DownDiveEnemyExitDuration, 0.6]. For example, a 12 unit gap gives 0.5 s. A 20
                 // unit gap gives 0.83 s, which is clamped to 0.6 s.
-                anh = Mathf.Clamp(ang / 24f, DownDiveEnemyExitDuration, 0.6f);
-                ani = 0f;
-                // Animation control is taken before the Dash clip is forced. amz is set right
-                // after, so a failure from here on still releases it.
-                ana = amy.AcquireWeaverAnimationControl();
-                amz = true;
-                amy.hero.AnimCtrl.PlayClipForced("Dash");
+                dashDuration = Mathf.Clamp(dashDistance / 24f, DownDiveEnemyExitDuration, 0.6f);
+                dashElapsed = 0f;
+                // Animation control is taken before the Dash clip is forced. animationControlHeld
+                // is set right after, so a failure from here on still releases it.
+                animationControlVersion = owner.AcquireWeaverAnimationControl();
+                animationControlHeld = true;
+                owner.hero.AnimCtrl.PlayClipForced("Dash");
                 return ContinueDash();
             }
 
@@ -223,56 +223,56 @@ namespace WeaverCrestMod
             {
                 // The dash runs on unscaled time, one step per frame, and stops early if the
                 // target becomes unavailable.
-                if (ani < anh && amy.IsExecutionTargetAvailable(target))
+                if (dashElapsed < dashDuration && owner.IsExecutionTargetAvailable(target))
                 {
-                    ani += Time.unscaledDeltaTime;
-                    anj = Mathf.Clamp01(ani / anh);
-                    // SmoothStep eases in and out. At the halfway time (anj 0.5) the hero is
+                    dashElapsed += Time.unscaledDeltaTime;
+                    dashProgress = Mathf.Clamp01(dashElapsed / dashDuration);
+                    // SmoothStep eases in and out. At the halfway time (dashProgress 0.5) the hero is
                     // halfway along, and the movement is slow near both ends.
-                    ank = Mathf.SmoothStep(0f, 1f, anj);
+                    easedProgress = Mathf.SmoothStep(0f, 1f, dashProgress);
                     // The target point is read again every frame, so the dash follows a moving
                     // target.
-                    anl = (Vector2)target.TargetPoint;
+                    targetPoint = (Vector2)target.TargetPoint;
                     // The hero stops 1.75 units short of the target, on the side it came from, at
                     // the fixed starting height.
-                    anm = new Vector2(anl.x + (anb ? -1.75f : 1.75f), ane);
-                    ann = Vector2.Lerp(anc, anm, ank);
-                    if (amy.heroBody != null)
+                    dashEnd = new Vector2(targetPoint.x + (targetOnRight ? -1.75f : 1.75f), dashY);
+                    dashPosition = Vector2.Lerp(dashStart, dashEnd, easedProgress);
+                    if (owner.heroBody != null)
                     {
-                        amy.heroBody.linearVelocity = Vector2.zero;
-                        amy.heroBody.position = ann;
+                        owner.heroBody.linearVelocity = Vector2.zero;
+                        owner.heroBody.position = dashPosition;
                         // The transform is written along with the body, so the new position shows
                         // this frame and not after the next physics step.
-                        amy.hero.transform.position = ann;
+                        owner.hero.transform.position = dashPosition;
                     }
                     else
                     {
-                        amy.hero.transform.position = ann;
+                        owner.hero.transform.position = dashPosition;
                     }
                     return Pause(null, 4);
                 }
                 // Animation control is released before the target check, so the early exit below
                 // does not need to release it.
-                amy.ReleaseWeaverAnimationControl(ana);
-                amz = false;
-                if (!amy.IsExecutionTargetAvailable(target))
+                owner.ReleaseWeaverAnimationControl(animationControlVersion);
+                animationControlHeld = false;
+                if (!owner.IsExecutionTargetAvailable(target))
                 {
                     ((IDisposable)this).Dispose();
                     return false;
                 }
-                ano = (Vector2)target.TargetPoint;
+                finalTargetPoint = (Vector2)target.TargetPoint;
                 // The final position is snapped once after the loop, because the eased path can
                 // end slightly off a target that moved.
-                anp = new Vector2(ano.x + (anb ? -1.75f : 1.75f), ane);
-                if (amy.heroBody != null)
+                finalPosition = new Vector2(finalTargetPoint.x + (targetOnRight ? -1.75f : 1.75f), dashY);
+                if (owner.heroBody != null)
                 {
-                    amy.heroBody.linearVelocity = Vector2.zero;
-                    amy.heroBody.position = anp;
+                    owner.heroBody.linearVelocity = Vector2.zero;
+                    owner.heroBody.position = finalPosition;
                 }
-                amy.hero.transform.position = anp;
+                owner.hero.transform.position = finalPosition;
                 // The slash counter starts at 1. It goes up by one each time state 6 resumes, and
                 // six slashes run in total.
-                anq = 1;
+                slashIndex = 1;
                 return ContinueSlashes();
             }
 
@@ -280,14 +280,14 @@ namespace WeaverCrestMod
             {
                 // Slashes stop early if the weaver is unequipped or the target is lost.
                 // FinishCombo then decides between the finisher and cleanup.
-                if (anq <= 6 && WeaverCombat.IsWeaverEquipped() && amy.IsExecutionTargetAvailable(amy.executionTarget))
+                if (slashIndex <= 6 && WeaverCombat.IsWeaverEquipped() && owner.IsExecutionTargetAvailable(owner.executionTarget))
                 {
-                    if (amy.executionTargetCaptured)
+                    if (owner.executionTargetCaptured)
                     {
-                        amy.HoldExecutionPose();
+                        owner.HoldExecutionPose();
                     }
-                    amy.PlayCounterSlashVoice();
-                    amy.StartExecutionVisual(anq, false);
+                    owner.PlayCounterSlashVoice();
+                    owner.StartExecutionVisual(slashIndex, false);
                     // The visual plays 0.045 s before the hit is applied, and then there is a
                     // 0.115 s gap. That makes one slash every 0.16 s.
                     return Pause(new WaitForSecondsRealtime(0.045f), 5);
@@ -299,25 +299,25 @@ namespace WeaverCrestMod
             {
                 // The target is captured on the first hit, not before. The dash can therefore
                 // reach a target that has not been pinned yet.
-                if (!amy.executionTargetCaptured)
+                if (!owner.executionTargetCaptured)
                 {
-                    amy.PrepareExecutionState(amy.executionTarget, false, false);
-                    amy.HoldExecutionPose();
+                    owner.PrepareExecutionState(owner.executionTarget, false, false);
+                    owner.HoldExecutionPose();
                 }
                 // Each counter slash deals a quarter of the multiplier. The charged finisher is
                 // handled separately.
-                amy.ApplyExecutionHit(amy.executionTarget, 0.25f, false);
+                owner.ApplyExecutionHit(owner.executionTarget, 0.25f, false);
                 return Pause(new WaitForSecondsRealtime(0.115f), 6);
             }
 
             private bool FinishCombo()
             {
-                if (!amy.IsExecutionTargetAvailable(amy.executionTarget))
+                if (!owner.IsExecutionTargetAvailable(owner.executionTarget))
                 {
                     Cleanup();
                     return false;
                 }
-                amy.HoldExecutionPose();
+                owner.HoldExecutionPose();
                 // A brief hold comes before the finisher. After the finisher yields (state 8),
                 // Cleanup runs.
                 return Pause(new WaitForSecondsRealtime(DownDiveEnemyExitDuration), 7);
@@ -328,7 +328,7 @@ namespace WeaverCrestMod
                 [DebuggerHidden]
                 get
                 {
-                    return amw;
+                    return current;
                 }
             }
 
@@ -341,7 +341,7 @@ namespace WeaverCrestMod
 
             void IDisposable.Dispose()
             {
-                switch (amx)
+                switch (state)
                 {
                 default:
                     return;
@@ -369,59 +369,59 @@ namespace WeaverCrestMod
                 [DebuggerHidden]
                 get
                 {
-                    return amw;
+                    return current;
                 }
             }
 
             [DebuggerHidden]
-            public cp(int a)
+            public ComboCounterRoutine(int state)
             {
-                amx = a;
+                this.state = state;
             }
 
             private void Cleanup()
             {
-                amx = -1;
-                if (amz)
+                state = -1;
+                if (animationControlHeld)
                 {
-                    amy.ReleaseWeaverAnimationControl(ana);
+                    owner.ReleaseWeaverAnimationControl(animationControlVersion);
                 }
                 // The flag is read before ReleaseExecutionTarget, which may reset it. The recovery
                 // voice and cooldown play only when the finisher landed.
-                bool flag = amy.linkFinisherCompleted;
-                amy.ReleaseExecutionTarget();
-                amy.EndLinkTime();
-                amy.ClearCounterResidualHeroMotion();
-                if (flag)
+                bool finisherLanded = owner.linkFinisherCompleted;
+                owner.ReleaseExecutionTarget();
+                owner.EndLinkTime();
+                owner.ClearCounterResidualHeroMotion();
+                if (finisherLanded)
                 {
-                    amy.PlayCounterRecoveryHornetVoice();
+                    owner.PlayCounterRecoveryHornetVoice();
                 }
-                if (flag)
+                if (finisherLanded)
                 {
-                    amy.StartWeaverTimeCooldown();
+                    owner.StartWeaverTimeCooldown();
                 }
                 // Clearing the routine reference lets a new counter start.
-                amy.executionRoutine = null;
+                owner.executionRoutine = null;
             }
         }
 
         private IEnumerator PlayExecutionFinisher(HealthManager target, float damageMultiplier)
         {
-            return new cq(0)
+            return new ExecutionFinisherRoutine(0)
             {
-                anu = this,
+                owner = this,
                 target = target,
                 damageMultiplier = damageMultiplier
             };
         }
 
-        private sealed class cq : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class ExecutionFinisherRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public WeaverCombat anu;
+            public WeaverCombat owner;
 
             public HealthManager target;
 
@@ -455,12 +455,12 @@ namespace WeaverCrestMod
                         // state is -1 while control is being acquired, then 1 after. A failure
                         // before that point does not restore control that was never taken.
                         state = -1;
-                        anu.finisherAnimationControlVersion = anu.AcquireWeaverAnimationControl();
+                        owner.finisherAnimationControlVersion = owner.AcquireWeaverAnimationControl();
                         state = 1;
-                        anu.HoldExecutionPose();
-                        slash = anu.StartExecutionVisual(7, true);
-                        anu.PlayChargedSlashVoice();
-                        animator = anu.hero.GetComponent<tk2dSpriteAnimator>();
+                        owner.HoldExecutionPose();
+                        slash = owner.StartExecutionVisual(7, true);
+                        owner.PlayChargedSlashVoice();
+                        animator = owner.hero.GetComponent<tk2dSpriteAnimator>();
                         slashClip = ((animator != null) ? animator.GetClipByName("Slash") : null);
                         clipDuration = ((slashClip != null) ? slashClip.Duration : 0.3f);
                         // The windup is 42% of the clip, clamped to [0.1, 0.16]. A 0.3 s clip
@@ -472,7 +472,7 @@ namespace WeaverCrestMod
                         break;
                     case 2:
                         state = 1;
-                        if (!anu.IsExecutionTargetAvailable(target))
+                        if (!owner.IsExecutionTargetAvailable(target))
                         {
                             ((IDisposable)this).Dispose();
                             result = false;
@@ -482,7 +482,7 @@ namespace WeaverCrestMod
                         {
                             slash.StartSlash();
                         }
-                        anu.ApplyExecutionHit(target, damageMultiplier, true);
+                        owner.ApplyExecutionHit(target, damageMultiplier, true);
                         // Recovery is the rest of the clip, clamped to [0.14, 0.3]. A 0.3 s clip
                         // with a 0.126 s windup gives 0.174 s.
                         recovery = Mathf.Clamp(clipDuration - windup, 0.14f, 0.3f);
@@ -494,7 +494,7 @@ namespace WeaverCrestMod
                         state = 1;
                         // This is set only when the hit and the recovery both finished. The
                         // counter's Cleanup uses it to start the cooldown.
-                        anu.linkFinisherCompleted = true;
+                        owner.linkFinisherCompleted = true;
                         Cleanup();
                         result = false;
                         break;
@@ -559,9 +559,9 @@ namespace WeaverCrestMod
             }
 
             [DebuggerHidden]
-            public cq(int a)
+            public ExecutionFinisherRoutine(int state)
             {
-                state = a;
+                this.state = state;
             }
 
             /// <summary>
@@ -571,7 +571,7 @@ namespace WeaverCrestMod
             private void Cleanup()
             {
                 state = -1;
-                anu.RestoreFinisherAnimationControl();
+                owner.RestoreFinisherAnimationControl();
             }
         }
 
@@ -583,9 +583,9 @@ namespace WeaverCrestMod
             float recoveryGravity,
             int watchVersion)
         {
-            return new cr(0)
+            return new ReleasedTargetWatchRoutine(0)
             {
-                aoe = this,
+                owner = this,
                 target = target,
                 body = body,
                 root = root,
@@ -595,13 +595,13 @@ namespace WeaverCrestMod
             };
         }
 
-        private sealed class cr : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class ReleasedTargetWatchRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public WeaverCombat aoe;
+            public WeaverCombat owner;
 
             public HealthManager target;
 
@@ -654,7 +654,7 @@ namespace WeaverCrestMod
                 {
                     // Any change of the watch version, a death, a charm, or a scene change ends
                     // the watch without moving the target.
-                    if (watchVersion != aoe.executionRecoveryWatchVersion || target == null || root == null || aoe.hero == null || target.GetIsDead() || WeaverNeedolinCharm.IsCharmed(target) || root.scene.handle != aoe.hero.gameObject.scene.handle)
+                    if (watchVersion != owner.executionRecoveryWatchVersion || target == null || root == null || owner.hero == null || target.GetIsDead() || WeaverNeedolinCharm.IsCharmed(target) || root.scene.handle != owner.hero.gameObject.scene.handle)
                     {
                         return false;
                     }
@@ -665,7 +665,7 @@ namespace WeaverCrestMod
                     }
                     if (root.activeInHierarchy)
                     {
-                        float heroDistance = Vector2.Distance((Vector2)target.TargetPoint, (Vector2)aoe.hero.transform.position);
+                        float heroDistance = Vector2.Distance((Vector2)target.TargetPoint, (Vector2)owner.hero.transform.position);
                         float anchorDistance = Vector2.Distance((Vector2)target.TargetPoint, recoveryAnchor);
                         // The target counts as lost once it is farther than 24 from the hero,
                         // leaves the anchor range, or has its body simulation turned off. The flag
@@ -679,12 +679,12 @@ namespace WeaverCrestMod
                     state = 1;
                     return true;
                 }
-                if (watchVersion == aoe.executionRecoveryWatchVersion && target != null && root != null && aoe.hero != null && !target.GetIsDead() && !WeaverNeedolinCharm.IsCharmed(target) && root.scene.handle == aoe.hero.gameObject.scene.handle)
+                if (watchVersion == owner.executionRecoveryWatchVersion && target != null && root != null && owner.hero != null && !target.GetIsDead() && !WeaverNeedolinCharm.IsCharmed(target) && root.scene.handle == owner.hero.gameObject.scene.handle)
                 {
                     // An inactive root is reactivated only if it was seen leaving the arena while
                     // active, so targets that were meant to be hidden stay hidden.
                     needsReactivation = !root.activeInHierarchy && leftArena;
-                    tooFarFromHero = root.activeInHierarchy && Vector2.Distance((Vector2)target.TargetPoint, (Vector2)aoe.hero.transform.position) > 24f;
+                    tooFarFromHero = root.activeInHierarchy && Vector2.Distance((Vector2)target.TargetPoint, (Vector2)owner.hero.transform.position) > 24f;
                     bodyDisabled = root.activeInHierarchy && body != null && !body.simulated;
                     if (needsReactivation || tooFarFromHero || bodyDisabled)
                     {
@@ -698,9 +698,9 @@ namespace WeaverCrestMod
                             destination = recoveryAnchor;
                             // An anchor more than 12 from the hero is not used. The target is
                             // placed 5 units ahead of the hero's facing and 0.5 units up.
-                            if (Vector2.Distance(destination, (Vector2)aoe.hero.transform.position) > 12f)
+                            if (Vector2.Distance(destination, (Vector2)owner.hero.transform.position) > 12f)
                             {
-                                destination = (Vector2)aoe.hero.transform.position + new Vector2(aoe.hero.cState.facingRight ? 5f : -5f, 0.5f);
+                                destination = (Vector2)owner.hero.transform.position + new Vector2(owner.hero.cState.facingRight ? 5f : -5f, 0.5f);
                             }
                             offset = destination - targetPoint;
                             if (body != null)
@@ -756,30 +756,30 @@ namespace WeaverCrestMod
             }
 
             [DebuggerHidden]
-            public cr(int a)
+            public ReleasedTargetWatchRoutine(int state)
             {
-                state = a;
+                this.state = state;
             }
         }
 
         private IEnumerator ForceExecutionLaunch(Rigidbody2D body, HealthManager target, bool launchRight)
         {
-            return new cs(0)
+            return new ExecutionLaunchRoutine(0)
             {
-                aop = this,
+                owner = this,
                 body = body,
                 target = target,
                 launchRight = launchRight
             };
         }
 
-        private sealed class cs : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class ExecutionLaunchRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public WeaverCombat aop;
+            public WeaverCombat owner;
 
             public Rigidbody2D body;
 
@@ -825,14 +825,14 @@ namespace WeaverCrestMod
                     {
                         // A zero mask means there is no Terrain layer. Then only the stall check
                         // can trigger a slam.
-                        bool flag = terrainMask != 0 && Physics2D.Raycast(body.position, launchDirection, 1.1f, terrainMask).collider != null;
+                        bool hitWall = terrainMask != 0 && Physics2D.Raycast(body.position, launchDirection, 1.1f, terrainMask).collider != null;
                         // A stall counts only after the first push. Otherwise the target's
                         // starting velocity would slam it at once.
-                        bool flag2 = launched && Mathf.Abs(body.linearVelocity.x) < 8f;
-                        if (flag || flag2)
+                        bool stalled = launched && Mathf.Abs(body.linearVelocity.x) < 8f;
+                        if (hitWall || stalled)
                         {
                             slammed = true;
-                            aop.ApplyWallSlamDamage(target, launchRight);
+                            owner.ApplyWallSlamDamage(target, launchRight);
                             return false;
                         }
                     }
@@ -882,19 +882,19 @@ namespace WeaverCrestMod
             }
 
             [DebuggerHidden]
-            public cs(int a)
+            public ExecutionLaunchRoutine(int state)
             {
-                state = a;
+                this.state = state;
             }
         }
 
-        private sealed class cu : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class AllOutSilhouetteFadeRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public WeaverCombat apj;
+            public WeaverCombat owner;
 
             public List<WeaverCombat.AllOutAttacker> attackers;
 
@@ -934,7 +934,7 @@ namespace WeaverCrestMod
                     amount = Mathf.Clamp01(elapsed / duration);
                     for (int i = 0; i < attackers.Count; i++)
                     {
-                        apj.SetAllOutAssistSilhouetteAmount(attackers[i].Assist, amount);
+                        owner.SetAllOutAssistSilhouetteAmount(attackers[i].Assist, amount);
                     }
                     current = null;
                     state = 1;
@@ -942,7 +942,7 @@ namespace WeaverCrestMod
                 }
                 for (int j = 0; j < attackers.Count; j++)
                 {
-                    apj.SetAllOutAssistSilhouetteAmount(attackers[j].Assist, 1f);
+                    owner.SetAllOutAssistSilhouetteAmount(attackers[j].Assist, 1f);
                 }
                 return false;
             }
@@ -976,19 +976,19 @@ namespace WeaverCrestMod
             }
 
             [DebuggerHidden]
-            public cu(int a)
+            public AllOutSilhouetteFadeRoutine(int state)
             {
-                state = a;
+                this.state = state;
             }
         }
 
-        private sealed class cz : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class AllOutTeamLeapRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
 
             private int state;
 
-            public WeaverCombat ark;
+            public WeaverCombat owner;
 
             public List<WeaverCombat.AllOutAttacker> attackers;
 
@@ -1020,17 +1020,17 @@ namespace WeaverCrestMod
                     }
                     count = attackers.Count;
                     startPositions = new Vector2[count];
-                    ark.finalStageForceEffectSilhouette = false;
+                    owner.finalStageForceEffectSilhouette = false;
                     for (int i = 0; i < count; i++)
                     {
                         WeaverCombat.FinalAssistSilhouette silhouette = attackers[i].Assist;
                         // Assists are spread evenly across ±3.4 around the centre. Four assists
                         // sit at -3.4, -1.13, 1.13 and 3.4. A single assist is centred.
                         float x = ((count <= 1) ? centre.x : (centre.x + Mathf.Lerp(-3.4f, 3.4f, (float)i / (float)(count - 1))));
-                        ark.SetAllOutAssistVisible(silhouette, true);
-                        ark.SetAllOutAssistColored(silhouette, true);
-                        ark.SetAllOutAssistPosition(silhouette, new Vector2(x, centre.y - 0.6f), true, 0f);
-                        ark.PlayAllOutAssistClip(silhouette.Root, silhouette.IdleClip);
+                        owner.SetAllOutAssistVisible(silhouette, true);
+                        owner.SetAllOutAssistColored(silhouette, true);
+                        owner.SetAllOutAssistPosition(silhouette, new Vector2(x, centre.y - 0.6f), true, 0f);
+                        owner.PlayAllOutAssistClip(silhouette.Root, silhouette.IdleClip);
                         startPositions[i] = new Vector2(x, centre.y - 0.6f);
                     }
                     // One frame passes before the bottoms are aligned, probably so the clips just
@@ -1042,7 +1042,7 @@ namespace WeaverCrestMod
                     state = -1;
                     for (int i = 0; i < count; i++)
                     {
-                        ark.AlignAllOutAssistBottom(attackers[i].Assist, centre.y + -1.4f);
+                        owner.AlignAllOutAssistBottom(attackers[i].Assist, centre.y + -1.4f);
                         if (attackers[i].Assist != null && attackers[i].Assist.Root != null)
                         {
                             // The start positions are read back after alignment, so each leap
@@ -1056,7 +1056,7 @@ namespace WeaverCrestMod
                         {
                             // The hero's silhouette is lowered by 0.08 after alignment.
                             startPositions[i] += new Vector2(0f, -0.08f);
-                            ark.SetAllOutAssistPosition(attackers[i].Assist, startPositions[i], true, 0f);
+                            owner.SetAllOutAssistPosition(attackers[i].Assist, startPositions[i], true, 0f);
                         }
                     }
                     current = new WaitForSecondsRealtime(0.45f);
@@ -1064,15 +1064,15 @@ namespace WeaverCrestMod
                     return true;
                 case 2:
                     state = -1;
-                    current = ark.PlayAllOutColorToSilhouette(attackers, 0.22f);
+                    current = owner.PlayAllOutColorToSilhouette(attackers, 0.22f);
                     state = 3;
                     return true;
                 case 3:
                     state = -1;
                     // The forced silhouette flag is set before the maintain routine starts, so
                     // that routine sees it from its first frame.
-                    ark.finalStageForceEffectSilhouette = true;
-                    ark.StartCoroutine(ark.MaintainFinalStageSilhouettes());
+                    owner.finalStageForceEffectSilhouette = true;
+                    owner.StartCoroutine(owner.MaintainFinalStageSilhouettes());
                     current = new WaitForSecondsRealtime(0.06f);
                     state = 4;
                     return true;
@@ -1102,11 +1102,11 @@ namespace WeaverCrestMod
                     // up.
                     if (UnityEngine.Random.value < 0.4f)
                     {
-                        ark.PlayAllOutAttackerVoice(attackers[index]);
+                        owner.PlayAllOutAttackerVoice(attackers[index]);
                     }
-                    ark.PlayAllOutAssistClip(assist.Root, assist.JumpClip);
-                    ark.StartCoroutine(ark.PlayFinalStageShake(DownDiveEnemyExitDuration, 0.09f));
-                    ark.StartCoroutine(ark.PlayAllOutLeapOut(assist, startPositions[index], new Vector2(startPositions[index].x, centre.y + offscreenRadius), 0.16f));
+                    owner.PlayAllOutAssistClip(assist.Root, assist.JumpClip);
+                    owner.StartCoroutine(owner.PlayFinalStageShake(DownDiveEnemyExitDuration, 0.09f));
+                    owner.StartCoroutine(owner.PlayAllOutLeapOut(assist, startPositions[index], new Vector2(startPositions[index].x, centre.y + offscreenRadius), 0.16f));
                     current = new WaitForSecondsRealtime(0.045f);
                     state = 5;
                     return true;
@@ -1145,9 +1145,9 @@ namespace WeaverCrestMod
             }
 
             [DebuggerHidden]
-            public cz(int a)
+            public AllOutTeamLeapRoutine(int state)
             {
-                state = a;
+                this.state = state;
             }
         }
     }

@@ -10,13 +10,13 @@ namespace WeaverCrestMod;
 internal sealed partial class WeaverCombat : MonoBehaviour
 {
     private IEnumerator PlayPhantomDiveSkill() {
-        return new fd(0) { bhe = this };
+        return new PhantomDiveSkillRoutine(0) { owner = this };
     }
 
-    private sealed class fd : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
+    private sealed class PhantomDiveSkillRoutine : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
         private object? current;
         private int state;
-        public WeaverCombat bhe;
+        public WeaverCombat owner;
         public Vector2 startPosition;
         public Vector2 aimPosition;
         public Vector2 impactPoint;
@@ -47,7 +47,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                     // count toward the telegraph.
                     case 3:
                         state = 1;
-                        bhe.phantomDiveFocusRoot = bhe.CreatePhantomDiveFocus(impactPoint);
+                        owner.phantomDiveFocusRoot = owner.CreatePhantomDiveFocus(impactPoint);
                         telegraphElapsed = 0f;
                         dropAnticPlayed = false;
                         result = ContinueTelegraph();
@@ -79,62 +79,62 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         }
 
         private void Begin() {
-            bhe.phantomDiveActive = true;
-            bhe.executionActive = true;
-            bhe.phantomDiveRelinquishedControl = false;
-            bhe.phantomDiveAnimationControlVersion = -1;
-            startPosition = bhe.heroBody != null ? bhe.heroBody.position : (Vector2)bhe.hero.transform.position;
+            owner.phantomDiveActive = true;
+            owner.executionActive = true;
+            owner.phantomDiveRelinquishedControl = false;
+            owner.phantomDiveAnimationControlVersion = -1;
+            startPosition = owner.heroBody != null ? owner.heroBody.position : (Vector2)owner.hero.transform.position;
             aimPosition = startPosition;
-            bhe.BeginPhantomDiveAim(startPosition);
-            impactPoint = bhe.ProbePhantomDiveAim(aimPosition.x, startPosition);
+            owner.BeginPhantomDiveAim(startPosition);
+            impactPoint = owner.ProbePhantomDiveAim(aimPosition.x, startPosition);
             landingBounce = false;
             // From here on an exception or early Dispose will run Finish, so everything below this
             // line is undone by CleanupPhantomDiveSkill.
             state = 1;
-            bhe.hero.CancelAttack();
-            bhe.ClearSuppressedAttackQueue();
+            owner.hero.CancelAttack();
+            owner.ClearSuppressedAttackQueue();
             // Control is only taken, and later marked for handing back, when the hero does not
             // already have it relinquished; this keeps the move from regaining control that
             // something else took.
-            if (!bhe.hero.controlReqlinquished) {
+            if (!owner.hero.controlReqlinquished) {
                 // The allow flag is raised only for the duration of the RelinquishControl call and
                 // is always cleared in finally, even if that call throws.
-                bhe.scriptedSkillControlChangeAllowed = true;
+                owner.scriptedSkillControlChangeAllowed = true;
                 try {
-                    bhe.hero.RelinquishControl();
+                    owner.hero.RelinquishControl();
                 } finally {
-                    bhe.scriptedSkillControlChangeAllowed = false;
+                    owner.scriptedSkillControlChangeAllowed = false;
                 }
-                bhe.phantomDiveRelinquishedControl = true;
+                owner.phantomDiveRelinquishedControl = true;
             }
-            bhe.hero.AffectedByGravity(false);
-            if (bhe.heroBody != null) bhe.heroBody.linearVelocity = Vector2.zero;
-            bhe.StartPhantomDiveProtection();
-            bhe.RaiseHeroSortingForSkillEffects();
-            bhe.phantomDiveAnimationControlVersion = bhe.AcquireWeaverAnimationControl();
+            owner.hero.AffectedByGravity(false);
+            if (owner.heroBody != null) owner.heroBody.linearVelocity = Vector2.zero;
+            owner.StartPhantomDiveProtection();
+            owner.RaiseHeroSortingForSkillEffects();
+            owner.phantomDiveAnimationControlVersion = owner.AcquireWeaverAnimationControl();
             EnsurePhantomDiveAssets();
-            bhe.StartPhantomDiveCameraHold();
-            bhe.hero.DetachHeroLight();
-            bhe.phantomDiveLightDetached = true;
-            bhe.UpdatePhantomDiveLight(impactPoint);
-            if (bhe.heroBody != null) {
+            owner.StartPhantomDiveCameraHold();
+            owner.hero.DetachHeroLight();
+            owner.phantomDiveLightDetached = true;
+            owner.UpdatePhantomDiveLight(impactPoint);
+            if (owner.heroBody != null) {
                 // The previous simulated value is saved before the body is turned off so cleanup
                 // can restore it instead of forcing it on.
-                bhe.phantomDiveBodyWasSimulated = bhe.heroBody.simulated;
-                bhe.phantomDiveBodySimulationHeld = true;
-                bhe.heroBody.simulated = false;
+                owner.phantomDiveBodyWasSimulated = owner.heroBody.simulated;
+                owner.phantomDiveBodySimulationHeld = true;
+                owner.heroBody.simulated = false;
             }
-            bodyAnimator = bhe.hero.GetComponent<tk2dSpriteAnimator>();
+            bodyAnimator = owner.hero.GetComponent<tk2dSpriteAnimator>();
             // The hover height is at least 12 units above the start, or the off-screen height if
             // that is higher; for example a start y of 5 with an off-screen y of 20 rises to 20.
-            risePosition = new Vector2(startPosition.x, Mathf.Max(startPosition.y + 12f, bhe.GetPhantomDiveOffscreenY(startPosition.y)));
-            bhe.PlayPhantomDiveSound(phantomDiveJumpAnticClip, startPosition);
-            bhe.PlayPhantomDiveShake(GlobalSettings.Camera.SmallShake, 0.24f, 0.16f);
-            bhe.PlayPhantomDiveRiseAnimation(bodyAnimator);
-            bhe.PlayPhantomDiveSound(phantomDiveJumpClip, startPosition);
+            risePosition = new Vector2(startPosition.x, Mathf.Max(startPosition.y + PhantomDiveSkyHeight, owner.GetPhantomDiveOffscreenY(startPosition.y)));
+            owner.PlayPhantomDiveSound(phantomDiveJumpAnticClip, startPosition);
+            owner.PlayPhantomDiveShake(GlobalSettings.Camera.SmallShake, 0.24f, 0.16f);
+            owner.PlayPhantomDiveRiseAnimation(bodyAnimator);
+            owner.PlayPhantomDiveSound(phantomDiveJumpClip, startPosition);
             // The rise tween lasts 0.18 s, and the routine yields it as a nested step before the
             // telegraph starts in state 3.
-            current = bhe.MovePhantomDiveHero(startPosition, risePosition, 0.18f, false);
+            current = owner.MovePhantomDiveHero(startPosition, risePosition, 0.18f, false);
             state = 3;
         }
 
@@ -145,83 +145,83 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 telegraphElapsed += Time.unscaledDeltaTime;
                 // The aim is only moved horizontally; its height is the impact point less the root
                 // clearance.
-                aimPosition.x = bhe.AdvancePhantomDiveAim(aimPosition.x, impactPoint.y - bhe.GetPhantomDiveRootClearance(), Time.unscaledDeltaTime);
-                impactPoint = bhe.ProbePhantomDiveAim(aimPosition.x, startPosition);
-                if (bhe.phantomDiveFocusRoot != null) bhe.phantomDiveFocusRoot.transform.position = new Vector3(impactPoint.x, impactPoint.y, 0.004f);
-                bhe.UpdatePhantomDiveLight(impactPoint);
-                bhe.SetCrossSlashHeroPosition(risePosition, bhe.hero.cState.facingRight);
+                aimPosition.x = owner.AdvancePhantomDiveAim(aimPosition.x, impactPoint.y - owner.GetPhantomDiveRootClearance(), Time.unscaledDeltaTime);
+                impactPoint = owner.ProbePhantomDiveAim(aimPosition.x, startPosition);
+                if (owner.phantomDiveFocusRoot != null) owner.phantomDiveFocusRoot.transform.position = new Vector3(impactPoint.x, impactPoint.y, 0.004f);
+                owner.UpdatePhantomDiveLight(impactPoint);
+                owner.SetCrossSlashHeroPosition(risePosition, owner.hero.cState.facingRight);
                 // The drop anticipation cue fires once, about 0.3 s into the telegraph, and the
                 // flag keeps it from firing again on later frames.
                 if (!dropAnticPlayed && telegraphElapsed >= 0.29999998f) {
                     dropAnticPlayed = true;
-                    bhe.PlayPhantomDiveSound(phantomDiveDropAnticClip, impactPoint);
-                    bhe.PlayPhantomDiveShake(GlobalSettings.Camera.AverageShakeQuick, 0.34f, 0.2f);
+                    owner.PlayPhantomDiveSound(phantomDiveDropAnticClip, impactPoint);
+                    owner.PlayPhantomDiveShake(GlobalSettings.Camera.AverageShakeQuick, 0.34f, 0.2f);
                 }
-                bhe.UpdatePhantomDiveRangePulse(telegraphElapsed);
-                bhe.MaintainPhantomDiveProtection();
+                owner.UpdatePhantomDiveRangePulse(telegraphElapsed);
+                owner.MaintainPhantomDiveProtection();
                 current = null;
                 state = 4;
                 return true;
             }
-            bhe.DestroyPhantomDiveFocus();
+            owner.DestroyPhantomDiveFocus();
             // The slam begins straight above the final aim x at the hover height, not at the
             // probed impact point.
             slamPosition = new Vector2(aimPosition.x, risePosition.y);
-            bhe.SetCrossSlashHeroPosition(slamPosition, bhe.hero.cState.facingRight);
-            bhe.EnsureCrossSlashSlamClips();
+            owner.SetCrossSlashHeroPosition(slamPosition, owner.hero.cState.facingRight);
+            owner.EnsureCrossSlashSlamClips();
             // When the slam clip or the animator is missing, the Dash clip is forced instead.
-            if (bodyAnimator != null && crossSlashSlamClip != null) bodyAnimator.Play(crossSlashSlamClip); else bhe.hero.AnimCtrl.PlayClipForced("Dash");
-            bhe.PlayPhantomDiveShake(GlobalSettings.Camera.AverageShakeQuick, 0.46f, DashCollisionFallbackAttackDuration);
-            dragVictims = bhe.CollectPhantomDiveDragVictims(impactPoint);
+            if (bodyAnimator != null && crossSlashSlamClip != null) bodyAnimator.Play(crossSlashSlamClip); else owner.hero.AnimCtrl.PlayClipForced("Dash");
+            owner.PlayPhantomDiveShake(GlobalSettings.Camera.AverageShakeQuick, 0.46f, DashCollisionFallbackAttackDuration);
+            dragVictims = owner.CollectPhantomDiveDragVictims(impactPoint);
             // The descent runs as a nested step, and its results (landing point, bounce, found,
             // water) are read from shared fields when state 5 resumes.
-            current = bhe.DescendPhantomDiveUntilSurface(slamPosition, dragVictims);
+            current = owner.DescendPhantomDiveUntilSurface(slamPosition, dragVictims);
             state = 5;
             return true;
         }
 
         private bool Land() {
-            impactPoint = bhe.phantomDiveLandingPoint;
-            landingBounce = bhe.phantomDiveLandingBounce;
+            impactPoint = owner.phantomDiveLandingPoint;
+            landingBounce = owner.phantomDiveLandingBounce;
             // If the move was cancelled, a scene transition started, or the hero is gone during
             // the descent, nothing more is applied and Dispose runs cleanup.
-            if (!bhe.phantomDiveActive || bhe.sceneTransitionCleanupInProgress || bhe.hero == null) {
+            if (!owner.phantomDiveActive || owner.sceneTransitionCleanupInProgress || owner.hero == null) {
                 ((System.IDisposable)this).Dispose();
                 return false;
             }
-            bhe.RestorePhantomDiveTravelState();
-            if (!bhe.phantomDiveLandingFound) {
+            owner.RestorePhantomDiveTravelState();
+            if (!owner.phantomDiveLandingFound) {
                 ((System.IDisposable)this).Dispose();
                 return false;
             }
             // A bounce landing deals no impact hits. Finish then resets the hard landing timer and
             // performs a downspike bounce.
             if (landingBounce) {
-                bhe.hero.StartDownspikeInvulnerabilityLong();
+                owner.hero.StartDownspikeInvulnerabilityLong();
                 ((System.IDisposable)this).Dispose();
                 return false;
             }
-            impactTargets = bhe.CollectPhantomDiveImpactTargets(impactPoint, dragVictims);
-            bhe.ApplyPhantomDiveBaseHits(impactTargets, impactPoint);
-            bhe.StopCrossSlashCameraFocus();
-            bhe.SpawnPhantomDiveBlast(impactPoint);
-            bhe.PlayPhantomDiveSound(phantomDiveImpactClip, impactPoint);
-            bhe.PlayPhantomDiveShake(GlobalSettings.Camera.BigShake, CounterThrustVerticalOffset, 0.34f);
-            bhe.ApplyPhantomDiveLandingHits(impactTargets, impactPoint, dragVictims);
+            impactTargets = owner.CollectPhantomDiveImpactTargets(impactPoint, dragVictims);
+            owner.ApplyPhantomDiveBaseHits(impactTargets, impactPoint);
+            owner.StopCrossSlashCameraFocus();
+            owner.SpawnPhantomDiveBlast(impactPoint);
+            owner.PlayPhantomDiveSound(phantomDiveImpactClip, impactPoint);
+            owner.PlayPhantomDiveShake(GlobalSettings.Camera.BigShake, CounterThrustVerticalOffset, 0.34f);
+            owner.ApplyPhantomDiveLandingHits(impactTargets, impactPoint, dragVictims);
             // Invulnerability is only ever extended, never shortened: the end time becomes the
             // later of the current end and now plus 1.2 s.
-            bhe.phantomDiveTrueInvulnerabilityUntil = Mathf.Max(bhe.phantomDiveTrueInvulnerabilityUntil, Time.unscaledTime + 1.2f);
-            bhe.hero.StartDownspikeInvulnerabilityLong();
+            owner.phantomDiveTrueInvulnerabilityUntil = Mathf.Max(owner.phantomDiveTrueInvulnerabilityUntil, Time.unscaledTime + 1.2f);
+            owner.hero.StartDownspikeInvulnerabilityLong();
             // The step count covers about 1.2 s of fixed updates; at a fixed step of 0.02 s that
             // is 60 steps. As above, it is only raised.
-            bhe.hero.cState.downspikeInvulnerabilitySteps = Mathf.Max(bhe.hero.cState.downspikeInvulnerabilitySteps, Mathf.RoundToInt(1.2f / Time.fixedDeltaTime));
+            owner.hero.cState.downspikeInvulnerabilitySteps = Mathf.Max(owner.hero.cState.downspikeInvulnerabilitySteps, Mathf.RoundToInt(1.2f / Time.fixedDeltaTime));
             // A water landing skips the binding landing animation but still gets the hits and
             // invulnerability above.
-            if (bhe.phantomDiveLandingWater) {
+            if (owner.phantomDiveLandingWater) {
                 ((System.IDisposable)this).Dispose();
                 return false;
             }
-            current = bhe.PlayPhantomDiveBindingLanding(bodyAnimator);
+            current = owner.PlayPhantomDiveBindingLanding(bodyAnimator);
             state = 6;
             return true;
         }
@@ -262,26 +262,26 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         }
 
         [DebuggerHidden]
-        public fd(int state) {
+        public PhantomDiveSkillRoutine(int state) {
             this.state = state;
         }
 
         private void Finish() {
             state = -1;
-            bhe.CleanupPhantomDiveSkill();
+            owner.CleanupPhantomDiveSkill();
             // The bounce is skipped during scene transition cleanup or when the hero is gone, even
             // if the landing reported one.
-            if (landingBounce && bhe.hero != null && !bhe.sceneTransitionCleanupInProgress) {
-                bhe.hero.ResetHardLandingTimer();
-                bhe.hero.DownspikeBounce(false, null);
+            if (landingBounce && owner.hero != null && !owner.sceneTransitionCleanupInProgress) {
+                owner.hero.ResetHardLandingTimer();
+                owner.hero.DownspikeBounce(false, null);
             }
         }
     }
 
-    private sealed class fg : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
+    private sealed class DescentTrailFadeRoutine : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
         private object? current;
         private int state;
-        public WeaverCombat big;
+        public WeaverCombat owner;
         public GameObject sample;
         public tk2dSprite sprite;
         public float startAlpha;
@@ -316,7 +316,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 // The object is removed from the tracking list before it is destroyed, so the list
                 // never holds an object this routine already destroyed. If the sample is already
                 // gone, nothing is removed.
-                big.sprintMotionBlurObjects.Remove(sample);
+                owner.sprintMotionBlurObjects.Remove(sample);
                 UnityEngine.Object.Destroy(sample);
             }
             return false;
@@ -345,19 +345,19 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         }
 
         [DebuggerHidden]
-        public fg(int state) {
+        public DescentTrailFadeRoutine(int state) {
             this.state = state;
         }
     }
 
     private IEnumerator PlayPhantomDiveBindingLanding(tk2dSpriteAnimator bodyAnimator) {
-        return new fh(0) { bik = this, bodyAnimator = bodyAnimator };
+        return new BindingLandingRoutine(0) { owner = this, bodyAnimator = bodyAnimator };
     }
 
-    private sealed class fh : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
+    private sealed class BindingLandingRoutine : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
         private object? current;
         private int state;
-        public WeaverCombat bik;
+        public WeaverCombat owner;
         public tk2dSpriteAnimator bodyAnimator;
         public float holdDuration;
         public float elapsed;
@@ -390,7 +390,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             }
             if (elapsed < holdDuration) {
                 elapsed += Time.unscaledDeltaTime;
-                bik.MaintainPhantomDiveProtection();
+                owner.MaintainPhantomDiveProtection();
                 current = null;
                 state = 1;
                 return true;
@@ -421,12 +421,12 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         }
 
         [DebuggerHidden]
-        public fh(int state) {
+        public BindingLandingRoutine(int state) {
             this.state = state;
         }
     }
 
-    private sealed class fj : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
+    private sealed class PhantomDiveBlastRoutine : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
         private object? current;
         private int state;
         public GameObject root;
@@ -434,7 +434,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         public SpriteRenderer mainB;
         public bool manualFrames;
         public float elapsed;
-        public WeaverCombat bix;
+        public WeaverCombat owner;
 
         bool System.Collections.IEnumerator.MoveNext() {
             switch (state) {
@@ -488,19 +488,19 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         }
 
         [DebuggerHidden]
-        public fj(int state) {
+        public PhantomDiveBlastRoutine(int state) {
             this.state = state;
         }
     }
 
     private IEnumerator RecoverSustainedSprintControlNextFrame(bool resumeSprint, string sprintState, float direction, float runSpeed) {
-        return new fo(0) { bla = this, resumeSprint = resumeSprint, direction = direction, runSpeed = runSpeed };
+        return new SprintControlRecoveryRoutine(0) { owner = this, resumeSprint = resumeSprint, direction = direction, runSpeed = runSpeed };
     }
 
-    private sealed class fo : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
+    private sealed class SprintControlRecoveryRoutine : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
         private object? current;
         private int state;
-        public WeaverCombat bla;
+        public WeaverCombat owner;
         public bool resumeSprint;
         public float direction;
         public float runSpeed;
@@ -514,10 +514,10 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         // Nothing is restored while a sprint is still running. Control is regained only if the
         // hero was relinquished or not taking input. The sprint is cancelled and idle forced only
         // when it is not being resumed and no animation lease holds the body.
-        if(!bla.sprintExecActive&&bla.hero!=null){bool ninjaBusy=bla.hero.controlReqlinquished||!bla.hero.acceptingInput||bla.hero.hero_state==GlobalEnums.ActorStates.no_input;bla.hero.cState.attacking=false;bla.hero.AffectedByGravity(true);if(ninjaBusy)bla.hero.RegainControl();if(resumeSprint)bla.BeginSustainedSprintResumeSpeedBridge(direction,runSpeed);else if(ninjaBusy){if(bla.hero.sprintFSM!=null&&bla.hero.sprintFSM.enabled)bla.hero.sprintFSM.SendEventSafe("CANCEL SPRINT");bla.hero.cState.isSprinting=false;if(bla.animationLeases.Count==0)bla.hero.StartAnimationControlToIdleForcePlay();}}
+        if(!owner.sprintExecActive&&owner.hero!=null){bool controlLost=owner.hero.controlReqlinquished||!owner.hero.acceptingInput||owner.hero.hero_state==GlobalEnums.ActorStates.no_input;owner.hero.cState.attacking=false;owner.hero.AffectedByGravity(true);if(controlLost)owner.hero.RegainControl();if(resumeSprint)owner.BeginSustainedSprintResumeSpeedBridge(direction,runSpeed);else if(controlLost){if(owner.hero.sprintFSM!=null&&owner.hero.sprintFSM.enabled)owner.hero.sprintFSM.SendEventSafe("CANCEL SPRINT");owner.hero.cState.isSprinting=false;if(owner.animationLeases.Count==0)owner.hero.StartAnimationControlToIdleForcePlay();}}
         // The routine reference is cleared on every path through the second step, so a new
         // recovery can be started.
-        bla.sprintSustainControlRecoveryRoutine=null;
+        owner.sprintSustainControlRecoveryRoutine=null;
         break;
         }
         }
@@ -546,19 +546,19 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         }
 
         [DebuggerHidden]
-        public fo(int state) {
+        public SprintControlRecoveryRoutine(int state) {
             this.state = state;
         }
     }
 
     private IEnumerator PlayWeaverDownDive() {
-        return new fq(0) { blh = this };
+        return new DownDiveRoutine(0) { owner = this };
     }
 
-    private sealed class fq : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
+    private sealed class DownDiveRoutine : System.Collections.Generic.IEnumerator<object?>, System.Collections.IEnumerator, System.IDisposable {
         private object? current;
         private int state;
-        public WeaverCombat blh;
+        public WeaverCombat owner;
         public float facing;
         public HealthManager target;
         public bool canBounce;
@@ -607,58 +607,58 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         }
 
         private void Begin() {
-            blh.downDiveActive = true;
+            owner.downDiveActive = true;
             // The scene handle is stored so validity checks can end the dive if the scene changes.
-            blh.downDiveThrustScene = blh.hero.gameObject.scene.handle;
-            facing = blh.ResolveDownDiveFacing();
+            owner.downDiveThrustScene = owner.hero.gameObject.scene.handle;
+            facing = owner.ResolveDownDiveFacing();
             target = null;
             canBounce = false;
             nativeBounceTarget = null;
             // From here on Dispose runs Finish, which restores gravity, animation control and
             // attack flags.
             state = 1;
-            blh.hero.CancelAttack();
-            blh.downDiveAnimControlVersion = blh.AcquireWeaverAnimationControl();
-            blh.downDiveAnimStopped = true;
-            blh.hero.cState.attacking = true;
-            blh.hero.cState.downAttacking = true;
-            blh.hero.cState.downspikeInvulnerabilitySteps = 0;
-            blh.hero.cState.attackCount++;
-            blh.hero.ResetHardLandingTimer();
-            blh.downDiveThrustContact = null;
-            blh.downDiveContactAllowsBounce = false;
-            blh.downDiveSceneInteractions.Clear();
-            blh.downDiveHeroCollider = blh.hero.GetComponent<Collider2D>();
-            blh.downDiveStartHeight = blh.GetDownDiveHeroBounds().center.y;
-            target = blh.FindTargetedDownDiveEnemy(facing);
+            owner.hero.CancelAttack();
+            owner.downDiveAnimControlVersion = owner.AcquireWeaverAnimationControl();
+            owner.downDiveAnimStopped = true;
+            owner.hero.cState.attacking = true;
+            owner.hero.cState.downAttacking = true;
+            owner.hero.cState.downspikeInvulnerabilitySteps = 0;
+            owner.hero.cState.attackCount++;
+            owner.hero.ResetHardLandingTimer();
+            owner.downDiveThrustContact = null;
+            owner.downDiveContactAllowsBounce = false;
+            owner.downDiveSceneInteractions.Clear();
+            owner.downDiveHeroCollider = owner.hero.GetComponent<Collider2D>();
+            owner.downDiveStartHeight = owner.GetDownDiveHeroBounds().center.y;
+            target = owner.FindTargetedDownDiveEnemy(facing);
             // The gravity scale is saved before the thrust takes over motion so
             // RestoreTargetedDownDiveState can put it back.
-            blh.downDiveThrustOriginalGravity = blh.heroBody.gravityScale;
-            blh.downDiveThrustGravityHeld = true;
-            blh.downDiveThrustMotionActive = true;
-            blh.downDiveThrustVelocity = Vector2.zero;
-            blh.downDiveImportedBody = new WeaverImportedHornetBody(blh.hero, facing);
+            owner.downDiveThrustOriginalGravity = owner.heroBody.gravityScale;
+            owner.downDiveThrustGravityHeld = true;
+            owner.downDiveThrustMotionActive = true;
+            owner.downDiveThrustVelocity = Vector2.zero;
+            owner.downDiveImportedBody = new WeaverImportedHornetBody(owner.hero, facing);
             windUpDuration = Mathf.Max(0.2f, DownDivePauseDuration);
             // With a target, the wind-up grows with distance divided by the speed and then scaled
             // by the config multiplier. For example, 6 units at speed 30 with a multiplier of 1
             // adds 0.2 s.
-            if (target != null) windUpDuration += Vector2.Distance((Vector2)blh.GetDownDiveHeroBounds().center, blh.GetDownDiveAimPoint(target)) / TargetedDiveWindUpDistanceSpeed * WeaverCrestPlugin.DownDiveDistanceWindUpMultiplier.Value;
+            if (target != null) windUpDuration += Vector2.Distance((Vector2)owner.GetDownDiveHeroBounds().center, owner.GetDownDiveAimPoint(target)) / TargetedDiveWindUpDistanceSpeed * WeaverCrestPlugin.DownDiveDistanceWindUpMultiplier.Value;
             // The attack cooldown covers the wind-up plus the fixed 0.3077 s flight, so no normal
             // attack can start during the dive.
-            AttackCooldownField.SetValue(blh.hero, windUpDuration + 0.30769232f);
+            AttackCooldownField.SetValue(owner.hero, windUpDuration + 0.30769232f);
             phaseStart = Time.time;
         }
 
         private bool ContinueWindUp() {
             // The wind-up uses scaled time, unlike the phantom dive, and ends early if the dive
             // becomes invalid.
-            if (Time.time - phaseStart < windUpDuration && blh.IsTargetedDownDiveValid()) {
-                blh.downDiveImportedBody.SetFrame("air_antic", 9, (Time.time - phaseStart) * 20f / 9f, false, 0f);
+            if (Time.time - phaseStart < windUpDuration && owner.IsTargetedDownDiveValid()) {
+                owner.downDiveImportedBody.SetFrame("air_antic", 9, (Time.time - phaseStart) * 20f / 9f, false, 0f);
                 current = null;
                 state = 2;
                 return true;
             }
-            if (!blh.IsTargetedDownDiveValid()) {
+            if (!owner.IsTargetedDownDiveValid()) {
                 ((System.IDisposable)this).Dispose();
                 return false;
             }
@@ -666,56 +666,56 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             // With no target in the cone, the dive goes along a fixed downward angle on the facing
             // side.
             diveDirection = new Vector2(facing * Mathf.Cos(noTargetAngle), -Mathf.Sin(noTargetAngle));
-            targetInCone = blh.IsTargetedDownDiveEnemyInCone(target, facing);
+            targetInCone = owner.IsTargetedDownDiveEnemyInCone(target, facing);
             if (targetInCone) {
-                Vector2 offset = blh.GetDownDiveAimPoint(target) - (Vector2)blh.GetDownDiveHeroBounds().center;
+                Vector2 offset = owner.GetDownDiveAimPoint(target) - (Vector2)owner.GetDownDiveHeroBounds().center;
                 diveDirection = offset.normalized;
             }
             slashAngle = Mathf.DeltaAngle(facing > 0f ? 0f : CounterThrowArcDegrees, Mathf.Atan2(diveDirection.y, diveDirection.x) * Mathf.Rad2Deg);
-            blh.downDiveThrustVelocity = diveDirection * TargetedDiveSpeed;
-            blh.SpawnLaceDownstabBurst(diveDirection);
-            blh.PlayImportedHornetDashSound();
-            blh.PlayChargedSlashVoice();
+            owner.downDiveThrustVelocity = diveDirection * TargetedDiveSpeed;
+            owner.SpawnLaceDownstabBurst(diveDirection);
+            owner.PlayImportedHornetDashSound();
+            owner.PlayChargedSlashVoice();
             phaseStart = Time.time;
             // Without a target, holding the button keeps the flight going past the fixed 0.3077 s
             // window until contact or release.
-            blh.downDiveHeldNoTargetFlight = !targetInCone;
+            owner.downDiveHeldNoTargetFlight = !targetInCone;
             return ContinueFlight();
         }
 
         private bool ContinueFlight() {
-            if ((Time.time - phaseStart < 0.30769232f || (!targetInCone && blh.IsDownDiveHoldPressed())) && blh.IsTargetedDownDiveValid() && blh.downDiveThrustContact == null) {
-                blh.downDiveImportedBody.SetFrame("air_attack", 2, (Time.time - phaseStart) * 10f, true, slashAngle);
+            if ((Time.time - phaseStart < 0.30769232f || (!targetInCone && owner.IsDownDiveHoldPressed())) && owner.IsTargetedDownDiveValid() && owner.downDiveThrustContact == null) {
+                owner.downDiveImportedBody.SetFrame("air_attack", 2, (Time.time - phaseStart) * 10f, true, slashAngle);
                 current = null;
                 state = 3;
                 return true;
             }
-            if (!blh.IsTargetedDownDiveValid()) {
+            if (!owner.IsTargetedDownDiveValid()) {
                 ((System.IDisposable)this).Dispose();
                 return false;
             }
-            if (blh.downDiveThrustContact == null) {
+            if (owner.downDiveThrustContact == null) {
                 ((System.IDisposable)this).Dispose();
                 return false;
             }
-            contact = blh.downDiveThrustContact;
-            if (blh.TryGetWeaverAttackTarget(contact, out contactTarget) && blh.IsWeaverAttackTargetEligible(contactTarget)) {
-                IHitResponder.Response response = (IHitResponder.Response)contactTarget.Hit(blh.BuildDownDiveHit());
-                if (response == IHitResponder.Response.DamageEnemy) blh.AddWeaverActionValue(HeartGrabLeapAnticFrameSeconds);
+            contact = owner.downDiveThrustContact;
+            if (owner.TryGetWeaverAttackTarget(contact, out contactTarget) && owner.IsWeaverAttackTargetEligible(contactTarget)) {
+                IHitResponder.Response response = (IHitResponder.Response)contactTarget.Hit(owner.BuildDownDiveHit());
+                if (response == IHitResponder.Response.DamageEnemy) owner.AddWeaverActionValue(HeartGrabLeapAnticFrameSeconds);
                 NonBouncer nonBouncer = contactTarget.GetComponent<NonBouncer>();
                 // The hero bounces only off a hit that dealt damage or was blocked as invincible,
                 // and never while an active NonBouncer is on the target.
                 canBounce = (response == IHitResponder.Response.DamageEnemy || response == IHitResponder.Response.Invincible) && (nonBouncer == null || !nonBouncer.active);
             } else if (IsDownDiveNativeBounceOwner(contact)) {
                 nativeBounceTarget = contact.gameObject;
-            } else if (blh.downDiveContactAllowsBounce) {
+            } else if (owner.downDiveContactAllowsBounce) {
                 canBounce = true;
             } else {
-                blh.PlayDownDiveTerrainImpact(contact);
+                owner.PlayDownDiveTerrainImpact(contact);
                 // A terrain hit that grounded the hero plays the miss slide first. Finish then
                 // runs in state 4 after the slide ends.
-                if (blh.downDiveThrustLanded) {
-                    current = blh.PlayDownDiveMissSlide(facing);
+                if (owner.downDiveThrustLanded) {
+                    current = owner.PlayDownDiveMissSlide(facing);
                     state = 4;
                     return true;
                 }
@@ -755,7 +755,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         }
 
         [DebuggerHidden]
-        public fq(int state) {
+        public DownDiveRoutine(int state) {
             this.state = state;
         }
 
@@ -764,26 +764,26 @@ internal sealed partial class WeaverCombat : MonoBehaviour
 		state = -1;
 		// Both bounce checks are read before the state is restored, because the restore may change
 		// what validity depends on.
-		bool doBounce = canBounce && blh.IsTargetedDownDiveValid();
-		bool naturalBounce = nativeBounceTarget != null && blh.IsTargetedDownDiveValid();
-		blh.RestoreTargetedDownDiveState();
-		blh.RestoreDownDiveAnimControl();
-		blh.downDiveActive = false;
-		blh.downDiveRoutine = null;
-		if (blh.hero != null)
+		bool doBounce = canBounce && owner.IsTargetedDownDiveValid();
+		bool naturalBounce = nativeBounceTarget != null && owner.IsTargetedDownDiveValid();
+		owner.RestoreTargetedDownDiveState();
+		owner.RestoreDownDiveAnimControl();
+		owner.downDiveActive = false;
+		owner.downDiveRoutine = null;
+		if (owner.hero != null)
 		{
-			blh.hero.cState.attacking = false;
-			blh.hero.cState.downAttacking = false;
-			blh.hero.ResetHardLandingTimer();
+			owner.hero.cState.attacking = false;
+			owner.hero.cState.downAttacking = false;
+			owner.hero.ResetHardLandingTimer();
 			// The short cooldown replaces the long dive cooldown set in Begin.
-			AttackCooldownField.SetValue(blh.hero, 0.08f);
+			AttackCooldownField.SetValue(owner.hero, 0.08f);
 			if (doBounce)
 			{
-				blh.DoDownDiveBounce();
+				owner.DoDownDiveBounce();
 			}
 			if (naturalBounce)
 			{
-				HitTaker.Hit(nativeBounceTarget, blh.BuildDownDiveSceneHit(), 3);
+				HitTaker.Hit(nativeBounceTarget, owner.BuildDownDiveSceneHit(), 3);
 			}
 		}
 	}

@@ -24,7 +24,7 @@ namespace WeaverCrestMod
 
         private IEnumerator FadePhantomDiveDescentTrail(GameObject sample, tk2dSprite sprite, float startAlpha)
         {
-            return new fg(0) { big = this, sample = sample, sprite = sprite, startAlpha = startAlpha };
+            return new DescentTrailFadeRoutine(0) { owner = this, sample = sample, sprite = sprite, startAlpha = startAlpha };
         }
 
         // The dive's slam plays the same Stab clip as the Silk Waltz slam.

@@ -154,9 +154,9 @@ internal sealed partial class WeaverCombat : MonoBehaviour
     // Combo-style counter ("连击流"): opening pose, dash, six slashes and the finisher.
     private IEnumerator RunComboCounter(HealthManager target)
     {
-        return new cp(0)
+        return new ComboCounterRoutine(0)
         {
-            amy = this,
+            owner = this,
             target = target
         };
     }
