@@ -287,12 +287,12 @@ namespace WeaverCrestMod
                 float verticalDrop = Mathf.Max(0f, enemyStart - target.TargetPoint.y);
                 if (fallGeneration == brutalSmashFallGeneration
                     && impacted
-                    && verticalDrop >= 0.8f
+                    && verticalDrop >= BrutalSmashMinimumFallHeight
                     && IsWeaverAttackTargetEligible(target))
                 {
                     // Apply damage on impact, scaled by the height fallen.
                     float bonus = 1f + verticalDrop
-                        * 0.2f;
+                        * BrutalSmashFallDamagePerUnit;
                     ApplyBrutalSmashDamage(target, bonus, target.TargetPoint, true);
                 }
             }

@@ -115,7 +115,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             ? DashCollisionRecoilDurationValue
             : downDiveEnemyExitActive
                 ? DownDiveEnemyExitDuration
-                : 0.27f;
+                : DownDiveSwingDuration;
         // Clamped so the last step lands exactly on the curve's end point. Example: at 0.26 s with
         // a 0.02 s step, elapsed becomes 0.27, so x01 = 1.
         downDiveSwingElapsed = Mathf.Min(
@@ -239,11 +239,11 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             return;
         }
         if (Time.unscaledTime - scriptedMoveActiveSince <
-            8f)
+            ScriptedMoveWatchdogTimeout)
             return;
         WeaverCrestPlugin.ModLog.LogWarning(
             "Weaver scripted move watchdog: a move stayed active for " +
-            8f + "s+ (execution=" +
+            ScriptedMoveWatchdogTimeout + "s+ (execution=" +
             executionActive + ", crossSlash=" + crossSlashSkillActive +
             ", phantomDive=" + phantomDiveActive + ", brutalSmash=" +
             brutalSmashActive +

@@ -45,12 +45,12 @@ namespace WeaverCrestMod
             }
 
             float elapsed = 0f;
-            while (elapsed < 0.11f)
+            while (elapsed < CounterThrowSlamDuration)
             {
                 elapsed += Time.unscaledDeltaTime;
                 // Squaring the progress below eases in, so victims start slowly and speed up into
                 // the floor, like a fall.
-                float progress = Mathf.Clamp01(elapsed / 0.11f);
+                float progress = Mathf.Clamp01(elapsed / CounterThrowSlamDuration);
                 for (int i = 0; i < count; i++)
                 {
                     CounterRiposteCatch caught = counterRiposteCatches[i];
@@ -177,7 +177,7 @@ namespace WeaverCrestMod
                 // Pass starts are fixed offsets from one shared start time, so pass 3 begins at 3
                 // * 0.12259887 ≈ 0.368s, however long earlier passes ran. Victims are caught again
                 // before each pass so enemies that walk in are included.
-                for (int pass = 0; pass < 6; pass++)
+                for (int pass = 0; pass < CrossSlashSkillPassCount; pass++)
                 {
                     CaptureCrossSlashVictimsInCircle(centre, radius);
                     HoldCrossSlashVictims(centre);
@@ -185,14 +185,14 @@ namespace WeaverCrestMod
                     float passEnd = passStart + CrossSlashSkillPassDuration;
                     yield return PlayCrossSlashSkillPass(centre, radius, pass, passesStartedAt, passStart, passEnd);
 
-                    ApplyCrossSlashSkillHits(pass, 0.3f, false, null);
-                    if (pass + 1 < 6)
+                    ApplyCrossSlashSkillHits(pass, CrossSlashSkillHitDamage, false, null);
+                    if (pass + 1 < CrossSlashSkillPassCount)
                     {
                         float nextPassAt = (pass + 1) * 0.12259887f;
                         yield return WaitCrossSlashHeldUntil(passesStartedAt + nextPassAt, centre);
                     }
                 }
-                yield return WaitCrossSlashHeld(0.045f, centre);
+                yield return WaitCrossSlashHeld(CrossSlashSkillPostPassPause, centre);
 
                 CaptureCrossSlashVictimsInCircle(centre, radius);
                 // A last capture runs before this check, so an enemy entering during the final
@@ -259,7 +259,7 @@ namespace WeaverCrestMod
             List<Vector2> groundPoints = new List<Vector2>();
             // Samples one column every 1.5 units. Each column can give several ground points, one
             // per surface it crosses.
-            for (float x = left; x <= right; x += 1.5f)
+            for (float x = left; x <= right; x += CrossSlashSkillDustSpacing)
             {
                 foreach (RaycastHit2D hit in Physics2D.RaycastAll(new Vector2(x, top), Vector2.down, top - bottom + 1f, 8448))
                 {

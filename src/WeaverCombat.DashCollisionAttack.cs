@@ -221,7 +221,7 @@ namespace WeaverCrestMod
                                 continue;
                             }
                             yield return GameManager.instance.FreezeMoment(
-                                0.0005f, 0.06f, 0.0005f, 0f);
+                                0.0005f, DashCollisionHitstop, 0.0005f, 0f);
                             if (IsDashCollisionRuntimeValid())
                                 yield return PlayDashCollisionGroundRecoil(direction, heroAnimator);
                         }
@@ -355,7 +355,7 @@ namespace WeaverCrestMod
                 hero.ResetHardLandingTimer();
                 // The cooldown covers the wind-up, the 0.27 swing and the enemy exit, so no normal
                 // attack can start mid-dive.
-                AttackCooldownField.SetValue(hero, DownDivePauseDuration + 0.27f + DownDiveEnemyExitDuration);
+                AttackCooldownField.SetValue(hero, DownDivePauseDuration + DownDiveSwingDuration + DownDiveEnemyExitDuration);
                 PlayDownDiveAnim();
 
                 float windUpElapsed = 0f;
@@ -454,7 +454,7 @@ namespace WeaverCrestMod
                 {
                     // A whiff pushes the hero forward and slightly up; a hit leaves the hero still
                     // in the air.
-                    heroBody.linearVelocity = enemyHit ? Vector2.zero : new Vector2(direction * 9f, 2.5f);
+                    heroBody.linearVelocity = enemyHit ? Vector2.zero : new Vector2(direction * DownDiveMissExitSpeedX, DownDiveMissExitSpeedY);
                 }
 
                 Vector2 endPosition = heroBody != null ? heroBody.position : (hero != null ? (Vector2)hero.transform.position : startPosition);

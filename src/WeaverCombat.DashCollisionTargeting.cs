@@ -235,11 +235,11 @@ internal sealed partial class WeaverCombat : UnityEngine.MonoBehaviour {
         }
         source.playOnAwake = false;
         source.clip = clip;
-        source.volume = 0.7f;
+        source.volume = DashChargeVoiceVolume;
         // Starts up to 0.15 seconds into the clip but never past its end; shorter clips start at
         // their length minus the scan interval, floored at zero.
         source.time = UnityEngine.Mathf.Min(
-            0.15f,
+            DashChargeVoiceLeadIn,
             UnityEngine.Mathf.Max(
                 0f,
                 clip.length - CrossSlashSkillCaptureScanInterval));
@@ -267,13 +267,13 @@ internal sealed partial class WeaverCombat : UnityEngine.MonoBehaviour {
         UnityEngine.AudioSource source) {
         float startVolume = source != null ? source.volume : 0f;
         float elapsed = 0f;
-        while (source != null && elapsed < 0.1f) {
+        while (source != null && elapsed < DashChargeVoiceFade) {
             // Unscaled time lets the fade finish even while the game is paused or slowed.
             elapsed += UnityEngine.Time.unscaledDeltaTime;
             source.volume = UnityEngine.Mathf.Lerp(
                 startVolume,
                 0f,
-                elapsed / 0.1f);
+                elapsed / DashChargeVoiceFade);
             yield return null;
         }
         if (source != null) Destroy(source.gameObject);

@@ -683,7 +683,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         {
             if (sources[i] == null) continue;
             duckedMusicVolumes[i] = sources[i].volume;
-            sources[i].volume = sources[i].volume * 0.25f;
+            sources[i].volume = sources[i].volume * MusicDuckMultiplier;
         }
     }
 

@@ -144,14 +144,14 @@ namespace WeaverCrestMod
             try
             {
                 float elapsed = 0f;
-                while (elapsed < 0.4f
+                while (elapsed < HeartGrabSlideSeconds
                     && IsHeartGrabRuntimeValid()
                     && IsWeaverAttackTargetEligible(victim))
                 {
                     float frameTime = Time.deltaTime;
                     elapsed += frameTime;
                     // Quick deceleration so the slide reads as a skid.
-                    float speed = entrySpeed * (1f - Mathf.Clamp01(elapsed / 0.4f));
+                    float speed = entrySpeed * (1f - Mathf.Clamp01(elapsed / HeartGrabSlideSeconds));
                     Vector2 step = new Vector2(slideDirection * speed * frameTime, 0f);
                     if (Helper.IsRayHittingNoTriggers(
                         centre,
@@ -376,7 +376,7 @@ namespace WeaverCrestMod
             float streamScale = Mathf.Clamp(WeaverCrestPlugin.HeartGrabSilkStreamScale.Value, 0.2f, 1.5f);
             float facing = jet != null && jet.transform.localScale.x < 0f ? -1f : 1f;
             float elapsed = 0f;
-            while (elapsed < 0.75f && root != null)
+            while (elapsed < SilkStreamGushSeconds && root != null)
             {
                 elapsed += realtime ? Time.unscaledDeltaTime : Time.deltaTime;
                 if (jet != null)
@@ -468,7 +468,7 @@ namespace WeaverCrestMod
                     ? (Vector2)target.TargetPoint
                     : (Vector2)hero.transform.position;
                 yield return WaitOneHitCounterBeat(OneHitCounterDamageDelay, oneHitCounterTravelDirection);
-                for (int hit = 0; hit < 6; hit++)
+                for (int hit = 0; hit < OneHitCounterHitCount; hit++)
                 {
                     if (!IsOneHitCounterSceneValid())
                     {
@@ -488,7 +488,7 @@ namespace WeaverCrestMod
                     }
                     // No wait follows the sixth hit; the slash lifetime wait after the loop covers
                     // it instead.
-                    if (hit + 1 < 6)
+                    if (hit + 1 < OneHitCounterHitCount)
                     {
                         yield return WaitOneHitCounterBeat(OneHitCounterHitInterval, oneHitCounterTravelDirection);
                     }
@@ -511,7 +511,7 @@ namespace WeaverCrestMod
                 }
                 // Facing is locked for 0.12 seconds after a valid finish so residual input does
                 // not turn the hero straight away; an invalid scene clears the lock.
-                oneHitCounterFacingLockUntil = sceneValid ? Time.unscaledTime + 0.12f : 0f;
+                oneHitCounterFacingLockUntil = sceneValid ? Time.unscaledTime + OneHitCounterFacingRecoveryLock : 0f;
                 if (sceneValid)
                 {
                     MaintainOneHitCounterFacing(oneHitCounterTravelDirection);

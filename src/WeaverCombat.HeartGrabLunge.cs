@@ -760,7 +760,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             Vector2 delta = to - from;
             // 1.35 matches the contact radius used by FindHeartGrabContact, so the leap stops at
             // the same range a lunge would catch.
-            if (delta.magnitude <= 1.35f)
+            if (delta.magnitude <= HeartGrabReach)
             {
                 heroBody.linearVelocity = Vector2.zero;
                 yield break;
@@ -956,7 +956,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
     private HealthManager FindHeartGrabContact()
     {
         foreach (Collider2D contact in WeaverAttackQueries.OverlapCircleAll(
-                     heroBody.position, 1.35f, -5, float.NegativeInfinity, float.PositiveInfinity,
+                     heroBody.position, HeartGrabReach, -5, float.NegativeInfinity, float.PositiveInfinity,
                      "FindHeartGrabContact"))
         {
             if (contact == null || !contact.enabled || !contact.gameObject.activeInHierarchy ||
@@ -1156,9 +1156,9 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         StartCoroutine(AnimateHeartGrabCrush(position));
         if (hero != null)
         {
-            hero.AddSilk(6, true);
+            hero.AddSilk(HeartGrabSilkReward, true);
         }
-        WeaverCrestPlugin.ModLog.LogInfo("Heart grab: crushed the heart for " + 6 + " silk.");
+        WeaverCrestPlugin.ModLog.LogInfo("Heart grab: crushed the heart for " + HeartGrabSilkReward + " silk.");
     }
 
     private IEnumerator AnimateHeartGrabCrush(Vector2 position)

@@ -240,8 +240,8 @@ namespace WeaverCrestMod
             normalAttackAdvanceStartX = heroBody.position.x;
             normalAttackAdvanceDistance = distance;
             // For example 0.8 / 0.18 gives about 4.44 m/s, and 1.0 / 0.18 about 5.56 m/s.
-            normalAttackAdvanceSpeed = distance / 0.18f;
-            normalAttackAdvanceUntil = Time.time + 0.18f;
+            normalAttackAdvanceSpeed = distance / NormalAttackAdvanceDuration;
+            normalAttackAdvanceUntil = Time.time + NormalAttackAdvanceDuration;
             // The first tick runs at once so the velocity applies from the slash's first physics
             // step.
             TickNormalAttackAdvancePhysics();
@@ -782,7 +782,7 @@ namespace WeaverCrestMod
             // Each hit deals 30 percent of nail damage, at least 1; for example nail damage 13
             // gives 4.
             hit.DamageDealt = Mathf.Max(1, Mathf.RoundToInt(
-                PlayerData.instance.nailDamage * 0.3f));
+                PlayerData.instance.nailDamage * OneHitCounterDamageMultiplier));
             hit.Direction = hero.cState.facingRight ? 0f : CounterThrowArcDegrees;
             hit.MagnitudeMultiplier = 0f;
             hit.Multiplier = 1f;

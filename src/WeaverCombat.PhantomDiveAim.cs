@@ -156,11 +156,11 @@ namespace WeaverCrestMod
         private float GetPhantomDiveOffscreenY(float startY)
         {
             var camera = FindCrossSlashCamera();
-            if (camera == null) return startY + 12f;
+            if (camera == null) return startY + PhantomDiveSkyHeight;
             float depth = camera.WorldToViewportPoint(hero.transform.position).z;
             // At least 12 above the start, and 4 above the top of the view when the camera is
             // known, so the start is always off screen.
-            return Mathf.Max(startY + 12f, camera.ViewportToWorldPoint(new Vector3(0.5f, 1f, depth)).y + 4f);
+            return Mathf.Max(startY + PhantomDiveSkyHeight, camera.ViewportToWorldPoint(new Vector3(0.5f, 1f, depth)).y + 4f);
         }
 
         /// <summary>Always processes both horizontal keys; at a boundary it clamps to zero instead of reflecting.</summary>
@@ -533,7 +533,7 @@ namespace WeaverCrestMod
             float feetY = groundPoint.y - rootClearance;
             // A 12-unit-tall box whose bottom sits at the hero's feet on the landing surface.
             Vector2 center = groundPoint + new Vector2(0f, 6f - rootClearance);
-            Vector2 size = new Vector2(PhantomDiveImpactWidth, 12f);
+            Vector2 size = new Vector2(PhantomDiveImpactWidth, PhantomDiveImpactHeight);
             var hits = WeaverAttackQueries.OverlapBoxAll(center, size, 0f, Physics2D.DefaultRaycastLayers);
             var seen = new HashSet<int>();
             int terrainMask = LayerMask.GetMask("Terrain");
@@ -562,7 +562,7 @@ namespace WeaverCrestMod
                 float fallHeight = body.position.y - targetLandingY;
                 // Targets less than 0.75 above their landing are left alone, since there is almost
                 // no drop to show.
-                if (fallHeight < 0.75f) continue;
+                if (fallHeight < PhantomDiveMinDragHeight) continue;
                 victims.Add(new PhantomDiveDragVictim
                 {
                     Target = target,

@@ -453,7 +453,7 @@ namespace WeaverCrestMod
             // the same floor line and height as the light column.
             Vector2 centre = groundPoint
                 + new Vector2(0f, 6f - rootClearance);
-            Vector2 size = new Vector2(PhantomDiveImpactWidth, 12f);
+            Vector2 size = new Vector2(PhantomDiveImpactWidth, PhantomDiveImpactHeight);
             Collider2D[] colliders = WeaverAttackQueries.OverlapBoxAll(
                 centre, size, 0f, Physics2D.DefaultRaycastLayers,
                 float.NegativeInfinity, float.PositiveInfinity,
@@ -544,7 +544,7 @@ namespace WeaverCrestMod
                 // and a 6-unit fall that is 13. Targets with no drag record get 0 and no height
                 // hit, but are still launched.
                 int heightDamage = Mathf.RoundToInt(
-                    basePlayerDamage * 0.22f * dropHeight);
+                    basePlayerDamage * PhantomDiveHeightDamagePerUnit * dropHeight);
                 if (heightDamage > 0)
                 {
                     ApplyPhantomDiveDamage(target, centre, heightDamage,
@@ -792,7 +792,7 @@ namespace WeaverCrestMod
             // Wall damage is 1.25 × nail damage, scaled 0.45–1.35 by how easily the target is
             // knocked back, with a minimum of 1. With nail damage 10 that is 6 to 17.
             int damage = Mathf.Max(1, Mathf.RoundToInt(
-                basePlayerDamage * 1.25f
+                basePlayerDamage * PhantomDiveWallDamage
                 * Mathf.Lerp(0.45f, 1.35f, resistanceFactor)));
             HitInstance impact = new HitInstance
             {

@@ -444,7 +444,7 @@ namespace WeaverCrestMod
         private void TryPlayBackstepHornetVoice()
         {
             // Random.value lies in [0, 1], so the voice plays on about 40% of backsteps.
-            if (UnityEngine.Random.value >= 0.4f)
+            if (UnityEngine.Random.value >= BackstepVoiceChance)
             {
                 return;
             }

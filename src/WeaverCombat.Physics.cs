@@ -278,7 +278,7 @@ namespace WeaverCrestMod
             // Spaces the next voice line 0.34 s of unscaled time later, so hit-freezes do not
             // stretch the gap.
             sprintSustainNextVoiceAt =
-                Time.unscaledTime + 0.34f;
+                Time.unscaledTime + SustainedSprintVoiceInterval;
 
             if (sprintSustainFirstWeaverAttackClip == null)
             {
@@ -359,7 +359,7 @@ namespace WeaverCrestMod
             Vector2 centre = heroPosition + new Vector2(
                 sprintSustainDirection * SustainedSprintHitRange * 0.5f,
                 0.25f);
-            Vector2 size = new Vector2(SustainedSprintHitRange, 3.2f);
+            Vector2 size = new Vector2(SustainedSprintHitRange, SustainedSprintHitHeight);
             Collider2D[] colliders = WeaverAttackQueries.OverlapBoxAll(
                 centre,
                 size,
@@ -441,7 +441,7 @@ namespace WeaverCrestMod
             // The 0.18 s cooldown is written before the parry is tried, so a failed parry is not
             // retried every frame either.
             sprintSustainClashTimes[damagerId] =
-                Time.unscaledTime + 0.18f;
+                Time.unscaledTime + SustainedSprintClashCooldown;
             if (!TryParryWeaverAttack(collider, centre))
             {
                 return false;
@@ -451,7 +451,7 @@ namespace WeaverCrestMod
             // the game repeatedly.
             if (GameManager.instance != null && Time.unscaledTime >= sprintSustainNextClashFreezeAt)
             {
-                sprintSustainNextClashFreezeAt = Time.unscaledTime + 0.65f;
+                sprintSustainNextClashFreezeAt = Time.unscaledTime + SustainedSprintClashFreezeCooldown;
                 GameManager.instance.FreezeMoment(FreezeMomentTypes.NailClashEffect, null);
             }
 
@@ -543,7 +543,7 @@ namespace WeaverCrestMod
                 NailElement = NailElements.None,
                 IsUsingNeedleDamageMult = true,
                 DamageScalingLevel = PlayerData.instance.nailUpgrades + 1,
-                DamageDealt = Mathf.Max(1, Mathf.RoundToInt(PlayerData.instance.nailDamage * 0.35f)),
+                DamageDealt = Mathf.Max(1, Mathf.RoundToInt(PlayerData.instance.nailDamage * SustainedSprintDamage)),
                 Direction = sprintSustainDirection > 0f ? 0f : CounterThrowArcDegrees,
                 MagnitudeMultiplier = 0.22f,
                 Multiplier = 1f,

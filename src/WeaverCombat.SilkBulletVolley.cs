@@ -132,7 +132,7 @@ namespace WeaverCrestMod
             // The bolt starts 0.9 units ahead of the hero on the facing side and 1 unit up, so it
             // does not begin inside the hero's own body.
             Vector2 origin = (Vector2)hero.transform.position
-                + new Vector2(0.9f * sign, 1f);
+                + new Vector2(SilkBulletSpawnForwardOffset * sign, SilkBulletSpawnVerticalOffset);
             Vector2 velocity = GetSilkBulletLaunchVelocity(attackDirection,
                 sign);
             // With a configured speed of zero, no bolt, sound or shot report is produced.
@@ -184,7 +184,7 @@ namespace WeaverCrestMod
                 ? WeaverCrestPlugin.SilkBulletVolleySpread.Value
                 : SilkBulletDefaultVolleySpread;
             float speed = GetSilkBulletConfig(
-                WeaverCrestPlugin.SilkBulletSpeed, 32f);
+                WeaverCrestPlugin.SilkBulletSpeed, SilkBulletDefaultSpeed);
 
             // The volley launches from the hero's centre, shares one aim
             // and spends Cocoon once.
@@ -269,7 +269,7 @@ namespace WeaverCrestMod
             float sign)
         {
             float speed = GetSilkBulletConfig(
-                WeaverCrestPlugin.SilkBulletSpeed, 32f);
+                WeaverCrestPlugin.SilkBulletSpeed, SilkBulletDefaultSpeed);
             float horizontalAngle = GetSilkBulletConfig(
                 WeaverCrestPlugin.SilkBulletLaunchAngle, 10f);
 
@@ -311,11 +311,11 @@ namespace WeaverCrestMod
             }
 
             float gravity = GetSilkBulletConfig(
-                WeaverCrestPlugin.SilkBulletGravity, 24f);
+                WeaverCrestPlugin.SilkBulletGravity, SilkBulletDefaultGravity);
             float lifetime = GetSilkBulletConfig(
-                WeaverCrestPlugin.SilkBulletLifetime, 1.2f);
+                WeaverCrestPlugin.SilkBulletLifetime, SilkBulletDefaultLifetime);
             float radius = GetSilkBulletConfig(
-                WeaverCrestPlugin.SilkBulletHitRadius, 0.35f);
+                WeaverCrestPlugin.SilkBulletHitRadius, SilkBulletDefaultHitRadius);
             int terrainMask = LayerMask.GetMask(
                 "Terrain", "Soft Terrain");
             Vector2 position = origin;
@@ -446,7 +446,7 @@ namespace WeaverCrestMod
             }
 
             float multiplier = GetSilkBulletConfig(
-                WeaverCrestPlugin.SilkBulletDamageMultiplier, 0.20f);
+                WeaverCrestPlugin.SilkBulletDamageMultiplier, SilkBulletDefaultDamageMultiplier);
 
             HitInstance hit = new HitInstance();
             hit.Source = hero != null ? hero.gameObject : gameObject;
@@ -657,7 +657,7 @@ namespace WeaverCrestMod
                 ? hero.GetComponent<AudioSource>() : null;
             if (silkBulletShotClip != null && source != null)
             {
-                source.PlayOneShot(silkBulletShotClip, 0.55f);
+                source.PlayOneShot(silkBulletShotClip, SilkBulletShotVolume);
             }
         }
 
@@ -674,7 +674,7 @@ namespace WeaverCrestMod
             evt.Clip = silkBulletImpactClip;
             evt.PitchMin = 0.8f;
             evt.PitchMax = 1.2f;
-            evt.Volume = 0.7f;
+            evt.Volume = SilkBulletImpactVolume;
             // The pitch range of 0.8 to 1.2 varies repeated impacts so that a volley does not
             // sound like one identical clip played again and again.
             evt.SpawnAndPlayOneShot(position, null);
@@ -1016,7 +1016,7 @@ namespace WeaverCrestMod
             sprintSustainRunSpeed = ResolveSustainedSprintRunSpeed();
             sprintSustainEntryPosition = (Vector2)hero.transform.position;
             sprintSustainLastTapAt = Time.unscaledTime;
-            sprintSustainCurrentComboGrace = 0.42f;
+            sprintSustainCurrentComboGrace = SustainedSprintComboGrace;
             sprintSustainTapCadence = 0f;
             sprintSustainTapCadenceSamples = 0;
             sprintSustainNextStrikeAt = Time.unscaledTime;

@@ -135,7 +135,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         Vector2 normalizedDirection = delta / distance;
         // One blur sample per 0.45 units of travel, at least 1 and at most 12; a 2-unit move gives
         // ceil(4.44) = 5 samples.
-        int sampleCount = Mathf.Clamp(Mathf.CeilToInt(distance / 0.45f), 1, 12);
+        int sampleCount = Mathf.Clamp(Mathf.CeilToInt(distance / SprintBodyBlurSpacing), 1, SprintBodyBlurMaxSamples);
         Renderer sourceRenderer = sprintExecHeroSprite.GetComponent<Renderer>();
         for (int i = 0; i < sampleCount; i++)
         {
@@ -145,7 +145,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             // Alpha grows toward the newer end of the trail; intensity is floored at 0.35 so weak
             // moves still leave a faint trail. At intensity 1 and t = 0.5 this is 0.34 * 0.675 ≈
             // 0.23.
-            float trailAlpha = 0.34f * Mathf.Max(0.35f, intensity) * Mathf.Lerp(0.35f, 1f, t);
+            float trailAlpha = SprintBodyBlurAlpha * Mathf.Max(0.35f, intensity) * Mathf.Lerp(0.35f, 1f, t);
             if (trailAlpha <= 0.01f) continue;
 
             GameObject sample = new GameObject("Weaver Sprint Body Blur Sample");

@@ -571,7 +571,7 @@ namespace WeaverCrestMod
         private bool IsSprintExecutionExitPointSafe(Vector2 origin, Vector2 point, HealthManager target)
         {
             return IsSprintExecutionExitPointReachable(origin, point, target)
-                && IsSprintExecutionPointClearOfDanger(point, 2.4f)
+                && IsSprintExecutionPointClearOfDanger(point, SprintSafeExitDangerRadius)
                 && IsSprintExecutionExitPathClearOfDanger(origin, point);
         }
 

@@ -82,12 +82,12 @@ namespace WeaverCrestMod
                         PlaySustainedSprintStrike(bodyAnimator);
                         // Queued strikes are spaced at least 0.16 s apart, independent of how fast
                         // the taps arrive.
-                        sprintSustainNextStrikeAt = Time.unscaledTime + 0.16f;
+                        sprintSustainNextStrikeAt = Time.unscaledTime + SustainedSprintStrikeInterval;
                     }
                     if (Time.unscaledTime >= sprintSustainNextVoiceAt)
                     {
                         PlayChargedSlashVoice();
-                        sprintSustainNextVoiceAt = Time.unscaledTime + 0.34f;
+                        sprintSustainNextVoiceAt = Time.unscaledTime + SustainedSprintVoiceInterval;
                     }
                     MaintainSustainedNativeSprintState();
                     MaintainSustainedSprintMotion();
@@ -136,7 +136,7 @@ namespace WeaverCrestMod
             {
                 float now = Time.unscaledTime;
                 float sinceLastTap = now - sprintSustainLastTapAt;
-                if (sinceLastTap >= CrossSlashSkillCaptureScanInterval && sinceLastTap <= 0.42f)
+                if (sinceLastTap >= CrossSlashSkillCaptureScanInterval && sinceLastTap <= SustainedSprintComboGrace)
                 {
                     // Only gaps between the scan interval and 0.42 s feed the tap cadence. Faster
                     // repeats and long pauses leave it unchanged. The first sample is taken as is,
@@ -146,7 +146,7 @@ namespace WeaverCrestMod
                     // The grace is 1.35 times the cadence, clamped to 0.18..0.42 s. For example,
                     // taps 0.2 s apart give a grace of 0.27 s, so faster tapping demands faster
                     // follow-up taps.
-                    sprintSustainCurrentComboGrace = Mathf.Clamp(sprintSustainTapCadence * 1.35f, 0.18f, 0.42f);
+                    sprintSustainCurrentComboGrace = Mathf.Clamp(sprintSustainTapCadence * 1.35f, SustainedSprintMinimumComboGrace, SustainedSprintComboGrace);
                 }
                 // The tap time is updated even when the gap was out of range, so a slow tap still
                 // keeps the combo alive.
@@ -249,7 +249,7 @@ namespace WeaverCrestMod
             // The box starts at the hero and extends forward by the hit range, raised 0.25, and is
             // 3.2 tall.
             Vector2 boxCenter = heroPosition + new Vector2(sprintSustainDirection * SustainedSprintHitRange * 0.5f, 0.25f);
-            foreach (Collider2D collider in WeaverAttackQueries.OverlapBoxAll(boxCenter, new Vector2(SustainedSprintHitRange, 3.2f), 0f, Physics2D.DefaultRaycastLayers, float.NegativeInfinity, float.PositiveInfinity, "FindSustainedSprintHitTargets"))
+            foreach (Collider2D collider in WeaverAttackQueries.OverlapBoxAll(boxCenter, new Vector2(SustainedSprintHitRange, SustainedSprintHitHeight), 0f, Physics2D.DefaultRaycastLayers, float.NegativeInfinity, float.PositiveInfinity, "FindSustainedSprintHitTargets"))
             {
                 if (collider == null || !collider.enabled || !collider.gameObject.activeInHierarchy || collider.transform.IsChildOf(hero.transform))
                 {
@@ -318,7 +318,7 @@ namespace WeaverCrestMod
             hit.DamageScalingLevel = PlayerData.instance.nailUpgrades + 1;
             // Each strike deals 35% of nail damage, rounded, with a minimum of 1. For example,
             // nail damage 13 gives 4.55, which becomes 5.
-            hit.DamageDealt = Mathf.Max(1, Mathf.RoundToInt(PlayerData.instance.nailDamage * 0.35f));
+            hit.DamageDealt = Mathf.Max(1, Mathf.RoundToInt(PlayerData.instance.nailDamage * SustainedSprintDamage));
             // Direction 0 is used when attacking right. Otherwise the counter-throw arc angle is
             // used.
             hit.Direction = sprintSustainDirection > 0f ? 0f : CounterThrowArcDegrees;
@@ -338,7 +338,7 @@ namespace WeaverCrestMod
             {
                 // Every hit on the locked, living target renews a 0.24 s slow window and shoves it
                 // along the attack direction at 2.4, damping its vertical speed to 35%.
-                sprintSustainSlowUntil = Time.unscaledTime + 0.24f;
+                sprintSustainSlowUntil = Time.unscaledTime + SustainedSprintEnemySlowDuration;
                 SetSustainedSprintAnimatorSpeeds(true);
                 if (sprintSustainTargetBody != null)
                 {
@@ -407,7 +407,7 @@ namespace WeaverCrestMod
                     // Slowed playback runs at 55% of the clip's own fps, never below 1. For
                     // example, a 12 fps clip plays at 6.6. Unslowed playback resets to the clip
                     // fps.
-                    tkAnimator.ClipFps = slowed ? Mathf.Max(1f, tkAnimator.CurrentClip.fps * 0.55f) : tkAnimator.CurrentClip.fps;
+                    tkAnimator.ClipFps = slowed ? Mathf.Max(1f, tkAnimator.CurrentClip.fps * SustainedSprintEnemySlow) : tkAnimator.CurrentClip.fps;
                 }
             }
             for (int i = 0; i < sprintSustainUnityAnimators.Count; i++)
@@ -417,7 +417,7 @@ namespace WeaverCrestMod
                 {
                     // Falls back to 1 if the lists ever fall out of step.
                     float baseSpeed = i < sprintSustainUnityAnimatorSpeeds.Count ? sprintSustainUnityAnimatorSpeeds[i] : 1f;
-                    animator.speed = slowed ? baseSpeed * 0.55f : baseSpeed;
+                    animator.speed = slowed ? baseSpeed * SustainedSprintEnemySlow : baseSpeed;
                 }
             }
         }
@@ -515,7 +515,7 @@ namespace WeaverCrestMod
             string activeState = hero.sprintFSM != null && hero.sprintFSM.enabled ? hero.sprintFSM.ActiveStateName : null;
             // It also ends on pressing the opposite direction, after 0.3 s, or once the FSM has
             // reached the target sprint state itself.
-            if (reversing || Time.time - sprintSustainResumeStartedAt > 0.3f || string.Equals(activeState, sprintSustainResumeState, StringComparison.Ordinal))
+            if (reversing || Time.time - sprintSustainResumeStartedAt > SustainedSprintResumeBridgeMaxSeconds || string.Equals(activeState, sprintSustainResumeState, StringComparison.Ordinal))
             {
                 sprintSustainResumeActive = false;
                 sprintSustainResumeState = null;
@@ -734,7 +734,7 @@ namespace WeaverCrestMod
             }
             sprintSustainPostRetreatProtectionActive = true;
             // Protection lasts 0.55 s of unscaled time, so slow motion does not lengthen it.
-            sprintSustainPostRetreatProtectionUntil = Time.unscaledTime + 0.55f;
+            sprintSustainPostRetreatProtectionUntil = Time.unscaledTime + SustainedSprintPostRetreatInvulnerabilityDuration;
             WeaverCrestPlugin.ModLog.LogInfo("Sprint attack: post-retreat true invulnerability started for " + 0.55f.ToString("0.00") + "s.");
         }
 

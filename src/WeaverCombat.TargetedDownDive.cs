@@ -366,7 +366,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             // dive. Max keeps any longer count already set.
             hero.cState.downspikeInvulnerabilitySteps = Mathf.Max(
                 hero.cState.downspikeInvulnerabilitySteps,
-                6
+                TargetedDiveInvulnerabilitySteps
             );
             Vector2 direction = downDiveThrustVelocity.normalized;
             // The blade box is stretched by one physics step of travel plus the scan interval, so
