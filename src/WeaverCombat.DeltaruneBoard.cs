@@ -85,28 +85,28 @@ namespace WeaverCrestMod
         /// </summary>
         private IEnumerator ShatterDeltaruneHeart()
         {
-            if ((UnityEngine.Object)this.deltaruneHeart == (UnityEngine.Object)null) {
+            if (this.deltaruneHeart == null) {
                 yield break;
             } else {
-                Vector3 origin = ((Component)this.deltaruneHeart).transform.position;
+                Vector3 origin = this.deltaruneHeart.transform.position;
                 for (int frame = 0; frame < 14; frame++) {
-                    if ((UnityEngine.Object)this.deltaruneHeart == (UnityEngine.Object)null) {
+                    if (this.deltaruneHeart == null) {
                         break;
                     } else {
                         float collapseT = (float)frame / 13f;
                         float burstT = Mathf.Clamp01((float)(frame - 7) / 7f);
-                        ((Component)this.deltaruneHeart).transform.position = origin + (Vector3)((UnityEngine.Random.insideUnitCircle * 0.16f * (float)(1.0 - (double)collapseT)) + UnityEngine.Vector2.down * (1.25f * burstT));
+                        this.deltaruneHeart.transform.position = origin + (Vector3)((UnityEngine.Random.insideUnitCircle * 0.16f * (float)(1.0 - (double)collapseT)) + UnityEngine.Vector2.down * (1.25f * burstT));
                         Color color = DeltaruneHeartColor;
                         // Red is raised by (2 - frame/13) * 0.12, from +0.24 at frame 0 down to
                         // +0.12 at frame 13, and capped at 1.
                         color.r = Mathf.Min(1f, (float)((double)color.r + (2.0 - (double)(float)frame / 13.0) * 0.12));
                         this.deltaruneHeart.color = color;
-                        ((Component)this.deltaruneHeart).transform.localScale = new UnityEngine.Vector3(1f - collapseT * 0.65f + burstT * 0.65f, 1.25f - collapseT + burstT, 1f);
-                        yield return (object)new WaitForSecondsRealtime(0.025f);
+                        this.deltaruneHeart.transform.localScale = new UnityEngine.Vector3(1f - collapseT * 0.65f + burstT * 0.65f, 1.25f - collapseT + burstT, 1f);
+                        yield return new WaitForSecondsRealtime(0.025f);
                     }
                 }
-                UnityEngine.Object.Destroy((UnityEngine.Object)((Component)this.deltaruneHeart).gameObject);
-                this.deltaruneHeart = (SpriteRenderer)null;
+                UnityEngine.Object.Destroy(this.deltaruneHeart.gameObject);
+                this.deltaruneHeart = null;
                 yield break;
             }
         }
@@ -133,18 +133,18 @@ namespace WeaverCrestMod
         /// </summary>
         private IEnumerator AnimateDeltarunePopup(GameObject go, SpriteRenderer renderer, Color color)
         {
-            if ((UnityEngine.Object)go == (UnityEngine.Object)null) {
+            if (go == null) {
                 yield break;
             } else {
                 Vector3 start = go.transform.position;
-                for (float elapsed = 0f; elapsed < 1.1f && (UnityEngine.Object)go != (UnityEngine.Object)null && (UnityEngine.Object)renderer != (UnityEngine.Object)null; elapsed += UnityEngine.Time.unscaledDeltaTime) {
+                for (float elapsed = 0f; elapsed < 1.1f && go != null && renderer != null; elapsed += UnityEngine.Time.unscaledDeltaTime) {
                     float t = Mathf.Clamp01(elapsed / 1.1f);
                     go.transform.position = start + UnityEngine.Vector3.up * (t * 1.45f);
                     color.a = 1f - t;
                     renderer.color = color;
-                    yield return (object)null;
+                    yield return null;
                 }
-                UnityEngine.Object.Destroy((UnityEngine.Object)go);
+                UnityEngine.Object.Destroy(go);
                 yield break;
             }
         }
@@ -157,7 +157,7 @@ namespace WeaverCrestMod
         private Sprite CreateDeltarunePixelArtSprite(string[] rows, float pixelsPerUnit, string label)
         {
             if (rows == null || rows.Length == 0) {
-                return (Sprite)null;
+                return null;
             }
             int height = rows.Length;
             int width = 0;
@@ -166,11 +166,11 @@ namespace WeaverCrestMod
                 width = Mathf.Max(width, row != null ? row.Length : 0);
             }
             if (width == 0) {
-                return (Sprite)null;
+                return null;
             }
             Texture2D texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
             texture.name = label;
-            ((Texture)texture).filterMode = FilterMode.Point;
+            texture.filterMode = FilterMode.Point;
             Color clear = new Color(0f, 0f, 0f, 0f);
             for (int y = 0; y < height; ++y) {
                 string row = rows[y];
@@ -186,8 +186,8 @@ namespace WeaverCrestMod
             Sprite sprite = Sprite.Create(texture, new Rect(0.0f, 0.0f, (float)width, (float)height), new Vector2(0.5f, 0.5f), pixelsPerUnit);
             // Textures and sprites created at runtime are not freed with scene objects. They are
             // recorded here so that CleanupDeltaruneStage can destroy them.
-            this.deltaruneOwnedResources.Add((UnityEngine.Object)texture);
-            this.deltaruneOwnedResources.Add((UnityEngine.Object)sprite);
+            this.deltaruneOwnedResources.Add(texture);
+            this.deltaruneOwnedResources.Add(sprite);
             return sprite;
         }
 
@@ -199,7 +199,7 @@ namespace WeaverCrestMod
         private Sprite CreateDeltaruneTextSprite(string text, float pixelsPerUnit)
         {
             if (string.IsNullOrEmpty(text)) {
-                return (Sprite)null;
+                return null;
             }
             List<string[]> glyphs = new List<string[]>();
             for (int i = 0; i < text.Length; ++i) {
@@ -209,7 +209,7 @@ namespace WeaverCrestMod
                 }
             }
             if (glyphs.Count == 0) {
-                return (Sprite)null;
+                return null;
             }
             string[] rows = new string[5];
             for (int row = 0; row < 5; ++row) {
@@ -348,7 +348,7 @@ namespace WeaverCrestMod
                         "XXX"
                     };
                 default:
-                    return (string[])null;
+                    return null;
             }
         }
 
@@ -365,27 +365,27 @@ namespace WeaverCrestMod
             // The width uses the same divisor, so the pixels stay square. A 1920-wide screen with
             // a divisor of 6 gives 320. The width is never less than 96.
             int pixelWidth = Mathf.Max(96, Mathf.CeilToInt((float)Mathf.Max(UnityEngine.Screen.width, 1) / (float)scaleDivisor));
-            Material material = (Material)null;
+            Material material = null;
             // The overlay's material is copied when it exists, so the screen quad renders the way
             // the overlay does. The fallback is Sprites/Default. If neither is available, the
             // method returns false before any objects are created.
-            SpriteRenderer overlayRenderer = (UnityEngine.Object)this.finalOverlay != (UnityEngine.Object)null ? this.finalOverlay.GetComponent<SpriteRenderer>() : (SpriteRenderer)null;
-            if ((UnityEngine.Object)overlayRenderer != (UnityEngine.Object)null && (UnityEngine.Object)((Renderer)overlayRenderer).sharedMaterial != (UnityEngine.Object)null) {
-                material = new Material(((Renderer)overlayRenderer).sharedMaterial);
+            SpriteRenderer overlayRenderer = this.finalOverlay != null ? this.finalOverlay.GetComponent<SpriteRenderer>() : null;
+            if (overlayRenderer != null && overlayRenderer.sharedMaterial != null) {
+                material = new Material(overlayRenderer.sharedMaterial);
             } else {
                 Shader shader = Shader.Find("Sprites/Default");
-                if ((UnityEngine.Object)shader != (UnityEngine.Object)null) {
+                if (shader != null) {
                     material = new Material(shader);
                 }
             }
-            if ((UnityEngine.Object)material == (UnityEngine.Object)null) {
+            if (material == null) {
                 return false;
             }
             this.deltaruneRenderTexture = new RenderTexture(pixelWidth, pixelHeight, 16);
-            ((UnityEngine.Object)this.deltaruneRenderTexture).name = "Weaver Deltarune Stage RT";
-            ((Texture)this.deltaruneRenderTexture).filterMode = FilterMode.Point;
+            this.deltaruneRenderTexture.name = "Weaver Deltarune Stage RT";
+            this.deltaruneRenderTexture.filterMode = FilterMode.Point;
             this.deltarunePixelCameraGo = new GameObject("Weaver Deltarune Pixel Camera");
-            this.deltarunePixelCameraGo.transform.SetParent(((Component)camera).transform, false);
+            this.deltarunePixelCameraGo.transform.SetParent(camera.transform, false);
             this.deltarunePixelCameraGo.transform.localPosition = UnityEngine.Vector3.zero;
             this.deltarunePixelCameraGo.transform.localRotation = Quaternion.identity;
             this.deltarunePixelCamera = this.deltarunePixelCameraGo.AddComponent<Camera>();
@@ -400,9 +400,9 @@ namespace WeaverCrestMod
             // The aspect comes from the texture size, not the screen, so rounding in the width and
             // height does not stretch the image.
             this.deltarunePixelCamera.aspect = (float)pixelWidth / (float)pixelHeight;
-            ((Behaviour)this.deltarunePixelCamera).enabled = false;
+            this.deltarunePixelCamera.enabled = false;
             this.deltaruneScreenQuad = new GameObject("Weaver Deltarune Pixel Screen");
-            this.deltaruneScreenQuad.transform.SetParent(((Component)camera).transform, false);
+            this.deltaruneScreenQuad.transform.SetParent(camera.transform, false);
             // The quad sits just past the near clip plane. Its depth is kept between 0.1 and one
             // unit inside the far plane, so it is never clipped.
             float quadDepth = Mathf.Clamp(camera.nearClipPlane + 0.5f, 0.1f, Mathf.Max(camera.farClipPlane - 1f, 0.2f));
@@ -410,7 +410,7 @@ namespace WeaverCrestMod
             this.deltaruneScreenQuad.transform.localRotation = Quaternion.identity;
             MeshFilter meshFilter = this.deltaruneScreenQuad.AddComponent<MeshFilter>();
             Mesh mesh = new Mesh();
-            ((UnityEngine.Object)mesh).name = "Weaver Deltarune Screen Quad";
+            mesh.name = "Weaver Deltarune Screen Quad";
             mesh.vertices = new UnityEngine.Vector3[4]
             {
                 new UnityEngine.Vector3(-0.5f, -0.5f, 0.0f),
@@ -437,27 +437,27 @@ namespace WeaverCrestMod
             mesh.triangles = new int[6] { 0, 2, 1, 2, 3, 1 };
             meshFilter.sharedMesh = mesh;
             this.deltaruneScreenRenderer = this.deltaruneScreenQuad.AddComponent<MeshRenderer>();
-            material.mainTexture = (Texture)this.deltaruneRenderTexture;
-            ((Renderer)this.deltaruneScreenRenderer).sharedMaterial = material;
-            ((Renderer)this.deltaruneScreenRenderer).shadowCastingMode = ShadowCastingMode.Off;
-            ((Renderer)this.deltaruneScreenRenderer).receiveShadows = false;
-            ((Renderer)this.deltaruneScreenRenderer).sortingLayerID = this.finalStageSortingLayer;
-            ((Renderer)this.deltaruneScreenRenderer).sortingOrder = 32600;
+            material.mainTexture = this.deltaruneRenderTexture;
+            this.deltaruneScreenRenderer.sharedMaterial = material;
+            this.deltaruneScreenRenderer.shadowCastingMode = ShadowCastingMode.Off;
+            this.deltaruneScreenRenderer.receiveShadows = false;
+            this.deltaruneScreenRenderer.sortingLayerID = this.finalStageSortingLayer;
+            this.deltaruneScreenRenderer.sortingOrder = 32600;
             this.UpdateDeltaruneScreenQuadSize(camera);
-            this.deltaruneOwnedResources.Add((UnityEngine.Object)mesh);
-            this.deltaruneOwnedResources.Add((UnityEngine.Object)material);
+            this.deltaruneOwnedResources.Add(mesh);
+            this.deltaruneOwnedResources.Add(material);
             this.finalOwnedEffectRoots.Add(this.deltarunePixelCameraGo);
             this.finalOwnedEffectRoots.Add(this.deltaruneScreenQuad);
             // The maintenance coroutine is started last, after every field it checks has been
             // assigned. Otherwise it would exit on its first null check.
             this.StartCoroutine(this.MaintainDeltarunePixelView(camera));
-            WeaverCrestPlugin.ModLog.LogInfo((object)("Deltarune execution: pixel view " + pixelWidth.ToString() + "x" + pixelHeight.ToString() + " ready."));
+            WeaverCrestPlugin.ModLog.LogInfo("Deltarune execution: pixel view " + pixelWidth.ToString() + "x" + pixelHeight.ToString() + " ready.");
             return true;
         }
 
         private void UpdateDeltaruneScreenQuadSize(Camera camera)
         {
-            if ((UnityEngine.Object)this.deltaruneScreenQuad == (UnityEngine.Object)null || (UnityEngine.Object)camera == (UnityEngine.Object)null) {
+            if (this.deltaruneScreenQuad == null || camera == null) {
                 return;
             }
             // For a perspective camera, the half-height is taken at the quad's own distance, so
@@ -476,9 +476,9 @@ namespace WeaverCrestMod
         /// </summary>
         private IEnumerator MaintainDeltarunePixelView(Camera camera)
         {
-            while (deltaruneStageActive && (UnityEngine.Object)camera != (UnityEngine.Object)null &&
-                   (UnityEngine.Object)deltarunePixelCamera != (UnityEngine.Object)null &&
-                   (UnityEngine.Object)deltaruneScreenRenderer != (UnityEngine.Object)null) {
+            while (deltaruneStageActive && camera != null &&
+                   deltarunePixelCamera != null &&
+                   deltaruneScreenRenderer != null) {
                 if (camera.orthographic) {
                     deltarunePixelCamera.orthographicSize = camera.orthographicSize;
                 } else {
@@ -487,17 +487,17 @@ namespace WeaverCrestMod
                 UpdateDeltaruneScreenQuadSize(camera);
                 // The helper is placed again each frame after the view is updated, so it stays at
                 // its base position and hero angle while the camera moves.
-                if (deltaruneHornet != null && (UnityEngine.Object)deltaruneHornet.Root != (UnityEngine.Object)null) {
+                if (deltaruneHornet != null && deltaruneHornet.Root != null) {
                     SetAllOutAssistPosition(deltaruneHornet, deltaruneHornetBasePosition, deltaruneHornetFaceRight, GetDeltaruneHeroAngle());
                 }
-                ((Renderer)deltaruneScreenRenderer).enabled = false;
+                deltaruneScreenRenderer.enabled = false;
                 // Render is called by hand because the camera component was left disabled. That
                 // way exactly one frame is drawn into the texture per iteration, at this point in
                 // the update.
                 deltarunePixelCamera.Render();
-                ((Renderer)deltaruneScreenRenderer).enabled = true;
-                ((Renderer)deltaruneScreenRenderer).sortingLayerID = finalStageSortingLayer;
-                ((Renderer)deltaruneScreenRenderer).sortingOrder = 32600;
+                deltaruneScreenRenderer.enabled = true;
+                deltaruneScreenRenderer.sortingLayerID = finalStageSortingLayer;
+                deltaruneScreenRenderer.sortingOrder = 32600;
                 yield return null;
             }
         }
@@ -508,13 +508,13 @@ namespace WeaverCrestMod
         /// </summary>
         private void RestoreFinalRendererTintUnder(Transform root)
         {
-            if ((UnityEngine.Object)root == (UnityEngine.Object)null) return;
+            if (root == null) return;
             for (int i = 0; i < this.finalRendererStates.Count; i++) {
                 FinalRendererState state = this.finalRendererStates[i];
-                if (state == null || (UnityEngine.Object)state.Renderer == (UnityEngine.Object)null) continue;
-                if (!((Component)state.Renderer).transform.IsChildOf(root)) continue;
+                if (state == null || state.Renderer == null) continue;
+                if (!state.Renderer.transform.IsChildOf(root)) continue;
                 state.Renderer.SetPropertyBlock(state.Properties);
-                if ((UnityEngine.Object)state.SpriteRenderer != (UnityEngine.Object)null) {
+                if (state.SpriteRenderer != null) {
                     state.SpriteRenderer.color = state.SpriteColor;
                 }
             }
@@ -545,8 +545,8 @@ namespace WeaverCrestMod
             this.deltaruneHeart = null;
             this.deltaruneArrowSprite = null;
 
-            if ((UnityEngine.Object)this.deltarunePixelCamera != (UnityEngine.Object)null) {
-                this.deltarunePixelCamera.targetTexture = (RenderTexture)null;
+            if (this.deltarunePixelCamera != null) {
+                this.deltarunePixelCamera.targetTexture = null;
             }
             this.DestroyDeltaruneObject(ref this.deltaruneScreenQuad);
             this.deltaruneScreenRenderer = null;
@@ -556,15 +556,15 @@ namespace WeaverCrestMod
 
             this.DestroyDeltaruneObject(ref this.deltaruneBoardRoot);
 
-            if ((UnityEngine.Object)this.deltaruneRenderTexture != (UnityEngine.Object)null) {
+            if (this.deltaruneRenderTexture != null) {
                 this.deltaruneRenderTexture.Release();
-                UnityEngine.Object.Destroy((UnityEngine.Object)this.deltaruneRenderTexture);
-                this.deltaruneRenderTexture = (RenderTexture)null;
+                UnityEngine.Object.Destroy(this.deltaruneRenderTexture);
+                this.deltaruneRenderTexture = null;
             }
 
             for (int i = 0; i < this.deltaruneOwnedResources.Count; i++) {
-                if ((UnityEngine.Object)this.deltaruneOwnedResources[i] != (UnityEngine.Object)null) {
-                    UnityEngine.Object.Destroy((UnityEngine.Object)this.deltaruneOwnedResources[i]);
+                if (this.deltaruneOwnedResources[i] != null) {
+                    UnityEngine.Object.Destroy(this.deltaruneOwnedResources[i]);
                 }
             }
             this.deltaruneOwnedResources.Clear();
@@ -576,11 +576,11 @@ namespace WeaverCrestMod
         /// </summary>
         private void DestroyDeltaruneObject(ref GameObject go)
         {
-            if ((UnityEngine.Object)go != (UnityEngine.Object)null) {
+            if (go != null) {
                 this.finalOwnedEffectRoots.Remove(go);
-                UnityEngine.Object.Destroy((UnityEngine.Object)go);
+                UnityEngine.Object.Destroy(go);
             }
-            go = (GameObject)null;
+            go = null;
         }
         /// <summary>
         /// Waits until the native dialogue reports it is done, or until a timeout. If the dialogue
@@ -594,7 +594,7 @@ namespace WeaverCrestMod
             if (!started) {
                 completed = true;
             }
-            if ((UnityEngine.Object)this.hero != (UnityEngine.Object)null && (UnityEngine.Object)this.hero.AnimCtrl != (UnityEngine.Object)null) {
+            if (this.hero != null && this.hero.AnimCtrl != null) {
                 HeroTalkAnimation.SetTalking(true, false);
                 this.hero.AnimCtrl.PlayClipForced("Talk Idle R");
             }
@@ -605,7 +605,7 @@ namespace WeaverCrestMod
             float timeout = Mathf.Clamp(CounterRiposteAnticFrameSeconds + (float)text.Length * 0.035f, 1.85f, 4.8f) + readAllowanceSeconds;
             for (float elapsed = 0f; !completed && elapsed < timeout; elapsed += UnityEngine.Time.deltaTime) {
                 PlayerData.instance.disablePause = true;
-                if ((UnityEngine.Object)this.hero != (UnityEngine.Object)null && (UnityEngine.Object)this.hero.AnimCtrl != (UnityEngine.Object)null) {
+                if (this.hero != null && this.hero.AnimCtrl != null) {
                     this.hero.AnimCtrl.PlayClipForced("Talk Idle R");
                 }
                 yield return null;
@@ -691,14 +691,14 @@ namespace WeaverCrestMod
                 string pagedText = "<hpage>" + text;
                 // The end callback clears the ownership flag before calling onComplete. After
                 // that, CleanupFinalDialogue will not end the conversation a second time.
-                DialogueBox.StartConversation(pagedText, speaker, false, DialogueBox.DisplayOptions.Default, onComplete, (Action)(() => {
+                DialogueBox.StartConversation(pagedText, speaker, false, DialogueBox.DisplayOptions.Default, onComplete, () => {
                             this.finalNativeDialogueOwned = false;
                             onComplete();
-                        }));
-                WeaverCrestPlugin.ModLog.LogInfo((object)"Final dialogue: native Hornet conversation started.");
+                        });
+                WeaverCrestPlugin.ModLog.LogInfo("Final dialogue: native Hornet conversation started.");
                 return true;
             } catch (Exception dialogueError) {
-                WeaverCrestPlugin.ModLog.LogWarning((object)("Final dialogue native start failed: " + dialogueError));
+                WeaverCrestPlugin.ModLog.LogWarning("Final dialogue native start failed: " + dialogueError);
                 // Anything changed before the exception is undone here.
                 this.CleanupFinalDialogue();
                 return false;
@@ -708,7 +708,7 @@ namespace WeaverCrestMod
         private void CleanupFinalDialogue()
         {
             if (this.finalNativeDialogueOwned) {
-                DialogueBox.EndConversation(true, (Action)null);
+                DialogueBox.EndConversation(true, null);
                 this.finalNativeDialogueOwned = false;
             }
 
@@ -719,7 +719,7 @@ namespace WeaverCrestMod
             }
 
             foreach (FinalDialogueRenderer renderer in this.finalDialogueRenderers) {
-                if ((UnityEngine.Object)renderer.Renderer != (UnityEngine.Object)null) {
+                if (renderer.Renderer != null) {
                     renderer.Renderer.sortingLayerID = renderer.Layer;
                     renderer.Renderer.sortingOrder = renderer.Order;
                 }
@@ -727,15 +727,15 @@ namespace WeaverCrestMod
             this.finalDialogueRenderers.Clear();
 
             foreach (FinalDialogueGroup group in this.finalDialogueGroups) {
-                if ((UnityEngine.Object)group.Group != (UnityEngine.Object)null) {
+                if (group.Group != null) {
                     group.Group.sortingLayerID = group.Layer;
                     group.Group.sortingOrder = group.Order;
                 }
             }
             this.finalDialogueGroups.Clear();
 
-            if ((UnityEngine.Object)this.finalDialogueSpeaker != (UnityEngine.Object)null) {
-                UnityEngine.Object.Destroy((UnityEngine.Object)this.finalDialogueSpeaker);
+            if (this.finalDialogueSpeaker != null) {
+                UnityEngine.Object.Destroy(this.finalDialogueSpeaker);
             }
             this.finalDialogueSpeaker = null;
         }
@@ -746,7 +746,7 @@ namespace WeaverCrestMod
 
             int health;
             if (!TryReadFinalExecutionHealth(target, out health)) {
-                WeaverCrestPlugin.ModLog.LogWarning((object)("Final execution check could not read HP from '" + target.gameObject.name + "'."));
+                WeaverCrestPlugin.ModLog.LogWarning("Final execution check could not read HP from '" + target.gameObject.name + "'.");
                 return false;
             }
 
@@ -754,14 +754,14 @@ namespace WeaverCrestMod
             // The sequence triggers only for a boss with health above 0 and at or below the
             // threshold. A target whose health cannot be read never triggers.
             bool trigger = boss && health > 0 && health <= FinalExecutionHealthThreshold;
-            WeaverCrestPlugin.ModLog.LogInfo((object)("Final execution check: target='" + target.gameObject.name + "', hp=" + health + ", boss=" + boss + ", trigger=" + trigger + "."));
+            WeaverCrestPlugin.ModLog.LogInfo("Final execution check: target='" + target.gameObject.name + "', hp=" + health + ", boss=" + boss + ", trigger=" + trigger + ".");
             return trigger;
         }
 
         private static bool TryReadFinalExecutionHealth(HealthManager target, out int health)
         {
             health = 0;
-            if ((UnityEngine.Object)target == (UnityEngine.Object)null || HealthField == null)
+            if (target == null || HealthField == null)
                 return false;
 
             try {
@@ -776,7 +776,7 @@ namespace WeaverCrestMod
 
         private static bool IsFinalExecutionBoss(HealthManager target)
         {
-            if ((UnityEngine.Object)target == (UnityEngine.Object)null)
+            if (target == null)
                 return false;
 
             // A boss here is any enemy whose maximum health is over 300.
@@ -837,10 +837,10 @@ namespace WeaverCrestMod
             this.PlayChargedSlashVoice();
             // The effect is placed at the execution enemy root when one exists, otherwise at the
             // target point.
-            this.SpawnExecutionEffect((UnityEngine.Object)this.executionEnemyRoot != (UnityEngine.Object)null ? this.executionEnemyRoot.transform.position : target.TargetPoint);
+            this.SpawnExecutionEffect(this.executionEnemyRoot != null ? this.executionEnemyRoot.transform.position : target.TargetPoint);
             this.StartExecutionVisual(7, false);
             this.StartCoroutine(this.PlayFinalStageShake(1.45f, 0.5f));
-            this.StartCoroutine(GameManager.instance.FreezeMoment(0.025f, 1.35f, 0.08f, 0.035f, (Action)null));
+            this.StartCoroutine(GameManager.instance.FreezeMoment(0.025f, 1.35f, 0.08f, 0.035f, null));
 
             yield return this.FlashFinalOverlay();
             yield return new WaitForSecondsRealtime(0.22f);
