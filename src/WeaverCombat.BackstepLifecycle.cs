@@ -80,7 +80,7 @@ namespace WeaverCrestMod
             if (frameStep > 0.0001f && Helper.IsRayHittingNoTriggers(
                 heroBody.position, Vector2.right * weaverBackstepDirection,
                 Mathf.Max(HeartGrabLeapAnticFrameSeconds, frameStep),
-                8448))
+                GlideCrestCache.EnvironmentLayerMask))
             {
                 CancelWeaverBackstep();
                 return;

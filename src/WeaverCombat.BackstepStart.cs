@@ -885,7 +885,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             heroBody.position,
             Vector2.right * weaverBackstepDirection,
             rayDistance,
-            8448))
+            GlideCrestCache.EnvironmentLayerMask))
         {
             // Terrain directly behind: end the slide and let gravity take over.
             CancelWeaverBackstep(false);

@@ -427,7 +427,7 @@ namespace WeaverCrestMod
             // wall hit along the path.
             Vector2 destination = targetPoint - direction * CounterTargetDistance;
             RaycastHit2D wallHit = Physics2D.Raycast(
-                start, direction, Mathf.Max(0f, Vector2.Distance(start, destination)), 8448);
+                start, direction, Mathf.Max(0f, Vector2.Distance(start, destination)), GlideCrestCache.EnvironmentLayerMask);
             if (wallHit.collider != null)
                 destination = wallHit.point - direction * 0.5f;
             // The rush lasts between 0.075 s and 0.24 s, however near or far the destination is.

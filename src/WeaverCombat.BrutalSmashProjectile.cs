@@ -25,7 +25,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             ? BrutalSmashAfterimageDefaultDensity
             : WeaverCrestPlugin.BrutalSmashTrailDensity.Value;
         int trailMaxVisibleCount = WeaverCrestPlugin.BrutalSmashTrailMaxVisibleCount == null
-            ? 4
+            ? BrutalSmashAfterimageDefaultMaxVisibleCount
             : WeaverCrestPlugin.BrutalSmashTrailMaxVisibleCount.Value;
         bool trailEnabled = trailDensity > 0.0001f && trailMaxVisibleCount > 0;
         // Spacing is the inverse of density, so density 0.75 gives one afterimage every 1.33
@@ -112,7 +112,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 // up; within the 0.0001 step floor below counts as reached. A locked shot has no
                 // range limit and ends only by a hit or the 3 second timeout.
                 if (!locked && travelled - launchDistance >= projectileRange - 0.0001f
-                    || locked && lockedElapsed > 3f)
+                    || locked && lockedElapsed > BrutalSmashLockMaxFlightSeconds)
                 {
                     break;
                 }

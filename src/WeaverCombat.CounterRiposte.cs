@@ -843,7 +843,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             origin,
             Vector2.down,
             12f,
-            8448);
+            GlideCrestCache.EnvironmentLayerMask);
         float nearest = float.MaxValue;
         bool found = false;
         floorY = 0f;

@@ -743,7 +743,7 @@ namespace WeaverCrestMod
             }
             float distance = Mathf.Max(minimumRecovery, Mathf.Abs(point.x - centre.x));
             RaycastHit2D terrain = Physics2D.Raycast(
-                centre, new Vector2(towardBack, 0f), distance + 0.4f, 8448);
+                centre, new Vector2(towardBack, 0f), distance + 0.4f, GlideCrestCache.EnvironmentLayerMask);
             if (terrain.collider != null)
             {
                 // The point stops 0.4 short of any wall hit, but no closer than 0.35. For example,

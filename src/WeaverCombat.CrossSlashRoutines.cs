@@ -261,12 +261,12 @@ namespace WeaverCrestMod
             // per surface it crosses.
             for (float x = left; x <= right; x += CrossSlashSkillDustSpacing)
             {
-                foreach (RaycastHit2D hit in Physics2D.RaycastAll(new Vector2(x, top), Vector2.down, top - bottom + 1f, 8448))
+                foreach (RaycastHit2D hit in Physics2D.RaycastAll(new Vector2(x, top), Vector2.down, top - bottom + 1f, GlideCrestCache.EnvironmentLayerMask))
                 {
                     // A point counts only if it is a solid surface facing mostly upward (normal.y
                     // ≥ 0.5) with empty space 0.3 units above it, so buried or covered surfaces
                     // are left out.
-                    if (hit.collider != null && !hit.collider.isTrigger && hit.normal.y >= 0.5f && hit.point.y >= bottom && Physics2D.OverlapPoint(hit.point + Vector2.up * 0.3f, 8448) == null)
+                    if (hit.collider != null && !hit.collider.isTrigger && hit.normal.y >= 0.5f && hit.point.y >= bottom && Physics2D.OverlapPoint(hit.point + Vector2.up * 0.3f, GlideCrestCache.EnvironmentLayerMask) == null)
                     {
                         groundPoints.Add(hit.point);
                     }

@@ -119,7 +119,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 contact,
                 Vector2.up,
                 apexHeight + 0.8f,
-                8448);
+                GlideCrestCache.EnvironmentLayerMask);
             if (ceiling.collider != null)
             {
                 apexHeight = Mathf.Max(0.4f, ceiling.distance - 0.8f);
@@ -190,7 +190,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 // Unbounceable hazards stop the drag once the victim bottom is within 3 units
                 // above them, so the hurl animation finishes the fall; solid floors and bounce
                 // hazards stop within 0.08 of contact.
-                if ((surface.Found && surface.Hazard && bottom - surface.Y <= 3f)
+                if ((surface.Found && surface.Hazard && bottom - surface.Y <= CrossSlashSkillHazardReleaseHeight)
                     || (surface.Found && !surface.Hazard && bottom <= surface.Y + 0.08f))
                 {
                     break;
@@ -318,10 +318,10 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 continue;
             }
 
-            // 8448 is the same layer mask used for the ceiling and line-of-sight rays; only
+            // This is the same layer mask used for the ceiling and line-of-sight rays; only
             // non-trigger colliders on it count as floor.
             bool solid = !collider.isTrigger
-                         && ((1 << collider.gameObject.layer) & 8448) != 0;
+                         && ((1 << collider.gameObject.layer) & GlideCrestCache.EnvironmentLayerMask) != 0;
             var heroHazard = collider.GetComponentInParent<DamageHero>();
             bool bounceHazard = heroHazard != null && IsCrossSlashBounceHazard(heroHazard.hazardType);
             bool unbounceableHazard = heroHazard != null
@@ -744,7 +744,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             return true;
         }
 
-        return !Helper.IsRayHittingNoTriggers(from, delta.normalized, delta.magnitude, 8448);
+        return !Helper.IsRayHittingNoTriggers(from, delta.normalized, delta.magnitude, GlideCrestCache.EnvironmentLayerMask);
     }
 
     private void PlayTowerCrossSlashSound(string name, Vector3 point)

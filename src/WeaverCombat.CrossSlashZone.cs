@@ -186,7 +186,7 @@ namespace WeaverCrestMod
                     centre,
                     Vector2.down,
                     24f,
-                    8448,
+                    GlideCrestCache.EnvironmentLayerMask,
                     out hit))
             {
                 // floorY stays at centre.y when nothing is hit; callers must check the return

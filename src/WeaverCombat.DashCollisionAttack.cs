@@ -145,7 +145,7 @@ namespace WeaverCrestMod
                     float blockerScanDistance = Mathf.Max(
                         HeartGrabLeapAnticFrameSeconds, displayedSpeed * Time.fixedDeltaTime);
                     if (Helper.IsRayHittingNoTriggers(burstStartPosition, Vector2.right * direction,
-                        Mathf.Max(travelDuringPhysicsStep, blockerScanDistance), 8448))
+                        Mathf.Max(travelDuringPhysicsStep, blockerScanDistance), GlideCrestCache.EnvironmentLayerMask))
                     {
                         yield return PlayDashCollisionGroundRecoil(direction, heroAnimator);
                         yield break;
@@ -296,7 +296,7 @@ namespace WeaverCrestMod
                             Mathf.Max(0.1f, heroCollider.bounds.size.y - 0.15f)),
                             0f, Vector2.right * facing,
                             skidSpeed * Time.fixedDeltaTime + HeartGrabLeapAnticFrameSeconds,
-                            8448);
+                            GlideCrestCache.EnvironmentLayerMask);
                         if (wallSweep.collider != null) break;
                     }
                     dashCollisionDesiredVelocityX = facing * skidSpeed;

@@ -63,7 +63,7 @@ namespace WeaverCrestMod
                     centre,
                     new Vector2(Mathf.Sign(step.x), 0f),
                     0.5f + Mathf.Abs(step.x),
-                    8448,
+                    GlideCrestCache.EnvironmentLayerMask,
                     out _))
                 {
                     step.x = 0f;
@@ -78,7 +78,7 @@ namespace WeaverCrestMod
                     centre,
                     Vector2.down,
                     verticalProbeDistance,
-                    8448,
+                    GlideCrestCache.EnvironmentLayerMask,
                     out RaycastHit2D floorHit))
                 {
                     // On a floor hit the centre snaps to rest the bottom just above the floor, and
@@ -157,7 +157,7 @@ namespace WeaverCrestMod
                         centre,
                         new Vector2(slideDirection, 0f),
                         0.5f + Mathf.Abs(step.x),
-                        8448,
+                        GlideCrestCache.EnvironmentLayerMask,
                         out _))
                     {
                         break;
@@ -170,7 +170,7 @@ namespace WeaverCrestMod
                             slidPosition + Vector2.up * 0.5f,
                             Vector2.down,
                             bottom + 1.2f,
-                            8448,
+                            GlideCrestCache.EnvironmentLayerMask,
                             out RaycastHit2D floor))
                     {
                         break;

@@ -72,7 +72,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
     /// probe looks for solid terrain only, on the terrain layers the grab collides with.
     /// </summary>
     private const float HeartGrabVictimGroundProbeExtra = 0.2f;
-    private const int HeartGrabVictimTerrainMask = 8448;
+    private const int HeartGrabVictimTerrainMask = GlideCrestCache.EnvironmentLayerMask;
     /// <summary>
     /// HoldCounterGuardVictim keeps the victim's target point this far above the hero.
     /// </summary>

@@ -950,7 +950,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
 
     private bool IsHeartGrabBlockedByTerrain(Vector2 direction)
     {
-        return Helper.IsRayHittingNoTriggers(heroBody.position, direction, 0.6f, 8448);
+        return Helper.IsRayHittingNoTriggers(heroBody.position, direction, 0.6f, GlideCrestCache.EnvironmentLayerMask);
     }
 
     private HealthManager FindHeartGrabContact()

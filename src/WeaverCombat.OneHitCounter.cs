@@ -369,7 +369,7 @@ namespace WeaverCrestMod
 
                 // Solid colliders on the layers in the 8448 mask block the advance, as do enemies,
                 // hazards and tink surfaces, trigger or not.
-                if ((!obstacle.isTrigger && ((1 << obstacle.gameObject.layer) & 8448) != 0) ||
+                if ((!obstacle.isTrigger && ((1 << obstacle.gameObject.layer) & GlideCrestCache.EnvironmentLayerMask) != 0) ||
                     obstacle.GetComponentInParent<HealthManager>() != null ||
                     obstacle.GetComponentInParent<DamageHero>() != null ||
                     obstacle.GetComponentInParent<TinkEffect>() != null)
@@ -676,7 +676,7 @@ namespace WeaverCrestMod
             float distance = Mathf.Abs(destinationX - start.x);
             // The ray starts 0.3 units up so the floor under the hero does not count as a wall.
             RaycastHit2D[] hits = Physics2D.RaycastAll(start + Vector2.up * 0.3f,
-                Vector2.right * direction, distance, 8448);
+                Vector2.right * direction, distance, GlideCrestCache.EnvironmentLayerMask);
             float nearest = distance;
             for (int i = 0; i < hits.Length; i++)
             {

@@ -99,7 +99,7 @@ namespace WeaverCrestMod
             phantomDiveAimMinX = hasScene ? 0.5f : float.NegativeInfinity;
             phantomDiveAimMaxX = hasScene ? scene.sceneWidth - 0.5f : float.PositiveInfinity;
 
-            const int terrainMask = 8448;
+            const int terrainMask = GlideCrestCache.EnvironmentLayerMask;
             var ceiling = Physics2D.Raycast(start, Vector2.up, float.PositiveInfinity, terrainMask);
             // With no ceiling above, the scan starts just above the camera's top edge, so the
             // landing probe covers everything visible.
@@ -114,7 +114,7 @@ namespace WeaverCrestMod
         /// then return the bottom of the true ceiling above it.</summary>
         private float GetPhantomDiveColumnScanY(float x)
         {
-            const int terrainMask = 8448;
+            const int terrainMask = GlideCrestCache.EnvironmentLayerMask;
             var origin = new Vector2(x, phantomDiveAimReferenceY);
             int escapes = 0;
             // Steps up 0.5 at a time out of a solid the reference point is buried in; after 24
@@ -143,7 +143,7 @@ namespace WeaverCrestMod
 
         private bool IsPhantomDiveSolidAt(Vector2 point)
         {
-            var hits = Physics2D.OverlapPointAll(point, 8448);
+            var hits = Physics2D.OverlapPointAll(point, GlideCrestCache.EnvironmentLayerMask);
             for (int i = 0; i < hits.Length; i++)
             {
                 var collider = hits[i];
@@ -194,7 +194,7 @@ namespace WeaverCrestMod
         private bool IsPhantomDiveAimWallBetween(float from, float to, float floorY)
         {
             const float sampleSpacing = 0.75f;
-            const int terrainMask = 8448;
+            const int terrainMask = GlideCrestCache.EnvironmentLayerMask;
             float bottom = floorY + 0.5f;
             float top = phantomDiveAimScanY - 0.3f;
             if (top < bottom) top = bottom;
@@ -244,7 +244,7 @@ namespace WeaverCrestMod
                 if (collider == null || collider.transform.IsChildOf(hero.transform)) continue;
                 var trapHazard = collider.GetComponentInParent<DamageHero>();
                 // Landing uses the real level volume. Do not stop at triggers/dust shadows on the way down.
-                bool terrain = !collider.isTrigger && ((1 << collider.gameObject.layer) & 8448) != 0;
+                bool terrain = !collider.isTrigger && ((1 << collider.gameObject.layer) & GlideCrestCache.EnvironmentLayerMask) != 0;
                 bool water = collider.GetComponent<SurfaceWaterRegion>() != null;
                 if (!terrain && !water && !IsAirSpinBounceHazard(trapHazard)) continue;
                 // Terrain with a normal.y below 0.2 is a wall or underside and is not a landing;

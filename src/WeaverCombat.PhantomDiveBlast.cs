@@ -738,7 +738,7 @@ namespace WeaverCrestMod
                 // count as a wall. Hitting anything on mask 8448 ends the launch with wall damage.
                 bool hitWall = Physics2D.Raycast(
                     body.position + Vector2.up * 0.15f, direction,
-                    rayLength, 8448).collider != null;
+                    rayLength, GlideCrestCache.EnvironmentLayerMask).collider != null;
                 if (hitWall)
                 {
                     ApplyPhantomDiveWallDamage(target, outward,

@@ -134,7 +134,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             owner.PlayPhantomDiveSound(phantomDiveJumpClip, startPosition);
             // The rise tween lasts 0.18 s, and the routine yields it as a nested step before the
             // telegraph starts in state 3.
-            current = owner.MovePhantomDiveHero(startPosition, risePosition, 0.18f, false);
+            current = owner.MovePhantomDiveHero(startPosition, risePosition, PhantomDiveRiseDuration, false);
             state = 3;
         }
 

@@ -298,7 +298,7 @@ namespace WeaverCrestMod
                 {
                     continue;
                 }
-                if (dist > 0.1f && Helper.IsRayHittingNoTriggers(heroPos, offset / dist, dist, 8448))
+                if (dist > 0.1f && Helper.IsRayHittingNoTriggers(heroPos, offset / dist, dist, GlideCrestCache.EnvironmentLayerMask))
                 {
                     continue;
                 }
@@ -560,7 +560,7 @@ namespace WeaverCrestMod
             float distance = delta.magnitude;
             // Points closer than 0.1 skip the raycast, which avoids normalising a near-zero
             // vector. Such points still get the landing and target checks.
-            if (distance > 0.1f && Helper.IsRayHittingNoTriggers(origin, delta / distance, distance, 8448))
+            if (distance > 0.1f && Helper.IsRayHittingNoTriggers(origin, delta / distance, distance, GlideCrestCache.EnvironmentLayerMask))
             {
                 return false;
             }
@@ -577,7 +577,7 @@ namespace WeaverCrestMod
 
         private static bool IsSprintExecutionLandingTerrainClear(Vector2 point)
         {
-            Collider2D[] hits = Physics2D.OverlapBoxAll(point, SprintExecSafeExitBox, 0f, 8448);
+            Collider2D[] hits = Physics2D.OverlapBoxAll(point, SprintExecSafeExitBox, 0f, GlideCrestCache.EnvironmentLayerMask);
             for (int i = 0; i < hits.Length; i++)
             {
                 // Trigger colliders are ignored. Only solid overlaps make a landing box count as

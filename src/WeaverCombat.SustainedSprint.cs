@@ -735,7 +735,7 @@ namespace WeaverCrestMod
             sprintSustainPostRetreatProtectionActive = true;
             // Protection lasts 0.55 s of unscaled time, so slow motion does not lengthen it.
             sprintSustainPostRetreatProtectionUntil = Time.unscaledTime + SustainedSprintPostRetreatInvulnerabilityDuration;
-            WeaverCrestPlugin.ModLog.LogInfo("Sprint attack: post-retreat true invulnerability started for " + 0.55f.ToString("0.00") + "s.");
+            WeaverCrestPlugin.ModLog.LogInfo("Sprint attack: post-retreat true invulnerability started for " + SustainedSprintPostRetreatInvulnerabilityDuration.ToString("0.00") + "s.");
         }
 
         private void MaintainSustainedSprintPostRetreatProtection()

@@ -61,7 +61,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             origin,
             offset / distance,
             distance,
-            8448
+            GlideCrestCache.EnvironmentLayerMask
         );
     }
 
@@ -113,7 +113,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
             0f,
             Vector2.down,
             0.12f,
-            8448
+            GlideCrestCache.EnvironmentLayerMask
         );
         foreach (RaycastHit2D hit in hits)
         {
@@ -459,7 +459,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
                 origin,
                 offset / distance,
                 distance - 0.35f,
-                8448
+                GlideCrestCache.EnvironmentLayerMask
             ))
             {
                 continue;
@@ -642,7 +642,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         int layerBit =
             1 << collider.gameObject.layer;
         return !collider.isTrigger
-               && (layerBit & 8448) != 0;
+               && (layerBit & GlideCrestCache.EnvironmentLayerMask) != 0;
     }
 
     private bool IsDownDiveBladeCandidate(Collider2D collider)

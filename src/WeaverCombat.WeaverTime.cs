@@ -224,7 +224,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         // largest counter rise (1.8) plus the body height below it, so the hero stays over the
         // platform she rose from.
         return IsSprintExecutionLandingTerrainClear(desired)
-            && Physics2D.Raycast(desired, Vector2.down, 1.8f + SprintExecSafeExitBox.y, 8448).collider != null;
+            && Physics2D.Raycast(desired, Vector2.down, 1.8f + SprintExecSafeExitBox.y, GlideCrestCache.EnvironmentLayerMask).collider != null;
     }
 
     // ── Weaver Time: protection ─────────────────────────────────────────────
@@ -540,7 +540,7 @@ internal sealed partial class WeaverCombat : MonoBehaviour
         // hero into the wall.
         Vector2 velocity = heroBody.linearVelocity;
         if (velocity.sqrMagnitude > 0.0001f &&
-            Physics2D.Raycast(heroBody.position, velocity.normalized, velocity.magnitude * LinkTravelDuration, 8448).collider != null)
+            Physics2D.Raycast(heroBody.position, velocity.normalized, velocity.magnitude * LinkTravelDuration, GlideCrestCache.EnvironmentLayerMask).collider != null)
         {
             heroBody.linearVelocity = Vector2.zero;
         }
