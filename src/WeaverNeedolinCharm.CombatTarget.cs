@@ -319,7 +319,7 @@ namespace WeaverCrestMod
                         loggedBoneHunterSurfaceHold = true;
                         WeaverCrestPlugin.ModLog.LogInfo(
                             "Needolin Bone Hunter adapter holding friendly Unalert Range active: recruit='"
-                            + actorRoot.name + "', state='" + behaviour.ActiveStateName + "'.");
+                            + actorRoot.name + "', state='" + (behaviour != null ? behaviour.ActiveStateName : "<none>") + "'.");
                     }
                     return true;
                 }
@@ -369,7 +369,7 @@ namespace WeaverCrestMod
                         + (combatTarget != null
                             ? combatTarget.gameObject.name
                             : "<follow Hornet>")
-                        + "', state='" + behaviour.ActiveStateName + "'.");
+                        + "', state='" + (behaviour != null ? behaviour.ActiveStateName : "<none>") + "'.");
                 }
                 return hasPursuitTarget;
             }
